@@ -147,7 +147,7 @@ public static class SfAnnotation {
     /// </summary>
     public static Dictionary<string, (int Count, int Cores)> CountFromDs(DrawingData ds,
         IEnumerable<(string Id, XY Point)> fdts) {
-        var hpByFat = DsAssembler.HomepassByFat(ds).ToDictionary(x => x.Fat, x => x.Hps.Count);
+        var hpByFat = DsAssembler.HomepassByFat(ds).ToDictionary(x => x.Fat, x => x.Texts.Count);
         var result = new Dictionary<string, (int Count, int Cores)>(StringComparer.OrdinalIgnoreCase);
         foreach (var (fdtId, at) in fdts) {
             string key = fdtId.Trim();

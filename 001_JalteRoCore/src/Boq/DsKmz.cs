@@ -123,6 +123,7 @@ public static class DsKmz
     }
 }
 
+#if false
 public sealed record DsFdtCount(string FdtId, int Fats, int HpCovers);
 
 /// <summary>
@@ -130,3 +131,4 @@ public sealed record DsFdtCount(string FdtId, int Fats, int HpCovers);
 /// more recent wins. <c>Fdts</c> select the route rows, in route order.
 /// </summary>
 public sealed record DsKmzMatch(string Path, DateTime Written, List<DsFdtCount> Fdts);
+#endif

@@ -188,7 +188,7 @@ public static class LotBuilder
           if (Cut(host, h.Text, o.ParallelMin) is { } cut)
           {
             take = cut.Take;
-            rest = cut.Rest;
+            rest = cut.Remainder;
           }
         }
         // With neither cut usable, the text shares the host's lot and a warning is raised.
@@ -228,7 +228,7 @@ public static class LotBuilder
           var host = lots.FirstOrDefault(l => l.Shape.EnvelopeInternal.Contains(pt) && l.Shape.Covers(Gf.CreatePoint(pt)));
           if (host is not null && Cut(host, h.Text, o.ParallelMin) is { } cut)
           {
-            host.Shape = cut.Rest;
+            host.Shape = cut.Remainder;
             lots.Add(new Lot { Houses = [h.Text], Shape = cut.Take, At = h.Text.Point, Frame = host.Frame });
             r.SplitHouses++;
             continue;
@@ -354,7 +354,7 @@ public static class LotBuilder
   /// halfway to the nearest of its texts - parallel to the frontage when the
   /// two stand apart in depth, across it otherwise.
   /// </summary>
-  private static (Geometry Take, Geometry Rest)? Cut(Lot host, PointText h, double parallelMin)
+  private static (Geometry Take, Geometry Remainder)? Cut(Lot host, PointText h, double parallelMin)
   {
     // The host text nearest the new one; Cut assumes the host holds at least one text.
     var o = host.Houses.OrderBy(t => (t.Point.X - h.Point.X) * (t.Point.X - h.Point.X) + (t.Point.Y - h.Point.Y) * (t.Point.Y - h.Point.Y)).First();
@@ -913,7 +913,7 @@ public static class LotBuilder
           if (Cut(new Lot { Houses = lots[i].Houses, Shape = both, At = lots[i].At, Frame = lots[i].Frame }, lots[j].Houses[0], parallelMin) is { } cut)
           {
             lots[i].Shape = Own(Op(lots[i].Shape, cut.Take, SpatialFunction.Difference), lots[i].Houses, lots[i].At);
-            lots[j].Shape = Own(Op(lots[j].Shape, cut.Rest, SpatialFunction.Difference), lots[j].Houses, lots[j].At);
+            lots[j].Shape = Own(Op(lots[j].Shape, cut.Remainder, SpatialFunction.Difference), lots[j].Houses, lots[j].At);
             continue;
           }
           // Uncuttable: the nearer centroid still wins.

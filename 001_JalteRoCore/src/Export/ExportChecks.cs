@@ -73,7 +73,7 @@ public static class ExportChecks
     {
         // Returns 0 for a sequence with a sign, spaces or separators, since NumberStyles.None
         // accepts digits only; "01" gives 1.
-        IdParts p = IdParser.ParseFatId(fatId, scheme);
+        FatIdParts p = IdParser.ParseFatId(fatId, scheme);
         return int.TryParse(p.Sequence, System.Globalization.NumberStyles.None,
             System.Globalization.CultureInfo.InvariantCulture, out int n) ? n : 0;
     }

@@ -27,8 +27,8 @@ namespace JalteRo.Core.Export
             if (dup.HasValue) s.Warnings.Add(new ExportWarning(WarningKind.Issue, DesignCopies.Message(dup.Value, "pole labels"), data.Poles.MinBy(p => p.Point.X)?.Point));
 
             var fdt = data.Fdts.Count > 0 ? data.Fdts[0].Id : "";
-            // Under the New scheme only the first FDT's cluster code forms the name prefix.
-            if (scheme == IdScheme.New && fdt.Length > 0) fdt = IdParser.ClusterCode(fdt);
+            // Under the Std scheme only the first FDT's cluster code forms the name prefix.
+            if (scheme == IdScheme.Std && fdt.Length > 0) fdt = IdParser.ClusterCode(fdt);
 
             var jcs = data.Jcs.Where(j => !j.Layer.ToUpperInvariant().Contains("EXISTING")).ToList();
             var jx = data.Jcs.Where(j => j.Layer.ToUpperInvariant().Contains("EXISTING")).ToList();
@@ -57,7 +57,7 @@ namespace JalteRo.Core.Export
                 }
                 else
                 {
-                    jrows.Add((fdt.Length > 0 ? (scheme == IdScheme.New ? SlackNames.SfJc(fdt, cap, Seq(seq)) : $"SF.{fdt}.{cap}.{Seq(seq)}") : $"NEW JC {JcCapacity(j.Jc.Value)}", j.Jc));
+                    jrows.Add((fdt.Length > 0 ? (scheme == IdScheme.Std ? SlackNames.SfJc(fdt, cap, Seq(seq)) : $"SF.{fdt}.{cap}.{Seq(seq)}") : $"NEW JC {JcCapacity(j.Jc.Value)}", j.Jc));
                 }
                 // Increments on both branches, so sequence numbers stay aligned with route order
                 // even when feeder names are used.
@@ -92,7 +92,7 @@ namespace JalteRo.Core.Export
                 }
                 else
                 {
-                    srows.Add((slack.Pos.Item2.Length > 0 && fdt.Length > 0 ? (scheme == IdScheme.New ? SlackNames.SfSlack(fdt, slack.Pos.Item2, Seq(seq)) : $"SF.{fdt}.{slack.Pos.Item2}.SLACK-{Seq(seq)}") : "SLACK 20M " + seq.ToString("00", CultureInfo.InvariantCulture), slack.Slack, false));
+                    srows.Add((slack.Pos.Item2.Length > 0 && fdt.Length > 0 ? (scheme == IdScheme.Std ? SlackNames.SfSlack(fdt, slack.Pos.Item2, Seq(seq)) : $"SF.{fdt}.{slack.Pos.Item2}.SLACK-{Seq(seq)}") : "SLACK 20M " + seq.ToString("00", CultureInfo.InvariantCulture), slack.Slack, false));
                     if (slack.Pos.Item1 >= 1e10) s.Warnings.Add(new ExportWarning(WarningKind.Issue, "SLACK not near any cable", slack.Slack.Point, null, null, new[] { slack.Slack.Handle }));
                     // Only routed slacks use up a sequence number, so FDT-side slacks leave no
                     // gaps.

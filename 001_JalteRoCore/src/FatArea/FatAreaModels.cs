@@ -68,6 +68,6 @@ namespace JalteRo.Core.FatArea
         public Dictionary<FatBlock, List<PointText>> Links { get; } = new Dictionary<FatBlock, List<PointText>>();
 
         /// <summary>추가된 ND와 그 ND가 붙은 FAT.</summary>
-        public List<(PointText, FatBlock)> Added { get; } = new List<(PointText, FatBlock)>();
+        public List<(PointText Text, FatBlock Fat)> Added { get; } = new List<(PointText Text, FatBlock Fat)>();
     }
 }

@@ -13,7 +13,7 @@ public static class Planar
     /// <summary>
     /// Расстояние между двумя точками.
     /// </summary>
-    public static double Distance(XY a, XY b)
+    public static double Distance(this XY a, XY b)
     {
         return Math.Sqrt(((a.X - b.X) * (a.X - b.X)) + ((a.Y - b.Y) * (a.Y - b.Y)));
     }

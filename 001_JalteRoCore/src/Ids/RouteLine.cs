@@ -66,6 +66,6 @@ public static class RouteLine
         // compared with the other scheme.
         var genuine = FromFats(vertices, fats, scheme, tolerance);
         return genuine ?? FromFats(vertices, fats,
-            scheme == IdScheme.Mti ? IdScheme.Cluster : IdScheme.Mti, tolerance);
+            scheme == IdScheme.Mti ? IdScheme.Std : IdScheme.Mti, tolerance);
     }
 }

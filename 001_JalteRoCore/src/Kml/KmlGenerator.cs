@@ -42,14 +42,14 @@ public static class KmlGenerator
     {
         // The whole document follows the first entity's mode; an empty list falls back to DS,
         // which still emits the FDT folder and line grouping.
-        var mode = entities.Count > 0 ? entities[0].Mode : WorkingMode.Ds;
+        var mode = entities.Count > 0 ? entities[0].Mode : ExportMode.DS;
         var doc = new KmlDocument { Name = documentName };
 
         // Styles must exist before any folder is built, because HasStyle, StyleIf and FirstStyle
         // only ever look at doc.Styles.
         CreateStyles(doc, preset);
 
-        if (mode == WorkingMode.Sf)
+        if (mode == ExportMode.SF)
         {
             GenerateSf(doc, entities, log, keepEmptyFolders);
         }

@@ -146,7 +146,7 @@ public sealed class AutoPolePlanner
     private List<(List<XY> Sling, XY Pt, double Along)> TeesOn(List<XY> pline, List<XY> v,
         List<PoleBlockInfo> routeBlocks, List<XY>? parent)
     {
-        var result = new List<(List<XY>, XY, double)>();
+        var result = new List<(List<XY> Sling, XY Pt, double Along)>();
         // Without at least one segment there is no axis to project onto, so there are no tees.
         if (v.Count < 2) return result;
 

@@ -510,7 +510,7 @@ namespace JalteRo.Core.Sisir {
             // Excel forbids these characters in sheet names and caps names at 31 characters;
             // cutting them short can make two names equal, so two FDTs whose ids share the first
             // 31 characters collide.
-            var clean = new string(name.Select(c => Polyfill.Contains("[]:*?/\\", c) ? '-' : c).ToArray());
+            var clean = new string(name.Select(c => Polyfills.Polyfill.Contains("[]:*?/\\", c) ? '-' : c).ToArray());
             return clean.Length <= 31 ? clean : clean.Substring(0, 31);
         }
 

@@ -45,7 +45,7 @@ namespace JalteRo.Core.Sisir
                 if (fdts.Any(f => f.block.Id.Equals(b.Id, StringComparison.OrdinalIgnoreCase)))
                     warn($"FDT {b.Id} is in the selection twice (design copy?) - the first one is used", b.Point);
                 else
-                    fdts.Add((b, IdParser.IsMtiFdtId(b.Id) ? IdScheme.Mti : IdScheme.Milestone,
+                    fdts.Add((b, IdParser.IsMtiFdtId(b.Id) ? IdScheme.Mti : IdScheme.Std,
                               new SisirFdt { Id = b.ShownId, Point = b.Point,
                                              LonLat = toLonLat?.Invoke(b.Point) }));
             }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using JalteRo.Core.Ids;
-using static Polyfills.Polyfill;
+using static JalteRo.Core.Polyfills.Polyfill;
 
 namespace JalteRo.Core.Sisir;
 
@@ -88,11 +88,11 @@ public static class SisirSlides
     // ---------------- diagram ----------------
 
     private static PShape Line(long x1, long y1, long x2, long y2, string color, bool dash = true, long w = Thick) =>
-        new PShape(PKind.Line, x1, y1, w, 0, "", fontSize: 7, color: color, dash: dash, x2: x2, y2: y2);
+        new PShape(PKind.Line, x1, y1, w, 0, "", Size: 7, Color: color, Dash: dash, X2: x2, Y2: y2);
 
     private static PShape Label(long x, long y, long w, string text, double pt,
                                 PAlign align = PAlign.Left, bool bold = false, string color = "000000") =>
-        new PShape(PKind.Text, x, y, w, TextHeight(pt), text, fontSize: pt, align: align, bold: bold, color: color);
+        new PShape(PKind.Text, x, y, w, TextHeight(pt), text, Size: pt, Align: align, Bold: bold, Color: color);
 
     private static PShape Slanted(double x, double y, string text, double pt,
                                   bool bold = false, string color = "000000", bool down = false)
@@ -107,7 +107,7 @@ public static class SisirSlides
         // for 53°.
         double cy = y + (down ? 1 : -1) * Math.Sin(a) * w / 2;
         return new PShape(PKind.Text, (long)(cx - w / 2.0), (long)(cy - h / 2.0), w, h, text,
-            fontSize: pt, bold: bold, color: color, rotation: down ? Slant : 307);
+            Size: pt, Bold: bold, Color: color, Rotation: down ? Slant : 307);
     }
 
     private const double Slant = 53;
@@ -299,22 +299,22 @@ public static class SisirSlides
                 }
                 var page = pages[pages.Count - 1];
                 page.Add(new PShape(PKind.Table, OpmX, yCur, OpmCols.Sum(), hRows, "",
-                    fontSize: 7, cols: OpmCols,
-                    rows: new List<IReadOnlyList<PCell>>
+                    Size: 7, Columns: OpmCols,
+                    Rows: new List<IReadOnlyList<PCell>>
                     {
-                        new[] { new PCell("OPM TEST " + top, bold: true, span: 4) },
+                        new[] { new PCell("OPM TEST " + top, Bold: true, Span: 4) },
                         new[] { "FDT", "Segment", "FAT", "OPM" }
                             .Select(t => new PCell(t, "92D050")).ToList()
                     }
                         .Concat(chunk_.Select(x => new[] { new PCell(fdt.Id), new PCell(x.Cable.Letter),
                             new PCell(FatShort(x.Fat, x.Cable)), new PCell("") })).ToList(),
-                    rowH: RowH));
+                    RowHeight: RowH));
                 if (showParams)
                     page.Add(new PShape(PKind.Table, ParamX, yCur, ParamCols.Sum(), hRows, "",
-                        fontSize: 7, cols: ParamCols,
-                        rows: new List<IReadOnlyList<PCell>>
+                        Size: 7, Columns: ParamCols,
+                        Rows: new List<IReadOnlyList<PCell>>
                         {
-                            new[] { new PCell("Parameter", bold: true, span: ParamCols.Length) },
+                            new[] { new PCell("Parameter", Bold: true, Span: ParamCols.Length) },
                             new[] { "TX", "Cable Feeder Length (km)", "Total Splice", "Total Connector until FAT",
                                     "Cable Distribution Length (km)", "Loss dB/km", "Loss Connector UPC", "Loss Splice" }
                                 .Select(t => new PCell(t, "FFFF00")).ToList()
@@ -322,7 +322,7 @@ public static class SisirSlides
                             .Concat(chunk_.Select(x => new[] { new PCell(Num(P.TxDbm)), new PCell(Num(sheet.Feeder.FeederLength / 1000.0)),
                                 new PCell(Num(P.Splices)), new PCell(Num(P.Connectors)), new PCell(Num(x.Fat.Chainage / 1000.0)),
                                 new PCell(Num(P.DbPerKm)), new PCell(Num(P.ConnectorDb)), new PCell(Num(P.SpliceDb)) })).ToList(),
-                        rowH: RowH));
+                        RowHeight: RowH));
                 // Leaves 250,000 EMU between stacked tables.
                 yCur += hRows + 250_000;
             }

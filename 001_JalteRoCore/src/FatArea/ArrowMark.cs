@@ -1,0 +1,6 @@
+namespace JalteRo.Core.FatArea;
+
+/// <summary>
+/// Why a planned arrow is worth checking, mildest first: a sort by mark puts the worst last.
+/// </summary>
+public enum ArrowMark { None, LongDrop, Crossing, Far }
