@@ -131,7 +131,7 @@ public static class UiTheme
    /// assembly is calling.
    /// </summary>
    private static ResourceDictionary Load(string name) => (ResourceDictionary)
-      Application.LoadComponent(new Uri($"/{Assembly};component/src/Ui/{name}.xaml",
+      Application.LoadComponent(new Uri($"/{Assembly};component/Ui/{name}.xaml",
          UriKind.Relative));
 
    // The Windows app-mode setting; a missing value counts as light.
