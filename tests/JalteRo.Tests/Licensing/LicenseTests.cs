@@ -1,0 +1,85 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using JalteRo.Core.Licensing;
+
+namespace JalteRo.Tests.Licensing;
+
+public class LicenseTests
+{
+    private static string TempFolder() => Directory.CreateTempSubdirectory("jaltero-lic-").FullName;
+
+    [Fact]
+    public void NoSessionOrAStoredPassThePortalHasNotConfirmedIsNotUsable()
+    {
+        string folder = TempFolder();
+        var fresh = new LicenseService("https://portal.example/", folder, "1.0.0");
+        Assert.Equal(LicenseKind.NotLoggedIn, fresh.Status().Kind);
+        Assert.False(fresh.Status().CanUse);
+
+        // A store file with a session and a long pass does not count until the portal confirms it.
+        fresh.Store.Token = "written-by-hand";
+        fresh.Store.Pass = new LicensePass { Plan = "yearly", PaidUntil = DateTime.UtcNow.AddYears(5) };
+        fresh.Store.Save();
+        LicenseStatus stored = new LicenseService("https://portal.example/", folder, "1.0.0").Status();
+        Assert.Equal(LicenseKind.NeedsOnline, stored.Kind);
+        Assert.False(stored.CanUse);
+    }
+
+    [Fact]
+    public void APassIsUsableThroughItsGraceDaysAndNotAfter()
+    {
+        var now = new DateTime(2025, 3, 10, 0, 0, 0, DateTimeKind.Utc);
+        var pass = new LicensePass { Plan = "monthly", PaidUntil = now.AddDays(-2), GraceDays = 3 };
+        Assert.Equal(LicenseKind.GraceApi, LicenseRules.Evaluate(pass, now).Kind);
+        Assert.True(LicenseRules.Evaluate(pass, now).CanUse);
+        Assert.Equal("Grace 1d", LicenseRules.ShortState(LicenseRules.Evaluate(pass, now), now, false));
+
+        LicenseStatus past = LicenseRules.Evaluate(pass, now.AddDays(1));
+        Assert.Equal(LicenseKind.NotActive, past.Kind);
+        Assert.False(past.CanUse);
+        Assert.Equal("2025-03-11 07:00 WIB", LicenseRules.Wib(now.AddDays(1)));
+    }
+
+    [Fact]
+    public async Task ThePortalStandInsRefusalIsReadAndNothingIsGranted()
+    {
+        int port = FreePort();
+        string root = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "JalteRo.slnx"))) root = Path.GetDirectoryName(root)!;
+        string config = Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar)))!;
+        string services = Path.Combine(root, "stubs", "Services", "bin", config, "net10.0", "Services.dll");
+        using Process host = Process.Start(new ProcessStartInfo("dotnet", [services, port.ToString()]) { UseShellExecute = false })!;
+        try
+        {
+            var service = new LicenseService($"http://127.0.0.1:{port}", TempFolder(), "1.0.0");
+            ApiResult r = await service.StartLoginAsync("someone@example.com");
+            for (int i = 0; r.IsTransient && i < 50; i++)
+            {
+                await Task.Delay(200);
+                r = await service.StartLoginAsync("someone@example.com");
+            }
+            Assert.False(r.Ok);
+            Assert.Equal("refused", r.Error);
+            Assert.Equal("The license portal refused the request.", r.Message);
+
+            ApiResult verify = await service.VerifyLoginAsync("someone@example.com", "123456");
+            Assert.Equal(("refused", false), (verify.Error, verify.IsTransient));
+            Assert.False(service.LoggedIn);
+            Assert.False(service.Status().CanUse);
+        }
+        finally
+        {
+            host.Kill();
+        }
+    }
+
+    private static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+}
