@@ -52,6 +52,8 @@ public sealed class ToolSettings
     public Dictionary<string, string> HpdbValues { get; set; } = new();
     /// <summary>KMZ-import voorkeuren.</summary>
     public JalteRo.Core.KmzImport.KmzImportOptions KmzImport { get; set; } = new();
+    /// <summary>Adres van het licentieportaal (LicenseHost). Default het portaal dat de code noemt.</summary>
+    public string LicensePortal { get; set; } = "https://portal.example/";
 
     private static ToolSettings Load()
     {
