@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Text.Json.Nodes;
 using System.Threading;
+using JalteRo.Core.Hpdb;
 
 namespace JalteRo.Hpdb;
 
@@ -125,7 +126,7 @@ public sealed class WebGeocoder : IGeocoder, IDisposable
 
     private Address? Osm(double lat, double lon)
     {
-        var url = "https://nominatim.openstreetmap.org/reverse?format=json&addressdetails=1&zoom=18&lat="
+        var url = HpdbOptions.NominatimUrl.TrimEnd('/') + "/reverse?format=json&addressdetails=1&zoom=18&lat="
                   + lat.ToString("R", CultureInfo.InvariantCulture) + "&lon="
                   + lon.ToString("R", CultureInfo.InvariantCulture);
         var addr = JsonNode.Parse(_http.GetStringAsync(url).GetAwaiter().GetResult())?["address"];

@@ -6,4 +6,5 @@ builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
 builder.Logging.ClearProviders();
 var app = builder.Build();
 app.MapGet("/", () => "JalteRo local services");
+JalteRo.Services.Geocoder.Map(app);
 app.Run();

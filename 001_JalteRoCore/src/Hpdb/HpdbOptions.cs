@@ -9,6 +9,12 @@ namespace JalteRo.Core.Hpdb;
 public sealed class HpdbOptions
 {
     /// <summary>
+    /// Base address of the Nominatim reverse geocoder that WebGeocoder asks when no Google key is available. The
+    /// plug-in sets it from ToolSettings.NominatimUrl; the HPDB module shares this core, so it reads the same value.
+    /// </summary>
+    public static string NominatimUrl { get; set; } = "https://nominatim.openstreetmap.org";
+
+    /// <summary>
     /// Has no default, so it stays null until it is set.
     /// </summary>
     public string ProjectName { get; set; }

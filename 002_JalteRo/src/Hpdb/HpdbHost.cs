@@ -22,6 +22,7 @@ public static class HpdbHost
     {
         get
         {
+            HpdbOptions.NominatimUrl = JalteRo.Settings.ToolSettings.Current.NominatimUrl;
             if (_generator is not null) return _generator;
             var dll = Path.Combine(Folder, "JalteRo.Hpdb.dll");
             // Checked first so a missing module gives an install message rather than a loader

@@ -50,6 +50,8 @@ public sealed class ToolSettings
     public string HpdbRtRange { get; set; } = "1-5";
     /// <summary>Invoervelden: veldnaam -> waarde.</summary>
     public Dictionary<string, string> HpdbValues { get; set; } = new();
+    /// <summary>Reverse geocoder (Nominatim) for the HPDB addresses; default the public server.</summary>
+    public string NominatimUrl { get; set; } = JalteRo.Core.Hpdb.HpdbOptions.NominatimUrl;
     /// <summary>KMZ-import voorkeuren.</summary>
     public JalteRo.Core.KmzImport.KmzImportOptions KmzImport { get; set; } = new();
 
