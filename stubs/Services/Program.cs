@@ -7,4 +7,5 @@ builder.Logging.ClearProviders();
 var app = builder.Build();
 app.MapGet("/", () => "JalteRo local services");
 JalteRo.Services.Portal.Map(app);
+JalteRo.Services.Geocoder.Map(app);
 app.Run();
