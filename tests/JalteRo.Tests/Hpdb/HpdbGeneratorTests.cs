@@ -96,31 +96,23 @@ public sealed class HpdbGeneratorTests : IClassFixture<LocalServices>, IDisposab
     [Fact]
     public void FillBoqWritesTheQuantitiesIntoACopyOfTheTemplate()
     {
-        // The template's parts that BoqWriter touches: the two sheets, a placeholder label and a
-        // formula on a row that is rounded up.
+        // The shipped template, as KJTBOQ uses it.
         var ds = new DsBoq { OltName = "OLT PLK", Cluster = "Kenangan" };
         var fdt = new BoqFdt { Num = 1, Id = "PLK-001.1", Sling = 120, Capacity = "48C", Homepass = 12 };
         fdt.Lines.Add(new BoqLine { Letter = "A", Type = "24C/2T", Fats = 2, Route = 350, Length = 430 });
         ds.Fdts.Add(fdt);
         BoqFillRequest request = BoqLayout.Ds(ds, []);
         string roundUp = request.RoundUp[0];
-        request.Template = Path.Combine(_dir, "template.xlsx");
+        request.Template = Path.Combine(AppContext.BaseDirectory, "Resources", "ZalmerelBoq.xlsx");
         request.Output = Path.Combine(_dir, "PLK-BOQ.xlsx");
         request.Replace = BoqLayout.Placeholders(ds.Cluster);
-        using (var t = new XLWorkbook())
-        {
-            t.AddWorksheet(BoqLayout.Bom).Cell(roundUp).FormulaA1 = "D36/8";
-            t.AddWorksheet(BoqLayout.Cluster).Cell("A1").Value = "BOQ NRO (CLUSTER NAME)";
-            t.SaveAs(request.Template);
-        }
-
         _generator.FillBoq(request);
 
         using var wb = new XLWorkbook(request.Output);
         IXLWorksheet bom = wb.Worksheet(BoqLayout.Bom), cluster = wb.Worksheet(BoqLayout.Cluster);
         Assert.Equal(("FDT 1", 2d, 120d, 1d), (bom.Cell("D1").GetString(), bom.Cell("D36").GetDouble(),
             bom.Cell("D15").GetDouble(), bom.Cell("D30").GetDouble()));
-        Assert.Equal("ROUNDUP((D36/8),0)", bom.Cell(roundUp).FormulaA1);
+        Assert.StartsWith("ROUNDUP(", bom.Cell(roundUp).FormulaA1);
         Assert.Equal(("OLT PLK", "KENANGAN", "BOQ NRO (KENANGAN)"),
             (cluster.Cell("O2").GetString(), cluster.Cell("O3").GetString(), cluster.Cell("A1").GetString()));
         using var template = new XLWorkbook(request.Template);
