@@ -113,7 +113,7 @@ public sealed class HpdbGeneratorTests : IClassFixture<LocalServices>, IDisposab
         Assert.Equal(("FDT 1", 2d, 120d, 1d), (bom.Cell("D1").GetString(), bom.Cell("D36").GetDouble(),
             bom.Cell("D15").GetDouble(), bom.Cell("D30").GetDouble()));
         Assert.StartsWith("ROUNDUP(", bom.Cell(roundUp).FormulaA1);
-        Assert.Equal(("OLT PLK", "KENANGAN", "BOQ NRO (KENANGAN)"),
+        Assert.Equal(("OLT PLK", "KENANGAN", "BoQ NRO (KENANGAN)"),
             (cluster.Cell("O2").GetString(), cluster.Cell("O3").GetString(), cluster.Cell("A1").GetString()));
         using var template = new XLWorkbook(request.Template);
         Assert.True(template.Worksheet(BoqLayout.Cluster).Cell("O3").IsEmpty());
