@@ -93,7 +93,7 @@ public class RenumberCommands
             }
 
             var format = scheme == IdScheme.Lorriria
-                ? profile.RenumberLorririaPoleFormat
+                ? profile.RenumberMtiPoleFormat
                 : profile.RenumberStdPoleFormat;
             var fdtNum = IdParser.ParseFdtNumber(fdtId, scheme);
             scope.Write(L.T(
