@@ -15,6 +15,7 @@ public sealed class Color
     public bool IsByLayer => ColorMethod == ColorMethod.ByLayer;
     public bool IsByBlock => ColorMethod == ColorMethod.ByBlock;
     public bool IsByAci => ColorMethod == ColorMethod.ByAci;
+    public bool IsNull => ColorMethod == ColorMethod.None;
     public override bool Equals(object? o) => o is Color c && c.ColorMethod == ColorMethod && c.ColorIndex == ColorIndex;
     public override int GetHashCode() => HashCode.Combine(ColorMethod, ColorIndex);
     public override string ToString() => IsByLayer ? "BYLAYER" : IsByBlock ? "BYBLOCK" : ColorIndex.ToString();

@@ -92,6 +92,13 @@ public abstract class DBObject : RXObject
     /// <summary>The object's state, for undo.</summary>
     internal object?[] Snapshot() => Fields(GetType()).Select(f => CopyValue(f.GetValue(this))).ToArray();
 
+    /// <summary>Takes another object's state (not its identity: database, handle, owner, erased flag).</summary>
+    internal void CopyFrom(DBObject other)
+    {
+        foreach (FieldInfo f in Fields(GetType()))
+            if (f.DeclaringType != typeof(DBObject) || f.Name == nameof(Xd)) f.SetValue(this, CopyValue(f.GetValue(other)));
+    }
+
     internal void Restore(object?[] state)
     {
         FieldInfo[] fields = Fields(GetType());
