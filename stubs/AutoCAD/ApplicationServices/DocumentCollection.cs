@@ -1,0 +1,49 @@
+// Stand-in for AutoCAD's API (Autodesk.AutoCAD.ApplicationServices): the open documents.
+using System.Collections;
+using Autodesk.AutoCAD.DatabaseServices;
+
+namespace Autodesk.AutoCAD.ApplicationServices;
+
+/// <summary>The open documents and the active one.</summary>
+public class DocumentCollection : IEnumerable
+{
+    private readonly List<Document> _documents = new();
+
+    internal DocumentCollection() { }
+
+    public Document? MdiActiveDocument { get; private set; }
+
+    public int Count => _documents.Count;
+
+    public event EventHandler<DocumentCollectionEventArgs>? DocumentCreated;
+    public event EventHandler<DocumentCollectionEventArgs>? DocumentActivated;
+    public event EventHandler<DocumentCollectionEventArgs>? DocumentToBeDestroyed;
+
+    /// <summary>The document whose database this is, or null.</summary>
+    public Document? GetDocument(Database db) => _documents.FirstOrDefault(d => d.Database == db);
+
+    public IEnumerator GetEnumerator() => _documents.GetEnumerator();
+
+    internal void Add(Document doc)
+    {
+        _documents.Add(doc);
+        DocumentCreated?.Invoke(this, new DocumentCollectionEventArgs(doc));
+        MdiActiveDocument = doc;
+        DocumentActivated?.Invoke(this, new DocumentCollectionEventArgs(doc));
+    }
+
+    internal void Close(Document doc)
+    {
+        DocumentToBeDestroyed?.Invoke(this, new DocumentCollectionEventArgs(doc));
+        _documents.Remove(doc);
+        doc.IsDisposed = true;
+        if (MdiActiveDocument == doc) MdiActiveDocument = _documents.LastOrDefault();
+    }
+}
+
+public class DocumentCollectionEventArgs : EventArgs
+{
+    public DocumentCollectionEventArgs(Document document) => Document = document;
+
+    public Document Document { get; }
+}
