@@ -122,6 +122,9 @@ public partial class Database : IDisposable
         return o.ObjectId;
     }
 
+    /// <summary>Keeps handles up to this one for objects read with their own.</summary>
+    internal void Reserve(long handle) => _next = Math.Max(_next, handle + 1);
+
     internal void Remove(DBObject o)
     {
         if (ReferenceEquals(Find(o.H), o)) _objects.Remove(o.H);
