@@ -2,6 +2,7 @@
 using System.Collections;
 using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.Geometry;
+using Autodesk.AutoCAD.GraphicsInterface;
 using Autodesk.AutoCAD.Runtime;
 
 namespace Autodesk.AutoCAD.DatabaseServices;
@@ -116,6 +117,7 @@ public sealed class TextStyleTableRecord : SymbolTableRecord
     public double ObliquingAngle { get; set; }
     public double XScale { get; set; } = 1;
     public bool IsShapeFile { get; set; }
+    public FontDescriptor Font { get; set; }
 }
 
 /// <summary>A registered application name (for xdata).</summary>
