@@ -107,6 +107,7 @@ public sealed class AttributeCollection : IEnumerable<ObjectId>
         db.TopTransaction?.Snap(_owner);
         ObjectId id = db.Add(attributeToAdd, _owner.ObjectId);
         _owner.Attributes.Add(id);
+        attributeToAdd.AdjustAlignment(db);
         return id;
     }
 

@@ -80,6 +80,7 @@ public sealed class BlockTableRecord : SymbolTableRecord, IEnumerable<ObjectId>
         Db.TopTransaction?.Snap(this);
         ObjectId id = Db.Add(entity, ObjectId);
         Entities.Add(id);
+        if (entity is DBText text) text.AdjustAlignment(Db);
         return id;
     }
 

@@ -25,7 +25,7 @@ public class TransactionManager
 public class Transaction : RXObject
 {
     private readonly Dictionary<DBObject, object?[]> _before = new(ReferenceEqualityComparer.Instance);
-    private readonly List<DBObject> _added = [];
+    private readonly HashSet<DBObject> _added = new(ReferenceEqualityComparer.Instance);
     private bool _done;
 
     internal Transaction(Database db) => Db = db;
@@ -54,8 +54,8 @@ public class Transaction : RXObject
 
     public void AddNewlyCreatedDBObject(DBObject obj, bool add)
     {
-        if (add && !_added.Contains(obj)) _added.Add(obj);
-        if (!add) _added.Remove(obj);
+        if (add) _added.Add(obj);
+        else _added.Remove(obj);
     }
 
     public virtual void Commit()
@@ -67,9 +67,13 @@ public class Transaction : RXObject
         {
             foreach (KeyValuePair<DBObject, object?[]> kv in _before)
                 if (!parent._before.ContainsKey(kv.Key) && !parent._added.Contains(kv.Key)) parent._before[kv.Key] = kv.Value;
-            parent._added.AddRange(_added);
+            parent._added.UnionWith(_added);
         }
-        foreach (DBObject o in _before.Keys) Db.RaiseModified(o);
+        foreach (DBObject o in _before.Keys)
+        {
+            if (o is DBText t) t.AdjustAlignment(Db);   // text is aligned when it is closed
+            Db.RaiseModified(o);
+        }
     }
 
     public virtual void Abort()
