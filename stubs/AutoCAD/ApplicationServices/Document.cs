@@ -28,7 +28,8 @@ public class Document
     public event CommandEventHandler? CommandEnded;
     public event CommandEventHandler? CommandCancelled;
     public event CommandEventHandler? CommandFailed;
-    public event EventHandler? LispEnded;
+    /// <summary>Raised when a LISP expression ends; there is no LISP here.</summary>
+    public event EventHandler? LispEnded { add { } remove { } }
 
     public DocumentLock LockDocument() => new();
 
@@ -42,7 +43,6 @@ public class Document
     internal void RaiseEnded(string name) => CommandEnded?.Invoke(this, new CommandEventArgs(name));
     internal void RaiseCancelled(string name) => CommandCancelled?.Invoke(this, new CommandEventArgs(name));
     internal void RaiseFailed(string name) => CommandFailed?.Invoke(this, new CommandEventArgs(name));
-    internal void RaiseLispEnded() => LispEnded?.Invoke(this, EventArgs.Empty);
 }
 
 public delegate void CommandEventHandler(object sender, CommandEventArgs e);

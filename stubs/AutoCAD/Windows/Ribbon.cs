@@ -16,7 +16,7 @@ public enum RibbonSplitButtonListStyle { List, Icon, Descriptive, Dropdown }
 /// <summary>The application's ribbon and its events. There is no ribbon here: <see cref="Ribbon"/> stays null.</summary>
 public static class ComponentManager
 {
-    public static RibbonControl? Ribbon { get; set; }
+    public static RibbonControl? Ribbon => null;
 
     public static event EventHandler<RibbonItemEventArgs>? ItemInitialized { add { } remove { } }
 }
