@@ -13,10 +13,8 @@ public sealed class Color
     public ColorMethod ColorMethod { get; }
     public short ColorIndex { get; }
     public bool IsByLayer => ColorMethod == ColorMethod.ByLayer;
-    public bool IsByBlock => ColorMethod == ColorMethod.ByBlock;
-    public bool IsByAci => ColorMethod == ColorMethod.ByAci;
     public bool IsNull => ColorMethod == ColorMethod.None;
     public override bool Equals(object? o) => o is Color c && c.ColorMethod == ColorMethod && c.ColorIndex == ColorIndex;
     public override int GetHashCode() => HashCode.Combine(ColorMethod, ColorIndex);
-    public override string ToString() => IsByLayer ? "BYLAYER" : IsByBlock ? "BYBLOCK" : ColorIndex.ToString();
+    public override string ToString() => IsByLayer ? "BYLAYER" : ColorMethod == ColorMethod.ByBlock ? "BYBLOCK" : ColorIndex.ToString();
 }

@@ -15,7 +15,6 @@ public class BlockReference : Entity
     public Point3d Position { get; set; }
     public double Rotation { get; set; }
     public Scale3d ScaleFactors { get; set; } = new(1);
-    public Vector3d Normal { get; set; } = Vector3d.ZAxis;
     public ObjectId BlockTableRecord { get; set; }
     public string Name => (BlockTableRecord.Target as BlockTableRecord)?.Name ?? "";
     public bool IsDynamicBlock => DynProps.Count > 0;
@@ -98,7 +97,6 @@ public sealed class AttributeCollection : IEnumerable<ObjectId>
     private readonly BlockReference _owner;
     internal AttributeCollection(BlockReference owner) => _owner = owner;
     public int Count => _owner.Attributes.Count;
-    public ObjectId this[int index] => _owner.Attributes[index];
 
     /// <summary>Adds the attribute to the drawing, owned by the insert (which must be in the drawing).</summary>
     public ObjectId AppendAttribute(AttributeReference attributeToAdd)
@@ -131,8 +129,6 @@ public sealed class DynamicBlockReferencePropertyCollection : IEnumerable<Dynami
 {
     private readonly List<DynamicBlockReferenceProperty> _items;
     internal DynamicBlockReferencePropertyCollection(List<DynamicBlockReferenceProperty> items) => _items = items;
-    public int Count => _items.Count;
-    public DynamicBlockReferenceProperty this[int index] => _items[index];
     /// <summary>Adds a property (the host's block editor would define them).</summary>
     public void Add(DynamicBlockReferenceProperty property) => _items.Add(property);
     public IEnumerator<DynamicBlockReferenceProperty> GetEnumerator() => _items.GetEnumerator();

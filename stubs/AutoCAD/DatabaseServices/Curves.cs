@@ -12,8 +12,6 @@ public class Line : Curve
     public Line(Point3d pointer1, Point3d pointer2) { _start = pointer1; _end = pointer2; }
     public override Point3d StartPoint { get => _start; set => _start = value; }
     public override Point3d EndPoint { get => _end; set => _end = value; }
-    public Vector3d Delta => _end - _start;
-    public double Angle => Math.Atan2(_end.Y - _start.Y, _end.X - _start.X) is var a && a < 0 ? a + 2 * Math.PI : a;
     public override double EndParam => _start.DistanceTo(_end);
     internal override List<Seg> Segs() => [Seg.Line(_start, _end)];
     internal override double SegToParam(int i, double t) => t * EndParam;
@@ -36,8 +34,7 @@ public class Polyline : Curve
     public Polyline(int vertices) { }
 
     public int NumberOfVertices => Vertices.Count;
-    public double Elevation { get; set; }
-    public Vector3d Normal { get; set; } = Vector3d.ZAxis;
+    internal double Elevation { get; set; }
     public double ConstantWidth
     {
         get => Vertices.Count > 0 ? Vertices[0].StartWidth : 0;
@@ -47,16 +44,10 @@ public class Polyline : Curve
     public void AddVertexAt(int index, Point2d pt, double bulge, double startWidth, double endWidth) =>
         Vertices.Insert(index, new Vertex { P = pt, Bulge = bulge, StartWidth = startWidth, EndWidth = endWidth });
 
-    public void RemoveVertexAt(int index) => Vertices.RemoveAt(index);
     public Point2d GetPoint2dAt(int index) => At(index).P;
     public Point3d GetPoint3dAt(int index) => new(At(index).P.X, At(index).P.Y, Elevation);
     public double GetBulgeAt(int index) => At(index).Bulge;
-    public double GetStartWidthAt(int index) => At(index).StartWidth;
-    public double GetEndWidthAt(int index) => At(index).EndWidth;
     public void SetPointAt(int index, Point2d pt) => Vertices[index] = At(index) with { P = pt };
-    public void SetBulgeAt(int index, double bulge) => Vertices[index] = At(index) with { Bulge = bulge };
-    public void SetStartWidthAt(int index, double width) => Vertices[index] = At(index) with { StartWidth = width };
-    public void SetEndWidthAt(int index, double width) => Vertices[index] = At(index) with { EndWidth = width };
 
     /// <summary>The arc of segment i (from vertex i to the next).</summary>
     public CircularArc3d GetArcSegmentAt(int index)
@@ -83,7 +74,7 @@ public class Polyline : Curve
 
     internal override Curve Piece(List<Seg> segs)
     {
-        var pl = CopyLook(new Polyline { Elevation = Elevation, Normal = Normal });
+        var pl = CopyLook(new Polyline { Elevation = Elevation });
         for (int i = 0; i < segs.Count; i++) pl.AddVertexAt(i, new Point2d(segs[i].A.X, segs[i].A.Y), segs[i].Bulge, 0, 0);
         if (segs.Count > 0) pl.AddVertexAt(segs.Count, new Point2d(segs[^1].B.X, segs[^1].B.Y), 0, 0, 0);
         return pl;
@@ -107,11 +98,9 @@ public class Polyline : Curve
 public class Circle : Curve
 {
     public Circle() { }
-    public Circle(Point3d center, Vector3d normal, double radius) { Center = center; Normal = normal; Radius = radius; }
+    public Circle(Point3d center, Vector3d normal, double radius) { Center = center; Radius = radius; }
     public Point3d Center { get; set; }
-    public Vector3d Normal { get; set; } = Vector3d.ZAxis;
     public double Radius { get; set; }
-    public double Diameter => 2 * Radius;
     public override bool Closed { get => true; set { } }
     public override double EndParam => 2 * Math.PI;
     internal override List<Seg> Segs() => Radius > 0 ? [Seg.Arc(Center, Radius, 0, 2 * Math.PI)] : [];
@@ -131,14 +120,11 @@ public class Arc : Curve
 {
     public Arc() { }
     public Arc(Point3d center, double radius, double startAngle, double endAngle) { Center = center; Radius = radius; StartAngle = startAngle; EndAngle = endAngle; }
-    public Arc(Point3d center, Vector3d normal, double radius, double startAngle, double endAngle) : this(center, radius, startAngle, endAngle) => Normal = normal;
     public Point3d Center { get; set; }
-    public Vector3d Normal { get; set; } = Vector3d.ZAxis;
     public double Radius { get; set; }
     public double StartAngle { get; set; }
     public double EndAngle { get; set; }
     private double Sweep => (EndAngle - StartAngle) - 2 * Math.PI * Math.Floor((EndAngle - StartAngle) / (2 * Math.PI)) is var s && s < 1e-12 ? 2 * Math.PI : s;
-    public double TotalAngle => Sweep;
     public override double StartParam => StartAngle;
     public override double EndParam => StartAngle + Sweep;
     internal override List<Seg> Segs() => Radius > 0 ? [Seg.Arc(Center, Radius, StartAngle, Sweep)] : [];
@@ -165,9 +151,8 @@ public class Arc : Curve
 /// <summary>A vertex of a 2D polyline.</summary>
 public class Vertex2d : Entity
 {
-    public Vertex2d() { }
-    public Vertex2d(Point3d position, double bulge, double startWidth, double endWidth, double tangent) { Position = position; Bulge = bulge; }
-    public Point3d Position { get; set; }
+    internal Vertex2d(Point3d position, double bulge) { Position = position; Bulge = bulge; }
+    internal Point3d Position { get; set; }
     public double Bulge { get; set; }
     public Vertex2dType VertexType { get; set; } = Vertex2dType.SimpleVertex;
     public override void TransformBy(Matrix3d transform) => Position = Position.TransformBy(transform);
@@ -178,17 +163,8 @@ public class Polyline2d : Curve, IEnumerable<ObjectId>
 {
     internal List<ObjectId> VertexIds = [];
     public Poly2dType PolyType { get; set; } = Poly2dType.SimplePoly;
-    public double Elevation { get; set; }
+    internal double Elevation { get; set; }
     public Point3d VertexPosition(Vertex2d vertex) => vertex.Position;
-
-    public ObjectId AppendVertex(Vertex2d vertex)
-    {
-        if (Db is null) throw new Runtime.Exception(ErrorStatus.NotApplicable, "Polyline not in a database");
-        Db.TopTransaction?.Snap(this);
-        ObjectId id = Db.Add(vertex, ObjectId);
-        VertexIds.Add(id);
-        return id;
-    }
 
     private List<Vertex2d> Shown => VertexIds.Select(id => id.Target).OfType<Vertex2d>()
         .Where(v => !v.IsErased && v.VertexType != Vertex2dType.SplineControlVertex).ToList();
@@ -241,8 +217,6 @@ public class Polyline3d : Curve
 /// <summary>A half-infinite line: only told apart from other curves here.</summary>
 public class Ray : Curve
 {
-    public Point3d BasePoint { get; set; }
-    public Vector3d UnitDir { get; set; } = Vector3d.XAxis;
     internal override List<Seg> Segs() => [];
     internal override Curve Piece(List<Seg> segs) => new Ray();
 }
@@ -250,8 +224,6 @@ public class Ray : Curve
 /// <summary>An infinite line: only told apart from other curves here.</summary>
 public class Xline : Curve
 {
-    public Point3d BasePoint { get; set; }
-    public Vector3d UnitDir { get; set; } = Vector3d.XAxis;
     internal override List<Seg> Segs() => [];
     internal override Curve Piece(List<Seg> segs) => new Xline();
 }

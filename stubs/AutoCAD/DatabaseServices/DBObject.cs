@@ -15,15 +15,11 @@ public abstract class DBObject : RXObject
     internal List<KeyValuePair<string, TypedValue[]>> Xd = [];
 
     public ObjectId ObjectId => Db is null || H == 0 ? ObjectId.Null : new ObjectId(Db, H);
-    public ObjectId OwnerId => Owner;
     public Handle Handle => new(H);
     public Database Database => Db!;
     public bool IsErased => Erased;
-    public bool IsNewObject => Db is not null && Db.Transactions.Any(t => t.IsNew(this));
-    public bool IsWriteEnabled => true;
 
     public void UpgradeOpen() => Db?.TopTransaction?.Snap(this);
-    public void DowngradeOpen() { }
     public void Erase() => Erase(true);
 
     /// <summary>Erases (true) or unerases (false); containers hide erased objects.</summary>
@@ -156,12 +152,9 @@ public readonly struct TypedValue
 public enum DxfCode
 {
     Start = 0,
-    Text = 1,
-    LayerName = 8,
     ExtendedDataRegAppName = 1001,
     ExtendedDataAsciiString = 1000,
     ExtendedDataInteger16 = 1070,
-    ExtendedDataInteger32 = 1071,
 }
 
 /// <summary>A list of typed values.</summary>

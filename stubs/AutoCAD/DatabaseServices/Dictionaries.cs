@@ -24,10 +24,9 @@ public class DBDictionary : DBObject, IEnumerable<DBDictionaryEntry>
     internal IEnumerable<DBObject> Values => this.Select(e => e.Value.Target!);
     public int Count => this.Count();
     public bool Contains(string key) => IndexOf(key) >= 0;
-    public bool Contains(ObjectId id) => Items.Any(kv => kv.Value == id && !id.IsErased);
     public ObjectId GetAt(string key) => IndexOf(key) is var i and >= 0 ? Items[i].Value
         : throw new Runtime.Exception(ErrorStatus.KeyNotFound, $"No entry \"{key}\"");
-    public string NameAt(ObjectId id) => Items.First(kv => kv.Value == id).Key;
+    internal string NameAt(ObjectId id) => Items.First(kv => kv.Value == id).Key;
 
     /// <summary>Puts the object under the key (adding it to the drawing when it is new); a former entry of that key goes.</summary>
     public ObjectId SetAt(string searchKey, DBObject newValue)
@@ -82,7 +81,6 @@ public sealed class DatabaseSummaryInfo
 {
     internal OrderedDictionary Custom = new();
     public IDictionaryEnumerator CustomProperties => Custom.GetEnumerator();
-    public string Title { get; internal set; } = "";
 }
 
 /// <summary>Edits a copy of a drawing's summary info.</summary>
@@ -93,13 +91,11 @@ public sealed class DatabaseSummaryInfoBuilder
     public DatabaseSummaryInfoBuilder(DatabaseSummaryInfo info)
     {
         foreach (DictionaryEntry e in info.Custom) _custom[e.Key] = e.Value;
-        Title = info.Title;
     }
     public IDictionary CustomPropertyTable => _custom;
-    public string Title { get; set; } = "";
     public DatabaseSummaryInfo ToDatabaseSummaryInfo()
     {
-        var info = new DatabaseSummaryInfo { Title = Title };
+        var info = new DatabaseSummaryInfo();
         foreach (DictionaryEntry e in _custom) info.Custom[e.Key] = e.Value;
         return info;
     }

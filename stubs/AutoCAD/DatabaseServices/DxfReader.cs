@@ -385,7 +385,7 @@ internal sealed class DxfReader
                     }
                     else if (e is Polyline2d p2 && sub.Type == "VERTEX")
                     {
-                        var v = new Vertex2d(sub.Pt(10), sub.Dbl(42), 0, 0, 0)
+                        var v = new Vertex2d(sub.Pt(10), sub.Dbl(42))
                         { VertexType = (sub.Int(70) & 16) != 0 ? Vertex2dType.SplineControlVertex : Vertex2dType.SimpleVertex };
                         p2.VertexIds.Add(Add(v, p2.ObjectId, sub.Hex(5)));
                         Look(sub, v);

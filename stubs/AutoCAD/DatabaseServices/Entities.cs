@@ -20,10 +20,9 @@ public class DBPoint : Entity
 public class Hatch : Entity
 {
     internal List<(Point2d[] Points, double[] Bulges)> Loops = [];
-    public string PatternName { get; private set; } = "SOLID";
-    public HatchPatternType PatternType { get; private set; } = HatchPatternType.PreDefined;
-    public double Elevation { get; set; }
-    public int NumberOfLoops => Loops.Count;
+    internal string PatternName { get; private set; } = "SOLID";
+    internal HatchPatternType PatternType { get; private set; } = HatchPatternType.PreDefined;
+    internal double Elevation { get; set; }
     public void SetHatchPattern(HatchPatternType patType, string patName) { PatternType = patType; PatternName = patName; }
     public void AppendLoop(HatchLoopTypes loopType, Point2dCollection vertices, DoubleCollection bulges) =>
         Loops.Add((vertices.ToArray(), bulges.ToArray()));
@@ -40,7 +39,7 @@ public class Hatch : Entity
 public abstract class Dimension : Entity
 {
     public ObjectId DimensionStyle { get; set; }
-    public string DimensionText { get; set; } = "";
+    internal string DimensionText { get; set; } = "";
     internal abstract Point3d[] Points { get; set; }
     internal override Extents3d? TryExtents() => Extents3d.Of(Points);
     public override void TransformBy(Matrix3d transform) => Points = Points.Select(p => p.TransformBy(transform)).ToArray();
@@ -49,13 +48,11 @@ public abstract class Dimension : Entity
 /// <summary>A dimension of the distance between two points, parallel to them.</summary>
 public class AlignedDimension : Dimension
 {
-    public AlignedDimension() { }
     public AlignedDimension(Point3d xLine1Point, Point3d xLine2Point, Point3d dimLinePoint, string dimText, ObjectId dimStyle)
     { XLine1Point = xLine1Point; XLine2Point = xLine2Point; DimLinePoint = dimLinePoint; DimensionText = dimText; DimensionStyle = dimStyle; }
-    public Point3d XLine1Point { get; set; }
-    public Point3d XLine2Point { get; set; }
-    public Point3d DimLinePoint { get; set; }
-    public double Measurement => XLine1Point.DistanceTo(XLine2Point);
+    internal Point3d XLine1Point { get; set; }
+    internal Point3d XLine2Point { get; set; }
+    internal Point3d DimLinePoint { get; set; }
     internal override Point3d[] Points
     {
         get => [XLine1Point, XLine2Point, DimLinePoint];
@@ -71,10 +68,10 @@ public class ArcDimension : Dimension
         (Center, XLine1Point, XLine2Point, ArcPoint) = (centerPoint, xLine1Point, xLine2Point, arcPoint);
         (DimensionText, DimensionStyle) = (dimensionText, dimensionStyle);
     }
-    public Point3d Center { get; set; }
-    public Point3d XLine1Point { get; set; }
-    public Point3d XLine2Point { get; set; }
-    public Point3d ArcPoint { get; set; }
+    internal Point3d Center { get; set; }
+    internal Point3d XLine1Point { get; set; }
+    internal Point3d XLine2Point { get; set; }
+    internal Point3d ArcPoint { get; set; }
     internal override Point3d[] Points
     {
         get => [Center, XLine1Point, XLine2Point, ArcPoint];
@@ -88,7 +85,7 @@ public class RasterImageDef : DBObject
     public string SourceFileName { get; set; } = "";
     public bool IsLoaded { get; private set; }
     /// <summary>The image's size in pixels (1 by 1 until known).</summary>
-    public Vector2d Size { get; set; } = new(1, 1);
+    internal Vector2d Size { get; set; } = new(1, 1);
 
     /// <summary>The file found for the source name: as given, or beside the drawing; empty when none.</summary>
     public string ActiveFileName
@@ -109,12 +106,10 @@ public class RasterImageDef : DBObject
         IsLoaded = true;
     }
 
-    public void Unload(bool modifyDatabase) => IsLoaded = false;
-
     /// <summary>The drawing's image dictionary (ACAD_IMAGE_DICT), or null id.</summary>
-    public static ObjectId GetImageDictionary(Database database) => database.NodEntry("ACAD_IMAGE_DICT");
+    internal static ObjectId GetImageDictionary(Database database) => database.NodEntry("ACAD_IMAGE_DICT");
 
-    public static ObjectId CreateImageDictionary(Database database)
+    internal static ObjectId CreateImageDictionary(Database database)
     {
         ObjectId id = GetImageDictionary(database);
         if (!id.IsNull) return id;
@@ -134,9 +129,9 @@ public class RasterImage : Entity
     public byte Fade { get; set; }
     public byte Brightness { get; set; } = 50;
     public byte Contrast { get; set; } = 50;
-    public Point3d Origin { get; set; }
-    public Vector3d U { get; set; } = Vector3d.XAxis;
-    public Vector3d V { get; set; } = Vector3d.YAxis;
+    internal Point3d Origin { get; set; }
+    internal Vector3d U { get; set; } = Vector3d.XAxis;
+    internal Vector3d V { get; set; } = Vector3d.YAxis;
     private Vector2d Pixels => (ImageDefId.Target as RasterImageDef)?.Size ?? new Vector2d(1, 1);
 
     /// <summary>Pixel coordinates (x right, y down from the top left) to the drawing.</summary>
@@ -152,7 +147,6 @@ public class RasterImage : Entity
 
     /// <summary>The clip boundary in pixels; the whole image (two corners) when not clipped.</summary>
     public Point2dCollection GetClipBoundary() => new(Clip.Length > 0 ? Clip : [new Point2d(0, 0), new Point2d(Pixels.X, Pixels.Y)]);
-    public void SetClipBoundary(Point2dCollection points) => Clip = points.ToArray();
 
     internal override Extents3d? TryExtents() => Extents3d.Of([Origin, Origin + U, Origin + V, Origin + U + V]);
     public override void TransformBy(Matrix3d transform)
@@ -170,28 +164,18 @@ public class Viewport : Entity
     public double Width { get; set; } = 100;
     public double Height { get; set; } = 100;
     public bool On { get; set; } = true;
-    public bool Locked { get; set; }
-    public Point2d ViewCenter { get; set; }
+    internal bool Locked { get; set; }
+    internal Point2d ViewCenter { get; set; }
     public double ViewHeight { get; set; } = 100;
-    public Point3d ViewTarget { get; set; }
-    public Vector3d ViewDirection { get; set; } = Vector3d.ZAxis;
-    public double TwistAngle { get; set; }
-    /// <summary>Paper units per model unit.</summary>
-    public double CustomScale { get => Height / ViewHeight; set => ViewHeight = Height / value; }
+    internal Point3d ViewTarget { get; set; }
+    internal Vector3d ViewDirection { get; set; } = Vector3d.ZAxis;
+    internal double TwistAngle { get; set; }
 
     public void FreezeLayersInViewport(IEnumerator layerIds)
     {
         while (layerIds.MoveNext())
             if (layerIds.Current is ObjectId id && !Frozen.Contains(id)) Frozen.Add(id);
     }
-
-    public void ThawLayersInViewport(IEnumerator layerIds)
-    {
-        while (layerIds.MoveNext())
-            if (layerIds.Current is ObjectId id) Frozen.Remove(id);
-    }
-
-    public bool IsLayerFrozenInViewport(ObjectId layerId) => Frozen.Contains(layerId);
 
     internal override Extents3d? TryExtents() => new Extents3d(CenterPoint - new Vector3d(Width / 2, Height / 2, 0), CenterPoint + new Vector3d(Width / 2, Height / 2, 0));
     public override void TransformBy(Matrix3d transform) => CenterPoint = CenterPoint.TransformBy(transform);

@@ -11,7 +11,7 @@ public abstract class Entity : DBObject
     public string Layer { get; set; } = "0";
     public Color Color { get; set; } = Color.FromColorIndex(ColorMethod.ByLayer, 256);
     public LineWeight LineWeight { get; set; } = LineWeight.ByLayer;
-    public string Linetype { get; set; } = "ByLayer";
+    internal string Linetype { get; set; } = "ByLayer";
     public bool Visible { get; set; } = true;
 
     public int ColorIndex
@@ -27,8 +27,6 @@ public abstract class Entity : DBObject
         set => Layer = ((LayerTableRecord)value.Target!).Name;
     }
 
-    public ObjectId BlockId => Owner;
-
     /// <summary>The bounding box; throws when the entity has none (e.g. empty text).</summary>
     public Extents3d GeometricExtents => TryExtents() ?? throw new Runtime.Exception(ErrorStatus.InvalidExtents, "No extents");
 
@@ -42,17 +40,8 @@ public abstract class Entity : DBObject
         LineWeight = LineWeight.ByLayer;
     }
 
-    public void SetDatabaseDefaults() { if (HostApplicationServices.WorkingDatabase is { } db) SetDatabaseDefaults(db); }
-
     /// <summary>Applies a transform to the geometry.</summary>
     public virtual void TransformBy(Matrix3d transform) { }
-
-    public Entity GetTransformedCopy(Matrix3d transform)
-    {
-        var copy = (Entity)Clone();
-        copy.TransformBy(transform);
-        return copy;
-    }
 
     /// <summary>Points where this entity meets another (curves only; other entities meet nothing).</summary>
     public void IntersectWith(Entity entityPointer, Intersect intersectType, Point3dCollection points, IntPtr thisGraphicSystemMarker, IntPtr otherGraphicSystemMarker)
@@ -223,7 +212,7 @@ public abstract class Curve : Entity
         get => Segs() is { Count: > 0 } s ? s[^1].B : throw NoGeometry();
         set => throw new Runtime.Exception(ErrorStatus.NotApplicable, "Not settable on this curve");
     }
-    public double Length => Segs().Sum(s => s.Length);
+    private double Length => Segs().Sum(s => s.Length);
 
     private static Runtime.Exception NoGeometry() => new(ErrorStatus.InvalidInput, "The curve has no geometry");
     private static Runtime.Exception Outside() => new(ErrorStatus.InvalidInput, "Outside the curve");
@@ -247,7 +236,7 @@ public abstract class Curve : Entity
         return s.Take(i).Sum(x => x.Length) + s[i].Length * t;
     }
 
-    public double GetParameterAtDistance(double dist)
+    private double GetParameterAtDistance(double dist)
     {
         List<Seg> s = Segs();
         if (s.Count == 0) throw NoGeometry();
@@ -270,8 +259,6 @@ public abstract class Curve : Entity
         if (d > 1e-6 * Math.Max(1, Length)) throw new Runtime.Exception(ErrorStatus.InvalidInput, "The point is not on the curve");
         return SegToParam(i, t);
     }
-
-    public double GetDistAtPoint(Point3d point) => GetDistanceAtParameter(GetParameterAtPoint(point));
 
     private (int I, double T, double D) Nearest(Point3d p)
     {
@@ -326,9 +313,6 @@ public abstract class Curve : Entity
         foreach ((double a, double b) in spans) result.Add(Piece(Between(s, a, b)));
         return result;
     }
-
-    public DBObjectCollection GetSplitCurves(Point3dCollection points) =>
-        GetSplitCurves(new DoubleCollection(points.Select(GetParameterAtPoint).ToArray()));
 
     /// <summary>The pieces from parameter a to b; b past the end wraps round to the start.</summary>
     private List<Seg> Between(List<Seg> s, double a, double b)

@@ -33,7 +33,7 @@ public readonly struct ObjectId : IEquatable<ObjectId>, IComparable<ObjectId>
     public Handle Handle => new(H);
     public Database Database => Db!;
     public RXClass ObjectClass => Target is { } o ? o.GetRXClass() : RXClass.Of(typeof(DBObject));
-    public DBObject GetObject(OpenMode mode) => Db!.TransactionManager.TopTransaction is { } tr
+    public DBObject GetObject(OpenMode mode) => Db!.TopTransaction is { } tr
         ? tr.GetObject(this, mode) : Target ?? throw new Runtime.Exception(ErrorStatus.NullObjectId);
 
     public bool Equals(ObjectId o) => ReferenceEquals(Db, o.Db) && H == o.H || IsNull && o.IsNull;
@@ -49,7 +49,7 @@ public readonly struct ObjectId : IEquatable<ObjectId>, IComparable<ObjectId>
 public class ObjectIdCollection : Collection<ObjectId>, IDisposable
 {
     public ObjectIdCollection() { }
-    public ObjectIdCollection(ObjectId[] ids) : base(ids.ToList()) { }
+    internal ObjectIdCollection(ObjectId[] ids) : base(ids.ToList()) { }
     public new int Add(ObjectId id) { base.Add(id); return Count - 1; }
     public void Dispose() { }
 }
@@ -78,8 +78,6 @@ public class IdMapping : IEnumerable<IdPair>, IDisposable
 {
     private readonly Dictionary<ObjectId, IdPair> _pairs = new();
     public void Add(IdPair pair) => _pairs[pair.Key] = pair;
-    public IdPair this[ObjectId key] => _pairs[key];
-    public bool Contains(ObjectId key) => _pairs.ContainsKey(key);
     internal bool TryGet(ObjectId key, out IdPair pair) => _pairs.TryGetValue(key, out pair);
     public IEnumerator<IdPair> GetEnumerator() => _pairs.Values.GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

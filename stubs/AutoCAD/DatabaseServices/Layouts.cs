@@ -55,13 +55,9 @@ public class Layout : PlotSettings
     internal void Bind(BlockTableRecord btr)
     {
         Block = btr.ObjectId;
-        btr.LayoutId = ObjectId;
+        btr.Layout = ObjectId;
         ModelType = btr.Name.Equals(BlockTableRecord.ModelSpace, StringComparison.OrdinalIgnoreCase);
     }
-
-    /// <summary>The viewports on the sheet, in drawing order.</summary>
-    public ObjectIdCollection GetViewports() =>
-        new(Block.Target is BlockTableRecord btr ? btr.Cast<ObjectId>().Where(id => id.Target is Viewport).ToArray() : []);
 }
 
 /// <summary>Creates, finds, renames, deletes and switches the layouts of the working drawing.</summary>
@@ -78,8 +74,6 @@ public sealed class LayoutManager
 
     private DBDictionary Dict => (DBDictionary)_db.LayoutDictionaryId.Target!;
     private Layout? Find(string name) => Dict.Values.OfType<Layout>().FirstOrDefault(l => l.LayoutName.Equals(name, StringComparison.OrdinalIgnoreCase));
-
-    public int LayoutCount => Dict.Count;
 
     public string CurrentLayout
     {

@@ -16,7 +16,6 @@ public abstract class SymbolTable : DBObject, IEnumerable<ObjectId>
         .FirstOrDefault(r => !r.IsErased && r.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
 
     public bool Has(string name) => Find(name) is not null;
-    public bool Has(ObjectId id) => Records.Contains(id) && !id.IsErased;
 
     public ObjectId this[string name] =>
         Find(name)?.ObjectId ?? throw new Runtime.Exception(ErrorStatus.KeyNotFound, $"No record \"{name}\"");
@@ -41,7 +40,6 @@ public abstract class SymbolTableRecord : DBObject
     public string Name { get; set; } = "";
     /// <summary>Records from an external reference have names with '|'.</summary>
     public bool IsDependent => Name.Contains('|');
-    public bool IsResolved => true;
 }
 
 public sealed class BlockTable : SymbolTable { }
@@ -63,16 +61,13 @@ public sealed class BlockTableRecord : SymbolTableRecord, IEnumerable<ObjectId>
     internal ObjectId Layout;
 
     public Point3d Origin { get; set; }
-    public string Comments { get; set; } = "";
-    public string PathName { get; set; } = "";
-    public ObjectId LayoutId { get => Layout; set => Layout = value; }
+    internal string Comments { get; set; } = "";
+    internal string PathName { get; set; } = "";
     public bool IsLayout => !Layout.IsNull || Name.StartsWith("*Model_Space", StringComparison.OrdinalIgnoreCase)
                             || Name.StartsWith("*Paper_Space", StringComparison.OrdinalIgnoreCase);
     public bool IsAnonymous => Name.StartsWith('*') && !IsLayout;
     public bool IsFromExternalReference => PathName.Length > 0;
-    public bool IsFromOverlayReference => false;
-    public bool HasAttributeDefinitions => this.Any(id => id.Target is AttributeDefinition);
-    public bool IsDynamicBlock => false;
+    internal bool HasAttributeDefinitions => this.Any(id => id.Target is AttributeDefinition);
 
     public ObjectId AppendEntity(Entity entity)
     {

@@ -12,11 +12,10 @@ public class DBText : Entity
     public double Height { get; set; } = 2.5;
     public double WidthFactor { get; set; } = 1;
     public double Rotation { get; set; }
-    public double Oblique { get; set; }
+    internal double Oblique { get; set; }
     public ObjectId TextStyleId { get; set; }
     public Point3d Position { get; set; }
     public Point3d AlignmentPoint { get; set; }
-    public Vector3d Normal { get; set; } = Vector3d.ZAxis;
     public TextHorizontalMode HorizontalMode { get; set; }
     public TextVerticalMode VerticalMode { get; set; }
     public bool IsDefaultAlignment => HorizontalMode == TextHorizontalMode.TextLeft && VerticalMode == TextVerticalMode.TextBase;
@@ -109,9 +108,7 @@ public class MText : Entity
     public AttachmentPoint Attachment { get; set; } = AttachmentPoint.TopLeft;
     public double TextHeight { get; set; } = 2.5;
     public double Width { get; set; }
-    public double Height { get; set; }
-    public ObjectId TextStyleId { get; set; }
-    public Vector3d Normal { get; set; } = Vector3d.ZAxis;
+    internal ObjectId TextStyleId { get; set; }
 
     /// <summary>The contents without formatting codes (paragraph breaks become new lines).</summary>
     public string Text => Regex.Replace(Regex.Replace(Contents.Replace("\\P", "\n").Replace("\\~", " "),
@@ -152,11 +149,10 @@ public class MText : Entity
 public class AttributeDefinition : DBText
 {
     public string Tag { get; set; } = "";
-    public string Prompt { get; set; } = "";
+    internal string Prompt { get; set; } = "";
     public bool Constant { get; set; }
     public bool Invisible { get; set; }
-    public bool Preset { get; set; }
-    public bool LockPositionInBlock { get; set; }
+    internal bool Preset { get; set; }
 }
 
 /// <summary>An attribute value of a block insert.</summary>
@@ -164,14 +160,13 @@ public class AttributeReference : DBText
 {
     public string Tag { get; set; } = "";
     public bool Invisible { get; set; }
-    public bool LockPositionInBlock { get; set; }
 
     /// <summary>Takes the definition's tag, text and look, placed by the block transform.</summary>
     public void SetAttributeFromBlock(AttributeDefinition attdef, Matrix3d blockTransform)
     {
         (Tag, TextString, Invisible, Height, WidthFactor, Rotation, TextStyleId, Justify) =
             (attdef.Tag, attdef.TextString, attdef.Invisible, attdef.Height, attdef.WidthFactor, attdef.Rotation, attdef.TextStyleId, attdef.Justify);
-        (Position, AlignmentPoint, Oblique, LockPositionInBlock) = (attdef.Position, attdef.AlignmentPoint, attdef.Oblique, attdef.LockPositionInBlock);
+        (Position, AlignmentPoint, Oblique) = (attdef.Position, attdef.AlignmentPoint, attdef.Oblique);
         attdef.CopyLook(this);
         TransformBy(blockTransform);
     }

@@ -13,9 +13,6 @@ public class TransactionManager
     internal Database Db { get; }
     public Transaction StartTransaction() => Db.Begin(new Transaction(Db));
     public OpenCloseTransaction StartOpenCloseTransaction() => (OpenCloseTransaction)Db.Begin(new OpenCloseTransaction(Db));
-    public Transaction? TopTransaction => Db.TopTransaction;
-    public int NumberOfActiveTransactions => Db.Transactions.Count;
-    public DBObject GetObject(ObjectId id, OpenMode mode) => (TopTransaction ?? throw new Runtime.Exception(ErrorStatus.NotApplicable, "No transaction")).GetObject(id, mode);
 }
 
 /// <summary>
@@ -49,8 +46,6 @@ public class Transaction : RXObject
     {
         if (!_done && !_before.ContainsKey(o) && !_added.Contains(o)) _before[o] = o.Snapshot();
     }
-
-    internal bool IsNew(DBObject o) => _added.Contains(o);
 
     public void AddNewlyCreatedDBObject(DBObject obj, bool add)
     {

@@ -9,12 +9,11 @@ public readonly struct Matrix3d
     public Matrix3d(double[] m16) => _m = (double[])m16.Clone();
 
     private double[] M => _m ?? [1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1];
-    public double this[int row, int col] => M[row * 4 + col];
+    internal double this[int row, int col] => M[row * 4 + col];
     public static Matrix3d Identity => default;
-    public Vector3d Translation => new(M[3], M[7], M[11]);
     /// <summary>Uniform scale factor of the upper 3x3 (length of the transformed X axis).</summary>
-    public double GetScale() => new Vector3d(M[0], M[4], M[8]).Length;
-    public double[] ToArray() => (double[])M.Clone();
+    internal double GetScale() => new Vector3d(M[0], M[4], M[8]).Length;
+    internal double[] ToArray() => (double[])M.Clone();
 
     internal Point3d Apply(double x, double y, double z, double w)
     {
@@ -55,11 +54,6 @@ public readonly struct Matrix3d
         return FromAxes(ax, n.CrossProduct(ax).GetNormal(), n, Point3d.Origin);
     }
 
-    public static Matrix3d WorldToPlane(Vector3d normal) => PlaneToWorld(normal).Inverse();
-
-    public static Matrix3d AlignCoordinateSystem(Point3d fromOrigin, Vector3d fromX, Vector3d fromY, Vector3d fromZ,
-        Point3d toOrigin, Vector3d toX, Vector3d toY, Vector3d toZ) =>
-        FromAxes(toX, toY, toZ, toOrigin) * FromAxes(fromX, fromY, fromZ, fromOrigin).Inverse();
 
     public static Matrix3d operator *(Matrix3d a, Matrix3d b)
     {
@@ -70,8 +64,6 @@ public readonly struct Matrix3d
         return new Matrix3d(r);
     }
 
-    public Matrix3d PreMultiplyBy(Matrix3d m) => m * this;
-    public Matrix3d PostMultiplyBy(Matrix3d m) => this * m;
 
     /// <summary>Inverse by Gauss-Jordan elimination.</summary>
     public Matrix3d Inverse()

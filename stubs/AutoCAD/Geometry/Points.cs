@@ -10,19 +10,11 @@ public readonly struct Point3d : IEquatable<Point3d>
     public double Y { get; }
     public double Z { get; }
     public static Point3d Origin => default;
-    public double this[int i] => i == 0 ? X : i == 1 ? Y : Z;
     public double DistanceTo(Point3d p) => (p - this).Length;
-    public Vector3d GetVectorTo(Point3d p) => p - this;
     public Point3d TransformBy(Matrix3d m) => m.Apply(X, Y, Z, 1);
-    public Point3d Add(Vector3d v) => this + v;
-    public Point3d Subtract(Vector3d v) => this - v;
-    public Point2d Convert2d(Plane plane) => new(X, Y);
-    public bool IsEqualTo(Point3d p) => DistanceTo(p) < 1e-10;
-    public double[] ToArray() => [X, Y, Z];
     public static Vector3d operator -(Point3d a, Point3d b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
     public static Point3d operator +(Point3d a, Vector3d v) => new(a.X + v.X, a.Y + v.Y, a.Z + v.Z);
     public static Point3d operator -(Point3d a, Vector3d v) => new(a.X - v.X, a.Y - v.Y, a.Z - v.Z);
-    public static Point3d operator *(Matrix3d m, Point3d p) => p.TransformBy(m);
     public static bool operator ==(Point3d a, Point3d b) => a.Equals(b);
     public static bool operator !=(Point3d a, Point3d b) => !a.Equals(b);
     public bool Equals(Point3d o) => X == o.X && Y == o.Y && Z == o.Z;
@@ -37,13 +29,7 @@ public readonly struct Point2d : IEquatable<Point2d>
     public Point2d(double x, double y) { X = x; Y = y; }
     public double X { get; }
     public double Y { get; }
-    public static Point2d Origin => default;
     public double GetDistanceTo(Point2d p) => Math.Sqrt((p.X - X) * (p.X - X) + (p.Y - Y) * (p.Y - Y));
-    public Vector2d GetVectorTo(Point2d p) => p - this;
-    public bool IsEqualTo(Point2d p) => GetDistanceTo(p) < 1e-10;
-    public static Vector2d operator -(Point2d a, Point2d b) => new(a.X - b.X, a.Y - b.Y);
-    public static Point2d operator +(Point2d a, Vector2d v) => new(a.X + v.X, a.Y + v.Y);
-    public static Point2d operator -(Point2d a, Vector2d v) => new(a.X - v.X, a.Y - v.Y);
     public static bool operator ==(Point2d a, Point2d b) => a.Equals(b);
     public static bool operator !=(Point2d a, Point2d b) => !a.Equals(b);
     public bool Equals(Point2d o) => X == o.X && Y == o.Y;
@@ -64,13 +50,9 @@ public readonly struct Vector3d : IEquatable<Vector3d>
     public static Vector3d ZAxis => new(0, 0, 1);
     public double Length => Math.Sqrt(X * X + Y * Y + Z * Z);
     public Vector3d GetNormal() { double l = Length; return l == 0 ? this : new(X / l, Y / l, Z / l); }
-    public double DotProduct(Vector3d v) => X * v.X + Y * v.Y + Z * v.Z;
-    public Vector3d CrossProduct(Vector3d v) => new(Y * v.Z - Z * v.Y, Z * v.X - X * v.Z, X * v.Y - Y * v.X);
-    public double GetAngleTo(Vector3d v) => Math.Atan2(CrossProduct(v).Length, DotProduct(v));
+    internal double DotProduct(Vector3d v) => X * v.X + Y * v.Y + Z * v.Z;
+    internal Vector3d CrossProduct(Vector3d v) => new(Y * v.Z - Z * v.Y, Z * v.X - X * v.Z, X * v.Y - Y * v.X);
     public Vector3d TransformBy(Matrix3d m) { Point3d p = m.Apply(X, Y, Z, 0); return new(p.X, p.Y, p.Z); }
-    public Vector3d Negate() => -this;
-    public bool IsZeroLength() => Length < 1e-12;
-    public Point3d ToPoint3d() => new(X, Y, Z);
     public static Vector3d operator +(Vector3d a, Vector3d b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
     public static Vector3d operator -(Vector3d a, Vector3d b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
     public static Vector3d operator -(Vector3d a) => new(-a.X, -a.Y, -a.Z);
@@ -91,15 +73,7 @@ public readonly struct Vector2d
     public Vector2d(double x, double y) { X = x; Y = y; }
     public double X { get; }
     public double Y { get; }
-    public static Vector2d XAxis => new(1, 0);
     public static Vector2d YAxis => new(0, 1);
-    public double Length => Math.Sqrt(X * X + Y * Y);
-    public double Angle => Math.Atan2(Y, X) is var a && a < 0 ? a + 2 * Math.PI : a;
-    public Vector2d GetNormal() { double l = Length; return l == 0 ? this : new(X / l, Y / l); }
-    public double GetAngleTo(Vector2d v) => Math.Abs(Math.Atan2(X * v.Y - Y * v.X, X * v.X + Y * v.Y));
-    public static Vector2d operator *(Vector2d a, double d) => new(a.X * d, a.Y * d);
-    public static Vector2d operator +(Vector2d a, Vector2d b) => new(a.X + b.X, a.Y + b.Y);
-    public static Vector2d operator -(Vector2d a, Vector2d b) => new(a.X - b.X, a.Y - b.Y);
 }
 
 /// <summary>Scale factors along X, Y and Z.</summary>

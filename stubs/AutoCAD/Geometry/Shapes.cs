@@ -6,7 +6,6 @@ namespace Autodesk.AutoCAD.Geometry;
 /// <summary>A plane through a point with a normal.</summary>
 public sealed class Plane
 {
-    public Plane() : this(Point3d.Origin, Vector3d.ZAxis) { }
     public Plane(Point3d origin, Vector3d normal) { PointOnPlane = origin; Normal = normal.GetNormal(); }
     public Point3d PointOnPlane { get; }
     public Vector3d Normal { get; }
@@ -39,9 +38,7 @@ public sealed class CircularArc3d
 public class Point3dCollection : Collection<Point3d>
 {
     public Point3dCollection() { }
-    public Point3dCollection(Point3d[] points) : base(points.ToList()) { }
     public new int Add(Point3d p) { base.Add(p); return Count - 1; }
-    public void AddRange(IEnumerable<Point3d> points) { foreach (Point3d p in points) Add(p); }
 }
 
 /// <summary>A list of 2D points.</summary>
@@ -64,6 +61,5 @@ public class DoubleCollection : Collection<double>
 public class IntegerCollection : Collection<int>
 {
     public IntegerCollection() { }
-    public IntegerCollection(int[] values) : base(values.ToList()) { }
     public new int Add(int v) { base.Add(v); return Count - 1; }
 }

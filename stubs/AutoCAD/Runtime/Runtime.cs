@@ -6,7 +6,6 @@ namespace Autodesk.AutoCAD.Runtime;
 public enum CommandFlags
 {
     Modal = 0,
-    Transparent = 1,
     UsePickSet = 2,
     Redraw = 4,
     NoHistory = 8,
