@@ -8,7 +8,12 @@ public sealed record PoleText(
     XY Point,
     string Layer,
     string Class,
-    string Handle = "");
+    string Handle = "")
+{
+    /// <summary>The spot the pole is measured from: its text point.</summary>
+    public double NearX => Point.X;
+    public double NearY => Point.Y;
+}
 
 public sealed record PolylineData(
     string Layer,

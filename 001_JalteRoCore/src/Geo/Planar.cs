@@ -19,6 +19,11 @@ public static class Planar
     }
 
     /// <summary>
+    /// Расстояние между двумя точками, заданными координатами.
+    /// </summary>
+    public static double Distance(double x1, double y1, double x2, double y2) => Distance(new XY(x1, y1), new XY(x2, y2));
+
+    /// <summary>
     /// Расстояние от точки до отрезка.
     /// </summary>
     public static double DistanceToSegment(XY p, XY v1, XY v2)

@@ -47,6 +47,7 @@ namespace JalteRo.Core.Sisir
                 else
                     fdts.Add((b, IdParser.IsMtiFdtId(b.Id) ? IdScheme.Mti : IdScheme.Std,
                               new SisirFdt { Id = b.ShownId, Point = b.Point,
+                                             Number = IdParser.ParseFdtNumber(b.Id, IdParser.IsMtiFdtId(b.Id) ? IdScheme.Mti : IdScheme.Std),
                                              LonLat = toLonLat?.Invoke(b.Point) }));
             }
             var cables = new Dictionary<(SisirFdt fdt, int), SisirCable>();
@@ -284,6 +285,7 @@ namespace JalteRo.Core.Sisir
                         // tube 2, cores 3 to 4.
                         f.CoreA = (i - 1) % r.FatsPerTube * r.CoresPerFat + 1;
                         f.CoreB = f.CoreA + r.CoresPerFat - 1;
+                        for (int k = f.CoreA; k <= f.CoreB; k++) c.ByNumber[(tube - 1) * r.CoresPerTube + k] = f;
                     }
                     port++;
                     f.Port = port;

@@ -63,11 +63,23 @@ public sealed class SisirCable
 
     public List<SisirFat> Fats { get; } = new();
     public List<XY> Path { get; } = new();
+
+    /// <summary>
+    /// The FAT on each core, by the core's number in the cable (tube by tube, so T2C3 of 12-core
+    /// tubes is 15); filled by <see cref="SisirBuilder.Allocate"/>. FATs without a core are not in it.
+    /// </summary>
+    public Dictionary<int, SisirFat> ByNumber { get; } = new();
+    /// <summary>The first core a FAT takes, 0 when none does.</summary>
+    public int From => ByNumber.Count == 0 ? 0 : ByNumber.Keys.Min();
+    /// <summary>The last core a FAT takes, 0 when none does.</summary>
+    public int To => ByNumber.Count == 0 ? 0 : ByNumber.Keys.Max();
 }
 
 public sealed class SisirFdt
 {
     public string Id { get; init; } = "";
+    /// <summary>The FDT's number read from its ID (D06 is 6, VRZ-018.1 is 18); null when not set.</summary>
+    public int? Number { get; init; }
     public XY Point { get; init; }
     public LonLat? LonLat { get; init; }
     public List<SisirCable> Cables { get; } = new();
