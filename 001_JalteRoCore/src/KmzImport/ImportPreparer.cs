@@ -29,7 +29,7 @@ public sealed class PreparedImport
     public int Left { get; set; }
 
     /// <summary>The labels that were renumbered, each with its new label.</summary>
-    public List<(string, string)> Numbered { get; } = [];
+    public List<(string Name, string Final)> Numbered { get; } = [];
 
     /// <summary>The labels that occur more than once.</summary>
     public List<string> Repeated { get; set; } = [];
