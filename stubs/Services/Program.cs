@@ -6,4 +6,5 @@ builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
 builder.Logging.ClearProviders();
 var app = builder.Build();
 app.MapGet("/", () => "JalteRo local services");
+JalteRo.Services.Tiles.Map(app);
 app.Run();
