@@ -2,6 +2,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.Geometry;
 using JalteRo.Core.Geo;
+using JalteRo.Settings;
 
 namespace JalteRo.Cad;
 
@@ -46,6 +47,84 @@ public static class RasterInserter
         // Exceptions from the absolute load reach the caller.
         def.SourceFileName = imagePath;
         def.Load();
+    }
+
+    /// <summary>
+    /// Inserts the map file as a raster image in model space: its bottom-left corner at
+    /// <paramref name="bottomLeft"/>, its bottom and left edges running to <paramref name="bottomRight"/>
+    /// and <paramref name="topLeft"/>, clipped to <paramref name="clipRing"/> (model points). Layer,
+    /// fade, brightness, contrast, draw order and frame come from the settings.
+    /// </summary>
+    public static ObjectId Insert(Transaction tr, Database db, string imagePath, string? drawingFolder,
+        Point3d bottomLeft, Point3d bottomRight, Point3d topLeft, IReadOnlyList<Point3d> clipRing, MapSettings settings)
+    {
+        // One image definition per map file, in the drawing's image dictionary under the file's name.
+        ObjectId dictId = RasterImageDef.GetImageDictionary(db);
+        if (dictId.IsNull) dictId = RasterImageDef.CreateImageDictionary(db);
+        var dict = (DBDictionary)tr.GetObject(dictId, OpenMode.ForWrite);
+        var def = new RasterImageDef();
+        ObjectId defId = dict.SetAt(Path.GetFileNameWithoutExtension(imagePath), def);
+        tr.AddNewlyCreatedDBObject(def, true);
+        // Loaded once it belongs to the drawing, so a relative path resolves against the drawing's folder.
+        LoadWithRelativePath(def, imagePath, drawingFolder);
+
+        var image = new RasterImage();
+        image.SetDatabaseDefaults(db);
+        image.ImageDefId = defId;
+        // The axes span the whole image: their lengths are its width and height in drawing units.
+        image.Orientation = new CoordinateSystem3d(bottomLeft, bottomRight - bottomLeft, topLeft - bottomLeft);
+        image.ShowImage = true;
+        image.LayerId = EnsureLayer(tr, db, settings.ImageLayer, 8, true);
+        image.Fade = (byte)settings.Fade;
+        image.Brightness = (byte)settings.Brightness;
+        image.Contrast = (byte)settings.Contrast;
+        var space = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForWrite);
+        ObjectId id = space.AppendEntity(image);
+        tr.AddNewlyCreatedDBObject(image, true);
+        // The reactor keeps the image tied to its definition when the drawing is saved and reopened.
+        RasterImage.EnableReactors(true);
+        image.AssociateRasterDef(def);
+
+        // The clip boundary is kept in pixel space, the inverse of what ClipRingInModel reads back,
+        // closed by repeating its first point.
+        Matrix3d toPixel = image.PixelToModelTransform.Inverse();
+        var ring = new Point2dCollection();
+        foreach (Point3d p in clipRing)
+        {
+            Point3d q = p.TransformBy(toPixel);
+            ring.Add(new Point2d(q.X, q.Y));
+        }
+        ring.Add(ring[0]);
+        image.SetClipBoundary(ClipBoundaryType.Poly, ring);
+        image.IsClipped = true;
+
+        if (settings.SendToBack)
+        {
+            var order = (DrawOrderTable)tr.GetObject(space.DrawOrderTableId, OpenMode.ForWrite);
+            var ids = new ObjectIdCollection();
+            ids.Add(id);
+            order.MoveToBottom(ids);
+        }
+        // IMAGEFRAME: 0 no frame, 1 shown and plotted, 2 shown but not plotted.
+        Autodesk.AutoCAD.ApplicationServices.Core.Application.SetSystemVariable("IMAGEFRAME", (short)settings.ImageFrame);
+        return id;
+    }
+
+    /// <summary>
+    /// The refreshed image takes the old one's place: its layer, fade, brightness, contrast and
+    /// position in the draw order. The old image is erased (MapCleanup then detaches its file).
+    /// </summary>
+    public static void ReplaceImage(Transaction tr, Database db, ObjectId oldImageId, RasterImage newImage)
+    {
+        var old = (RasterImage)tr.GetObject(oldImageId, OpenMode.ForWrite);
+        newImage.LayerId = old.LayerId;
+        newImage.Fade = old.Fade;
+        newImage.Brightness = old.Brightness;
+        newImage.Contrast = old.Contrast;
+        var space = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead);
+        var order = (DrawOrderTable)tr.GetObject(space.DrawOrderTableId, OpenMode.ForWrite);
+        order.SwapOrder(oldImageId, newImage.ObjectId);
+        old.Erase();
     }
 
     /// <summary>Records which map file and zoom an image entity came from, so
@@ -106,7 +185,7 @@ public static class RasterInserter
         return ring;
     }
 
-    public static ObjectId EnsureLayer(Transaction tr, Database db, string name, short colorIndex, bool plottable)
+    public static ObjectId EnsureLayer(Transaction tr, Database db, string name, short colorIndex, bool plottable = true)
     {
         var layers = (LayerTable)tr.GetObject(db.LayerTableId, OpenMode.ForRead);
         // An existing layer is returned as it is. Its color and plot flag are not changed.

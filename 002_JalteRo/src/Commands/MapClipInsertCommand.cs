@@ -129,7 +129,7 @@ public class MapClipInsertCommand
             // Only the first picked image is read for the prompt. A missing tag leaves currentZoom
             // null, and the prompt then shows no current level.
             var tag = RasterInserter.ReadTag((Entity)tr.GetObject(picked[0], OpenMode.ForRead));
-            if (tag != null) { currentZoom = tag.Value.zoom; ed.WriteMessage(L.T($"\nCurrent map: {tag.Value.source} z{tag.Value.zoom}. New map: {settings.ActiveSource.Name} (change Map type on the ribbon).", $"\nPeta sekarang: {tag.Value.source} z{tag.Value.zoom}. Peta baru: {settings.ActiveSource.Name} (ubah jenis Peta di ribbon).")); }
+            if (tag != null) { currentZoom = tag.Value.Zoom; ed.WriteMessage(L.T($"\nCurrent map: {tag.Value.Source} z{tag.Value.Zoom}. New map: {settings.ActiveSource.Name} (change Map type on the ribbon).", $"\nPeta sekarang: {tag.Value.Source} z{tag.Value.Zoom}. Peta baru: {settings.ActiveSource.Name} (ubah jenis Peta di ribbon).")); }
         }
 
         var zoomChoice = PromptZoom(ed, settings, settings.ActiveSource, currentZoom);
