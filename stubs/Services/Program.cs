@@ -8,4 +8,5 @@ var app = builder.Build();
 app.MapGet("/", () => "JalteRo local services");
 JalteRo.Services.Portal.Map(app);
 JalteRo.Services.Geocoder.Map(app);
+JalteRo.Services.Tiles.Map(app);
 app.Run();
