@@ -39,8 +39,8 @@ public class PlotPageInfo { }
 
 /// <summary>
 /// Plots layouts to a file. The renderer is not rebuilt: a document plotted to a file becomes a PDF with one page per
-/// plotted layout, the paper's size, its name at the top and the layout's curves and texts drawn plainly (thin
-/// lines, plain letters), fitted to the plot window or else to what is drawn.
+/// plotted layout, the paper's size, its name at the top and the layout's curves and texts (blocks' too) drawn
+/// plainly (thin lines, plain letters; viewports are not drawn into), fitted to the plot window or else to what is drawn.
 /// </summary>
 public class PlotEngine : IDisposable
 {
@@ -71,27 +71,35 @@ public class PlotEngine : IDisposable
         var page = _pdf.AddPage(w * 72 / 25.4, h * 72 / 25.4);
         page.AddText(Plain(layout.LayoutName), 10, new PdfPoint(20, page.PageSize.Height - 20), _font!);
 
-        // Curves as point runs, texts as (text, point, height).
+        // Curves as point runs, texts as (text, point, height); block references drawn with their contents.
         var runs = new List<List<Point3d>>();
         var texts = new List<(string Text, Point3d At, double Height)>();
-        foreach (ObjectId id in (BlockTableRecord)tr.GetObject(layout.BlockTableRecordId, OpenMode.ForRead))
+        void Collect(IEnumerable<ObjectId> ids, Matrix3d m)
         {
-            switch (tr.GetObject(id, OpenMode.ForRead, true))
+            foreach (ObjectId id in ids)
             {
-                case { IsErased: true }: break;
-                case DBText t: texts.Add((t.TextString, t.Position, t.Height)); break;
-                case MText m: texts.Add((m.Text, m.Location, m.TextHeight)); break;
-                case Curve c:
-                    try
-                    {
-                        int steps = c is Line ? 1 : 64;
-                        runs.Add(Enumerable.Range(0, steps + 1)
-                            .Select(i => c.GetPointAtParameter(c.StartParam + (c.EndParam - c.StartParam) * i / steps)).ToList());
-                    }
-                    catch (Runtime.Exception) { }
-                    break;
+                if (id.IsErased) continue;
+                switch (tr.GetObject(id, OpenMode.ForRead))
+                {
+                    case DBText t: texts.Add((t.TextString, t.Position.TransformBy(m), t.Height * m.GetScale())); break;
+                    case MText t: texts.Add((t.Text, t.Location.TransformBy(m), t.TextHeight * m.GetScale())); break;
+                    case BlockReference b:
+                        Collect((BlockTableRecord)tr.GetObject(b.BlockTableRecord, OpenMode.ForRead), m * b.BlockTransform);
+                        Collect(b.AttributeCollection, m);
+                        break;
+                    case Curve c:
+                        try
+                        {
+                            int steps = c is Line ? 1 : Math.Clamp((int)Math.Ceiling((c.EndParam - c.StartParam) * 16), 1, 512);
+                            runs.Add(Enumerable.Range(0, steps + 1)
+                                .Select(i => c.GetPointAtParameter(c.StartParam + (c.EndParam - c.StartParam) * i / steps).TransformBy(m)).ToList());
+                        }
+                        catch (Runtime.Exception) { }
+                        break;
+                }
             }
         }
+        Collect((BlockTableRecord)tr.GetObject(layout.BlockTableRecordId, OpenMode.ForRead), Matrix3d.Identity);
 
         var all = runs.SelectMany(r => r).Concat(texts.Select(t => t.At)).ToList();
         if (all.Count == 0) return;
