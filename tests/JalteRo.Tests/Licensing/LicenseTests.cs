@@ -1,11 +1,8 @@
-using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using JalteRo.Core.Licensing;
 
 namespace JalteRo.Tests.Licensing;
 
-public class LicenseTests
+public class LicenseTests(LocalServices services) : IClassFixture<LocalServices>
 {
     private static string TempFolder() => Directory.CreateTempSubdirectory("jaltero-lic-").FullName;
 
@@ -44,42 +41,13 @@ public class LicenseTests
     [Fact]
     public async Task ThePortalStandInsRefusalIsReadAndNothingIsGranted()
     {
-        int port = FreePort();
-        string root = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "JalteRo.slnx"))) root = Path.GetDirectoryName(root)!;
-        string config = Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar)))!;
-        string services = Path.Combine(root, "stubs", "Services", "bin", config, "net10.0", "Services.dll");
-        using Process host = Process.Start(new ProcessStartInfo("dotnet", [services, port.ToString()]) { UseShellExecute = false })!;
-        try
-        {
-            var service = new LicenseService($"http://127.0.0.1:{port}", TempFolder(), "1.0.0");
-            ApiResult r = await service.StartLoginAsync("someone@example.com");
-            for (int i = 0; r.IsTransient && i < 50; i++)
-            {
-                await Task.Delay(200);
-                r = await service.StartLoginAsync("someone@example.com");
-            }
-            Assert.False(r.Ok);
-            Assert.Equal("refused", r.Error);
-            Assert.Equal("The license portal refused the request.", r.Message);
+        var service = new LicenseService(services.Url, TempFolder(), "1.0.0");
+        ApiResult r = await service.StartLoginAsync("someone@example.com");
+        Assert.Equal(("refused", false, "The license portal refused the request."), (r.Error, r.Ok, r.Message));
 
-            ApiResult verify = await service.VerifyLoginAsync("someone@example.com", "123456");
-            Assert.Equal(("refused", false), (verify.Error, verify.IsTransient));
-            Assert.False(service.LoggedIn);
-            Assert.False(service.Status().CanUse);
-        }
-        finally
-        {
-            host.Kill();
-        }
-    }
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
+        ApiResult verify = await service.VerifyLoginAsync("someone@example.com", "123456");
+        Assert.Equal(("refused", false), (verify.Error, verify.IsTransient));
+        Assert.False(service.LoggedIn);
+        Assert.False(service.Status().CanUse);
     }
 }

@@ -1,6 +1,3 @@
-using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using JalteRo.Geo;
 using JalteRo.Map;
 using JalteRo.Settings;
@@ -8,7 +5,7 @@ using SkiaSharp;
 
 namespace JalteRo.Tests.Map;
 
-public class MapImageTests
+public class MapImageTests(LocalServices services) : IClassFixture<LocalServices>
 {
     private static MapSettings TempSettings(string sourceUrl) => new()
     {
@@ -37,65 +34,31 @@ public class MapImageTests
     [Fact]
     public async Task TilesFromTheStandInAreCachedStitchedAndCroppedToTheWindow()
     {
-        var port = FreePort();
-        using var host = await StartServices(port);
-        try
-        {
-            var s = TempSettings($"http://127.0.0.1:{port}/tiles/{{z}}/{{x}}/{{y}}.png");
-            s.Format = OutputFormat.Png;
-            // 400 x 300 px starting inside tile (104420, 67712): it touches 2 x 2 tiles.
-            var window = new PixelWindow(17, 256L * 104420 + 100, 256L * 67712 + 50, 400, 300);
-            var plan = TileService.PlanTiles(window, s.ActiveSource, s);
-            var done = 0;
-            await TileService.DownloadAsync(plan, s.ActiveSource, s, () => Interlocked.Increment(ref done), CancellationToken.None);
-            Assert.Equal(4, done);
-            Assert.All(plan, t => Assert.True(t.Cached, t.Error));
-            Assert.All(TileService.PlanTiles(window, s.ActiveSource, s), t => Assert.True(t.Cached));   // a second run uses the cache
-            Assert.True(TileService.CacheSizeBytes(s.CacheFolder) > 0);
+        var s = TempSettings(services.Url + "/tiles/{z}/{x}/{y}.png");
+        s.Format = OutputFormat.Png;
+        // 400 x 300 px starting inside tile (104420, 67712): it touches 2 x 2 tiles.
+        var window = new PixelWindow(17, 256L * 104420 + 100, 256L * 67712 + 50, 400, 300);
+        var plan = TileService.PlanTiles(window, s.ActiveSource, s);
+        var done = 0;
+        await TileService.DownloadAsync(plan, s.ActiveSource, s, () => Interlocked.Increment(ref done), CancellationToken.None);
+        Assert.Equal(4, done);
+        Assert.All(plan, t => Assert.True(t.Cached, t.Error));
+        Assert.All(TileService.PlanTiles(window, s.ActiveSource, s), t => Assert.True(t.Cached));   // a second run uses the cache
+        Assert.True(TileService.CacheSizeBytes(s.CacheFolder) > 0);
 
-            // The bottom-right tile missing: its part of the image is grey.
-            plan[3].Cached = false;
-            var path = Path.Combine(Directory.CreateTempSubdirectory("jaltero-maps-").FullName, "maps", "map.png");
-            ImageBuilder.BuildAndSave(window, plan, s, path);
-            using var image = SKBitmap.Decode(path);
-            Assert.Equal((400, 300), (image.Width, image.Height));
-            Assert.Equal(new SKColor(0xC0, 0xC0, 0xC0), image.GetPixel(399, 299));
-            Assert.NotEqual(new SKColor(0xC0, 0xC0, 0xC0), image.GetPixel(5, 5));
+        // The bottom-right tile missing: its part of the image is grey.
+        plan[3].Cached = false;
+        var path = Path.Combine(Directory.CreateTempSubdirectory("jaltero-maps-").FullName, "maps", "map.png");
+        ImageBuilder.BuildAndSave(window, plan, s, path);
+        using var image = SKBitmap.Decode(path);
+        Assert.Equal((400, 300), (image.Width, image.Height));
+        Assert.Equal(new SKColor(0xC0, 0xC0, 0xC0), image.GetPixel(399, 299));
+        Assert.NotEqual(new SKColor(0xC0, 0xC0, 0xC0), image.GetPixel(5, 5));
 
-            // Clear cache empties a tile cache, and leaves a folder without the cache's marker file alone.
-            Assert.True(TileService.ClearCache(s.CacheFolder));
-            Assert.Empty(Directory.GetDirectories(s.CacheFolder));
-            Assert.False(TileService.ClearCache(Path.GetDirectoryName(path)!));
-            Assert.True(File.Exists(path));
-        }
-        finally { host.Kill(); }
-    }
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
-
-    /// <summary>Starts stubs/Services (built first: the test project references it) and waits until it answers.</summary>
-    private static async Task<Process> StartServices(int port)
-    {
-        var root = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "JalteRo.slnx"))) root = Path.GetDirectoryName(root)!;
-        // The test assembly lies in bin/<configuration>/<framework>/; the service was built in the same configuration.
-        var config = Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar)))!;
-        var dll = Path.Combine(root, "stubs", "Services", "bin", config, "net10.0", "Services.dll");
-        var host = Process.Start(new ProcessStartInfo("dotnet", [dll, port.ToString()]) { UseShellExecute = false })!;
-        using var http = new HttpClient();
-        for (var i = 0; i < 100; i++)
-        {
-            try { await http.GetStringAsync($"http://127.0.0.1:{port}/"); return host; }
-            catch (HttpRequestException) { await Task.Delay(100); }
-        }
-        host.Kill();
-        throw new TimeoutException("stubs/Services did not answer");
+        // Clear cache empties a tile cache, and leaves a folder without the cache's marker file alone.
+        Assert.True(TileService.ClearCache(s.CacheFolder));
+        Assert.Empty(Directory.GetDirectories(s.CacheFolder));
+        Assert.False(TileService.ClearCache(Path.GetDirectoryName(path)!));
+        Assert.True(File.Exists(path));
     }
 }

@@ -2,7 +2,7 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 
-namespace JalteRo.Tests.Hpdb;
+namespace JalteRo.Tests;
 
 /// <summary>Runs stubs/Services (built beside the tests, same configuration) on a free 127.0.0.1 port.</summary>
 public sealed class LocalServices : IDisposable
