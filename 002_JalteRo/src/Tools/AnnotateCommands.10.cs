@@ -40,11 +40,11 @@ public partial class AnnotateCommands
 
     [CommandMethod("KJTANNOTATE")]
 
-    public void Annotate()
+    public static void Annotate()
 
     {
 
-        CommandScope.Guard(scope =>
+        CommandScope.Run("Annotation copy", scope =>
 
         {
 
@@ -56,7 +56,7 @@ public partial class AnnotateCommands
 
             var sel = ExportService.PromptSelection(ed, L.T("the MASTER design", "desain MASTER"));
 
-            var run = ExportService.Read(doc, ExportMode.Existing, null, sel, write: false);
+            var run = ExportService.Read(doc, ExportMode.DS, null, sel, convert: false);
 
             var profile = run.Profile;
 
@@ -101,7 +101,7 @@ public partial class AnnotateCommands
 
             if (fdts.Count == 0) { scope.Write(L.T("No FDT block in the selection - the annotation copy is made per FDT.", "Tidak ada blok FDT di pilihan - salinan anotasi dibuat per FDT.")); return; }
 
-            var fdtBlocks = DwgReader.Read(db, profile).Fdts;
+            var fdtBlocks = DwgReader.Read(db, profile, null, ExportMode.DS).Fdts;
 
             var rest = new List<ExportEntity>();
 
@@ -214,7 +214,7 @@ public partial class AnnotateCommands
 
                 // A region with fewer than three vertices gets no outline, so that FDT is skipped
                 // when the copies are made.
-                if (box.Count >= 3) { outlines[fdtId] = DrawOutline(db, profile, box, shape: "AREA", fdtId); fresh.Add(fdtId); }
+                if (box.Count >= 3) { outlines[fdtId] = DrawOutline(db, profile, box, kind: "AREA", fdtId); fresh.Add(fdtId); }
 
             }
 
@@ -304,7 +304,7 @@ public partial class AnnotateCommands
 
             // Names returned here are blocks that are still missing. Their steps are skipped, but
             // the command continues.
-            foreach (var name in ZalmerelBlockLibrary.Ensure(db, CleanupEngine.RequiredBlocks(profile, steps), onAction: scope.Write))
+            foreach (var name in ZalmerelBlockLibrary.Ensure(db, CleanupEngine.RequiredBlocks(profile, steps), log: scope.Write))
 
                 scope.Write(L.T($"Block '{name}' is not in this drawing or the block library - that step is skipped.",
 

@@ -3,7 +3,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using JalteRo.Cad;
 using JalteRo.Core.Annotation;
-using JalteRo.Core.Annotation.AbdMeasurements;
+using static JalteRo.Core.Annotation.AbdMeasurements;
 using JalteRo.Core.Export;
 using JalteRo.Core.Text;
 using JalteRo.Profiles;
@@ -236,7 +236,7 @@ public partial class AnnotateCommands
     }
 
     /// <summary>True when this ExportModel is the LORRIRIA summary scheme</summary>
-    private static bool IsLorriria(Core.Export.ExportModel model) => model.Summary.Scheme == Core.Ids.IdScheme.Lorriria;
+    private static bool IsLorriria(Core.Export.ExportModel model) => model.Summary.Scheme == Core.Ids.IdScheme.Mti;
 
     /// <summary>
     /// Widen the framing box so every FDT INFO block (FAT INFO / FDT INFO — the tool's own output, at any

@@ -108,7 +108,7 @@ public partial class AnnotateCommands
             return;
         }
         // The cabinet picture's block is brought in when the drawing lacks it.
-        ZalmerelBlockLibrary.Ensure(db, new[] { "ZALMEREL FDT CABINET 2" }, pool: null, log: scope.Write);
+        ZalmerelBlockLibrary.Ensure(db, new[] { "ZALMEREL FDT CABINET 2" }, libraryPath: null, log: scope.Write);
 
         // The row of sheet drawings starts right of everything drawn so far.
         db.UpdateExt(true);
@@ -164,20 +164,11 @@ public partial class AnnotateCommands
                     $"Sheet \"{layoutName}\" / \"{coreName}\" sudah ada - FDT {f.Id} dibiarkan (jawab Replace untuk membuatnya ulang)."));
                 continue;
             }
-            // Cables are listed in cable-number order. A FAT's number is found through its label;
-            // when the label is unknown, it is null. For an OS-01/OS-02 FAT with an owner, the
-            // count is the later cores with the same owner. If the owner sits on cores 3, 5 and 7,
-            // core 3 counts 2.
+            // Cables are listed in cable-number order, each with its FATs in cable order: the FAT's
+            // id and the first core it takes (0 when the cable has no core left for it).
             var sheet = new SheetFdt(f.Id, f.Cables.OrderBy(c => c.Number).Select(c => new SheetCable(
                 c.Letter, c.Cores,
-                (c.Cores == 6 ? Enumerable.Range(0, 6)
-                 : Enumerable.Range(c.From, c.To - c.From + 1).Prepend(0))
-                        .Select(n => new SheetFat(
-                            c.ByNumber.TryGetValue(n, out var g) && numbers.TryGetValue(g.Id, out var fd) ? fd : null,
-                            n, g is not null,
-                            g?.Type is "OS-01" or "OS-02" && g.Owner is { } o
-                                ? c.ByNumber.Keys.Count(m => m > n && c.ByNumber[m].Owner == o)   // the coils after it
-                                : 0))
+                c.Fats.Select(g => new SheetFat(g.Id, c.ByNumber.Where(k => k.Value == g).Select(k => k.Key).DefaultIfEmpty(0).Min()))
                         .ToList())).ToList());
             foreach (var c in sheet.Cables.Where(c => c.Fats.Any(f => f.Core == 0)))
                 scope.Write(L.T($"FDT {f.Id} LINE {c.Letter}: more FATs than the {c.Cores}-core cable holds - those show \"F-\" on {coreName}.",

@@ -17,6 +17,7 @@ namespace JalteRo.Tools;
 /// <summary>ABD diagram drawing, annotation sheets and FAT / FDT INFO values.</summary>
 public partial class AnnotateCommands
 {
+#if false
     [CommandMethod("KJTANNOTATE")]
     public static void Annotate() => CommandScope.Run("Annotation copy", scope =>
     {
@@ -91,6 +92,7 @@ public partial class AnnotateCommands
 
         FillWithWindow(scope, p, model, fdts);
     });
+#endif
 
     /// <summary>Draws the diagram's primitives into model space, offset by <paramref name="at"/>, on the ABD diagram layer.</summary>
     private static void Draw(Database db, ToolProfile p, Diagram d, XY at)
@@ -227,8 +229,8 @@ public partial class AnnotateCommands
         foreach (var row in rows)
             if (current.TryGetValue(row.Id, out var vals))
             {
-                if (vals.Distance.Length > 0) row.Set(true, vals.Distance, ValueFrom.Block);
-                if (vals.Power.Length > 0) row.Set(false, vals.Power, ValueFrom.Block);
+                if (vals.Distance.Length > 0) row.Set(true, vals.Distance, ValueFrom.Drawing);
+                if (vals.Power.Length > 0) row.Set(false, vals.Power, ValueFrom.Drawing);
             }
 
         // Sources stored in the drawing are applied after the block values have been set on the
@@ -238,7 +240,7 @@ public partial class AnnotateCommands
         var folder = Path.GetDirectoryName(drawing) ?? "";
         bool onlyFdt = fdts.Count == 1;
         var dialog = new FatInfoWindow(rows, fdts.Select(f => (f.FdtNum!.Value, f.Text.Trim())).ToList(),
-            DrawingStore.Read(db, FatInfoOnKey) == "1", ReadMeasurements, (otdr, fdt) =>
+            DrawingStore.Read(db, FatInfoOnKey) == "1", ReadSheet, (otdr, fdt) =>
             {
                 if (!otdr) return GuessSheet(drawing, "OPM");     // PA twin: read the OPM file beside the masterfile.
                 // BD diagram: a folder with .sor files first, then a PDF if one is there.
@@ -390,4 +392,8 @@ public partial class AnnotateCommands
         pl.LineWeight = Weight(l.Weight);
         return pl;
     }
+
+    /// <summary>The line weight for a width in mm: the nearest of AutoCAD's line weights; a width below 0 (unset) is ByLayer.</summary>
+    private static LineWeight Weight(double width) => width < 0 ? LineWeight.ByLayer
+        : (LineWeight)new[] { 0, 5, 9, 13, 15, 18, 20, 25, 30, 35, 40, 50, 53, 60, 70, 80, 90, 100, 106, 120, 140, 158, 200, 211 }.MinBy(w => Math.Abs(w - width * 100));
 }

@@ -5,8 +5,10 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using JalteRo.Cad;
+using JalteRo.Core.Denah;
 using JalteRo.Core.Export;
 using JalteRo.Core.Geo;
+using JalteRo.Core.Text;
 using JalteRo.Profiles;
 using Exception = Autodesk.AutoCAD.Runtime.Exception;
 
@@ -259,5 +261,71 @@ public partial class AnnotateCommands
             return done;
         }
         finally { tr.Dispose(); }
+    }
+
+    /// <summary>Span dimensions on the given cable / sling lines: an aligned dimension (as PDIM draws it) on every straight span between two vertices, in model space with the drawing's dimension style. A span that two lines share (a cable and its sling) gets one. Returns how many were added.</summary>
+    private static int Dimension(Database db, List<ObjectId> lines)
+    {
+        // The offset is one text height at the drawing's DIMSCALE (0 counts as 1), as in PDIM.
+        var offset = db.Dimtxt * (db.Dimscale > 0 ? db.Dimscale : 1.0);
+        var done = new HashSet<string>();
+        using var tr = db.TransactionManager.StartTransaction();
+        var ms = CadUtil.ModelSpace(tr, db, OpenMode.ForWrite);
+        foreach (var id in lines)
+        {
+            // A line trimmed away since it was collected is erased and skipped.
+            if (id.IsErased || tr.GetObject(id, OpenMode.ForRead) is not Curve c) continue;
+            var v = CadUtil.Vertices(tr, c) ?? new List<XY>();
+            for (var i = 0; i + 1 < v.Count; i++)
+            {
+                // A span is keyed by its two ends in either order; arcs and zero-length spans get none.
+                if (Planar.Distance(v[i], v[i + 1]) < 1e-9 || c is Polyline pl && Math.Abs(pl.GetBulgeAt(i)) > 1e-9
+                    || !done.Add(string.Join("|", new[] { K(v[i]), K(v[i + 1]) }.Order()))) continue;
+                var d = DraftingCommands.Aligned(CadUtil.P3(v[i]), CadUtil.P3(v[i + 1]), offset);
+                d.SetDatabaseDefaults(db);
+                d.DimensionStyle = db.Dimstyle;
+                ms.AppendEntity(d);
+                tr.AddNewlyCreatedDBObject(d, true);
+            }
+        }
+        tr.Commit();
+        return done.Count;
+    }
+
+    /// <summary>Fits the given HOMEPASS texts of a copy into their DENAH lots (core HomepassFit with the profile's HomepassFit margin and smallest size): a text alone in its lot goes to the lot's middle, turned and made smaller where it doesn't fit. The lots are made from the DENAH / DENAH LOT lines around the texts. Returns the line to report ("" when the profile's HomepassFit is off or there is no text).</summary>
+    private static string FitHomepasses(Database db, ToolProfile p, List<ObjectId> texts)
+    {
+        if (!p.HomepassFit || texts.Count == 0) return "";
+        using var tr = db.TransactionManager.StartTransaction();
+        var hp = texts.Select(id => (DBText)tr.GetObject(id, OpenMode.ForWrite)).Where(t => t.TextString.Trim().Length > 0).ToList();
+        if (hp.Count == 0) return "";
+        // The texts' box grown by 50 on every side: DENAH lines that reach into it make the lots.
+        var ext = hp.Select(t => t.GeometricExtents).ToList();
+        double x0 = ext.Min(e => e.MinPoint.X) - 50, y0 = ext.Min(e => e.MinPoint.Y) - 50, x1 = ext.Max(e => e.MaxPoint.X) + 50, y1 = ext.Max(e => e.MaxPoint.Y) + 50;
+        var denah = new List<IReadOnlyList<XY>>();
+        foreach (var id in CadUtil.ModelSpace(tr, db))
+            if (tr.GetObject(id, OpenMode.ForRead) is Curve c && (Wildcard.IsMatch(c.Layer, p.DenahLayer) || Wildcard.IsMatch(c.Layer, p.DenahLotLayer))
+                && c.GeometricExtents is var e && e.MaxPoint.X >= x0 && e.MinPoint.X <= x1 && e.MaxPoint.Y >= y0 && e.MinPoint.Y <= y1
+                && CadUtil.Vertices(tr, c) is { Count: > 1 } v)
+                denah.Add(c is Polyline { Closed: true } ? v.Append(v[0]).ToList() : v);
+        // Each text's size is measured unturned; its middle is the middle of its extents.
+        var mid = ext.Select(e => new Point3d((e.MinPoint.X + e.MaxPoint.X) / 2, (e.MinPoint.Y + e.MaxPoint.Y) / 2, 0)).ToList();
+        var fits = hp.Select((t, i) =>
+        {
+            using var flat = (DBText)t.Clone();
+            flat.Rotation = 0;
+            var f = flat.GeometricExtents;
+            return new FitText(CadUtil.XY(mid[i]), f.MaxPoint.X - f.MinPoint.X, f.MaxPoint.Y - f.MinPoint.Y, t.Rotation);
+        }).ToList();
+        var plan = HomepassFit.Plan(denah, fits, new HomepassFitOptions { Margin = p.HomepassFitMargin, MinScale = p.HomepassFitMinScale });
+        for (var i = 0; i < hp.Count; i++)
+            if (plan[i].Moved)
+                // Scaled and turned about its middle, then moved to the place found.
+                hp[i].TransformBy(Matrix3d.Displacement(new Vector3d(plan[i].Center.X - mid[i].X, plan[i].Center.Y - mid[i].Y, 0))
+                    * Matrix3d.Rotation(plan[i].Rotation - hp[i].Rotation, Vector3d.ZAxis, mid[i]) * Matrix3d.Scaling(plan[i].Scale, mid[i]));
+        tr.Commit();
+        int moved = plan.Count(f => f.Moved), smaller = plan.Count(f => f.Moved && f.Scale < 0.999);
+        return L.T($"Homepass: {moved} of {hp.Count} text(s) fitted into their DENAH lot, {smaller} made smaller.",
+            $"Homepass: {moved} dari {hp.Count} teks dipaskan ke lot DENAH-nya, {smaller} diperkecil.");
     }
 }

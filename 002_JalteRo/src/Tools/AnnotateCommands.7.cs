@@ -28,7 +28,7 @@ public partial class AnnotateCommands
         Database db = doc.Database;
         Editor ed = scope.Editor;
 
-        ExportRun run = ExportService.Read(doc, ExportMode.Drawn, null, selection, true);
+        ExportRun run = ExportService.Read(doc, ExportMode.SF, null, selection, true);
         ToolProfile p = run.Profile;
         DrawingData data = run.Data;
         ExportModel model = run.Model;
@@ -53,7 +53,7 @@ public partial class AnnotateCommands
             .Where(e => e.Type is "SLACK" && e.Point is not null).ToList();
         List<ExportEntity> design = model.Entities
             .Where(e => e.Type is "CABLE" && e.Vertices.Count > 1).ToList();
-        List<FdtBlock> fdts = DwgReader.Read(db, p, null, ExportMode.Drawn).Fdts;
+        List<FdtBlock> fdts = DwgReader.Read(db, p, null, ExportMode.SF).Fdts;
 
         // BALIKPAPAN: the same FDT id on a second FDT block further away than the copy distance
         // means the SF annotation copy is already there, so the command stops and points at it.
@@ -272,7 +272,7 @@ public partial class AnnotateCommands
             // CloseInput loads it fully and releases the file.
             ds.ReadDwgFile(dsFile, FileOpenMode.OpenForReadAndAllShare, true, "");
             ds.CloseInput(true);
-            DrawingData dsData = DwgReader.Read(ds, p, null, ExportMode.Clean);
+            DrawingData dsData = DwgReader.Read(ds, p, null, ExportMode.DS);
             foreach (var (id, hp) in SfAnnotation.CountFromDs(
                          dsData, fdts.Select(f => (f.Text, f.Point!.Value))))
                 counts[id] = hp;

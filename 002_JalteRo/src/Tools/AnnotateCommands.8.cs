@@ -284,19 +284,19 @@ public partial class AnnotateCommands
 
     private static readonly Dictionary<TextFont, (string Face, string Bigface, string Typeface, double Scale)> DiagramStyles = new()
     {
-        [TextFont.Normal] = ("ZALMEREL ABD", "simplex.shx", "", 0.8),
+        [TextFont.Plain] = ("ZALMEREL ABD", "simplex.shx", "", 0.8),
         [TextFont.Title] = ("ZALMEREL ABD TITLE", "simsun.ttc", "SimSun", 0.7),
         [TextFont.Mark] = ("ZALMEREL ABD MARK", "arial.ttf", "Arial", 0.8),
         [TextFont.Core] = ("ZALMEREL ABD CORE", "romans.shx", "", 1),
         [TextFont.Label] = ("ZALMEREL ABD LABEL", "arial.ttf", "Arial", 0.82),
     };
 
-    /// <summary>依副檔名選擇來源（.sor、.pdf，其餘視為 DWG）讀取量測表。</summary>
+    /// <summary>依副檔名選擇來源（.sor、.pdf，其餘視為 Excel / CSV）讀取量測表。</summary>
     internal static AbdMeasurements.Sheet ReadSheet(string path, bool otdr, int fdt, Action<string> log)
     {
         var kind = Path.GetExtension(path).ToLowerInvariant();
-        // The extension match ignores case; anything else, including no extension, is read as DWG.
-        var src = kind == ".sor" ? OtdrSource.Sor : kind == ".pdf" ? OtdrSource.Pdf : OtdrSource.Dwg;
+        // The extension match ignores case; anything else, including no extension, is read as a sheet (Excel / CSV).
+        var src = kind == ".sor" ? OtdrSource.Sor : kind == ".pdf" ? OtdrSource.Pdf : OtdrSource.Excel;
         return ReadSource(path, otdr, fdt, src, log);
     }
 

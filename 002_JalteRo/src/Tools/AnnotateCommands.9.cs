@@ -35,7 +35,7 @@ public partial class AnnotateCommands
         var doc = scope.Document;
         var db = doc.Database;
         var ids = ExportService.PromptSelection(scope.Editor, L.T("the MASTER design", "desain MASTER"));
-        var run = ExportService.Read(doc, ExportMode.Full, null, ids, false);
+        var run = ExportService.Read(doc, ExportMode.DS, null, ids, false);
         var profile = run.Profile;
 
         // A selection that already holds copies would be copied again, so it is refused and the
@@ -64,7 +64,7 @@ public partial class AnnotateCommands
             return;
         }
 
-        var blocks = DwgReader.Read(db, profile, null, ExportMode.Full).Fdts;
+        var blocks = DwgReader.Read(db, profile, null, ExportMode.DS).Fdts;
         Vector3d? shift = null;
         foreach (var f in fdts)
         {

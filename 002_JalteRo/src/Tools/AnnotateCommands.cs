@@ -8,8 +8,11 @@ using Autodesk.AutoCAD.Runtime;
 using JalteRo.Cad;
 using JalteRo.Core.Annotation;
 using JalteRo.Core.Export;
+#if false
 using JalteRo.Core.Otdr;
+#endif
 using JalteRo.Core.Text;
+using JalteRo.Export;
 using JalteRo.Profiles;
 
 namespace JalteRo.Tools;
@@ -38,6 +41,8 @@ public partial class AnnotateCommands
     const string SfSheetTag = "SFSHEET";
 
     [CommandMethod("KJTABDANNOTATE", CommandFlags.Modal)]
+    public static void AbdAnnotate() => CommandScope.Run("ABD annotation", AbdAnnotate);
+#if false
     public static void AbdAnnotate() => CommandScope.Run("ABD annotation", scope =>
     {
         var db = scope.Document.Database;
@@ -132,6 +137,24 @@ public partial class AnnotateCommands
                 $"{ex.Message} - label ABD tetap digambar; label BREAK, ST, DP dan ONT path tidak diubah."));
         }
     });
+#endif
+
+    /// <summary>KJTKEYMAP: one copy of the whole MASTER beside the drawing (the key map), made as the ABD copy is:
+    /// no ARROW; a MASTER not cleaned up gets POLE blocks and labels, FATs above poles and INFO blocks.</summary>
+    [CommandMethod("KJTKEYMAP", CommandFlags.Modal)]
+    public static void Keymap() => CommandScope.Run("Keymap", scope =>
+    {
+        var run = ExportService.Read(scope.Document, ExportMode.DS, null,
+            ExportService.PromptSelection(scope.Editor, L.T("the MASTER design", "desain MASTER")), false);
+        var copy = AbdCopy(scope.Document.Database, run.Profile, run.Model);
+        if (copy.Count == 0) { scope.Write(L.T("Nothing to copy in the selection.", "Tidak ada yang disalin di pilihan.")); return; }
+        scope.Write(L.T($"Keymap: {copy.Count} object(s) copied {copy.Shift:0} m to the right, {copy.Trimmed} DENAH line(s) trimmed at the outline.",
+            $"Keymap: {copy.Count} objek disalin {copy.Shift:0} m ke kanan, {copy.Trimmed} garis DENAH dipotong di garis batas."));
+        scope.Write(copy.Fitted);
+        // A MASTER that already has INFO blocks is cleaned up, and so is its copy.
+        if (!copy.HasInfo) FinishCopy(scope, run.Profile, copy.Outline);
+        EraseOutline(scope.Document.Database, copy.Outline);
+    });
 
     /// <summary>
     /// Copy what lies inside the model's annotation region (except arrows, annotation,
@@ -210,6 +233,10 @@ public partial class AnnotateCommands
         double shift = Math.Ceiling((maxX - minX + gap) / 100) * 100;
         while (shift < tiled && Free(shift))
             shift += 100;
+        // Whether the region moved this far, grown by the margin, still overlaps something already drawn (the
+        // step goes on while it does).
+        bool Free(double dx) => others.Any(o => o.MinPoint.X <= maxX + dx + margin && o.MaxPoint.X >= minX + dx - margin
+                                                && o.MinPoint.Y <= maxY + margin && o.MaxPoint.Y >= minY - margin);
         // The shift never goes beyond the past-the-extents value.
         shift = Math.Min(shift, tiled);
 
@@ -221,7 +248,7 @@ public partial class AnnotateCommands
         // The outline is the region moved by the same shift, and it is the boundary the clones are
         // trimmed to.
         var outline = DrawOutline(db, profile,
-            scope.Select(v => new XY(v.X + shift, v.Y)).ToList(), "ABDCOPY");
+            scope.Select(v => new XY(v.X + shift, v.Y)).ToList(), "ABDCOPY", 0);
         int trimmed = Trim(db, ids, outline);
         return new AbdCopyResult(pole, shift, cloned, master, any, outline, trimmed, FitHomepasses(db, profile, wanted));
     }
