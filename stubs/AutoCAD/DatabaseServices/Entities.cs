@@ -165,9 +165,9 @@ public class Viewport : Entity
     public double Height { get; set; } = 100;
     public bool On { get; set; } = true;
     internal bool Locked { get; set; }
-    internal Point2d ViewCenter { get; set; }
+    public Point2d ViewCenter { get; set; }
     public double ViewHeight { get; set; } = 100;
-    internal Point3d ViewTarget { get; set; }
+    public Point3d ViewTarget { get; internal set; }
     internal Vector3d ViewDirection { get; set; } = Vector3d.ZAxis;
     internal double TwistAngle { get; set; }
 

@@ -18,7 +18,7 @@ public struct Extents3d
 
     public void AddExtents(Extents3d e) { AddPoint(e.MinPoint); AddPoint(e.MaxPoint); }
 
-    internal void TransformBy(Matrix3d m)
+    public void TransformBy(Matrix3d m)
     {
         Point3d a = MinPoint, b = MaxPoint;
         Point3d[] corners = [new(a.X, a.Y, a.Z), new(b.X, a.Y, a.Z), new(a.X, b.Y, a.Z), new(b.X, b.Y, a.Z),

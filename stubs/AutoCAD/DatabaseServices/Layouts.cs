@@ -100,6 +100,18 @@ public sealed class LayoutManager
         return id;
     }
 
+    /// <summary>A new sheet, placed last, with the source's plot settings and a copy of everything on it.</summary>
+    public void CopyLayout(string copyname, string newname)
+    {
+        Layout from = Find(copyname) ?? throw new Runtime.Exception(ErrorStatus.InvalidInput, $"No layout \"{copyname}\"");
+        var layout = (Layout)CreateLayout(newname).Target!;
+        layout.CopyFrom(from);
+        layout.Limits = from.Limits;
+        var ids = new ObjectIdCollection();
+        foreach (ObjectId id in (BlockTableRecord)from.BlockTableRecordId.Target!) ids.Add(id);
+        if (ids.Count > 0) _db.DeepCloneObjects(ids, layout.BlockTableRecordId, new IdMapping(), false);
+    }
+
     public void RenameLayout(string oldName, string newName)
     {
         Layout layout = Find(oldName) ?? throw new Runtime.Exception(ErrorStatus.InvalidInput, $"No layout \"{oldName}\"");
