@@ -165,7 +165,8 @@ public static class KopLayout
     /// <summary>
     /// Puts a KOP back on the numbered FDT sheets among <paramref name="layouts"/>
     /// that have lost theirs: a copy of the first such sheet's KOP, fields and all,
-    /// at the same place. Returns a line per sheet.
+    /// at the same place, with its own PAGE (its place among the drawing's FDT
+    /// sheets). Returns a line per sheet.
     /// </summary>
     public static List<string> PutKopsBack(Database db, IEnumerable<string> layouts, ToolProfile p)
     {
@@ -177,9 +178,14 @@ public static class KopLayout
             .Where(s => !s.Item2.IsNull).ToList();
         var source = sheets.Select(s => (s.Name, Kop: FindKop(tr, s.Space, p))).FirstOrDefault(s => s.Kop != null);
         if (source.Kop == null) return lines;
+        List<int> order = ((DBDictionary)tr.GetObject(db.LayoutDictionaryId, OpenMode.ForRead)).Cast<DBDictionaryEntry>()
+            .Select(e => Kop.SheetNumber(e.Key, p.SummaryLayout)?.Item1).OfType<int>().Distinct().Order().ToList();
         foreach (var (name, space) in sheets.Where(s => FindKop(tr, s.Space, p) == null))
         {
-            db.DeepCloneObjects(new ObjectIdCollection { source.Kop.ObjectId }, space, new IdMapping(), false);
+            IdMapping map = new();
+            db.DeepCloneObjects(new ObjectIdCollection { source.Kop.ObjectId }, space, map, false);
+            BlockReference copy = (BlockReference)tr.GetObject(map[source.Kop.ObjectId].Value, OpenMode.ForWrite);
+            CadUtil.SetAttribute(tr, copy, "PAGE", Kop.Page(order.IndexOf(Kop.SheetNumber(name, p.SummaryLayout)!.Value.Item1) + 1, order.Count));
             lines.Add(L.T($"Layout \"{name}\": KOP put back (copy of the one on \"{source.Name}\").",
                           $"Layout \"{name}\": KOP dipasang kembali (salinan dari \"{source.Name}\")."));
         }

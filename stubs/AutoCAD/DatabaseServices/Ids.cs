@@ -78,6 +78,7 @@ public class IdMapping : IEnumerable<IdPair>, IDisposable
 {
     private readonly Dictionary<ObjectId, IdPair> _pairs = new();
     public void Add(IdPair pair) => _pairs[pair.Key] = pair;
+    public IdPair this[ObjectId key] => _pairs[key];
     internal bool TryGet(ObjectId key, out IdPair pair) => _pairs.TryGetValue(key, out pair);
     public IEnumerator<IdPair> GetEnumerator() => _pairs.Values.GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
