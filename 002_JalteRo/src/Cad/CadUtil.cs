@@ -6,7 +6,7 @@ namespace JalteRo.Cad;
 
 public static class CadUtil
 {
-    public static XY XY(Point3d p) => new(p.X, p.Y);
+    public static XY XY(this Point3d p) => new(p.X, p.Y);
 
     public static Point3d P3(XY p) => new(p.X, p.Y, 0);
 
@@ -96,4 +96,15 @@ public static class CadUtil
         => (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), mode);
 
     public static string LayerOf(Entity e) => e.Layer;
+
+    /// <summary>The vertices of a polyline (light, 2D or 3D) or a line; null for any other entity.</summary>
+    public static List<XY>? Vertices(Transaction tr, Entity e) => e switch
+    {
+        Polyline p => Enumerable.Range(0, p.NumberOfVertices).Select(i => XY(p.GetPoint3dAt(i))).ToList(),
+        Polyline2d p2 => p2.Cast<ObjectId>().Select(id => (Vertex2d)tr.GetObject(id, OpenMode.ForRead))
+            .Where(v => v.VertexType != Vertex2dType.SplineControlVertex).Select(v => XY(p2.VertexPosition(v))).ToList(),
+        Polyline3d p3 => Enumerable.Range(0, (int)p3.EndParam + (p3.Closed ? 0 : 1)).Select(i => XY(p3.GetPointAtParameter(i))).ToList(),
+        Line l => [XY(l.StartPoint), XY(l.EndPoint)],
+        _ => null,
+    };
 }

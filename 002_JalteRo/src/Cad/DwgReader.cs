@@ -22,7 +22,7 @@ public static class DwgReader
            || CadUtil.Attribute(tr, br, "IDENTITY") is not null;
 
     public static DrawingData Read(Database db, ToolProfile p,
-        ICollection<ObjectId>? selection, ExportMode mode)
+        ICollection<ObjectId>? selection = null, ExportMode mode = ExportMode.DS)
     {
         DrawingData d = ReadRaw(db, p, selection, mode);
         // Resolution runs only when at least one ext FDT id is present, and it replaces the whole
@@ -80,8 +80,8 @@ public static class DwgReader
                     }
 
                     // FDT and FAT blocks are read in every mode; junction and slack blocks only in
-                    // Maxinfo.
-                    if (mode != ExportMode.Maxinfo) break;
+                    // SF mode.
+                    if (mode != ExportMode.SF) break;
 
                     string name = CadUtil.EffectiveName(tr, br);
                     // A block named as the junction block is never taken as a slack. A blank slack

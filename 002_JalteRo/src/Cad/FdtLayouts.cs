@@ -27,7 +27,7 @@ public static class FdtLayouts
     {
         var findings = new List<string>();
         var fdtsOrdered = fdts
-            .Where(f => IdParser.IsLorririaFdtId(f.Id))
+            .Where(f => IdParser.IsMtiFdtId(f.Id))
             .DistinctBy(f => f.N)
             .OrderBy(f => f.N)
             .ToList();

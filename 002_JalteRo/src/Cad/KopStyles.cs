@@ -480,7 +480,7 @@ public static class KopStyles
     /// copies that sheet's own KOP instead, together with the vendor items on
     /// the sheet. An existing block of the new name is emptied and refilled.</summary>
     public static ObjectId CreateInDrawing(Database db, string newStyle, string? baseStyle,
-        string? fromLayout, ToolProfile? p)
+        string? fromLayout = null, ToolProfile? p = null)
     {
         // Ensure must run before this transaction starts. With a layout, baseId is replaced by
         // that sheet's own KOP definition.

@@ -96,7 +96,7 @@ public static class SiteStore
         try
         {
             List<FdtBlock> blocks = DwgReader.Read(db, ProfileStore.ForCommand(db),
-                null, ExportMode.KopInput).Fdts;
+                null, ExportMode.DS).Fdts;
             site.OltId = SiteInfo.CommonOltId(blocks.Select(f => f.OltId));
             // Nama OLT, POP, bandar dan kluster diambil daripada maklumat
             // feeder SIS pertama yang dijumpai untuk bina dalam lukisan.

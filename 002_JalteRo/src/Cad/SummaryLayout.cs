@@ -130,7 +130,7 @@ public static class SummaryLayout
         return Read(tr, space, p, OpenMode.ForRead).Texts.Any(t => labels.Contains(Norm(t.TextString)));
     }
 
-    public static (string?, string?) ReadTitle(Transaction tr, ObjectId space, ToolProfile p)
+    public static (string? Text, string? Address) ReadTitle(Transaction tr, ObjectId space, ToolProfile p)
     {
         var t = Read(tr, space, p, OpenMode.ForRead);
         var mtext = t.Title;
@@ -145,7 +145,7 @@ public static class SummaryLayout
     /// in values are skipped silently.
     /// </summary>
     public static List<string> Write(Transaction tr, ObjectId space, ToolProfile p,
-                                     IReadOnlyDictionary<string, string> values, string? title, string? address,
+                                     IReadOnlyDictionary<string, string> values, string? title, string? address = null,
                                      IReadOnlyList<SummaryRow>? rows = null)
     {
         var t = Read(tr, space, p, OpenMode.ForWrite);

@@ -45,7 +45,7 @@ public class MapClipInsertCommand
         var run = new Run();
         try { body(doc, run); }
         catch (OperationCanceledException) { ed.WriteMessage(L.T($"\n{name} cancelled. No image inserted.", $"\n{name} dibatalkan. Tidak ada gambar dipasang.")); }
-        catch (Exception ex) { ed.WriteMessage(L.T($"\n{name} failed: {ex.Message}", $"\n{name} gagal: {ex.Message}")); }
+        catch (System.Exception ex) { ed.WriteMessage(L.T($"\n{name} failed: {ex.Message}", $"\n{name} gagal: {ex.Message}")); }
 
         // A file written but never referenced by a drawing is just waste on disk.
         if (!run.Inserted && run.ImagePath != null) ImageBuilder.TryDelete(run.ImagePath);
@@ -75,9 +75,8 @@ public class MapClipInsertCommand
             var center0 = boundary.Centroid();
             var wkt = MapSettingsCommands.Ask(ed, settings.LastCoordinateSystem, center0, PluginEntry.HasUi);
             if (wkt is null) { ed.WriteMessage(L.T("\nNo coordinate system chosen. Command cancelled.", "\nTidak ada sistem koordinat dipilih. Perintah dibatalkan.")); return; }
-            // A coordinate system chosen here applies to this drawing only and is not saved as the
-            // default.
-            MapSettingsCommands.Apply(ed, db, wkt, center0, rememberAsConvention: false);
+            // The drawing had no coordinate system, so Apply reports it as newly set.
+            MapSettingsCommands.Apply(ed, db, wkt, center0, hadPrevious: false);
         }
 
         // Zoom choice is per insert: pick it per job. Auto zoom fits this job's size and quality target.

@@ -20,14 +20,14 @@ namespace JalteRo.Export;
 public class ExportCommands
 {
     [CommandMethod("KJTEXPORTDS", CommandFlags.UsePickSet)]
-    public static void ExportDs() => Export(ExportMode.Ds);
+    public static void ExportDs() => Export(ExportMode.DS);
 
     [CommandMethod("KJTEXPORTSF", CommandFlags.UsePickSet)]
-    public static void ExportSf() => Export(ExportMode.Sf);
+    public static void ExportSf() => Export(ExportMode.SF);
 
-    private static void Export(ExportMode mode) => CommandScope.Run(mode == ExportMode.Ds ? "Export DS" : "Export SF", scope =>
+    private static void Export(ExportMode mode) => CommandScope.Run(mode == ExportMode.DS ? "Export DS" : "Export SF", scope =>
     {
-        var sel = ExportService.PromptSelection(scope.Editor, mode == ExportMode.Ds ? L.T("the DISTRIBUTION export", "export DISTRIBUSI") : L.T("the SUBFEEDER export", "export SUBFEEDER"));
+        var sel = ExportService.PromptSelection(scope.Editor, mode == ExportMode.DS ? L.T("the DISTRIBUTION export", "export DISTRIBUSI") : L.T("the SUBFEEDER export", "export SUBFEEDER"));
         var run = ExportService.Read(scope.Document, mode, null, sel, convert: true);
         Show(scope, run);
     });
@@ -73,7 +73,7 @@ public class ExportCommands
         var path = ed.GetString(new PromptStringOptions("\nOutput CSV path") { AllowSpaces = true });
         Check(path.Status);
 
-        var mode = modeKw.StringResult == "SF" ? ExportMode.Sf : ExportMode.Ds;
+        var mode = modeKw.StringResult == "SF" ? ExportMode.SF : ExportMode.DS;
         // "Auto" maps to null, so Read decides the scheme.
         var scheme = idKw.StringResult switch { "STD" => IdScheme.Std, "MTI" => IdScheme.Mti, _ => (IdScheme?)null };
         // With convert off, no coordinate system is asked for and Converted stays empty.
@@ -98,8 +98,8 @@ public class ExportCommands
         Check(modeKw.Status);
         var idKw = ed.GetKeywords(new PromptKeywordOptions("\nID convention [Auto/STD/MTI]", "Auto STD MTI") { Keywords = { Default = "Auto" } });
         Check(idKw.Status);
-        var mode = modeKw.StringResult == "SF" ? ExportMode.Sf : ExportMode.Ds;
-        var selection = ExportService.PromptSelection(ed, mode == ExportMode.Sf ? L.T("the SUBFEEDER export", "export SUBFEEDER") : L.T("the DISTRIBUTION export", "export DISTRIBUSI"));
+        var mode = modeKw.StringResult == "SF" ? ExportMode.SF : ExportMode.DS;
+        var selection = ExportService.PromptSelection(ed, mode == ExportMode.SF ? L.T("the SUBFEEDER export", "export SUBFEEDER") : L.T("the DISTRIBUTION export", "export DISTRIBUSI"));
         var path = ed.GetString(new PromptStringOptions(L.T("\nOutput KMZ path <next to the drawing>", "\nPath KMZ output <di samping drawing>")) { AllowSpaces = true });
         Check(path.Status);
 
@@ -246,7 +246,7 @@ public static class ExportService
     }
 
     public static ExportModel Assemble(ExportMode mode, DrawingData data, IdScheme scheme, string name)
-        => mode == ExportMode.Sf
+        => mode == ExportMode.SF
             ? SfAssembler.Assemble(data, scheme, name)
             : DsAssembler.Assemble(data, scheme, name);
 
@@ -254,7 +254,7 @@ public static class ExportService
     /// One read for every caller: extended FDT data, (optional) coordinate system, scheme, the pile of rows.
     /// Selection null = everything in model space. convert=false is the CSV path (no lon/lat).
     /// </summary>
-    public static ExportRun Read(Document doc, ExportMode mode, IdScheme? scheme, List<ObjectId>? selection, bool convert)
+    public static ExportRun Read(Document doc, ExportMode mode, IdScheme? scheme = null, List<ObjectId>? selection = null, bool convert = true)
     {
         var db = doc.Database;
         var profile = ProfileStore.ForCommand(db);

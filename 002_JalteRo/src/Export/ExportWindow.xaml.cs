@@ -62,10 +62,10 @@ public partial class ExportWindow : Window
             _run = run;
             ExportSummary s = run.Model.Summary;
 
-            Header.Title = run.Mode == ExportMode.Ds ? L.T("Export DS - Distribution", "Export DS - Distribusi") : "Export SF - Subfeeder";
-            Header.HelpKey = run.Mode == ExportMode.Ds ? "exportds" : "exportsf";
+            Header.Title = run.Mode == ExportMode.DS ? L.T("Export DS - Distribution", "Export DS - Distribusi") : "Export SF - Subfeeder";
+            Header.HelpKey = run.Mode == ExportMode.DS ? "exportds" : "exportsf";
             Header.Subtitle = L.T($"{run.DrawingName}   |   profile {run.Profile.Name}   |   {(run.CoordinateSystem.Length > 0 ? run.CoordinateSystem : "no coordinate system")}", $"{run.DrawingName}   |   profil {run.Profile.Name}   |   {(run.CoordinateSystem.Length > 0 ? run.CoordinateSystem : "tanpa sistem koordinat")}");
-            SchemeCombo.ItemsSource = new[] { SchemeLabel(IdScheme.Standard, run.DetectedScheme), SchemeLabel(IdScheme.Mti, run.DetectedScheme) };
+            SchemeCombo.ItemsSource = new[] { SchemeLabel(IdScheme.Std, run.DetectedScheme), SchemeLabel(IdScheme.Mti, run.DetectedScheme) };
             SchemeCombo.SelectedIndex = run.Scheme == IdScheme.Mti ? 1 : 0;
             OutputText.Text = OutputPath;
             // The icon size is defaulted from the profile only when neither radio is set, so the
@@ -80,9 +80,9 @@ public partial class ExportWindow : Window
             FillWarnings(s);
             FillHpTree(s);
 
-            HpTab.Visibility = run.Mode == ExportMode.Ds ? Visibility.Visible : Visibility.Collapsed;
-            SlingCard.Visibility = FdtTypeCard.Visibility = run.Mode == ExportMode.Ds ? Visibility.Visible : Visibility.Collapsed;
-            HpdbButton.Visibility = run.Mode == ExportMode.Ds ? Visibility.Visible : Visibility.Collapsed;
+            HpTab.Visibility = run.Mode == ExportMode.DS ? Visibility.Visible : Visibility.Collapsed;
+            SlingCard.Visibility = FdtTypeCard.Visibility = run.Mode == ExportMode.DS ? Visibility.Visible : Visibility.Collapsed;
+            HpdbButton.Visibility = run.Mode == ExportMode.DS ? Visibility.Visible : Visibility.Collapsed;
 
             _cables.Clear();
             foreach (CableLine line in s.CableLines)
@@ -133,7 +133,7 @@ public partial class ExportWindow : Window
             }
 
             PreAbdEntry? onFile = null;
-            if (run.Mode == ExportMode.Ds && RunDocument() is { } doc)
+            if (run.Mode == ExportMode.DS && RunDocument() is { } doc)
             {
                 onFile = SiteStore.ReadPreAbd(doc.Database);
                 if (previous is null && onFile is not null)
@@ -175,7 +175,7 @@ public partial class ExportWindow : Window
     /// <summary>
     /// The "_sf" suffix keeps SF and DS cache entries of the same drawing apart.
     /// </summary>
-    private string CacheKey => _run.DrawingName + (_run.Mode == ExportMode.Sf ? "_sf" : "");
+    private string CacheKey => _run.DrawingName + (_run.Mode == ExportMode.SF ? "_sf" : "");
     private string OutputPath => Path.Combine(_run.DrawingFolder, _run.DrawingName + ".kmz");
     private Preset SelectedPreset => Presets.Load(IconSmallRadio.IsChecked == true ? "MTI" : "OBRITEC");
 
@@ -303,7 +303,7 @@ public partial class ExportWindow : Window
             return;
         }
 
-        IdScheme scheme = SchemeCombo.SelectedIndex == 1 ? IdScheme.Mti : IdScheme.Standard;
+        IdScheme scheme = SchemeCombo.SelectedIndex == 1 ? IdScheme.Mti : IdScheme.Std;
         if (scheme == _run.Scheme)
         {
             return;
@@ -678,7 +678,7 @@ public partial class ExportWindow : Window
             // The cache, drawing and per-PC names are saved only after the KMZ was written
             // successfully.
             PreAbdCache.Save(CacheKey, entry);
-            if (run.Mode == ExportMode.Ds)
+            if (run.Mode == ExportMode.DS)
             {
                 // Only DS runs store values in the drawing, matching Load, which only reads them
                 // for DS.

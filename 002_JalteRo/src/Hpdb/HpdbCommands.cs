@@ -29,8 +29,8 @@ public class HpdbCommands
             var selection = ExportService.PromptSelection(scope.Editor,
                 L.T("the HPDB", "HPDB"));
 
-            var run = ExportService.Read(scope.Document, ExportMode.Selection, null,
-                selection, wait: true);
+            var run = ExportService.Read(scope.Document, ExportMode.DS, null,
+                selection, convert: true);
             // GetValueOrDefault reports 0 when the summary holds no FAT entry, so the message
             // still prints.
             scope.Write(L.T(

@@ -178,4 +178,27 @@ public static class RibbonIcons
     }
 
     private static Color C(string hex) => (Color)ColorConverter.ConvertFromString(hex);
+
+    /// <summary>
+    /// The icon at size x size pixels: strokes in the theme's ink, accent parts (and fills) in the
+    /// group's colour. An unknown name gives an empty square.
+    /// </summary>
+    public static ImageSource Get(string icon, int size, Color accent, bool dark)
+    {
+        var ink = new SolidColorBrush(dark ? C("#E6E6E6") : C("#333333"));
+        var acc = new SolidColorBrush(accent);
+        var group = new DrawingGroup { Transform = new ScaleTransform(size / 32.0, size / 32.0) };
+        // A transparent square keeps the 32 x 32 view box, so every icon has the same bounds.
+        group.Children.Add(new GeometryDrawing(Brushes.Transparent, null, new RectangleGeometry(new Rect(0, 0, 32, 32))));
+        foreach (var part in Art.GetValueOrDefault(icon, []).Where(p => p.Data.Length > 0))
+        {
+            var brush = part.Accent ? acc : ink;
+            var pen = new Pen(brush, 2) { StartLineCap = PenLineCap.Round, EndLineCap = PenLineCap.Round, LineJoin = PenLineJoin.Round };
+            if (part.Dash) pen.DashStyle = new DashStyle(new[] { 1.5, 1.5 }, 0);
+            group.Children.Add(new GeometryDrawing(part.Fill ? brush : null, part.Fill ? null : pen, Geometry.Parse(part.Data)));
+        }
+        var image = new DrawingImage(group);
+        image.Freeze();
+        return image;
+    }
 }

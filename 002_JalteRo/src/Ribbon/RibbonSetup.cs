@@ -585,6 +585,15 @@ public static partial class RibbonSetup
         return name.StartsWith("zalmerel", StringComparison.Ordinal) ? name[3..] : name;
     }
 
+    /// <summary>A button's tooltip: title, command and text; F1 opens the command's part of the guide.</summary>
+    private static W.RibbonToolTip Tip(string title, string command, string body) => new()
+    {
+        Title = title,
+        Command = command,
+        Content = body,
+        HelpSource = new Uri(JalteRo.Ui.Help.Url(HelpKey(command))),
+    };
+
     /// <summary>
     /// Every character that is not a letter or digit becomes '_', and the length stays the same.
     /// For example, "about:" gives "about_".

@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using JalteRo.Core.Text;
 using JalteRo.Profiles;
-using Ap = JalteRo.Application;
 
 namespace JalteRo.Tools;
 

@@ -29,12 +29,12 @@ public class BoqCommands
             string guess = GuessSf(doc.Name) ? "SF" : "DS";
             PromptResult kind = ed.GetKeywords(new PromptKeywordOptions(L.T("\nBOQ type [DS/SF]", "\nJenis BOQ [DS/SF]"), "DS SF") { Keywords = { Default = guess } });
             Cad.CommandScope.Check(kind.Status);
-            ExportMode mode = kind.StringResult == "SF" ? ExportMode.Sf : ExportMode.Ds;
+            ExportMode mode = kind.StringResult == "SF" ? ExportMode.SF : ExportMode.DS;
             // The navigator's site comes first; without one, a site is suggested from the drawing
             // and its name.
             SiteInfo? site = NavigatorCommands.SiteOrAsk(scope) ?? Cad.SiteStore.Suggest(db, doc.Name);
             List<ObjectId>? selection = Selection(scope, mode);
-            ExportRun run = ExportService.Read(doc, mode, selection: selection, select: true);
+            ExportRun run = ExportService.Read(doc, mode, selection: selection, convert: true);
             (string oltName, string cluster) names = HeaderNames(doc.Name, site, run);
             string oltName = names.oltName;
             string cluster = names.cluster;
@@ -44,12 +44,12 @@ public class BoqCommands
             scope.Write(L.T($"BOQ header: OLT Name \"{oltName}\", Cluster \"{cluster}\" (change them in Site Info, ZALMEREL NAVIGATOR).", $"Header BOQ: OLT Name \"{oltName}\", Cluster \"{cluster}\" (ubah di Site Info, ZALMEREL NAVIGATOR)."));
             var info = new List<string>();
             var notes = new List<string>();
-            BoqFillRequest request = mode == ExportMode.Ds ? Ds(scope, run, site, notes, info) : Sf(scope, run, site, notes, info);
+            BoqFillRequest request = mode == ExportMode.DS ? Ds(scope, run, site, notes, info) : Sf(scope, run, site, notes, info);
             List<BoqColumn> columns = Columns(request, mode, info, ReadActual(db));
             // Without a UI (for example a script run) the window is skipped and the saved
             // accessories from ReadActual go straight into the sheet; cancelling the window aborts
             // the whole command.
-            if (PluginEntry.HasUi && !ShowWindow(columns, mode == ExportMode.Sf, notes)) throw new OperationCanceledException();
+            if (PluginEntry.HasUi && !ShowWindow(columns, mode == ExportMode.SF, notes)) throw new OperationCanceledException();
             // Saved only after the window closes with OK, so a cancelled window never changes what
             // the drawing keeps.
             if (PluginEntry.HasUi) SaveActual(db, columns);
@@ -97,7 +97,7 @@ public class BoqCommands
     private static List<ObjectId>? Selection(Cad.CommandScope scope, ExportMode mode)
     {
         Database db = scope.Document.Database;
-        if (mode == ExportMode.Ds)
+        if (mode == ExportMode.DS)
         {
             List<XY>? area = Cad.SiteStore.ReadArea(db);
             // A polygon needs at least three points; anything less falls back to a manual
@@ -117,7 +117,7 @@ public class BoqCommands
         // With several FDT columns, the per-FDT lines built in Sf line up with index i, and the
         // column title is read from row 1 of sheet BoM AE in the cells already filled. A missing
         // title falls back to the column letter.
-        if (mode == ExportMode.Sf && request.SfFdtColumns > 1)
+        if (mode == ExportMode.SF && request.SfFdtColumns > 1)
             return Enumerable.Range(0, request.SfFdtColumns).Select(i =>
             {
                 string col = BoqLayout.SfFdtColumn(i);
@@ -126,7 +126,7 @@ public class BoqCommands
                 // than its position.
                 return Column("SF " + (title ?? col), col, true, i < info.Count ? info[i] : "", request, saved, title ?? col);
             }).ToList();
-        return mode == ExportMode.Sf
+        return mode == ExportMode.SF
             ? [Column("SF", "M", true, string.Join("\n", info), request, saved)]
             : Enumerable.Range(0, request.FdtColumns).Select(i => Column("FDT " + (i + 1).ToString(CultureInfo.InvariantCulture), BoqLayout.ColumnName(4 + i), false, i < info.Count ? info[i] : "", request, saved)).ToList();
     }
@@ -264,7 +264,7 @@ public class BoqCommands
             // KMZ written 10:00, a drawing saved 10:04 is not listed, one saved 10:06 is.
             return Directory.GetFiles(Path.GetDirectoryName(match.Path)!, "*.dwg").Where(f => File.GetLastWriteTime(f) > match.Written.AddMinutes(5)).Select(Path.GetFileName).Where(n => n != null).Select(n => n!).ToList();
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return new List<string>(); }
+        catch (System.Exception ex) when (ex is IOException or UnauthorizedAccessException) { return new List<string>(); }
     }
 
     /// <summary>The profile's BOQ template, or the one shipped in Resources; null, with a message, when the file is missing.</summary>

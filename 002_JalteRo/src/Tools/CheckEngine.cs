@@ -35,7 +35,7 @@ public static class CheckEngine
             Add(Severity.Warning, Category(w.Message), w.Message, w.Location);
 
         // --- ID -------------------------------------------------------------
-        foreach (var f in data.Fdts.Where(f => IdParser.IsLorririaFdtId(ExtFdt.HostId(f.ShownId)) != (scheme == IdScheme.Lorriria)))
+        foreach (var f in data.Fdts.Where(f => IdParser.IsMtiFdtId(ExtFdt.HostId(f.ShownId)) != (scheme == IdScheme.Mti)))
             Add(Severity.Warning, "IDs", L.T($"FDT ID \"{f.ShownId}\" doesn't look like a {scheme} FDT ID.", $"ID FDT \"{f.ShownId}\" tidak tampak seperti ID FDT {scheme}."), f.Point);
 
         var extFdts = ExtFdtStore.Read(db);
@@ -51,10 +51,10 @@ public static class CheckEngine
         }
         // An empty LINE is an Error because the FAT cannot be placed under a line.
         foreach (var f in data.Fats.Where(f => IdParser.ParseFatId(f.Id, scheme).Line.Length == 0))
-            Add(Severity.Error, "IDs", L.T($"FAT ID \"{f.Id}\" has no LINE ({(scheme == IdScheme.Lorriria ? "expected ...-Snn-Ann" : "expected <FDT>.<LINE><nn>")}).", $"ID FAT \"{f.Id}\" tidak punya LINE ({(scheme == IdScheme.Lorriria ? "seharusnya ...-Snn-Ann" : "seharusnya <FDT>.<LINE><nn>")})."), f.Point);
+            Add(Severity.Error, "IDs", L.T($"FAT ID \"{f.Id}\" has no LINE ({(scheme == IdScheme.Mti ? "expected ...-Snn-Ann" : "expected <FDT>.<LINE><nn>")}).", $"ID FAT \"{f.Id}\" tidak punya LINE ({(scheme == IdScheme.Mti ? "seharusnya ...-Snn-Ann" : "seharusnya <FDT>.<LINE><nn>")})."), f.Point);
         // LORRIRIA: pole tags follow the LORRIRIA pole ID pattern
-        if (scheme == IdScheme.Lorriria)
-            foreach (var x in data.Poles.Where(x => !x.Layer.ToUpperInvariant().Contains("EXISTING") && IdParser.GetLorririaPoleKind(x.Text) == LorririaPoleKind.Unknown))
+        if (scheme == IdScheme.Mti)
+            foreach (var x in data.Poles.Where(x => !x.Layer.ToUpperInvariant().Contains("EXISTING") && IdParser.GetMtiPoleKind(x.Text) == MtiPoleKind.None))
                 Add(Severity.Warning, "IDs", L.T("Pole \"" + x.Text + "\" is not an LORRIRIA pole ID (LORRIRIA <city>-<kec>-Dnn-Snn-nnn).", "Tiang \"" + x.Text + "\" bukan ID tiang LORRIRIA (LORRIRIA <kota>-<kec>-Dnn-Snn-nnn)."), x.Point);
 
         // Open-close transaction, used only for reads; it is never committed.
@@ -172,10 +172,10 @@ public static class CheckEngine
         }
         // One message per FAT, carrying the number of homepasses it affects, instead of one per
         // homepass.
-        foreach (var g in drops.Where(d => d.Problem == DropProblem.FatHasNoCables).GroupBy(d => d.Fat))
+        foreach (var g in drops.Where(d => d.Problem == DropProblem.FatOffCable).GroupBy(d => d.Fat))
             Add(Severity.Info, "Drop length", L.T($"FAT {g.Key.Id}: no cable/sling within {p.FatRadius:0.#} m of the FAT (FAT search radius) - ", $"FAT {g.Key.Id}: tidak ada kabel/sling dalam {p.FatRadius:0.#} m dari FAT (radius pencarian FAT) - ") +
                 L.T($"drop length of {g.Count()} homepass(es) unknown.", $"panjang drop {g.Count()} homepass tidak diketahui."), g.Key.Point);
-        foreach (var d in drops.Where(d => d.Problem == DropProblem.NotInNetwork))
+        foreach (var d in drops.Where(d => d.Problem == DropProblem.Unreachable))
             Add(Severity.Info, "Drop length", L.T($"Homepass \"{d.Homepass.Text}\": no cable/sling or pole connected to FAT {d.Fat.Id} - drop length unknown.", $"Homepass \"{d.Homepass.Text}\": tidak ada kabel/sling atau tiang yang tersambung ke FAT {d.Fat.Id} - panjang drop tidak diketahui."), d.Homepass.Point);
         // Only drops with a measured length go into the summary.
         var known = drops.Where(d => d.Length.HasValue).ToList();

@@ -7,4 +7,4 @@ public sealed record CheckItem(
     Severity Severity,
     string Category,
     string Message,
-    XY? Location);
+    XY? Location = null);

@@ -225,7 +225,7 @@ public sealed class CleanupEngine
     {
         // Native mode: alignment is left to Align Texts over every visible text, curve and block
         // in the boundary. Below-pole mode does its own pass.
-        if (_p.PoleTextPlacement == PoleTextPlacement.NativeAlignment && !belowPole)
+        if (_p.PoleTextPlacement == PoleTextPlacement.BesideCable && !belowPole)
         {
             var ids = ModelEntities()
                 .Where(e => e is DBText or MText or Curve or BlockReference &&

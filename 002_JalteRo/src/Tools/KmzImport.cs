@@ -10,6 +10,7 @@ using Autodesk.AutoCAD.Runtime;
 using JalteRo.Cad;
 using JalteRo.Core;
 using JalteRo.Core.Export;
+using JalteRo.Core.Drawing;
 using JalteRo.Core.KmzImport;
 using JalteRo.Core.Text;
 using JalteRo.Export;
@@ -26,8 +27,8 @@ namespace JalteRo.Tools;
 /// </summary>
 public sealed class KmzImportResult
 {
-    /// <summary>Drawn, by kind · geometry · draw · block. A dictionary, so two blocks on one kind stay apart.</summary>
-    public Dictionary<(string Kind, PlacemarkGeometry Geometry, DrawAs Draw, string Block), int> Drawn { get; } = new();
+    /// <summary>Drawn, by layer · geometry · draw · block. A dictionary, so two blocks on one layer stay apart.</summary>
+    public Dictionary<(string Layer, PlacemarkGeometry Geometry, DrawAs Draw, string Block), int> Drawn { get; } = new();
 
     public int SkippedExisting { get; set; }
     public int OutsideArea { get; set; }
@@ -202,7 +203,7 @@ public class KmzImportCommands
                 // differ.
                 string current = !rules[0].On ? "Skip" : rules[0].Draw switch
                 {
-                    DrawAs.Block => "Block", DrawAs.Both => "Both", DrawAs.Point => "Point", _ => "Text"
+                    DrawAs.Block => "Block", DrawAs.BlockText => "Both", DrawAs.Point => "Point", _ => "Text"
                 };
 
                 string draw = Keyword(ed, $"\n{name} ({what})", "Text Block Both Point Skip", current);
@@ -212,7 +213,7 @@ public class KmzImportCommands
                     rule.On = draw != "Skip";
                     if (rule.On) rule.Draw = draw switch
                     {
-                        "Block" => DrawAs.Block, "Both" => DrawAs.Both, "Point" => DrawAs.Point, _ => DrawAs.Text
+                        "Block" => DrawAs.Block, "Both" => DrawAs.BlockText, "Point" => DrawAs.Point, _ => DrawAs.Text
                     };
                 }
 

@@ -3,6 +3,7 @@ using Autodesk.AutoCAD.Geometry;
 using JalteRo.Cad;
 using JalteRo.Core.Export;
 using JalteRo.Core.Geo;
+using JalteRo.Core.Drawing;
 using JalteRo.Core.KmzImport;
 using JalteRo.Core.Text;
 using JalteRo.Geo;
@@ -192,7 +193,7 @@ public static class KmzImportEngine
             // and closedness.
             bool exists = polygonPoint
                 ? (item.Label.Length > 0 && (existing.HasLabel(item.Label, start[0])
-                       || (drawAs == DrawAs.BlockAndLabel && existing.HasLabel(item.Label, taggedLabel))))
+                       || (drawAs == DrawAs.BlockText && existing.HasLabel(item.Label, taggedLabel))))
                   || (drawn is not null && existing.HasLabel(drawn, start[0]))
                 : existing.HasShape(item.Layer, start, item.Rule.Geometry == PlacemarkGeometry.Polygon);
             if (exists) result.SkippedExisting++;
@@ -225,12 +226,12 @@ public static class KmzImportEngine
                     Add(tr, ms, new DBPoint(start[0]) { Layer = item.Layer });
                     break;
                 case DrawAs.Block:
-                case DrawAs.BlockAndLabel:
+                case DrawAs.BlockText:
                     var br = InsertBlock(tr, ms, bt[block], start[0], item.Layer, o.BlockScale);
                     // The profile's ID tag is tried only for the FAT and FDT kinds. Every other
                     // kind goes straight to the LabelTags order.
                     SetLabel(tr, br, item.Label, rule.Kind == "FAT" ? p.FatIdTag : rule.Kind == "FDT" ? p.FdtIdTag : null);
-                    if (drawAs == DrawAs.BlockAndLabel)
+                    if (drawAs == DrawAs.BlockText)
                         AddText(tr, db, ms, item.Label,
                             new Point3d(start[0].X, start[0].Y - o.TextBelowBlock, 0), item.Layer, o.TextHeight, textStyle);
                     break;

@@ -1,3 +1,4 @@
+using JalteRo.Core.Drawing;
 using JalteRo.Core.KmzImport;
 
 namespace JalteRo.Tools;
@@ -8,7 +9,7 @@ public static class KmzImportNames
     public static string Geometry(PlacemarkGeometry g) => g switch
     {
         PlacemarkGeometry.Point => Core.Text.L.T("points", "titik"),
-        PlacemarkGeometry.LineString => Core.Text.L.T("lines", "garis"),
+        PlacemarkGeometry.Line => Core.Text.L.T("lines", "garis"),
         _ => Core.Text.L.T("polygons", "poligon"),
     };
 

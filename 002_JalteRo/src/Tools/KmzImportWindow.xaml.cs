@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using JalteRo.Core.Drawing;
 using JalteRo.Core.KmzImport;
 using JalteRo.Core.Text;
 using JalteRo.Ui;
@@ -460,7 +461,7 @@ public partial class KmzImportWindow : Window
             PreparedImport prepared = ImportPreparer.Prepare(Kmz.Rules, opts, _ctx.DrawingLabels, null);
             NnPreview.Text = prepared.Numbered.Count == 0
                 ? T("This KMZ: nothing to number in the ticked rows", "KMZ ini: tidak ada yang perlu dinomori di baris yang dicentang")
-                : T($"This KMZ ({prepared.Numbered.Count}): ", $"KMZ ini ({prepared.Numbered.Count}): ") + string.Join(" · ", prepared.Numbered.Take(3).Select(n => n.Name + " → " + n.Number)) + (prepared.Numbered.Count > 3 ? " …" : "");
+                : T($"This KMZ ({prepared.Numbered.Count}): ", $"KMZ ini ({prepared.Numbered.Count}): ") + string.Join(" · ", prepared.Numbered.Take(3).Select(n => n.Name + " → " + n.Final)) + (prepared.Numbered.Count > 3 ? " …" : "");
         }
     }
 
@@ -560,8 +561,8 @@ public partial class KmzImportWindow : Window
         private DrawAs[] Draws => Geometry switch
         {
             PlacemarkGeometry.Point => PointDraws,
-            PlacemarkGeometry.Line => [DrawAs.Line],
-            _ => [DrawAs.Polygon],
+            PlacemarkGeometry.Line => [DrawAs.Polyline],
+            _ => [DrawAs.ClosedPolyline],
         };
 
         // A new list on every notify would make the combo box lose its SelectedItem, so the old
@@ -698,6 +699,6 @@ public partial class KmzImportWindow : Window
         /// <summary>
         /// Order matters: BulkDraw's index maps into this array, and index 0 is its default.
         /// </summary>
-        public static readonly DrawAs[] PointDraws = [DrawAs.Flag, DrawAs.Block, DrawAs.BlockText, DrawAs.Ignore];
+        public static readonly DrawAs[] PointDraws = [DrawAs.Text, DrawAs.Block, DrawAs.BlockText, DrawAs.Point];
     }
 }

@@ -231,7 +231,7 @@ public class KopStyleCommands
         var win = new KopStyleWindow(
             () => Items(db, current, Match(db, current).Name),
             RenameFor(db), DeleteFor(), SaveToMineFor(db),
-            editEnabled: KopStyleEditor.Allowed(),
+            editorAllowed: KopStyleEditor.Allowed(),
             select: select == current && match is not null ? match : select);
         // Cancel or close (false or null) starts nothing.
         return Autodesk.AutoCAD.ApplicationServices.Core.Application.ShowModalWindow(win) != true

@@ -208,7 +208,7 @@ public static class KopStyleEditor
             ? L.T($"Copy of “{s.From}”. Type a name that tells the two apart.", $"Salinan “{s.From}”. Ketik nama yang membedakan keduanya.")
             : L.T("e.g. the company and the drafter. Letters, digits, spaces and - _ . ( ) & are fine.",
                   "mis. perusahaan dan drafter. Huruf, angka, spasi dan - _ . ( ) & boleh.");
-        var dialog = new KopNameWindow(KopStyles.Preview(doc.Database, s.Style), suggested, KopNameMode.Save, taken, hint: hint);
+        var dialog = new KopNameWindow(KopStyles.Preview(doc.Database, s.Style), suggested, KopNameMode.Save, taken, self: null, hint: hint);
         Autodesk.AutoCAD.ApplicationServices.Core.Application.ShowModalWindow(dialog);
         return (dialog.Result, dialog.NameText);
     }

@@ -40,7 +40,7 @@ public class MancoreCommands
 
         // 1. SISIR of the drawing (the FAT blocks' absolute measured lengths)
         var ids = ExportService.PromptSelection(ed, L.T("the Mancore", "Mancore"));
-        var ds = ExportService.Read(doc, ExportMode.Sisir, selection: ids);
+        var ds = ExportService.Read(doc, ExportMode.DS, selection: ids);
         // Only a note: the command carries on for non-MTI drawings.
         if (ds.Scheme != Core.Ids.IdScheme.Mti)
             scope.Write(
@@ -57,7 +57,7 @@ public class MancoreCommands
         }
 
         // 2. The PRE-ABD sheet's entities (sub-feeder / JC) + the FAT homepass counts + FDT ports
-        var abd = ExportService.Read(doc, ExportMode.PreAbd, selection: ids);
+        var abd = ExportService.Read(doc, ExportMode.SF, selection: ids);
         var pv = SiteStore.PreAbdValuesOf(doc.Database, doc.Name);
         // FatHpCounts may repeat a key. Grouping keeps the first value per key, whereas
         // ToDictionary alone would throw on a duplicate.

@@ -63,11 +63,11 @@ public static class NavigatorData
             // A fixed scheme on the profile wins; otherwise it is resolved from the drawing.
             var scheme = profile.FixedScheme
                 ?? DwgReader.ResolveScheme(db, profile.Clone().WithAutoScheme());
-            var data = DwgReader.Read(db, profile, ids, ExportMode.KmlCables);
+            var data = DwgReader.Read(db, profile, ids, ExportMode.SF);
             // A scope without FATs but with cables, joint closures or slacks counts as cables
             // only. Mixed stays mixed.
             var mode = data.Fats.Count == 0 && data.Cables.Count + data.Jcs.Count + data.Slacks.Count > 0
-                ? ExportMode.KmlCables : ExportMode.Kml;
+                ? ExportMode.SF : ExportMode.DS;
             var model = ExportService.Assemble(mode, data, scheme, name);
 
             // No coordinate system: leave WGS 84 out.
@@ -81,7 +81,7 @@ public static class NavigatorData
             var preset = Presets.Load(profile.KmlPreset);
 
             // Design copies first: when copies are found, duplicate IDs are not looked for.
-            (int id, XY at)? copies = mode == ExportMode.KmlCables
+            (int id, XY at)? copies = mode == ExportMode.SF
                 ? DesignCopies.Detect(data.Poles.Select(p => (p.Text, p.Point)))
                 : DesignCopies.Detect(data.Fats);
             // When copies are found, Duplicates is an empty list, never null.
@@ -89,7 +89,7 @@ public static class NavigatorData
 
             // A cables-only scope gets SF counts and export names only: no Quantities and no
             // cached duct routes.
-            if (mode == ExportMode.KmlCables)
+            if (mode == ExportMode.SF)
                 return new NavigatorSnapshot
                 {
                     DrawingPath = doc.Name, DrawingName = name, Site = site, Pre = pre,

@@ -245,13 +245,13 @@ public static class NavigatorPalette
             {
                 var taken = ExtFdtStore.Taken(DwgReader.AllFdtIds(db, profile),
                     ExtFdtStore.Read(db), scheme, writtenId)
-                    .FirstOrDefault(t => t.num == num);
-                // FirstOrDefault on tuples yields a default tuple with a null writtenId when no
+                    .FirstOrDefault(t => t.number == num);
+                // FirstOrDefault on tuples yields a default tuple with a null id when no
                 // other ID holds num.
-                if (taken.writtenId is not null)
+                if (taken.id is not null)
                 {
-                    doc.Editor.WriteMessage(L.T($"\nFDT {num} is already {taken.writtenId} - not saved.",
-                        $"\nFDT {num} sudah dipakai {taken.writtenId} - tidak disimpan."));
+                    doc.Editor.WriteMessage(L.T($"\nFDT {num} is already {taken.id} - not saved.",
+                        $"\nFDT {num} sudah dipakai {taken.id} - tidak disimpan."));
                     Schedule();
                     return;
                 }

@@ -100,9 +100,9 @@ public class PlotCommands
     /// In drawings with text ids, older sheets are renamed after the FDT numbers found in the dwg.
     private static void RenameOldSheets(CommandScope scope, Database db, ToolProfile p)
     {
-        if (DwgReader.ResolveScheme(db, p) != IdScheme.Text) return;
+        if (DwgReader.ResolveScheme(db, p) != IdScheme.Mti) return;
         var fdts = DwgReader.Read(db, p).Fdts.Where(f => IdParser.IsMtiFdtId(f.Id))
-                            .Select(f => (n: IdParser.ParseFdtNumber(f.Id, IdScheme.Text), f.Id)).ToList();
+                            .Select(f => (n: IdParser.ParseFdtNumber(f.Id, IdScheme.Mti), f.Id)).ToList();
         foreach (var line in FdtLayouts.RenameOldSheets(db, p, fdts)) scope.Write(line);
     }
 
@@ -118,8 +118,8 @@ public class PlotCommands
         // missing holds what ApplyTexts returns, the sheets that had a title or a KOP block, so
         // this line reports the filled ones.
         if (missing > 0)
-            scope.Write(L.T($"{missing} sheet(s): \"{texts.Area} - {(DwgReader.ResolveScheme(db, p) == IdScheme.Text ? "Dnn" : "FDT n")}\", date {texts.Date}, {(texts.AsBuilt ? "AS BUILT" : "AS PLAN")}.",
-                            $"{missing} sheet: \"{texts.Area} - {(DwgReader.ResolveScheme(db, p) == IdScheme.Text ? "Dnn" : "FDT n")}\", tanggal {texts.Date}, {(texts.AsBuilt ? "AS BUILT" : "AS PLAN")}."));
+            scope.Write(L.T($"{missing} sheet(s): \"{texts.Area} - {(DwgReader.ResolveScheme(db, p) == IdScheme.Mti ? "Dnn" : "FDT n")}\", date {texts.Date}, {(texts.AsBuilt ? "AS BUILT" : "AS PLAN")}.",
+                            $"{missing} sheet: \"{texts.Area} - {(DwgReader.ResolveScheme(db, p) == IdScheme.Mti ? "Dnn" : "FDT n")}\", tanggal {texts.Date}, {(texts.AsBuilt ? "AS BUILT" : "AS PLAN")}."));
         // Names with no layout count here too, since ApplyTexts skips them without counting.
         if (missing < layouts.Count)
             scope.Write(L.T($"{layouts.Count - missing} sheet(s) without a KOP block ({p.KopBlock}) or title - their texts are left as they are.",
@@ -180,7 +180,7 @@ public class PlotCommands
     /// <summary>The area, date and Plan/Built of each layout's own. Returns how many had a title or a KOP block.</summary>
     private static int ApplyTexts(Database db, ToolProfile p, List<string> layouts, SheetTexts t)
     {
-        bool text = DwgReader.ResolveScheme(db, p) == IdScheme.Text;
+        bool text = DwgReader.ResolveScheme(db, p) == IdScheme.Mti;
         var site = SiteStore.Read(db);
         var siteFields = site is null ? null : Kop.SiteFields(site);
 
@@ -270,6 +270,6 @@ public class PlotCommands
     {
         // A failure to open is ignored; the PDF is already written and reported.
         try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(path) { UseShellExecute = true }); }
-        catch (Exception) { }
+        catch (System.Exception) { }
     }
 }

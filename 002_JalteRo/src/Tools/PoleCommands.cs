@@ -78,9 +78,9 @@ public class PoleCommands
         o.FdtId = ownFdtId ?? "";
 
         // An LORRIRIA FDT ID carries its own FDT number, which takes the place of the saved one.
-        if (ownFdtId is not null && IdParser.IsLorririaFdtId(ownFdtId))
+        if (ownFdtId is not null && IdParser.IsMtiFdtId(ownFdtId))
         {
-            o.Fdt = IdParser.ParseFdtNumber(ownFdtId, IdScheme.Lorriria);
+            o.Fdt = IdParser.ParseFdtNumber(ownFdtId, IdScheme.Mti);
         }
 
         // The continuation point is where the last finished run actually stopped - found
@@ -181,14 +181,14 @@ public class PoleCommands
         }
         // The fdtId! is only evaluated when numbering is still true, which the check above allows
         // only for a non-empty ID.
-        var depth = numbering && IdParser.IsLorririaFdtId(fdtId!) ? IdScheme.Lorriria : IdScheme.Standard;
+        var depth = numbering && IdParser.IsMtiFdtId(fdtId!) ? IdScheme.Mti : IdScheme.Std;
 
-        var fts = data.FatBlocks.Select(f => new FatInfo(f.Id, f.Id_, f.Position)).ToList();
+        var fts = data.FatBlocks.Select(f => new FatInfo(f.Id, f.Text, f.Position)).ToList();
         var renumbered = RouteRenumber.NumberFats(planner.Walked, data.Blocks, fts, depth, fdtId ?? "", profile.FatRadius);
 
         // The HP a FAT covers, counted once for the whole drawing and kept by its handle.
         var counts = FatPolePlanner.HomepassCounts(
-            data.FatBlocks.Select(f => new FatBlock(f.Id_, f.Position, f.Id.Handle.ToString())).ToList(),
+            data.FatBlocks.Select(f => new FatBlock(f.Text, f.Position, f.Id.Handle.ToString())).ToList(),
             data.Homepass, data.Arrows, data.FatAreas, 1)
             .ToDictionary(kv => kv.Key.Handle, kv => kv.Value);
 
@@ -461,7 +461,7 @@ public class PoleCommands
         /// </summary>
         public readonly Dictionary<object, (ObjectId Id, string Text)> LabelOf = [];
         public readonly List<(ObjectId Id, string Text, XY Position)> Labels = [];
-        public readonly List<(ObjectId Id, string Id_, XY Position)> FatBlocks = [];
+        public readonly List<(ObjectId Id, string Text, XY Position)> FatBlocks = [];
 
         // Map objects, read once. The ARROW lines also measure how much HP each FAT covers.
         public readonly List<Segment> Arrows = [];
@@ -677,7 +677,7 @@ public class PoleCommands
     /// </summary>
     private static void WarnFdtMismatch(CommandScope scope, string? fdtId, AutoPoleOptions o)
     {
-        if (fdtId is null || !IdParser.IsLorririaFdtId(fdtId))
+        if (fdtId is null || !IdParser.IsMtiFdtId(fdtId))
         {
             return;
         }
@@ -685,7 +685,7 @@ public class PoleCommands
         {
             return;
         }
-        var compiled = IdParser.ParseFdtNumber(fdtId, IdScheme.Lorriria);
+        var compiled = IdParser.ParseFdtNumber(fdtId, IdScheme.Mti);
         if (compiled != o.Fdt)
         {
             scope.Write(L.T($"Note: the picked FDT is {fdtId} (D{compiled:00}) but {{FDT}} is {o.Fdt:00} - pole names use {o.Fdt:00}.",

@@ -79,10 +79,10 @@ public class RenumberCommands
 
             // An ID already in LORRIRIA form decides the scheme by itself. Otherwise the drawing's
             // scheme is used, and if that says LORRIRIA the ID is rejected below.
-            var scheme = IdParser.IsLorririaFdtId(fdtId)
-                ? IdScheme.Lorriria
+            var scheme = IdParser.IsMtiFdtId(fdtId)
+                ? IdScheme.Mti
                 : DwgReader.ResolveScheme(db, profile);
-            if (scheme == IdScheme.Lorriria && !IdParser.IsLorririaFdtId(fdtId))
+            if (scheme == IdScheme.Mti && !IdParser.IsMtiFdtId(fdtId))
             {
                 scope.Write(L.T(
                     $"FDT ID \"{fdtId}\" is not in the LORRIRIA format (like SIT-KAP-D06) - " +
@@ -92,7 +92,7 @@ public class RenumberCommands
                 return;
             }
 
-            var format = scheme == IdScheme.Lorriria
+            var format = scheme == IdScheme.Mti
                 ? profile.RenumberMtiPoleFormat
                 : profile.RenumberStdPoleFormat;
             var fdtNum = IdParser.ParseFdtNumber(fdtId, scheme);
@@ -129,10 +129,10 @@ public class RenumberCommands
             // 4. LORRIRIA feeder poles: the NEW pole block at a feeder label keeps its name
             // (treated as EXISTING).
             var feeder = new Dictionary<object, string>();
-            if (scheme == IdScheme.Lorriria)
+            if (scheme == IdScheme.Mti)
             {
                 foreach (var label in data.Labels
-                             .Where(bh => IdParser.GetLorririaPoleKind(bh.Text) == LorririaPoleKind.Feeder))
+                             .Where(bh => IdParser.GetMtiPoleKind(bh.Text) == MtiPoleKind.Feeder))
                 {
                     // Only the single nearest NEW block is considered. A feeder label with no NEW
                     // block inside BlockOnPathTolerance marks nothing.

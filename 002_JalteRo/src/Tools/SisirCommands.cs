@@ -184,7 +184,7 @@ public class SisirCommands
 
         var profile = ProfileStore.ForCommand(db);
         var picked = ExportService.PromptSelection(scope.Editor, L.T("the diagram", "diagram"));
-        var run = ExportService.Read(doc, ExportMode.Polyline, null, picked, true);
+        var run = ExportService.Read(doc, ExportMode.DS, null, picked, true);
         var rules = RulesOf(profile, Presets.Load(profile.KmlPreset));
 
         var result = SisirBuilder.Build(run.Data, rules,

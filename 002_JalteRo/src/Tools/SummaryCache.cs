@@ -11,6 +11,7 @@ using System.Text.Json;
 
 namespace JalteRo.Tools;
 
+#if false // SummaryWindow.cs declares SummaryRowVm
 public sealed class SummaryRowVm : INotifyPropertyChanged
 {
     public string Key { get; init; } = "";
@@ -30,6 +31,7 @@ public sealed class SummaryRowVm : INotifyPropertyChanged
 
     public event PropertyChangedEventHandler PropertyChanged;
 }
+#endif
 
 /// <summary>
 /// Summaryverdiene per FDT.

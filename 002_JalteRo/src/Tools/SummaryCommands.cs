@@ -228,7 +228,7 @@ namespace JalteRo.Tools
         {
             var doc = scope.Document;
             var db = doc.Database;
-            var run = ExportService.Read(doc, ExportMode.At, selection: selection);
+            var run = ExportService.Read(doc, ExportMode.DS, selection: selection);
             drawing = run.DrawingName;
             profile = run.Profile;
             var p = profile;
@@ -248,7 +248,7 @@ namespace JalteRo.Tools
                 }
             }
             // The JC blocks come from a subfeeder read of the drawing.
-            var jcs = DwgReader.Read(db, p, selection, ExportMode.Sf).Jcs;
+            var jcs = DwgReader.Read(db, p, selection, ExportMode.SF).Jcs;
             var cables = model.Entities.Where(e => e.Type == "CABLE").ToList();
             var closures = new Dictionary<int, List<ClosureInfo>>();
             var orphanJcs = 0;
@@ -668,7 +668,7 @@ namespace JalteRo.Tools
             var doc = scope.Document;
             var db = doc.Database;
             scope.Write(L.T("No FAT in the selection - SUBFEEDER (SF) sheets: map sheets along the route, a KEYMAP and one SF DESIGN SUMMARY.", "Tidak ada FAT di pilihan - sheet SUBFEEDER (SF): sheet peta sepanjang rute, KEYMAP dan satu DESIGN SUMMARY SF."));
-            var run = ExportService.Read(doc, ExportMode.Sf, selection: selection);
+            var run = ExportService.Read(doc, ExportMode.SF, selection: selection);
             var p = run.Profile;
             var model = run.Model;
             // Duplicated pole labels mean a copy is in the selection, so it stops before AUDIT and
@@ -709,13 +709,13 @@ namespace JalteRo.Tools
             }
             // The copy offset is found by matching the selected cables with those of the whole
             // drawing, within 0.05.
-            var o = SfSheets.CopyOffset(run.Data.Cables, DwgReader.Read(db, p, null, ExportMode.Sf).Cables, 0.05);
+            var o = SfSheets.CopyOffset(run.Data.Cables, DwgReader.Read(db, p, null, ExportMode.SF).Cables, 0.05);
             if (o == null)
             {
                 scope.Write(L.T("No SF annotation copy yet - it is made first (as KJTANNOTATE).", "Belum ada salinan anotasi SF - dibuat dulu (seperti KJTANNOTATE)."));
                 AnnotateCommands.AnnotateSf(scope, selection);
                 // After the copy is made, the offset is measured again.
-                o = SfSheets.CopyOffset(run.Data.Cables, DwgReader.Read(db, p, null, ExportMode.Sf).Cables, 0.05);
+                o = SfSheets.CopyOffset(run.Data.Cables, DwgReader.Read(db, p, null, ExportMode.SF).Cables, 0.05);
             }
             scope.Write(o != null
                 ? L.T($"Annotation copy {o.Value.X:0.0}, {o.Value.Y:0.0} m from the MASTER.", $"Salinan anotasi {o.Value.X:0.0}, {o.Value.Y:0.0} m dari MASTER.")

@@ -294,7 +294,7 @@ public partial class SisirWindow : Window
                  ? "   (" + string.Join(", ", spare.Select((n, j) =>
                         $"{ManagementCore.FeederCore(f, ports + j + 1):000} = {n}")) + ")"
                  : "")),
-            (L.T("Core Feeder text", "Teks Core Feeder"), ManagementCore.CoreText(f, splitter: 1).Replace("\n<>\n", "  <>  ")),
+            (L.T("Core Feeder text", "Teks Core Feeder"), ManagementCore.CoreText(f, k: 1).Replace("\n<>\n", "  <>  ")),
             (L.T("Next FDT starts at", "FDT berikutnya mulai di"),
              L.T($"core {usedThrough + 1:000}, OLT port {ManagementCore.PonPort(f, ports + 1)}",
                  $"core {usedThrough + 1:000}, port OLT {ManagementCore.PonPort(f, ports + 1)}"))

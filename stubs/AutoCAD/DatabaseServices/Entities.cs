@@ -104,12 +104,25 @@ public class RasterImageDef : DBObject
     {
         if (ActiveFileName.Length == 0) throw new Runtime.Exception(ErrorStatus.FilerError, $"Image not found: {SourceFileName}");
         IsLoaded = true;
+        if (PixelSize(ActiveFileName) is { } size) Size = size;
+    }
+
+    /// <summary>Width and height in pixels from a PNG or JPEG header; null for other files.</summary>
+    private static Vector2d? PixelSize(string path)
+    {
+        byte[] b = File.ReadAllBytes(path);
+        int Be(int i, int n) { int v = 0; for (int k = 0; k < n; k++) v = v << 8 | b[i + k]; return v; }
+        if (b.Length > 24 && b[0] == 0x89 && b[1] == 'P' && b[2] == 'N' && b[3] == 'G') return new Vector2d(Be(16, 4), Be(20, 4));
+        // JPEG: walk the segments to the frame header (SOFn), which holds height then width.
+        for (int i = 2; b.Length > 3 && b[0] == 0xFF && b[1] == 0xD8 && i + 9 < b.Length && b[i] == 0xFF; i += 2 + Be(i + 2, 2))
+            if (b[i + 1] is >= 0xC0 and <= 0xCF and not 0xC4 and not 0xC8 and not 0xCC) return new Vector2d(Be(i + 7, 2), Be(i + 5, 2));
+        return null;
     }
 
     /// <summary>The drawing's image dictionary (ACAD_IMAGE_DICT), or null id.</summary>
-    internal static ObjectId GetImageDictionary(Database database) => database.NodEntry("ACAD_IMAGE_DICT");
+    public static ObjectId GetImageDictionary(Database database) => database.NodEntry("ACAD_IMAGE_DICT");
 
-    internal static ObjectId CreateImageDictionary(Database database)
+    public static ObjectId CreateImageDictionary(Database database)
     {
         ObjectId id = GetImageDictionary(database);
         if (!id.IsNull) return id;
@@ -120,6 +133,8 @@ public class RasterImageDef : DBObject
         return id;
     }
 }
+
+public enum ClipBoundaryType { Invalid, Rect, Poly }
 
 /// <summary>A raster image placed by an origin and the vectors of its width and height.</summary>
 public class RasterImage : Entity
@@ -133,6 +148,24 @@ public class RasterImage : Entity
     internal Vector3d U { get; set; } = Vector3d.XAxis;
     internal Vector3d V { get; set; } = Vector3d.YAxis;
     private Vector2d Pixels => (ImageDefId.Target as RasterImageDef)?.Size ?? new Vector2d(1, 1);
+
+    /// <summary>The bottom-left corner and the vectors of the image's width and height.</summary>
+    public CoordinateSystem3d Orientation
+    {
+        get => new(Origin, U, V);
+        set => (Origin, U, V) = (value.Origin, value.Xaxis, value.Yaxis);
+    }
+    public bool ShowImage { get; set; } = true;
+    /// <summary>Whether the clip boundary applies; turning it off drops the boundary.</summary>
+    public bool IsClipped { get => Clip.Length > 0; set { if (!value) Clip = []; } }
+
+    /// <summary>Sets the clip boundary in pixels: two corners (Rect) or a closed ring (Poly).</summary>
+    public void SetClipBoundary(ClipBoundaryType type, Point2dCollection points) => Clip = points.ToArray();
+
+    /// <summary>Image reactors only matter inside AutoCAD.</summary>
+    public static void EnableReactors(bool enable) { }
+
+    public void AssociateRasterDef(RasterImageDef imageDef) => ImageDefId = imageDef.ObjectId;
 
     /// <summary>Pixel coordinates (x right, y down from the top left) to the drawing.</summary>
     public Matrix3d PixelToModelTransform

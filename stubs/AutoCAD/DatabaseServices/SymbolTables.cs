@@ -91,6 +91,37 @@ public sealed class BlockTableRecord : SymbolTableRecord, IEnumerable<ObjectId>
 
     public IEnumerator<ObjectId> GetEnumerator() => Entities.Where(id => !id.IsErased).ToList().GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+
+    private ObjectId _drawOrder;
+    /// <summary>The block's draw order table, made on first use.</summary>
+    public ObjectId DrawOrderTableId => _drawOrder.Target is DrawOrderTable t && t.Owner == ObjectId ? _drawOrder
+        : _drawOrder = (Db ?? throw new Runtime.Exception(ErrorStatus.NotApplicable, "Block not in a database")).Add(new DrawOrderTable(), ObjectId);
+}
+
+/// <summary>A block's draw order: the order of its entities, the first drawn first (at the bottom).</summary>
+public sealed class DrawOrderTable : DBObject
+{
+    private List<ObjectId> Order()
+    {
+        var block = (BlockTableRecord)Owner.Target!;
+        Db?.TopTransaction?.Snap(block);
+        return block.Entities;
+    }
+
+    public void MoveToBottom(ObjectIdCollection ids)
+    {
+        List<ObjectId> order = Order();
+        List<ObjectId> moved = order.Where(ids.Contains).ToList();
+        order.RemoveAll(ids.Contains);
+        order.InsertRange(0, moved);
+    }
+
+    public void SwapOrder(ObjectId first, ObjectId second)
+    {
+        List<ObjectId> order = Order();
+        int i = order.IndexOf(first), j = order.IndexOf(second);
+        if (i >= 0 && j >= 0) (order[i], order[j]) = (order[j], order[i]);
+    }
 }
 
 /// <summary>A layer.</summary>

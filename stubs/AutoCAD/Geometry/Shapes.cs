@@ -1,4 +1,4 @@
-// Stand-in for AutoCAD's API (Autodesk.AutoCAD.Geometry): plane, rectangle, arc and the value collections.
+// Stand-in for AutoCAD's API (Autodesk.AutoCAD.Geometry): plane, rectangle, coordinate system, arc and the value collections.
 using System.Collections.ObjectModel;
 
 namespace Autodesk.AutoCAD.Geometry;
@@ -20,6 +20,15 @@ public readonly struct Rectangle3d
     public Point3d UpperRight { get; }
     public Point3d LowerLeft { get; }
     public Point3d LowerRight { get; }
+}
+
+/// <summary>An origin with two axes (e.g. an image's corner and the vectors of its width and height).</summary>
+public readonly struct CoordinateSystem3d
+{
+    public CoordinateSystem3d(Point3d origin, Vector3d xAxis, Vector3d yAxis) { Origin = origin; Xaxis = xAxis; Yaxis = yAxis; }
+    public Point3d Origin { get; }
+    public Vector3d Xaxis { get; }
+    public Vector3d Yaxis { get; }
 }
 
 /// <summary>A circular arc in the XY plane.</summary>
