@@ -1,0 +1,73 @@
+using System.Reflection;
+using Autodesk.AutoCAD.ApplicationServices;
+using Autodesk.AutoCAD.Runtime;
+using JalteRo.Cad;
+
+namespace JalteRo.Tests;
+
+/// <summary>
+/// Runs a command's body behind the licence gate: the method or lambda that its [CommandMethod] passes to
+/// CommandScope.Run, with a CommandScope made for the document, its prompts answered from <c>input</c> (one
+/// line an answer, "" is Enter). Returns the command line it wrote. Tests that use it join
+/// <c>[Collection(CommandRunner.Collection)]</c>: the stand-in's host (active document, input, output) is shared.
+/// </summary>
+public static class CommandRunner
+{
+    public const string Collection = "Commands";
+    private const BindingFlags All = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
+
+    public static string Run(Document doc, string command, params string[] input)
+    {
+        MethodInfo entry = Types().SelectMany(Methods)
+            .Single(m => m.GetCustomAttributes<CommandMethodAttribute>().Any(a => a.GlobalName.Equals(command, StringComparison.OrdinalIgnoreCase)));
+        MethodInfo body = Body(entry);
+        var scope = (CommandScope)Activator.CreateInstance(typeof(CommandScope), All, null, [doc], null)!;
+        var output = new StringWriter();
+        TextWriter before = StandInHost.Output;
+        StandInHost.Input.Clear();
+        foreach (string line in input) StandInHost.Input.Enqueue(line);
+        StandInHost.Output = output;
+        try
+        {
+            object? target = body.IsStatic ? null : Activator.CreateInstance(body.DeclaringType!, true);
+            using (scope) body.Invoke(target, BindingFlags.DoNotWrapExceptions, null, [scope], null);
+        }
+        finally
+        {
+            StandInHost.Output = before;
+            StandInHost.Input.Clear();
+        }
+        return output.ToString();
+    }
+
+    // WPF can't load here: the plug-in's window types and their methods are skipped.
+    private static IEnumerable<Type> Types()
+    {
+        try { return typeof(CommandScope).Assembly.GetTypes(); }
+        catch (ReflectionTypeLoadException e) { return e.Types.OfType<Type>(); }
+    }
+
+    private static MethodInfo[] Methods(Type t)
+    {
+        try { return t.GetMethods(All); }
+        catch (System.Exception e) when (e is TypeLoadException or FileNotFoundException) { return []; }
+    }
+
+    /// <summary>The method the entry's IL loads with ldftn (0xFE 0x06) that takes a CommandScope.</summary>
+    private static MethodInfo Body(MethodInfo entry)
+    {
+        byte[] il = entry.GetMethodBody()!.GetILAsByteArray()!;
+        for (int i = 0; i + 5 < il.Length; i++)
+        {
+            if (il[i] != 0xFE || il[i + 1] != 0x06) continue;
+            MethodBase? m;
+            try { m = entry.Module.ResolveMethod(BitConverter.ToInt32(il, i + 2)); }
+            catch (ArgumentException) { continue; }
+            if (m is MethodInfo mi && mi.GetParameters() is [{ ParameterType: var p }] && p == typeof(CommandScope)) return mi;
+        }
+        throw new InvalidOperationException($"{entry.Name} passes no body to CommandScope.Run");
+    }
+}
+
+[CollectionDefinition(CommandRunner.Collection, DisableParallelization = true)]
+public class CommandCollection;
