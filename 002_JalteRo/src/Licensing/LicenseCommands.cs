@@ -20,10 +20,14 @@ public class LicenseCommands
             ed?.WriteMessage(L.T("\nKJTLICENSE needs the AutoCAD window.", "\nKJTLICENSE perlu window AutoCAD."));
             return;
         }
-        try { Application.ShowModalWindow(new LicenseWindow(LicenseHost.Service)); }
+        try { ShowWindow(); }
         catch (System.Exception ex) { ed?.WriteMessage(L.T($"\nKJTLICENSE failed: {ex.Message}", $"\nKJTLICENSE gagal: {ex.Message}")); }
         LicenseHost.OnChanged();
     }
+
+    /// <summary>Out of line, so the window's WPF types load only where there is a window.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private static void ShowWindow() => Application.ShowModalWindow(new LicenseWindow(LicenseHost.Service));
 
     [CommandMethod("KJTUPDATE", CommandFlags.Modal)]
     public static void Update()
