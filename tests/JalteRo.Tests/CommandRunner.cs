@@ -7,9 +7,10 @@ namespace JalteRo.Tests;
 
 /// <summary>
 /// Runs a command's body behind the licence gate: the method or lambda that its [CommandMethod] passes to
-/// CommandScope.Run, with a CommandScope made for the document, its prompts answered from <c>input</c> (one
-/// line an answer, "" is Enter). Returns the command line it wrote. Tests that use it join
-/// <c>[Collection(CommandRunner.Collection)]</c>: the stand-in's host (active document, input, output) is shared.
+/// CommandScope.Run (or to a wrapper of its own that takes a Document and a state), with a CommandScope made
+/// for the document, its prompts answered from <c>input</c> (one line an answer, "" is Enter). Returns the
+/// command line it wrote. Tests that use it join <c>[Collection(CommandRunner.Collection)]</c>: the stand-in's
+/// host (active document, input, output) is shared.
 /// </summary>
 public static class CommandRunner
 {
@@ -30,7 +31,9 @@ public static class CommandRunner
         try
         {
             object? target = body.IsStatic ? null : Activator.CreateInstance(body.DeclaringType!, true);
-            using (scope) body.Invoke(target, BindingFlags.DoNotWrapExceptions, null, [scope], null);
+            // A body that takes (Document, state) gets the document and a fresh state object.
+            object?[] args = body.GetParameters() is [_, { ParameterType: var state }] ? [doc, Activator.CreateInstance(state, true)] : [scope];
+            using (scope) body.Invoke(target, BindingFlags.DoNotWrapExceptions, null, args, null);
         }
         finally
         {
@@ -53,7 +56,7 @@ public static class CommandRunner
         catch (System.Exception e) when (e is TypeLoadException or FileNotFoundException) { return []; }
     }
 
-    /// <summary>The method the entry's IL loads with ldftn (0xFE 0x06) that takes a CommandScope.</summary>
+    /// <summary>The method the entry's IL loads with ldftn (0xFE 0x06) that takes a CommandScope, or a Document and a state.</summary>
     private static MethodInfo Body(MethodInfo entry)
     {
         byte[] il = entry.GetMethodBody()!.GetILAsByteArray()!;
@@ -63,7 +66,8 @@ public static class CommandRunner
             MethodBase? m;
             try { m = entry.Module.ResolveMethod(BitConverter.ToInt32(il, i + 2)); }
             catch (ArgumentException) { continue; }
-            if (m is MethodInfo mi && mi.GetParameters() is [{ ParameterType: var p }] && p == typeof(CommandScope)) return mi;
+            if (m is MethodInfo mi && (mi.GetParameters() is [{ ParameterType: var p }] && p == typeof(CommandScope)
+                || mi.GetParameters() is [{ ParameterType: var d }, _] && d == typeof(Document))) return mi;
         }
         throw new InvalidOperationException($"{entry.Name} passes no body to CommandScope.Run");
     }

@@ -22,6 +22,7 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
             ["PRODUCT"] = "AutoCAD",
             ["ACADVER"] = "25.0s",
             ["WSCURRENT"] = "Drafting & Annotation",
+            ["IMAGEFRAME"] = (short)1,
         };
 
         public static DocumentCollection DocumentManager { get; } = new();
