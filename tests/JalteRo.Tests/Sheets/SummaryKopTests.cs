@@ -1,0 +1,106 @@
+using Autodesk.AutoCAD.ApplicationServices;
+using Autodesk.AutoCAD.DatabaseServices;
+using JalteRo.Cad;
+using JalteRo.Core.Summary;
+using JalteRo.Profiles;
+
+namespace JalteRo.Tests.Sheets;
+
+/// <summary>
+/// The FDT sheets and their KOP (the BLANK one of the shipped library): FillKop's fields, and the
+/// -KJTSUMMARY, -KJTKOPINFO and -KJTPLOT bodies on ds-one-fdt.dxf (one FDT, one FAT, two homepass, a cable).
+/// </summary>
+[Collection(CommandRunner.Collection)]
+public class SummaryKopTests
+{
+    private static Document OpenDs() => StandInHost.Open(Path.Combine(AppContext.BaseDirectory, "Sheets", "ds-one-fdt.dxf"));
+
+    /// <summary>The KOP's fields on a layout, by tag.</summary>
+    private static Dictionary<string, string> KopFields(Database db, string layout)
+    {
+        using Transaction tr = db.TransactionManager.StartTransaction();
+        BlockReference kop = KopLayout.FindKop(tr, SummaryLayout.Space(tr, db, layout)!.Value, new ToolProfile())!;
+        return CadUtil.AttributeIds(kop).Select(id => (AttributeReference)tr.GetObject(id, OpenMode.ForRead))
+            .ToDictionary(a => a.Tag, a => a.TextString);
+    }
+
+    [Fact]
+    public void FillKopSetsPageDateTypeCoordinatesAndSiteAndLeavesTheRest()
+    {
+        Document doc = StandInHost.Open(null);
+        try
+        {
+            Database db = doc.Database;
+            var p = new ToolProfile();
+            KopStyles.CreateSheet(db, "FDT 2", "BLANK", p, "AREA", "");
+            using (Transaction tr = db.TransactionManager.StartTransaction())
+            {
+                ObjectId space = SummaryLayout.Space(tr, db, "FDT 2")!.Value;
+                KopLayout.FillKop(tr, db, space, KopLayout.FindKop(tr, space, p)!, "2 OF 3", "14/12/2026", true,
+                    new Dictionary<int, string> { [2] = "-6.100000°,106.800000°" }, new Dictionary<string, string> { ["REGION"] = "BEKASI" });
+                tr.Commit();
+            }
+
+            Dictionary<string, string> f = KopFields(db, "FDT 2");
+            Assert.Equal(("2 OF 3", "14/12/2026", "AS BUILT DRAWING FTTH NETWORK"), (f["PAGE"], f["DATE"], f["DRAWING-TYPE"]));
+            Assert.Equal(("-6.100000°,106.800000°", "-", "BEKASI", "-"), (f["FDT2"], f["FDT1"], f["REGION"], f["OLT-NAME"]));
+        }
+        finally { StandInHost.Close(doc); }
+    }
+
+    [Fact]
+    public void SummaryMakesTheFdtSheetWithItsKopAndDesignSummaryThatKopInfoAndPlotUse()
+    {
+        Document doc = OpenDs();
+        string pdf = Path.Combine(Path.GetTempPath(), "kjt-" + Guid.NewGuid().ToString("N") + ".pdf");
+        try
+        {
+            Database db = doc.Database;
+            SiteStore.Write(db, new SiteInfo { Area = "VRZ", OltName = "OLT VRZ", City = "BEKASI" });
+
+            // Everything, a coordinate system, all FDTs, make the sheets, style BLANK, Plan.
+            string said = CommandRunner.Run(doc, "-KJTSUMMARY", "", "UTM84-48S", "", "", "", "");
+            Assert.Contains("Layout \"FDT 1\" made from KOP style BLANK", said);
+            Assert.Contains("FDT 1: KOP filled", said);
+            Dictionary<string, string> f = KopFields(db, "FDT 1");
+            Assert.Equal(("1 OF 1", Kop.Date(DateTime.Today), "BEKASI", "OLT VRZ"), (f["PAGE"], f["DATE"], f["REGION"], f["OLT-NAME"]));
+            Assert.Matches(@"^-6\.\d{6}°,106\.\d{6}°$", f["FDT1"]);
+            using (Transaction tr = db.TransactionManager.StartTransaction())
+                Assert.True(SummaryLayout.HasTable(tr, SummaryLayout.Space(tr, db, "FDT 1")!.Value, new ToolProfile()));
+
+            Assert.Contains("KOP KOP BLANK at 0,0 scale 1", CommandRunner.Run(doc, "-KJTKOPINFO", "FDT 1"));
+
+            // The FDT sheets, the PDF, then area, date and drawing type as they are.
+            string plotted = CommandRunner.Run(doc, "-KJTPLOT", "", pdf, "", "", "");
+            Assert.Contains("1 sheet(s) in one PDF", plotted);
+            using var read = UglyToad.PdfPig.PdfDocument.Open(pdf);
+            Assert.Equal(1, read.NumberOfPages);
+        }
+        finally
+        {
+            StandInHost.Close(doc);
+            File.Delete(pdf);
+        }
+    }
+
+    [Fact]
+    public void SummaryOfADrawingWithoutAnFdtSaysSo()
+    {
+        Document doc = OpenDs();
+        try
+        {
+            Database db = doc.Database;
+            using (Transaction tr = db.TransactionManager.StartTransaction())
+            {
+                foreach (ObjectId id in CadUtil.ModelSpace(tr, db))
+                    if (tr.GetObject(id, OpenMode.ForRead) is BlockReference { Layer: "FDT" } fdt) { fdt.UpgradeOpen(); fdt.Erase(); }
+                tr.Commit();
+            }
+
+            string said = CommandRunner.Run(doc, "-KJTSUMMARY", "", "UTM84-48S");
+            Assert.Contains("No FDT block in the drawing - the summary is per FDT.", said);
+            Assert.DoesNotContain("FDT number", said);
+        }
+        finally { StandInHost.Close(doc); }
+    }
+}
