@@ -3,6 +3,8 @@ using JalteRo.Profiles;
 
 namespace JalteRo.Tests.Profiles;
 
+// Joins the commands' collection: ProfileStore.Changed, which a command test counts, is shared.
+[Collection(CommandRunner.Collection)]
 public class ProfileStoreTests
 {
     [Fact]
