@@ -24,7 +24,7 @@ public sealed class ResourceCommandTests : IDisposable
     /// cable, ARROW lines from the poles to three homepasses in two FAT AREAs; with <paramref name="fats"/> the
     /// FATs VRZ-018.A01 and A02 sit on the poles.
     /// </summary>
-    private Document DsDrawing(bool fats)
+    internal Document DsDrawing(bool fats)
     {
         string path = Path.Combine(_dir, "VRZ DS.dwg");
         using (var db = new Database(true, true))
