@@ -1,0 +1,53 @@
+using Autodesk.AutoCAD.ApplicationServices;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
+using JalteRo.Cad;
+
+namespace JalteRo.Tests.Plugin;
+
+/// <summary>A new drawing opened through the stand-in's host for one test, and closed after it.</summary>
+public abstract class DrawingTest : IDisposable
+{
+    protected readonly Document Doc = StandInHost.Open(null);
+
+    public void Dispose() => StandInHost.Close(Doc);
+
+    /// <summary>Adds the entities to model space, each on its layer (made when missing).</summary>
+    protected void Add(params Entity[] entities)
+    {
+        Database db = Doc.Database;
+        using Transaction tr = db.TransactionManager.StartTransaction();
+        BlockTableRecord ms = CadUtil.ModelSpace(tr, db, OpenMode.ForWrite);
+        foreach (Entity e in entities)
+        {
+            CadUtil.EnsureLayer(tr, db, e.Layer);
+            ms.AppendEntity(e);
+            tr.AddNewlyCreatedDBObject(e, true);
+        }
+        tr.Commit();
+    }
+
+    /// <summary>An insert of a block from the plug-in's block library (FAT NEW, NP7250 ...).</summary>
+    protected BlockReference Insert(string block, string layer, double x, double y)
+    {
+        ZalmerelBlockLibrary.Ensure(Doc.Database, [block]);
+        using Transaction tr = Doc.Database.TransactionManager.StartOpenCloseTransaction();
+        return new BlockReference(new Point3d(x, y, 0), ((BlockTable)tr.GetObject(Doc.Database.BlockTableId, OpenMode.ForRead))[block]) { Layer = layer };
+    }
+
+    protected static DBText Text(string text, string layer, double x, double y) => new() { TextString = text, Layer = layer, Position = new Point3d(x, y, 0) };
+
+    protected static Polyline Pline(string layer, bool closed, params double[] xy)
+    {
+        var pl = new Polyline { Layer = layer, Closed = closed };
+        for (int i = 0; i < xy.Length; i += 2) pl.AddVertexAt(i / 2, new Point2d(xy[i], xy[i + 1]), 0, 0, 0);
+        return pl;
+    }
+
+    /// <summary>The model-space entities of type T, in drawing order (opened for read).</summary>
+    protected List<T> All<T>() where T : Entity
+    {
+        using Transaction tr = Doc.Database.TransactionManager.StartOpenCloseTransaction();
+        return CadUtil.ModelSpace(tr, Doc.Database).Cast<ObjectId>().Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<T>().ToList();
+    }
+}
