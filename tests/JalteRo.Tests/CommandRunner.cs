@@ -56,8 +56,11 @@ public static class CommandRunner
         catch (System.Exception e) when (e is TypeLoadException or FileNotFoundException) { return []; }
     }
 
-    /// <summary>The method the entry's IL loads with ldftn (0xFE 0x06) that takes a CommandScope, or a Document and a state.</summary>
-    private static MethodInfo Body(MethodInfo entry)
+    /// <summary>The method the entry's IL loads with ldftn (0xFE 0x06) that takes a CommandScope, or a Document and a state;
+    /// else the one a method of the plug-in it calls (0x28) loads, as in <c>=&gt; Run(window: false)</c>.</summary>
+    private static MethodInfo Body(MethodInfo entry) => Find(entry, 1) ?? throw new InvalidOperationException($"{entry.Name} passes no body to CommandScope.Run");
+
+    private static MethodInfo? Find(MethodInfo entry, int depth)
     {
         byte[] il = entry.GetMethodBody()!.GetILAsByteArray()!;
         for (int i = 0; i + 5 < il.Length; i++)
@@ -69,7 +72,15 @@ public static class CommandRunner
             if (m is MethodInfo mi && (mi.GetParameters() is [{ ParameterType: var p }] && p == typeof(CommandScope)
                 || mi.GetParameters() is [{ ParameterType: var d }, _] && d == typeof(Document))) return mi;
         }
-        throw new InvalidOperationException($"{entry.Name} passes no body to CommandScope.Run");
+        for (int i = 0; depth > 0 && i + 4 < il.Length; i++)
+        {
+            if (il[i] != 0x28) continue;
+            MethodBase? m;
+            try { m = entry.Module.ResolveMethod(BitConverter.ToInt32(il, i + 1)); }
+            catch (ArgumentException) { continue; }
+            if (m is MethodInfo { IsAbstract: false } mi && mi.Module == entry.Module && Find(mi, depth - 1) is { } body) return body;
+        }
+        return null;
     }
 }
 

@@ -1,0 +1,95 @@
+using System.Reflection;
+using Autodesk.AutoCAD.ApplicationServices;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
+using JalteRo.Cad;
+using JalteRo.Commands;
+using JalteRo.Geo;
+using JalteRo.Settings;
+
+namespace JalteRo.Tests.Map;
+
+/// <summary>
+/// MAPADJUST and MAPCOORDSYS check the licence themselves, before their prompts: what follows the gate is run
+/// here, through the methods their command-line paths call.
+/// </summary>
+[Collection(CommandRunner.Collection)]
+public class MapCommandTests
+{
+    [Fact]
+    public void MapAdjustSetsFadeBrightnessAndContrastOfTheLastMapImageOnEnter()
+    {
+        Document doc = StandInHost.Open(null);
+        try
+        {
+            Database db = doc.Database;
+            using (Transaction tr = db.TransactionManager.StartTransaction())
+            {
+                var image = new RasterImage { Layer = "FTTH-MAP-IMAGE", Orientation = new CoordinateSystem3d(Point3d.Origin, Vector3d.XAxis * 200, Vector3d.YAxis * 200) };
+                CadUtil.ModelSpace(tr, db, OpenMode.ForWrite).AppendEntity(image);
+                tr.AddNewlyCreatedDBObject(image, true);
+                RasterInserter.WriteTag(tr, db, image, "Local tiles", 17);
+                tr.Commit();
+            }
+
+            // Enter at the selection takes the last inserted map; then fade, brightness, contrast.
+            string said = After(() => Call<object>(nameof(MapAdjustCommand), "AdjustOnCommandLine", doc.Editor, db,
+                Call<List<ObjectId>>(nameof(MapAdjustCommand), "SelectImages", doc.Editor, db, "adjust")), "", "30", "60", "");
+            Assert.Contains("1 map image(s): fade 30, brightness 60, contrast 50.", said);
+            using Transaction check = db.TransactionManager.StartOpenCloseTransaction();
+            var adjusted = (RasterImage)check.GetObject(CadUtil.ModelSpace(check, db).Cast<ObjectId>().Single(), OpenMode.ForRead);
+            Assert.Equal((30, 60, 50), (adjusted.Fade, adjusted.Brightness, adjusted.Contrast));
+        }
+        finally { StandInHost.Close(doc); }
+    }
+
+    [Fact]
+    public void MapCoordSysRefusesAnUnknownCodeAsksAgainAndSetsUtm48S()
+    {
+        Document doc = StandInHost.Open(Path.Combine(AppContext.BaseDirectory, "Data", "lines.dxf"));
+        // Apply remembers the code in the user's map settings: they are put back as they were.
+        string settings = Path.Combine(MapSettings.AppDataFolder, "settings.json");
+        string? saved = File.Exists(settings) ? File.ReadAllText(settings) : null;
+        string last = MapSettings.Current.LastCoordinateSystem;
+        try
+        {
+            Database db = doc.Database;
+            string? code = null;
+            string said = After(() =>
+            {
+                code = MapSettingsCommands.Ask(doc.Editor, last, null, false);
+                MapSettingsCommands.Apply(doc.Editor, db, code!, DrawingGeo.DefaultAnchor(db, code!), false);
+            }, "UTM84-99X", "48S");
+            Assert.Contains("\"UTM84-99X\" is not in AutoCAD's coordinate system library.", said);
+            Assert.Contains("Drawing coordinate system set to UTM84-48S", said);
+            using Transaction tr = db.TransactionManager.StartOpenCloseTransaction();
+            Assert.Equal("UTM84-48S", ((GeoLocationData)tr.GetObject(DrawingGeo.GetGeoId(db), OpenMode.ForRead)).CoordinateSystem);
+        }
+        finally
+        {
+            StandInHost.Close(doc);
+            MapSettings.Current.LastCoordinateSystem = last;
+            if (saved is null) File.Delete(settings); else File.WriteAllText(settings, saved);
+        }
+    }
+
+    private static T Call<T>(string type, string method, params object[] args) =>
+        (T)typeof(MapAdjustCommand).Assembly.GetType("JalteRo.Commands." + type)!
+            .GetMethod(method, BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, args)!;
+
+    /// <summary>Runs the part after the gate with its prompts answered from <paramref name="input"/>; returns what it wrote.</summary>
+    private static string After(Action body, params string[] input)
+    {
+        var output = new StringWriter();
+        TextWriter before = StandInHost.Output;
+        foreach (string line in input) StandInHost.Input.Enqueue(line);
+        StandInHost.Output = output;
+        try { body(); }
+        finally
+        {
+            StandInHost.Output = before;
+            StandInHost.Input.Clear();
+        }
+        return output.ToString();
+    }
+}
