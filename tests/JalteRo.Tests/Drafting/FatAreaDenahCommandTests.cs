@@ -43,7 +43,7 @@ public sealed class FatAreaDenahCommandTests : IDisposable
         Assert.Contains("9 lot line(s) on layer DENAH LOT (9 of an earlier run replaced)", said);
         Assert.Contains("9 lot line(s) put on layer DENAH.", said);
         Assert.Empty(On<Line>("DENAH LOT"));
-        Assert.Equal(9, On<Line>("DENAH").Count);
+        Assert.Equal(9, On<Line>("DENAH").Count);   // not 18: the first run's lines were replaced
     }
 
     [Fact]
