@@ -1,5 +1,6 @@
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
 using JalteRo.Cad;
 using JalteRo.Core.Summary;
 using JalteRo.Profiles;
@@ -8,12 +9,33 @@ namespace JalteRo.Tests.Sheets;
 
 /// <summary>
 /// The FDT sheets and their KOP (the BLANK one of the shipped library): FillKop's fields, and the
-/// -KJTSUMMARY, -KJTKOPINFO and -KJTPLOT bodies on ds-one-fdt.dxf (one FDT, one FAT, two homepass, a cable).
+/// -KJTSUMMARY, -KJTKOPINFO and -KJTPLOT bodies on ds-one-fdt.dxf (one FDT, one FAT, two homepass, a cable);
+/// KJTSUMMARYUPDATE on ds-small.dxf.
 /// </summary>
 [Collection(CommandRunner.Collection)]
 public class SummaryKopTests
 {
     private static Document OpenDs() => StandInHost.Open(Path.Combine(AppContext.BaseDirectory, "Sheets", "ds-one-fdt.dxf"));
+
+    /// <summary>Data/ds-small.dxf (FDT VRZ-018.1, three homepass) with the "FDT 18" sheet that -KJTSUMMARY makes
+    /// with every answer left at its default.</summary>
+    internal static Document SmallWithSheet()
+    {
+        Document doc = StandInHost.Open(Path.Combine(AppContext.BaseDirectory, "Data", "ds-small.dxf"));
+        CommandRunner.Run(doc, "-KJTSUMMARY", "", "", "", "", "");
+        return doc;
+    }
+
+    /// <summary>The value of a DESIGN SUMMARY row on a layout: the first text after the label on its line, colon skipped.</summary>
+    private static string SummaryValue(Database db, string layout, string label)
+    {
+        using Transaction tr = db.TransactionManager.StartTransaction();
+        var texts = ((BlockTableRecord)tr.GetObject(SummaryLayout.Space(tr, db, layout)!.Value, OpenMode.ForRead)).Cast<ObjectId>()
+            .Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<DBText>().ToList();
+        DBText l = texts.Single(t => t.TextString.Trim() == label);
+        return texts.Where(t => Math.Abs(t.Position.Y - l.Position.Y) < l.Height && t.Position.X > l.Position.X + l.Height && t.TextString.Trim() != ":")
+            .MinBy(t => t.Position.X)!.TextString;
+    }
 
     /// <summary>The KOP's fields on a layout, by tag.</summary>
     private static Dictionary<string, string> KopFields(Database db, string layout)
@@ -100,6 +122,29 @@ public class SummaryKopTests
             string said = CommandRunner.Run(doc, "-KJTSUMMARY", "", "UTM84-48S");
             Assert.Contains("No FDT block in the drawing - the summary is per FDT.", said);
             Assert.DoesNotContain("FDT number", said);
+        }
+        finally { StandInHost.Close(doc); }
+    }
+
+    [Fact]
+    public void SummaryUpdateRewritesTheDesignSummaryAfterAHomepassIsAdded()
+    {
+        Document doc = SmallWithSheet();
+        try
+        {
+            Database db = doc.Database;
+            Assert.Equal("3", SummaryValue(db, "FDT 18", "TOTAL HOMEPASS"));
+            using (Transaction tr = db.TransactionManager.StartTransaction())
+            {
+                var hp = new DBText { TextString = "HP 04", Layer = "HOMEPASS", Height = 1, Position = new Point3d(824110, 9755412, 0) };
+                CadUtil.ModelSpace(tr, db, OpenMode.ForWrite).AppendEntity(hp);
+                tr.AddNewlyCreatedDBObject(hp, true);
+                tr.Commit();
+            }
+
+            // The whole drawing as the MASTER area (asked once, then saved in the drawing).
+            Assert.Contains("FDT 18: DESIGN SUMMARY on layout FDT 18 updated.", CommandRunner.Run(doc, "KJTSUMMARYUPDATE", "Whole"));
+            Assert.Equal("4", SummaryValue(db, "FDT 18", "TOTAL HOMEPASS"));
         }
         finally { StandInHost.Close(doc); }
     }
