@@ -2,7 +2,6 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using JalteRo.Cad;
-using JalteRo.Geo;
 using JalteRo.Settings;
 
 namespace JalteRo.Tests.Map;
@@ -25,30 +24,15 @@ public class MapClipInsertTests(LocalServices services) : IClassFixture<LocalSer
             Sources = [new TileSource { Name = "Local tiles", UrlTemplate = services.Url + "/tiles/{z}/{x}/{y}.png" }],
             SelectedSource = "Local tiles",
         });
-        Document doc = StandInHost.Open(null);
+        Document doc = StandInHost.Open(Path.Combine(AppContext.BaseDirectory, "Data", "square.dxf"));
         try
         {
             Database db = doc.Database;
-            // A 200 m square in UTM zone 48S (near Jakarta) and an open polyline beside it.
-            Point3d[] corners = [new(700000, 9300000, 0), new(700200, 9300000, 0), new(700200, 9300200, 0), new(700000, 9300200, 0)];
-            ObjectId squareId;
-            using (Transaction tr = db.TransactionManager.StartTransaction())
-            {
-                var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForWrite);
-                var square = new Polyline { Closed = true };
-                var open = new Polyline();
-                for (int i = 0; i < 4; i++) square.AddVertexAt(i, new Point2d(corners[i].X, corners[i].Y), 0, 0, 0);
-                for (int i = 0; i < 3; i++) open.AddVertexAt(i, new Point2d(corners[i].X + 400, corners[i].Y), 0, 0, 0);
-                squareId = ms.AppendEntity(square);
-                ms.AppendEntity(open);
-                tr.AddNewlyCreatedDBObject(square, true);
-                tr.AddNewlyCreatedDBObject(open, true);
-                tr.Commit();
-            }
-            // What -MAPCOORDSYS UTM84-48S stores in the drawing.
-            DrawingGeo.SetCoordinateSystem(db, DrawingGeo.NormalizeCode("48S")!, corners[0]);
+            // square.dxf: a 200 m square in UTM zone 48S (near Jakarta), drawn first, and an open polyline beside it.
+            Point3d[] corners = [new(702000, 9317000, 0), new(702200, 9317000, 0), new(702200, 9317200, 0), new(702000, 9317200, 0)];
+            ObjectId squareId = Order(db)[0];
 
-            string said = CommandRunner.Run(doc, "MAPCLIPINSERT", "700100,9300000", "17", "");
+            string said = CommandRunner.Run(doc, "MAPCLIPINSERT", "702100,9317000", "17", "");
             Assert.Matches(@"Local tiles z17: (\d+) tiles \(0 cached, \1 to download\)", said);
             Assert.NotEmpty(Directory.GetFiles(Path.Combine(temp, "cache"), "*.tile", SearchOption.AllDirectories));
             var first = Assert.Single(Images(db));
@@ -75,7 +59,7 @@ public class MapClipInsertTests(LocalServices services) : IClassFixture<LocalSer
             Assert.NotEqual(first, second);
             Assert.Equal([squareId, second], Order(db).Take(2));
 
-            said = CommandRunner.Run(doc, "MAPCLIPINSERT", "700500,9300000");
+            said = CommandRunner.Run(doc, "MAPCLIPINSERT", "702250,9317100");
             Assert.Contains("Boundary must be a closed polyline", said);
             Assert.Single(Images(db));
         }

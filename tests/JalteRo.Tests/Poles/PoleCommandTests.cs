@@ -1,53 +1,26 @@
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.AutoCAD.Geometry;
 
 namespace JalteRo.Tests.Poles;
 
 [Collection(CommandRunner.Collection)]
 public class PoleCommandTests
 {
-    private const string Fdt = "-2,-1.8", Cable = "15,0";
+    // route.dxf: the FDT VRZ-018.1 (handle 1E) and a picked point of it, the cable (handle 22) and a point on it.
+    private const string Fdt = "823998,9755398.2", Cable = "824015,9755400", FdtHandle = "1E", CableHandle = "22";
 
     /// <summary>
-    /// MYREP's block library with a route drawn on it: the FDT VRZ-018.1 at the origin, one FO cable east through
-    /// its poles to (90,0), NEW poles (NP7250) at x 30, 60 and 90, and a FAT named for another FDT above the last pole.
+    /// route.dxf with its FAT (on the last pole) named for another FDT, LINE B, and its first two poles swapped, so
+    /// that they are drawn in another order than the route's.
     /// </summary>
-    private static Document Route(out string fdt, out string cable)
+    private static Document Route()
     {
-        Document doc = StandInHost.Open(Path.Combine(AppContext.BaseDirectory, "Resources", "ZalmerelBlocks.dwg"));
-        Database db = doc.Database;
-        using Transaction tr = db.TransactionManager.StartTransaction();
-        var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForWrite);
-        var blocks = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead);
-        ObjectId Add(Entity e)
-        {
-            ObjectId id = ms.AppendEntity(e);
-            tr.AddNewlyCreatedDBObject(e, true);
-            return id;
-        }
-        ObjectId Insert(string name, string layer, double x, double y, params string[] tagsAndValues)
-        {
-            var br = new BlockReference(new Point3d(x, y, 0), blocks[name]) { Layer = layer };
-            ObjectId id = Add(br);
-            foreach (ObjectId d in (BlockTableRecord)tr.GetObject(blocks[name], OpenMode.ForRead))
-            {
-                if (tr.GetObject(d, OpenMode.ForRead) is not AttributeDefinition ad) continue;
-                var ar = new AttributeReference();
-                ar.SetAttributeFromBlock(ad, br.BlockTransform);
-                ar.TextString = tagsAndValues.SkipWhile(t => t != ad.Tag).Skip(1).FirstOrDefault() ?? "";
-                br.AttributeCollection.AppendAttribute(ar);
-                tr.AddNewlyCreatedDBObject(ar, true);
-            }
-            return id;
-        }
-
-        fdt = Insert("FDT", "FDT", 0, 0, "FDT_ID", "VRZ-018.1").Handle.ToString();
-        var line = new Polyline { Layer = "FO 24 CORE" };
-        for (int i = 0; i < 4; i++) line.AddVertexAt(i, new Point2d(30 * i, 0), 0, 0, 0);
-        cable = Add(line).Handle.ToString();
-        foreach (double x in new[] { 60.0, 30, 90 }) Insert("NP7250", "POLE", x, 0);
-        Insert("FAT NEW", "FAT", 90, 3, "NAME", "ABC-001.B07");
+        Document doc = StandInHost.Open(Path.Combine(AppContext.BaseDirectory, "Data", "route.dxf"));
+        using Transaction tr = doc.Database.TransactionManager.StartTransaction();
+        FatName(tr, doc.Database, OpenMode.ForWrite).TextString = "ABC-001.B07";
+        var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(doc.Database), OpenMode.ForRead);
+        var poles = ms.Cast<ObjectId>().Select(id => tr.GetObject(id, OpenMode.ForWrite)).OfType<BlockReference>().Where(b => b.Layer == "POLE").ToList();
+        (poles[0].Position, poles[1].Position) = (poles[1].Position, poles[0].Position);
         tr.Commit();
         return doc;
     }
@@ -65,15 +38,21 @@ public class PoleCommandTests
     private static string FatId(Database db)
     {
         using Transaction tr = db.TransactionManager.StartOpenCloseTransaction();
+        return FatName(tr, db, OpenMode.ForRead).TextString;
+    }
+
+    // The NAME attribute of the one FAT.
+    private static AttributeReference FatName(Transaction tr, Database db, OpenMode mode)
+    {
         var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead);
         var fat = ms.Cast<ObjectId>().Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<BlockReference>().Single(b => b.Layer == "FAT");
-        return fat.AttributeCollection.Cast<ObjectId>().Select(id => (AttributeReference)tr.GetObject(id, OpenMode.ForRead)).Single(a => a.Tag == "NAME").TextString;
+        return fat.AttributeCollection.Cast<ObjectId>().Select(id => (AttributeReference)tr.GetObject(id, mode)).Single(a => a.Tag == "NAME");
     }
 
     [Fact]
     public void AutoPoleNumbersThePolesFromTheFdtOutwardAndTheFatOnTheRoute()
     {
-        Document doc = Route(out _, out _);
+        Document doc = Route();
         try
         {
             string said = CommandRunner.Run(doc, "KJTAUTOPOLE", Fdt, Cable, "", "Yes");
@@ -88,7 +67,7 @@ public class PoleCommandTests
     [Fact]
     public void RenumberRenamesTheLabelsFromTheFirstNumberGiven()
     {
-        Document doc = Route(out _, out _);
+        Document doc = Route();
         try
         {
             CommandRunner.Run(doc, "KJTAUTOPOLE", Fdt, Cable, "", "Yes");
@@ -104,12 +83,12 @@ public class PoleCommandTests
     [Fact]
     public void AutoPolePlanWritesOneLinePerPoleAndLeavesTheDrawing()
     {
-        Document doc = Route(out string fdt, out string cable);
+        Document doc = Route();
         string file = Path.GetTempFileName();
         try
         {
-            string said = CommandRunner.Run(doc, "-KJTAUTOPOLEPLAN", fdt, cable, file);
-            Assert.Equal(["N.P001;30;0;POLE 7-3", "N.P002;60;0;POLE 7-3", "N.P003;90;0;POLE 7-4"], File.ReadAllLines(file));
+            string said = CommandRunner.Run(doc, "-KJTAUTOPOLEPLAN", FdtHandle, CableHandle, file);
+            Assert.Equal(["N.P001;824040;9755400;POLE 7-3", "N.P002;824080;9755400;POLE 7-3", "N.P003;824120;9755400;POLE 7-4"], File.ReadAllLines(file));
             Assert.Contains("-KJTAUTOPOLEPLAN: 3 labels -> ", said);
             Assert.Empty(Labels(doc.Database));
         }

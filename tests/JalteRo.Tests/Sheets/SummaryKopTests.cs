@@ -8,12 +8,22 @@ namespace JalteRo.Tests.Sheets;
 
 /// <summary>
 /// The FDT sheets and their KOP (the BLANK one of the shipped library): FillKop's fields, and the
-/// -KJTSUMMARY, -KJTKOPINFO and -KJTPLOT bodies on ds-one-fdt.dxf (one FDT, one FAT, two homepass, a cable).
+/// -KJTSUMMARY, -KJTKOPINFO and -KJTPLOT bodies on Data/ds-small.dxf (UTM84-49S).
 /// </summary>
 [Collection(CommandRunner.Collection)]
 public class SummaryKopTests
 {
-    private static Document OpenDs() => StandInHost.Open(Path.Combine(AppContext.BaseDirectory, "Sheets", "ds-one-fdt.dxf"));
+    /// <summary>ds-small.dxf with its FDT given the ID <paramref name="fdtId"/> (the BLANK KOP has the coordinate fields FDT1..FDT4), or erased with null.</summary>
+    private static Document OpenDs(string? fdtId)
+    {
+        Document doc = StandInHost.Open(Path.Combine(AppContext.BaseDirectory, "Data", "ds-small.dxf"));
+        using Transaction tr = doc.Database.TransactionManager.StartTransaction();
+        foreach (ObjectId id in CadUtil.ModelSpace(tr, doc.Database))
+            if (tr.GetObject(id, OpenMode.ForWrite) is BlockReference { Layer: "FDT" } fdt)
+                if (fdtId is null) fdt.Erase(); else CadUtil.SetAttribute(tr, fdt, "FDT_ID", fdtId);
+        tr.Commit();
+        return doc;
+    }
 
     /// <summary>The KOP's fields on a layout, by tag.</summary>
     private static Dictionary<string, string> KopFields(Database db, string layout)
@@ -51,20 +61,20 @@ public class SummaryKopTests
     [Fact]
     public void SummaryMakesTheFdtSheetWithItsKopAndDesignSummaryThatKopInfoAndPlotUse()
     {
-        Document doc = OpenDs();
+        Document doc = OpenDs("VRZ-001.1");
         string pdf = Path.Combine(Path.GetTempPath(), "kjt-" + Guid.NewGuid().ToString("N") + ".pdf");
         try
         {
             Database db = doc.Database;
             SiteStore.Write(db, new SiteInfo { Area = "VRZ", OltName = "OLT VRZ", City = "BEKASI" });
 
-            // Everything, a coordinate system, all FDTs, make the sheets, style BLANK, Plan.
-            string said = CommandRunner.Run(doc, "-KJTSUMMARY", "", "UTM84-48S", "", "", "", "");
+            // Everything, all FDTs, make the sheets, style BLANK, Plan (the drawing has its coordinate system).
+            string said = CommandRunner.Run(doc, "-KJTSUMMARY", "", "", "", "", "");
             Assert.Contains("Layout \"FDT 1\" made from KOP style BLANK", said);
             Assert.Contains("FDT 1: KOP filled", said);
             Dictionary<string, string> f = KopFields(db, "FDT 1");
             Assert.Equal(("1 OF 1", Kop.Date(DateTime.Today), "BEKASI", "OLT VRZ"), (f["PAGE"], f["DATE"], f["REGION"], f["OLT-NAME"]));
-            Assert.Matches(@"^-6\.\d{6}°,106\.\d{6}°$", f["FDT1"]);
+            Assert.Matches(@"^-2\.\d{6}°,113\.\d{6}°$", f["FDT1"]);
             using (Transaction tr = db.TransactionManager.StartTransaction())
                 Assert.True(SummaryLayout.HasTable(tr, SummaryLayout.Space(tr, db, "FDT 1")!.Value, new ToolProfile()));
 
@@ -86,18 +96,10 @@ public class SummaryKopTests
     [Fact]
     public void SummaryOfADrawingWithoutAnFdtSaysSo()
     {
-        Document doc = OpenDs();
+        Document doc = OpenDs(null);
         try
         {
-            Database db = doc.Database;
-            using (Transaction tr = db.TransactionManager.StartTransaction())
-            {
-                foreach (ObjectId id in CadUtil.ModelSpace(tr, db))
-                    if (tr.GetObject(id, OpenMode.ForRead) is BlockReference { Layer: "FDT" } fdt) { fdt.UpgradeOpen(); fdt.Erase(); }
-                tr.Commit();
-            }
-
-            string said = CommandRunner.Run(doc, "-KJTSUMMARY", "", "UTM84-48S");
+            string said = CommandRunner.Run(doc, "-KJTSUMMARY", "");
             Assert.Contains("No FDT block in the drawing - the summary is per FDT.", said);
             Assert.DoesNotContain("FDT number", said);
         }
