@@ -12,7 +12,7 @@ public class MancoreCommandTests
     public void MancoreWritesTheWorkbookAndASecondRunLeavesItsCellsAsTheyAre()
     {
         using var drawings = new ResourceCommandTests();
-        Document doc = drawings.DsDrawing(fats: true);
+        Document doc = drawings.DsSmall();
         string book = Path.Combine(Path.GetDirectoryName(doc.Name)!, "MANCORE.xlsx");
         string settings = Path.Combine(ToolSettings.AppDataFolder, "tools.json");
         string? saved = File.Exists(settings) ? File.ReadAllText(settings) : null;

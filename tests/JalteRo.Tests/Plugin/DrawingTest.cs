@@ -44,6 +44,16 @@ public abstract class DrawingTest : IDisposable
         return pl;
     }
 
+    /// <summary>Gives the drawing's FDT block (a shared drawing of Data/ has one) the ID <paramref name="id"/>, or erases it with null.</summary>
+    internal static void SetFdt(Database db, string? id)
+    {
+        using Transaction tr = db.TransactionManager.StartTransaction();
+        foreach (ObjectId e in CadUtil.ModelSpace(tr, db))
+            if (tr.GetObject(e, OpenMode.ForWrite) is BlockReference { Layer: "FDT" } fdt)
+                if (id is null) fdt.Erase(); else CadUtil.SetAttribute(tr, fdt, "FDT_ID", id);
+        tr.Commit();
+    }
+
     /// <summary>The model-space entities of type T, in drawing order (opened for read).</summary>
     protected List<T> All<T>() where T : Entity
     {

@@ -7,6 +7,7 @@ using ClosedXML.Excel;
 using JalteRo.Cad;
 using JalteRo.Core.Boq;
 using JalteRo.Geo;
+using JalteRo.Tests.Plugin;
 
 namespace JalteRo.Tests.Resources;
 
@@ -20,16 +21,28 @@ public sealed class ResourceCommandTests : IDisposable
     public void Dispose() => Directory.Delete(_dir, true);
 
     /// <summary>
-    /// A small MYREP DS drawing saved as VRZ DS.dwg in UTM84-49S: FDT VRZ-018, two NP7250 poles on a 24-core
-    /// cable, ARROW lines from the poles to three homepasses in two FAT AREAs; with <paramref name="fats"/> the
-    /// FATs VRZ-018.A01 and A02 sit on the poles.
+    /// Data/ds-small.dxf copied into the temp folder as VRZ DS.dxf (what the commands write goes beside it), its FDT
+    /// given the MTI ID VRZ-018 that the MANAGEMENT CORE and the DIAGRAM SISIR read.
     /// </summary>
-    internal Document DsDrawing(bool fats)
+    internal Document DsSmall()
+    {
+        string path = Path.Combine(_dir, "VRZ DS.dxf");
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "Data", "ds-small.dxf"), path);
+        Document doc = StandInHost.Open(path);
+        DrawingTest.SetFdt(doc.Database, "VRZ-018");
+        return doc;
+    }
+
+    /// <summary>
+    /// A small MYREP DS drawing saved as VRZ DS.dwg in UTM84-49S: FDT VRZ-018, two NP7250 poles on a 24-core
+    /// cable, ARROW lines from the poles to three homepasses in two FAT AREAs, no FAT yet.
+    /// </summary>
+    private Document DsDrawing()
     {
         string path = Path.Combine(_dir, "VRZ DS.dwg");
         using (var db = new Database(true, true))
         {
-            ZalmerelBlockLibrary.Ensure(db, fats ? ["FDT", "NP7250", "FAT NEW"] : ["FDT", "NP7250"]);
+            ZalmerelBlockLibrary.Ensure(db, ["FDT", "NP7250"]);
             using (Transaction tr = db.TransactionManager.StartTransaction())
             {
                 BlockTableRecord ms = CadUtil.ModelSpace(tr, db, OpenMode.ForWrite);
@@ -64,7 +77,6 @@ public sealed class ResourceCommandTests : IDisposable
                 {
                     Insert("NP7250", "POLE 7-4", x, 0);
                     Add(new DBText { TextString = $"MR.VRZ-018.P00{n}", Position = At(x, 0) }, "POLE 7-4");
-                    if (fats) Insert("FAT NEW", "FAT", x, 0, ("NAME", $"VRZ-018.A0{n}"), ("HP", ""));
                 }
                 foreach ((string hp, double x, double pole) in new[] { ("HP 1", 45.0, 50.0), ("HP 2", 55.0, 50.0), ("HP 3", 100.0, 100.0) })
                 {
@@ -87,7 +99,7 @@ public sealed class ResourceCommandTests : IDisposable
     [Fact]
     public void BoqWritesTheDrawingsQuantitiesIntoTheTemplate()
     {
-        Document doc = DsDrawing(fats: true);
+        Document doc = DsSmall();
         try
         {
             // DS (the default), the whole model space.
@@ -98,9 +110,9 @@ public sealed class ResourceCommandTests : IDisposable
             using var wb = new XLWorkbook(output);
             IXLWorksheet bom = wb.Worksheet(BoqLayout.Bom);
             Assert.Equal("FDT 18", bom.Cell("D1").GetString());
-            Assert.Equal(2, bom.Cell("D36").GetDouble());
-            Assert.Equal(100, bom.Cell("D2").GetDouble());
-            Assert.Equal(2, bom.Cell("D54").GetDouble());
+            Assert.Equal(1, bom.Cell("D36").GetDouble());
+            Assert.Equal(120, bom.Cell("D2").GetDouble());
+            Assert.Equal((1, 2, 1), (bom.Cell("D54").GetDouble(), bom.Cell("D55").GetDouble(), bom.Cell("D58").GetDouble()));
             Assert.Equal(3, wb.Worksheet(BoqLayout.Cluster).Cell("O5").GetDouble());
         }
         finally { StandInHost.Close(doc); }
@@ -109,7 +121,7 @@ public sealed class ResourceCommandTests : IDisposable
     [Fact]
     public void SisirBothWritesTheManagementCoreAndTheDiagramSlide()
     {
-        Document doc = DsDrawing(fats: true);
+        Document doc = DsSmall();
         try
         {
             // The whole model space, Both, then Enter for every value and path shown.
@@ -124,7 +136,7 @@ public sealed class ResourceCommandTests : IDisposable
                 .Select(e => new StreamReader(e.Open()).ReadToEnd()));
             string text = string.Concat(Regex.Matches(slides, "<a:t>([^<]*)</a:t>").Select(m => m.Groups[1].Value + " "));
             Assert.Contains("VRZ-018 - Cable Line A ( FO 24C/2T )", text);
-            Assert.Contains("VRZ-018.A02", text);
+            Assert.Contains("VRZ-018.A01", text);
         }
         finally { StandInHost.Close(doc); }
     }
@@ -132,7 +144,7 @@ public sealed class ResourceCommandTests : IDisposable
     [Fact]
     public void FatPoleInsertsTheFatBlockFromTheLibraryAtEachArrowPole()
     {
-        Document doc = DsDrawing(fats: false);
+        Document doc = DsDrawing();
         try
         {
             Assert.False(ZalmerelBlockLibrary.Has(doc.Database, "FAT NEW"));

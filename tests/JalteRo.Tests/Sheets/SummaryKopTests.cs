@@ -3,6 +3,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 using JalteRo.Cad;
 using JalteRo.Core.Summary;
 using JalteRo.Profiles;
+using JalteRo.Tests.Plugin;
 
 namespace JalteRo.Tests.Sheets;
 
@@ -17,11 +18,7 @@ public class SummaryKopTests
     private static Document OpenDs(string? fdtId)
     {
         Document doc = StandInHost.Open(Path.Combine(AppContext.BaseDirectory, "Data", "ds-small.dxf"));
-        using Transaction tr = doc.Database.TransactionManager.StartTransaction();
-        foreach (ObjectId id in CadUtil.ModelSpace(tr, doc.Database))
-            if (tr.GetObject(id, OpenMode.ForWrite) is BlockReference { Layer: "FDT" } fdt)
-                if (fdtId is null) fdt.Erase(); else CadUtil.SetAttribute(tr, fdt, "FDT_ID", fdtId);
-        tr.Commit();
+        DrawingTest.SetFdt(doc.Database, fdtId);
         return doc;
     }
 
