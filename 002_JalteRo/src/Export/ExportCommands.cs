@@ -20,17 +20,17 @@ namespace JalteRo.Export;
 public class ExportCommands
 {
     [CommandMethod("KJTEXPORTDS", CommandFlags.UsePickSet)]
-    public static void ExportDs() => Export(ExportMode.DS);
+    public static void ExportDs() => CommandScope.Run("Export DS", scope => Export(scope, ExportMode.DS));
 
     [CommandMethod("KJTEXPORTSF", CommandFlags.UsePickSet)]
-    public static void ExportSf() => Export(ExportMode.SF);
+    public static void ExportSf() => CommandScope.Run("Export SF", scope => Export(scope, ExportMode.SF));
 
-    private static void Export(ExportMode mode) => CommandScope.Run(mode == ExportMode.DS ? "Export DS" : "Export SF", scope =>
+    private static void Export(CommandScope scope, ExportMode mode)
     {
         var sel = ExportService.PromptSelection(scope.Editor, mode == ExportMode.DS ? L.T("the DISTRIBUTION export", "export DISTRIBUSI") : L.T("the SUBFEEDER export", "export SUBFEEDER"));
         var run = ExportService.Read(scope.Document, mode, null, sel, convert: true);
         Show(scope, run);
-    });
+    }
 
     /// <summary>Re-scan with the same selection - "after fixing, scan again" on the same pickset.</summary>
     [CommandMethod("KJTEXPORTRESCAN", CommandFlags.Modal | CommandFlags.NoHistory)]
