@@ -27,7 +27,7 @@ public static class BuiltInKeys
             var raw = Convert.FromBase64String(blob);
             using var aes = Aes.Create();
             // The AES key is the SHA-256 of the UTF-8 salt, which gives 32 bytes and so AES-256.
-            aes.Key = SHA256.HashData(Encoding.UTF8.GetBytes(Salt));
+            aes.Key = SHA256Polyfill.HashData(Encoding.UTF8.GetBytes(Salt));
             // The first 16 bytes of the blob are the IV, and the ciphertext is what follows them.
             aes.IV = raw.Take(16).ToArray();
             using var t = aes.CreateDecryptor();
