@@ -69,10 +69,6 @@ public sealed class SisirCable
     /// tubes is 15); filled by <see cref="SisirBuilder.Allocate"/>. FATs without a core are not in it.
     /// </summary>
     public Dictionary<int, SisirFat> ByNumber { get; } = new();
-    /// <summary>The first core a FAT takes, 0 when none does.</summary>
-    public int From => ByNumber.Count == 0 ? 0 : ByNumber.Keys.Min();
-    /// <summary>The last core a FAT takes, 0 when none does.</summary>
-    public int To => ByNumber.Count == 0 ? 0 : ByNumber.Keys.Max();
 }
 
 public sealed class SisirFdt
