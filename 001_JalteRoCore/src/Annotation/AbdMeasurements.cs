@@ -12,7 +12,7 @@ public static class AbdMeasurements
     /// <summary>
     /// Otdr rows carry a cable length per file name; Opm rows carry a power reading per FAT.
     /// </summary>
-    public enum Kind { None, Otdr, Opm }
+    public enum Kind { Unknown, Otdr, Opm }
 
     public sealed record Sheet(
         Kind Kind,
@@ -63,8 +63,8 @@ public static class AbdMeasurements
             // The first header row decides how every row after it is read.
             // OTDR wins when a header fits both kinds.
             var kind = lenCol >= 0 && fileCol >= 0 ? Kind.Otdr
-                : powCol >= 0 && fatCol >= 0 ? Kind.Opm : Kind.None;
-            if (kind == Kind.None) continue;
+                : powCol >= 0 && fatCol >= 0 ? Kind.Opm : Kind.Unknown;
+            if (kind == Kind.Unknown) continue;
             var name = kind == Kind.Otdr ? fileCol : fatCol;
             var value = kind == Kind.Otdr ? lenCol : powCol;
             foreach (var row in rows.Skip(h + 1))
@@ -80,7 +80,7 @@ public static class AbdMeasurements
             }
             return new(kind, values, skipped);
         }
-        return new(Kind.None, values, skipped);
+        return new(Kind.Unknown, values, skipped);
     }
 
     /// <summary>Metres with the unit printed, as the ABD prints them: "1051m".</summary>

@@ -30,12 +30,12 @@ public static class MeasurementPdf
 
     /// <summary>
     /// A drawing's Sheet: OTDR (fiber length + file name + wavelength per report), OPM (PORT 01 dBm
-    /// per report) or None. <paramref name="fdt"/> 0 = any FDT.
+    /// per report) or Unknown. <paramref name="fdt"/> 0 = any FDT.
     /// </summary>
     public static AbdMeasurements.Sheet Read(string path, int fdt, out bool hasText)
     {
-        // An empty line list, such as a scanned PDF with no text layer, gives hasText false and a
-        // None sheet.
+        // An empty line list, such as a scanned PDF with no text layer, gives hasText false and an
+        // Unknown sheet.
         var text = Lines(path);
         hasText = text.Count > 0;
         return Parse(text, fdt);
@@ -48,7 +48,7 @@ public static class MeasurementPdf
         var isOtdr = lines.Any(l => LengthRx.IsMatch(l)) && lines.Any(l => FileRx.IsMatch(l));
         if (isOtdr) return ParseOtdr(lines, fdt);
         if (lines.Any(l => Port1.IsMatch(l)) && lines.Any(l => FatHead.IsMatch(l))) return ParseOpm(lines, fdt);
-        return new AbdMeasurements.Sheet(AbdMeasurements.Kind.None, new Dictionary<string, string>(), new List<string>());
+        return new AbdMeasurements.Sheet(AbdMeasurements.Kind.Unknown, new Dictionary<string, string>(), new List<string>());
     }
 
     /// <summary>

@@ -263,14 +263,14 @@ public partial class AnnotateCommands
         try
         {
             var sheet = Core.Annotation.AbdMeasurements.Read(path);
-            write(sheet.Kind != Core.Annotation.AbdMeasurements.Kind.None
+            write(sheet.Kind != Core.Annotation.AbdMeasurements.Kind.Unknown
                 ? L.T($"{Path.GetFileName(path)}: {sheet.Kind.ToString().ToUpperInvariant()}, {sheet.Values.Count} FAT value(s)",
                     $"{Path.GetFileName(path)}: {sheet.Kind.ToString().ToUpperInvariant()}, {sheet.Values.Count} nilai FAT")
                 + (sheet.Skipped.Count > 0 ? L.T($" (rows without a FAT number: {string.Join(", ", sheet.Skipped)}).", $" (baris tanpa nomor FAT: {string.Join(", ", sheet.Skipped)}).") : ".")
                 : L.T($"{Path.GetFileName(path)}: no OTDR (File Name / Fiber Length) or OPM (FAT Number / PORT 1 Value) header found - skipped.",
                     $"{Path.GetFileName(path)}: tidak ada header OTDR (File Name / Fiber Length) atau OPM (FAT Number / PORT 1 Value) - dilewati."));
             // A file with none of the expected headers counts as no source.
-            return sheet.Kind == Core.Annotation.AbdMeasurements.Kind.None ? null : sheet;
+            return sheet.Kind == Core.Annotation.AbdMeasurements.Kind.Unknown ? null : sheet;
         }
         catch (Exception e) when (e is IOException or InvalidDataException or System.Xml.XmlException or UnauthorizedAccessException)
         {

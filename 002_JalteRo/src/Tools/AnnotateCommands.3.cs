@@ -40,7 +40,7 @@ public partial class AnnotateCommands
                     write(L.T(
                         $"{name}: no text in this PDF (photos or a scan) - its values can't be read; type them in the FAT INFO blocks or use a sheet.",
                         $"{name}: PDF ini tidak berisi teks (foto atau scan) - nilainya tidak bisa dibaca; ketik di blok FAT INFO atau pakai sheet."));
-                else if (sheet.Kind == Kind.None)
+                else if (sheet.Kind == Kind.Unknown)
                     write(L.T(
                         $"{name}: not an OTDR report (File / Fiber Length) or OPM report (FAT A01 ... PORT 01 (-17.20)) - skipped.",
                         $"{name}: bukan laporan OTDR (File / Fiber Length) atau OPM (FAT A01 ... PORT 01 (-17.20)) - dilewati."));
