@@ -78,7 +78,7 @@ public static class RasterInserter
         image.Fade = (byte)settings.Fade;
         image.Brightness = (byte)settings.Brightness;
         image.Contrast = (byte)settings.Contrast;
-        var space = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForWrite);
+        var space = CadUtil.ModelSpace(tr, db, OpenMode.ForWrite);
         ObjectId id = space.AppendEntity(image);
         tr.AddNewlyCreatedDBObject(image, true);
         // The reactor keeps the image tied to its definition when the drawing is saved and reopened.
@@ -121,7 +121,7 @@ public static class RasterInserter
         newImage.Fade = old.Fade;
         newImage.Brightness = old.Brightness;
         newImage.Contrast = old.Contrast;
-        var space = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead);
+        var space = CadUtil.ModelSpace(tr, db);
         var order = (DrawOrderTable)tr.GetObject(space.DrawOrderTableId, OpenMode.ForWrite);
         order.SwapOrder(oldImageId, newImage.ObjectId);
         old.Erase();
