@@ -101,7 +101,7 @@ public partial class AnnotateCommands
 
             if (fdts.Count == 0) { scope.Write(L.T("No FDT block in the selection - the annotation copy is made per FDT.", "Tidak ada blok FDT di pilihan - salinan anotasi dibuat per FDT.")); return; }
 
-            var fdtBlocks = DwgReader.Read(db, profile, null, ExportMode.DS).Fdts;
+            var fdtBlocks = DwgReader.Read(db, profile).Fdts;
 
             var rest = new List<ExportEntity>();
 
