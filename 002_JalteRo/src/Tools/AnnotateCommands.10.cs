@@ -40,7 +40,7 @@ public partial class AnnotateCommands
 
     [CommandMethod("KJTANNOTATE")]
 
-    public static void Annotate()
+    public void Annotate()
 
     {
 
