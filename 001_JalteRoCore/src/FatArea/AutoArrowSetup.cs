@@ -605,8 +605,8 @@ public sealed class AutoArrowSetup
 			// crossing, then long drop. A crossing with an arrow from the same site is not
 			// counted.
 			if (_nearestPole[h] > _o.MaxPoleToHomepass) mark = ArrowMark.Far;
-			else if (segTree.Query(SegEnv(segs[i].A, segs[i].B)).Any(q => q != i && segs[q].J != j && Crosses(segs[i].A, segs[i].B, segs[q].A, segs[q].B))) mark = ArrowMark.Crossing;
-			else if (drop > _o.CheckDrop) mark = ArrowMark.LongDrop;
+			else if (segTree.Query(SegEnv(segs[i].A, segs[i].B)).Any(q => q != i && segs[q].J != j && Crosses(segs[i].A, segs[i].B, segs[q].A, segs[q].B))) mark = ArrowMark.Crossed;
+			else if (drop > _o.CheckDrop) mark = ArrowMark.Long;
 			plan.Arrows.Add(new PlannedArrow(_sites[j].Point, h, drop, straight, mark));
 		}
 

@@ -390,8 +390,8 @@ public class FatAreaCommands
                 DrawingStore.Write(db, AutoArrowSkipKey, kept);
             }
             var red = plan.Arrows.Count(a => a.Mark == ArrowMark.Far);
-            var yellow = plan.Arrows.Count(a => a.Mark == ArrowMark.Crossing);
-            var orange = plan.Arrows.Count(a => a.Mark == ArrowMark.LongDrop);
+            var yellow = plan.Arrows.Count(a => a.Mark == ArrowMark.Crossed);
+            var orange = plan.Arrows.Count(a => a.Mark == ArrowMark.Long);
             var newPoles = plan.Fats.Count(f => !f.Existing);
             var reused = plan.Fats.Count(f => f.Existing);
             var items = new List<CheckItem>
@@ -413,7 +413,7 @@ public class FatAreaCommands
                     a.Mark == ArrowMark.Far
                         ? L.T($"Red: \"{a.Homepass.Text}\" is more than {profile.MaxPoleToHomepass:0.#} m from every pole (drop {a.Drop:0} m).",
                             $"Merah: \"{a.Homepass.Text}\" lebih dari {profile.MaxPoleToHomepass:0.#} m dari semua tiang (drop {a.Drop:0} m).")
-                        : a.Mark == ArrowMark.Crossing
+                        : a.Mark == ArrowMark.Crossed
                             ? L.T($"Yellow: the arrow to \"{a.Homepass.Text}\" crosses an arrow of another FAT (a swap would break the {profile.MaxDropLength:0} m drop).",
                                 $"Kuning: arrow ke \"{a.Homepass.Text}\" memotong arrow FAT lain (ditukar akan melewati drop {profile.MaxDropLength:0} m).")
                             : L.T($"Orange: \"{a.Homepass.Text}\" drop {a.Drop:0} m (over {profile.AutoArrowCheckDrop:0} m).",
@@ -427,7 +427,7 @@ public class FatAreaCommands
     /// <summary>The check colour of a marked arrow: red far, yellow crossed, orange long.</summary>
     private static short MarkColor(ArrowMark mark) => mark switch
     {
-        ArrowMark.Far => 1, ArrowMark.Crossing => 2, ArrowMark.LongDrop => 30, _ => 256,
+        ArrowMark.Far => 1, ArrowMark.Crossed => 2, ArrowMark.Long => 30, _ => 256,
     };
 
     /// <summary>One check item per place farther from a pole than the limit.</summary>
