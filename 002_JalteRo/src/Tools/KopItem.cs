@@ -40,6 +40,11 @@ public sealed class KopItem
     /// </summary>
     public object Picture { get; set; }
 
+    public Visibility NoPicture => Picture == null ? Visibility.Visible : Visibility.Collapsed;
+
+    /// <summary>When it was saved; empty when it has no date.</summary>
+    public string Info => Saved is { } s ? L.T($"Saved {s:yyyy-MM-dd HH:mm}", $"Disimpan {s:yyyy-MM-dd HH:mm}") : "";
+
     /// <summary>
     /// The list and its accessibility text show the name when no template applies.
     /// </summary>
