@@ -40,14 +40,15 @@ namespace JalteRo.Core.Sisir
             var fdts = new List<(FdtBlock block, IdScheme scheme, SisirFdt fdt)>();
             foreach (var b in data.Fdts)
             {
+                var scheme = IdParser.IsMtiFdtId(b.Id) ? IdScheme.Mti : IdScheme.Std;
                 // Duplicate FDT IDs are compared ignoring case, and the first block kept; its
                 // shown ID, not its ID, names the record.
                 if (fdts.Any(f => f.block.Id.Equals(b.Id, StringComparison.OrdinalIgnoreCase)))
                     warn($"FDT {b.Id} is in the selection twice (design copy?) - the first one is used", b.Point);
                 else
-                    fdts.Add((b, IdParser.IsMtiFdtId(b.Id) ? IdScheme.Mti : IdScheme.Std,
+                    fdts.Add((b, scheme,
                               new SisirFdt { Id = b.ShownId, Point = b.Point,
-                                             Number = IdParser.ParseFdtNumber(b.Id, IdParser.IsMtiFdtId(b.Id) ? IdScheme.Mti : IdScheme.Std),
+                                             Number = IdParser.ParseFdtNumber(b.Id, scheme),
                                              LonLat = toLonLat?.Invoke(b.Point) }));
             }
             var cables = new Dictionary<(SisirFdt fdt, int), SisirCable>();
