@@ -88,13 +88,14 @@ public class PlotEngine : IDisposable
                         Collect(b.AttributeCollection, m);
                         break;
                     case Curve c:
-                        try
+                        // Piece by piece: a straight piece by its two ends, an arc in steps of at most 1/16 radian.
+                        var run = new List<Point3d>();
+                        foreach (Seg s in c.Segs())
                         {
-                            int steps = c is Line ? 1 : Math.Clamp((int)Math.Ceiling((c.EndParam - c.StartParam) * 16), 1, 512);
-                            runs.Add(Enumerable.Range(0, steps + 1)
-                                .Select(i => c.GetPointAtParameter(c.StartParam + (c.EndParam - c.StartParam) * i / steps).TransformBy(m)).ToList());
+                            int steps = s.IsArc ? Math.Max(1, (int)Math.Ceiling(Math.Abs(s.Sw) * 16)) : 1;
+                            for (int i = run.Count == 0 ? 0 : 1; i <= steps; i++) run.Add(s.PointAt((double)i / steps).TransformBy(m));
                         }
-                        catch (Runtime.Exception) { }
+                        if (run.Count > 0) runs.Add(run);
                         break;
                 }
             }
