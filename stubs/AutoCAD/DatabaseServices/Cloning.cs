@@ -104,12 +104,7 @@ public partial class Database
                     case BlockReference br: br.BlockTableRecord = Dependency(br.BlockTableRecord, target.BlockTableId); break;
                     case Dimension d: d.DimensionStyle = Dependency(d.DimensionStyle, target.DimStyleTableId); break;
                     case Viewport v: v.Frozen = v.Frozen.Select(f => Dependency(f, target.LayerTableId)).ToList(); break;
-                    case RasterImage img when img.ImageDefId.Target is RasterImageDef def:
-                        var defCopy = Fix((RasterImageDef)def.Clone());
-                        var dict = (DBDictionary)RasterImageDef.CreateImageDictionary(target).Target!;
-                        img.ImageDefId = dict.SetAt(def.Owner.Target is DBDictionary d0 ? d0.NameAt(def.ObjectId) : def.Handle.ToString(), defCopy);
-                        New(defCopy);
-                        break;
+                    case RasterImage img when img.ImageDefId.Target is RasterImageDef def: img.ImageDefId = ImageDef(def); break;
                 }
             }
             owner.AppendEntity(copy);
@@ -125,6 +120,28 @@ public partial class Database
                         New(ac);
                         map.Add(new IdPair(a, ac.ObjectId, true, false, true));
                     }
+        }
+
+        /// <summary>
+        /// The target's image definition for a source one, by its key in the image dictionary: the copy made already
+        /// (images that share a definition share its copy), the target's own entry of that key, or a new copy.
+        /// </summary>
+        private ObjectId ImageDef(RasterImageDef def)
+        {
+            if (map.TryGet(def.ObjectId, out IdPair done)) return done.Value;
+            var dict = (DBDictionary)RasterImageDef.CreateImageDictionary(target).Target!;
+            string key = def.Owner.Target is DBDictionary from ? from.NameAt(def.ObjectId) : def.Handle.ToString();
+            if (dict.Contains(key))
+            {
+                ObjectId existing = dict.GetAt(key);
+                map.Add(new IdPair(def.ObjectId, existing, false, false, true));
+                return existing;
+            }
+            var copy = Fix((RasterImageDef)def.Clone());
+            ObjectId id = dict.SetAt(key, copy);
+            New(copy);
+            map.Add(new IdPair(def.ObjectId, id, true, false, true));
+            return id;
         }
 
         /// <summary>Registers the copy's xdata applications in the target.</summary>
