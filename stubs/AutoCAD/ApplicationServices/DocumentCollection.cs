@@ -28,8 +28,7 @@ public class DocumentCollection : IEnumerable
     {
         _documents.Add(doc);
         DocumentCreated?.Invoke(this, new DocumentCollectionEventArgs(doc));
-        MdiActiveDocument = doc;
-        DocumentActivated?.Invoke(this, new DocumentCollectionEventArgs(doc));
+        Activate(doc);
     }
 
     internal void Close(Document doc)
@@ -37,7 +36,15 @@ public class DocumentCollection : IEnumerable
         DocumentToBeDestroyed?.Invoke(this, new DocumentCollectionEventArgs(doc));
         _documents.Remove(doc);
         doc.IsDisposed = true;
-        if (MdiActiveDocument == doc) MdiActiveDocument = _documents.LastOrDefault();
+        if (MdiActiveDocument == doc) Activate(_documents.LastOrDefault());
+    }
+
+    /// <summary>Makes the document (none: null) the active one, its drawing the working one, and says so.</summary>
+    private void Activate(Document? doc)
+    {
+        MdiActiveDocument = doc;
+        HostApplicationServices.WorkingDatabase = doc?.Database;
+        if (doc is not null) DocumentActivated?.Invoke(this, new DocumentCollectionEventArgs(doc));
     }
 }
 

@@ -38,7 +38,6 @@ public static class StandInHost
         var db = new Database(path is null, true);
         if (path is not null) db.ReadDwgFile(path, FileOpenMode.OpenForReadAndAllShare, true, "");
         var doc = new Document(db, path);
-        HostApplicationServices.WorkingDatabase = db;
         CoreApp.DocumentManager.Add(doc);
         return doc;
     }
