@@ -164,11 +164,12 @@ public partial class Database : IDisposable
     internal ObjectId NodEntry(string key) =>
         NodIdValue.Target is DBDictionary nod && nod.Contains(key) ? nod.GetAt(key) : ObjectId.Null;
 
-    private T Table<T>(ref ObjectId id) where T : SymbolTable, new()
+    /// <summary>The table the id holds, or a new one (under the handle given, when free) that the id then holds.</summary>
+    internal T Table<T>(ref ObjectId id, long handle = 0) where T : SymbolTable, new()
     {
         if (id.Target is T t) return t;
         t = new T();
-        id = Add(t, ObjectId.Null);
+        id = Add(t, ObjectId.Null, handle);
         return t;
     }
 

@@ -225,11 +225,11 @@ internal sealed class DxfReader
                 long h = r.Hex(5);
                 table = r.Str(2, "") switch
                 {
-                    "LAYER" => Table<LayerTable>(ref _db.LayerTableIdValue, h),
-                    "STYLE" => Table<TextStyleTable>(ref _db.TextStyleTableIdValue, h),
-                    "APPID" => Table<RegAppTable>(ref _db.RegAppTableIdValue, h),
-                    "DIMSTYLE" => Table<DimStyleTable>(ref _db.DimStyleTableIdValue, h),
-                    "BLOCK_RECORD" => Table<BlockTable>(ref _db.BlockTableIdValue, h),
+                    "LAYER" => _db.Table<LayerTable>(ref _db.LayerTableIdValue, h),
+                    "STYLE" => _db.Table<TextStyleTable>(ref _db.TextStyleTableIdValue, h),
+                    "APPID" => _db.Table<RegAppTable>(ref _db.RegAppTableIdValue, h),
+                    "DIMSTYLE" => _db.Table<DimStyleTable>(ref _db.DimStyleTableIdValue, h),
+                    "BLOCK_RECORD" => _db.Table<BlockTable>(ref _db.BlockTableIdValue, h),
                     _ => null,
                 };
                 continue;
@@ -258,14 +258,6 @@ internal sealed class DxfReader
             table.Records.Add(Add(rec, table.ObjectId, r.Hex(r.Type == "DIMSTYLE" ? 105 : 5)));
             XData(r, rec);
         }
-    }
-
-    private T Table<T>(ref ObjectId id, long handle) where T : SymbolTable, new()
-    {
-        if (id.Target is T t) return t;
-        t = new T();
-        id = Add(t, ObjectId.Null, handle);
-        return t;
     }
 
     private void Objects()
