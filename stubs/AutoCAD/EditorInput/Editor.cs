@@ -186,7 +186,7 @@ public class Editor
             case "W" or "C" when words.Length == 3 && TryPoint(words[1], out var a) && TryPoint(words[2], out var b):
                 var (x0, x1, y0, y1) = (Math.Min(a.X, b.X), Math.Max(a.X, b.X), Math.Min(a.Y, b.Y), Math.Max(a.Y, b.Y));
                 bool window = words[0].Equals("W", StringComparison.OrdinalIgnoreCase);
-                return Scan(e => Extents(e) is { } x && (window
+                return Scan(e => e.TryExtents() is { } x && (window
                     ? x.MinPoint.X >= x0 && x.MaxPoint.X <= x1 && x.MinPoint.Y >= y0 && x.MaxPoint.Y <= y1
                     : x.MinPoint.X <= x1 && x.MaxPoint.X >= x0 && x.MinPoint.Y <= y1 && x.MaxPoint.Y >= y0));
         }
@@ -206,12 +206,6 @@ public class Editor
         return list;
     }
 
-    private static Extents3d? Extents(Entity e)
-    {
-        try { return e.GeometricExtents; }
-        catch (Runtime.Exception) { return null; }
-    }
-
     // The distance from a point to an object: to the curve itself, else to its extents (0 inside).
     private static double Distance(Entity e, Point3d p)
     {
@@ -221,7 +215,7 @@ public class Editor
             try { var q = c.GetClosestPointTo(flat, false); return new Point3d(q.X, q.Y, 0).DistanceTo(flat); }
             catch (Runtime.Exception) { }
         }
-        if (Extents(e) is not { } x) return double.MaxValue;
+        if (e.TryExtents() is not { } x) return double.MaxValue;
         double dx = Math.Max(0, Math.Max(x.MinPoint.X - p.X, p.X - x.MaxPoint.X));
         double dy = Math.Max(0, Math.Max(x.MinPoint.Y - p.Y, p.Y - x.MaxPoint.Y));
         return Math.Sqrt(dx * dx + dy * dy);
