@@ -131,7 +131,7 @@ public class Editor
             if (line.Length == 0 && o.AllowNone) return new PromptEntityResult(PromptStatus.None);
             if (TryPoint(line, out var p))
             {
-                var hit = Scan(e => Distance(e, p) <= PickTolerance).OrderBy(e => Distance(e, p)).FirstOrDefault();
+                var hit = Pick(p);
                 if (hit is null) Note("Nothing selected.");
                 else if (o.Allowed.Count > 0 && !o.Allowed.Any(a => a.ExactMatch ? hit.GetType() == a.Type : a.Type.IsInstanceOfType(hit)))
                     Note(o.RejectMessage.TrimStart('\n'));
@@ -191,8 +191,12 @@ public class Editor
                     : x.MinPoint.X <= x1 && x.MaxPoint.X >= x0 && x.MinPoint.Y <= y1 && x.MaxPoint.Y >= y0));
         }
         if (words.Length != 1 || !TryPoint(words[0], out var p)) return null;
-        return Scan(e => Distance(e, p) <= PickTolerance).OrderBy(e => Distance(e, p)).Take(1).ToList();
+        return Pick(p) is { } hit ? [hit] : [];
     }
+
+    // The object nearest the point (the first drawn of equals) when it lies within the pick tolerance; else null.
+    private Entity? Pick(Point3d p) =>
+        Scan(_ => true).MinBy(e => Distance(e, p)) is { } near && Distance(near, p) <= PickTolerance ? near : null;
 
     // The entities of the current space, in drawing order, that the test admits.
     private List<Entity> Scan(Func<Entity, bool> test)
