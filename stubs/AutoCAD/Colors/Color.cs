@@ -10,6 +10,15 @@ public sealed class Color
     private Color(ColorMethod method, short index) { ColorMethod = method; ColorIndex = index; }
     public static Color FromColorIndex(ColorMethod method, short index) =>
         method == ColorMethod.ByLayer ? new(method, 256) : method == ColorMethod.ByBlock ? new(method, 0) : new(method, index);
+
+    /// <summary>The colour an ACI number stands for: 0 by block, 256 by layer, else that index (its size, kept within 1..255).</summary>
+    internal static Color FromIndex(int index) => index switch
+    {
+        0 => FromColorIndex(ColorMethod.ByBlock, 0),
+        256 => FromColorIndex(ColorMethod.ByLayer, 256),
+        _ => FromColorIndex(ColorMethod.ByAci, (short)Math.Clamp(Math.Abs(index), 1, 255)),
+    };
+
     public ColorMethod ColorMethod { get; }
     public short ColorIndex { get; }
     public bool IsByLayer => ColorMethod == ColorMethod.ByLayer;

@@ -199,7 +199,7 @@ internal sealed class DxfReader
                 case "$DIMSTYLE" when Find(_db.DimStyleTableId, rec.Str(2, "")) is { } ds: _db.Dimstyle = ds; break;
                 case "$DIMSCALE": _db.Dimscale = rec.Dbl(40, 1); break;
                 case "$DIMTXT": _db.Dimtxt = rec.Dbl(40, 2.5); break;
-                case "$DIMCLRD": _db.Dimclrd = AciColor(rec.Int(70)); break;
+                case "$DIMCLRD": _db.Dimclrd = Color.FromIndex(rec.Int(70)); break;
                 case "$CUSTOMPROPERTYTAG": customTag = rec.Str(1, ""); break;
                 case "$CUSTOMPROPERTY" when customTag is not null: _db.SummaryInfo.Custom[customTag] = rec.Str(1, ""); customTag = null; break;
             }
@@ -207,13 +207,6 @@ internal sealed class DxfReader
     }
 
     private static ObjectId? Find(ObjectId table, string name) => (table.Target as SymbolTable)?.Find(name)?.ObjectId;
-
-    private static Color AciColor(int index) => index switch
-    {
-        0 => Color.FromColorIndex(ColorMethod.ByBlock, 0),
-        256 => Color.FromColorIndex(ColorMethod.ByLayer, 256),
-        _ => Color.FromColorIndex(ColorMethod.ByAci, (short)Math.Clamp(Math.Abs(index), 1, 255)),
-    };
 
     private void Tables()
     {
@@ -240,7 +233,7 @@ internal sealed class DxfReader
             {
                 "LAYER" => new LayerTableRecord
                 {
-                    IsFrozen = (r.Int(70) & 1) != 0, IsLocked = (r.Int(70) & 4) != 0, Color = AciColor(r.Int(62, 7)), IsOff = r.Int(62, 7) < 0,
+                    IsFrozen = (r.Int(70) & 1) != 0, IsLocked = (r.Int(70) & 4) != 0, Color = Color.FromIndex(r.Int(62, 7)), IsOff = r.Int(62, 7) < 0,
                     IsPlottable = r.Int(290, 1) != 0, LineWeight = (LineWeight)r.Int(370, -3),
                 },
                 "STYLE" => new TextStyleTableRecord
@@ -395,7 +388,7 @@ internal sealed class DxfReader
         e.Layer = r.Str(8, "0");
         _layersUsed.Add(e.Layer);
         e.Linetype = r.Str(6, "ByLayer");
-        e.Color = AciColor(r.Int(62, 256));
+        e.Color = Color.FromIndex(r.Int(62, 256));
         e.LineWeight = (LineWeight)r.Int(370, -1);
         e.Visible = r.Int(60) != 1;
         XData(r, e);

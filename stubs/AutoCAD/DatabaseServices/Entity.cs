@@ -17,8 +17,7 @@ public abstract class Entity : DBObject
     public int ColorIndex
     {
         get => Color.ColorIndex;
-        set => Color = value == 256 ? Color.FromColorIndex(ColorMethod.ByLayer, 256)
-            : value == 0 ? Color.FromColorIndex(ColorMethod.ByBlock, 0) : Color.FromColorIndex(ColorMethod.ByAci, (short)value);
+        set => Color = Color.FromIndex(value);
     }
 
     public ObjectId LayerId
