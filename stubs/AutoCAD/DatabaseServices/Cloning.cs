@@ -35,9 +35,8 @@ public partial class Database
                         Entity(e, btr, true);
                         break;
                     case DBDictionary dict:
-                        string key = o.Owner.Target is DBDictionary from ? from.NameAt(o.ObjectId) : o.Handle.ToString();
                         DBObject copy = Fix((DBObject)o.Clone());
-                        dict.SetAt(key, copy);
+                        dict.SetAt(Key(o), copy);
                         New(copy);
                         map.Add(new IdPair(o.ObjectId, copy.ObjectId, true, true, true));
                         break;
@@ -46,6 +45,9 @@ public partial class Database
                 }
             }
         }
+
+        /// <summary>The object's key in the dictionary that holds it; its handle when no dictionary does.</summary>
+        private static string Key(DBObject o) => o.Owner.Target is DBDictionary from ? from.NameAt(o.ObjectId) : o.Handle.ToString();
 
         private void New(DBObject o) => target.TopTransaction?.AddNewlyCreatedDBObject(o, true);
 
@@ -130,7 +132,7 @@ public partial class Database
         {
             if (map.TryGet(def.ObjectId, out IdPair done)) return done.Value;
             var dict = (DBDictionary)RasterImageDef.CreateImageDictionary(target).Target!;
-            string key = def.Owner.Target is DBDictionary from ? from.NameAt(def.ObjectId) : def.Handle.ToString();
+            string key = Key(def);
             if (dict.Contains(key))
             {
                 ObjectId existing = dict.GetAt(key);
