@@ -54,8 +54,8 @@ public class Polyline : Curve
     {
         Seg s = Segs()[index];
         if (!s.IsArc) throw new Runtime.Exception(ErrorStatus.InvalidInput, "Not an arc segment");
-        double a0 = s.Sw > 0 ? s.A0 : s.A0 + s.Sw;
-        return new CircularArc3d(s.C, s.Sw > 0 ? Vector3d.ZAxis : -Vector3d.ZAxis, s.R, a0, a0 + Math.Abs(s.Sw));
+        var (a0, a1) = Arc.CounterClockwise(s.A0, s.Sw);
+        return new CircularArc3d(s.C, s.Sw > 0 ? Vector3d.ZAxis : -Vector3d.ZAxis, s.R, a0, a1);
     }
 
     private Vertex At(int index) => index >= 0 && index < Vertices.Count ? Vertices[index]
@@ -135,16 +135,22 @@ public class Arc : Curve
     internal static Curve FromSegs(Entity look, List<Seg> segs)
     {
         Seg s = segs[0];
-        double sweep = segs.Sum(x => x.Sw);
-        double a0 = sweep > 0 ? s.A0 : s.A0 + sweep;
-        return look.CopyLook(new Arc(s.C, s.R, a0, a0 + Math.Abs(sweep)));
+        var (a0, a1) = CounterClockwise(s.A0, segs.Sum(x => x.Sw));
+        return look.CopyLook(new Arc(s.C, s.R, a0, a1));
+    }
+
+    /// <summary>The start and end angles, counter-clockwise, of an arc from angle a0 that sweeps by sweep (negative: clockwise).</summary>
+    internal static (double Start, double End) CounterClockwise(double a0, double sweep)
+    {
+        double start = sweep > 0 ? a0 : a0 + sweep;
+        return (start, start + Math.Abs(sweep));
     }
 
     public override void TransformBy(Matrix3d transform)
     {
         Seg s = Segs()[0].Transform(transform);
-        double a0 = s.Sw > 0 ? s.A0 : s.A0 + s.Sw;
-        (Center, Radius, StartAngle, EndAngle) = (s.C, s.R, a0, a0 + Math.Abs(s.Sw));
+        (Center, Radius) = (s.C, s.R);
+        (StartAngle, EndAngle) = CounterClockwise(s.A0, s.Sw);
     }
 }
 
