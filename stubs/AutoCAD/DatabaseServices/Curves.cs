@@ -82,7 +82,7 @@ public class Polyline : Curve
 
     public override void TransformBy(Matrix3d transform)
     {
-        bool mirrored = transform[0, 0] * transform[1, 1] - transform[0, 1] * transform[1, 0] < 0;
+        bool mirrored = transform.MirrorsXY;
         double z = Elevation;
         for (int i = 0; i < Vertices.Count; i++)
         {

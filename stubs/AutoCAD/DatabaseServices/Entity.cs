@@ -99,8 +99,7 @@ internal readonly struct Seg
     {
         if (!IsArc) return Line(A.TransformBy(m), B.TransformBy(m));
         Point3d c = C.TransformBy(m), a = A.TransformBy(m);
-        bool mirrored = m[0, 0] * m[1, 1] - m[0, 1] * m[1, 0] < 0;
-        return Arc(c, c.DistanceTo(a), Math.Atan2(a.Y - c.Y, a.X - c.X), mirrored ? -Sw : Sw);
+        return Arc(c, c.DistanceTo(a), Math.Atan2(a.Y - c.Y, a.X - c.X), m.MirrorsXY ? -Sw : Sw);
     }
 
     /// <summary>Where along the arc (0..1) the angle falls, or NaN when outside its sweep.</summary>

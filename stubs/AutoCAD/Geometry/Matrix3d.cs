@@ -10,6 +10,8 @@ public readonly struct Matrix3d
 
     private double[] M => _m ?? [1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1];
     internal double this[int row, int col] => M[row * 4 + col];
+    /// <summary>Whether the transform mirrors the XY plane (its XY part has a negative determinant), turning arcs the other way.</summary>
+    internal bool MirrorsXY => this[0, 0] * this[1, 1] - this[0, 1] * this[1, 0] < 0;
     public static Matrix3d Identity => default;
     /// <summary>Uniform scale factor of the upper 3x3 (length of the transformed X axis).</summary>
     internal double GetScale() => new Vector3d(M[0], M[4], M[8]).Length;
