@@ -3,6 +3,7 @@ using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
 using ProjNet.CoordinateSystems;
 using ProjNet.CoordinateSystems.Transformations;
+using System.Collections.Concurrent;
 using System.Text.RegularExpressions;
 
 namespace Autodesk.AutoCAD.DatabaseServices;
@@ -63,11 +64,11 @@ public sealed class GeoCoordinateTransformer : IDisposable
         return new(Factory.CreateFromCoordinateSystems(source.System, dest.System).MathTransform);
     }
 
-    public static Point3d TransformPoint(string sourceCoordSysId, string destCoordSysId, Point3d pointIn)
-    {
-        using var t = Create(sourceCoordSysId, destCoordSysId);
-        return t.TransformPoint(pointIn);
-    }
+    // The transformers TransformPoint has built, by the source and destination text it was given: built once each.
+    private static readonly ConcurrentDictionary<(string Source, string Dest), GeoCoordinateTransformer> Built = new();
+
+    public static Point3d TransformPoint(string sourceCoordSysId, string destCoordSysId, Point3d pointIn) =>
+        Built.GetOrAdd((sourceCoordSysId, destCoordSysId), k => Create(k.Source, k.Dest)).TransformPoint(pointIn);
 
     public Point3d TransformPoint(Point3d pointIn)
     {
