@@ -114,14 +114,21 @@ public class MText : Entity
     public string Text => Regex.Replace(Regex.Replace(Contents.Replace("\\P", "\n").Replace("\\~", " "),
         @"\\[A-OQ-Za-oq-z][^;\\{}]*;|\\[LlOoKk]", ""), @"(?<!\\)[{}]", "").Replace("\\\\", "\\").Replace("\\{", "{").Replace("\\}", "}");
 
-    private string[] Lines => Text.Split('\n');
-    public double ActualWidth => Lines.Max(l => l.Length) * TextHeight * 0.6;
-    public double ActualHeight => Text.Length == 0 ? 0 : TextHeight * (1 + (Lines.Length - 1) * 5.0 / 3);
+    public double ActualWidth => Size(Text).W;
+    public double ActualHeight => Size(Text).H;
+
+    // The width and height of the text (without formatting codes): its widest line, and its lines at 5/3 of the height apart.
+    private (double W, double H) Size(string text)
+    {
+        string[] lines = text.Split('\n');
+        return (lines.Max(l => l.Length) * TextHeight * 0.6, text.Length == 0 ? 0 : TextHeight * (1 + (lines.Length - 1) * 5.0 / 3));
+    }
 
     internal override Extents3d? TryExtents()
     {
-        if (Text.Trim().Length == 0) return null;
-        double w = ActualWidth, h = ActualHeight;
+        string text = Text;
+        if (text.Trim().Length == 0) return null;
+        var (w, h) = Size(text);
         int a = (int)Attachment - 1, col = a % 3, row = a / 3;
         double dx = -w * col / 2.0, dy = -h + h * row / 2.0;
         double c = Math.Cos(Rotation), s = Math.Sin(Rotation);
