@@ -268,11 +268,12 @@ internal sealed class DxfWriter
                 S(2, h.PatternName); I(70, h.PatternName.Equals("SOLID", StringComparison.OrdinalIgnoreCase) ? 1 : 0); I(71, 0); I(91, h.Loops.Count);
                 foreach ((Point2d[] pts, double[] bulges) in h.Loops)
                 {
-                    I(92, 2); I(72, bulges.Any(b => b != 0) ? 1 : 0); I(73, 1); I(93, pts.Length);
+                    bool hasBulges = bulges.Any(b => b != 0);
+                    I(92, 2); I(72, hasBulges ? 1 : 0); I(73, 1); I(93, pts.Length);
                     for (int i = 0; i < pts.Length; i++)
                     {
                         P2(10, pts[i].X, pts[i].Y);
-                        if (bulges.Any(b => b != 0)) D(42, i < bulges.Length ? bulges[i] : 0);
+                        if (hasBulges) D(42, i < bulges.Length ? bulges[i] : 0);
                     }
                     I(97, 0);
                 }
