@@ -102,9 +102,10 @@ public class RasterImageDef : DBObject
 
     public void Load()
     {
-        if (ActiveFileName.Length == 0) throw new Runtime.Exception(ErrorStatus.FilerError, $"Image not found: {SourceFileName}");
+        string file = ActiveFileName;
+        if (file.Length == 0) throw new Runtime.Exception(ErrorStatus.FilerError, $"Image not found: {SourceFileName}");
         IsLoaded = true;
-        if (PixelSize(ActiveFileName) is { } size) Size = size;
+        if (PixelSize(file) is { } size) Size = size;
     }
 
     /// <summary>Width and height in pixels from a PNG or JPEG header; null for other files.</summary>
