@@ -291,7 +291,6 @@ internal sealed class DxfReader
                         PlotCentered = (ps.Int(70) & 4) != 0, UseStandardScale = (ps.Int(70) & 16) != 0,
                     };
                     ((Layout)o).ModelType = ((Layout)o).LayoutName.Equals("Model", StringComparison.OrdinalIgnoreCase);
-                    owner = Id(r.Hex(330));
                     break;
                 case "IMAGEDEF":
                     var def = new RasterImageDef { SourceFileName = r.Str(1, ""), Size = new Vector2d(r.Dbl(10, 1), r.Dbl(20, 1)) };
