@@ -60,11 +60,10 @@ public static class StandInHost
     /// <summary>The next input: the current command's own inputs first, then <see cref="Input"/>; null at the end.</summary>
     internal static string? Next()
     {
-        while (Front.Count > 0)
+        if (Front.Count > 0)
         {
             var word = Front.Dequeue();
-            if (word != "\\") return word;
-            break; // a pause: the input comes from the script
+            if (word != "\\") return word; // else a pause: the input comes from the script
         }
         return Input.Count > 0 ? Input.Dequeue() : null;
     }
