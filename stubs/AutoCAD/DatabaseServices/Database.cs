@@ -228,15 +228,12 @@ public class HostApplicationServices
     public static HostApplicationServices Current { get; } = new();
     /// <summary>The drawing that <see cref="LayoutManager.Current"/> works on; the host sets it to the active document's.</summary>
     public static Database? WorkingDatabase { get; set; }
-    /// <summary>True when the user pressed ESC; the host may set <see cref="BreakRequested"/>.</summary>
-    public bool UserBreak() => BreakRequested;
-    public bool BreakRequested { get; set; }
+    /// <summary>True when the user pressed ESC: never here, where there is no keyboard to press it on.</summary>
+    public bool UserBreak() => false;
 }
 
 /// <summary>Shortcuts to well-known objects.</summary>
 public static class SymbolUtilityServices
 {
     public static ObjectId GetBlockModelSpaceId(Database db) => db.ModelSpaceId;
-    public static ObjectId GetBlockPaperSpaceId(Database db) =>
-        (db.BlockTableId.Target as BlockTable)?.Find(BlockTableRecord.PaperSpace)?.ObjectId ?? ObjectId.Null;
 }

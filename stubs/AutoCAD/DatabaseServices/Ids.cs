@@ -49,7 +49,6 @@ public readonly struct ObjectId : IEquatable<ObjectId>, IComparable<ObjectId>
 public class ObjectIdCollection : Collection<ObjectId>, IDisposable
 {
     public ObjectIdCollection() { }
-    internal ObjectIdCollection(ObjectId[] ids) : base(ids.ToList()) { }
     public new int Add(ObjectId id) { base.Add(id); return Count - 1; }
     public void Dispose() { }
 }

@@ -317,8 +317,6 @@ public class Editor
 
     public void UpdateScreen() { }
 
-    public void Regen() { }
-
     public void PostCommandPrompt() { }
 
     /// <summary>The view: the drawing's extents seen from above.</summary>

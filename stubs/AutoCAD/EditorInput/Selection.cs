@@ -40,8 +40,6 @@ public class SelectionFilter
 
     public SelectionFilter(TypedValue[] value) => _values = value;
 
-    public TypedValue[] GetFilter() => _values;
-
     internal bool Accepts(Entity entity) => _values.All(v => v.TypeCode switch
     {
         0 => Matches(entity.GetRXClass().DxfName, v.Value),

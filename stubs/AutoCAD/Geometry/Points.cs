@@ -5,7 +5,6 @@ namespace Autodesk.AutoCAD.Geometry;
 public readonly struct Point3d : IEquatable<Point3d>
 {
     public Point3d(double x, double y, double z) { X = x; Y = y; Z = z; }
-    public Point3d(double[] xyz) : this(xyz[0], xyz[1], xyz.Length > 2 ? xyz[2] : 0) { }
     public double X { get; }
     public double Y { get; }
     public double Z { get; }

@@ -133,7 +133,6 @@ public class RibbonToolTip
     public string? Title { get; set; }
     public string? Command { get; set; }
     public object? Content { get; set; }
-    public object? ExpandedContent { get; set; }
     /// <summary>What F1 opens while the tooltip shows.</summary>
     public Uri? HelpSource { get; set; }
 }
