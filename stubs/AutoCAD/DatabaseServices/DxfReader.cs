@@ -199,7 +199,7 @@ internal sealed class DxfReader
                 case "$DIMSTYLE" when Find(_db.DimStyleTableId, rec.Str(2, "")) is { } ds: _db.Dimstyle = ds; break;
                 case "$DIMSCALE": _db.Dimscale = rec.Dbl(40, 1); break;
                 case "$DIMTXT": _db.Dimtxt = rec.Dbl(40, 2.5); break;
-                case "$DIMCLRD": _db.Dimclrd = AciColor(rec.Int(70)); break;
+                case "$DIMCLRD": _db.Dimclrd = Color.FromIndex(rec.Int(70)); break;
                 case "$CUSTOMPROPERTYTAG": customTag = rec.Str(1, ""); break;
                 case "$CUSTOMPROPERTY" when customTag is not null: _db.SummaryInfo.Custom[customTag] = rec.Str(1, ""); customTag = null; break;
             }
@@ -207,13 +207,6 @@ internal sealed class DxfReader
     }
 
     private static ObjectId? Find(ObjectId table, string name) => (table.Target as SymbolTable)?.Find(name)?.ObjectId;
-
-    private static Color AciColor(int index) => index switch
-    {
-        0 => Color.FromColorIndex(ColorMethod.ByBlock, 0),
-        256 => Color.FromColorIndex(ColorMethod.ByLayer, 256),
-        _ => Color.FromColorIndex(ColorMethod.ByAci, (short)Math.Clamp(Math.Abs(index), 1, 255)),
-    };
 
     private void Tables()
     {
@@ -225,11 +218,11 @@ internal sealed class DxfReader
                 long h = r.Hex(5);
                 table = r.Str(2, "") switch
                 {
-                    "LAYER" => Table<LayerTable>(ref _db.LayerTableIdValue, h),
-                    "STYLE" => Table<TextStyleTable>(ref _db.TextStyleTableIdValue, h),
-                    "APPID" => Table<RegAppTable>(ref _db.RegAppTableIdValue, h),
-                    "DIMSTYLE" => Table<DimStyleTable>(ref _db.DimStyleTableIdValue, h),
-                    "BLOCK_RECORD" => Table<BlockTable>(ref _db.BlockTableIdValue, h),
+                    "LAYER" => _db.Table<LayerTable>(ref _db.LayerTableIdValue, h),
+                    "STYLE" => _db.Table<TextStyleTable>(ref _db.TextStyleTableIdValue, h),
+                    "APPID" => _db.Table<RegAppTable>(ref _db.RegAppTableIdValue, h),
+                    "DIMSTYLE" => _db.Table<DimStyleTable>(ref _db.DimStyleTableIdValue, h),
+                    "BLOCK_RECORD" => _db.Table<BlockTable>(ref _db.BlockTableIdValue, h),
                     _ => null,
                 };
                 continue;
@@ -240,7 +233,7 @@ internal sealed class DxfReader
             {
                 "LAYER" => new LayerTableRecord
                 {
-                    IsFrozen = (r.Int(70) & 1) != 0, IsLocked = (r.Int(70) & 4) != 0, Color = AciColor(r.Int(62, 7)), IsOff = r.Int(62, 7) < 0,
+                    IsFrozen = (r.Int(70) & 1) != 0, IsLocked = (r.Int(70) & 4) != 0, Color = Color.FromIndex(r.Int(62, 7)), IsOff = r.Int(62, 7) < 0,
                     IsPlottable = r.Int(290, 1) != 0, LineWeight = (LineWeight)r.Int(370, -3),
                 },
                 "STYLE" => new TextStyleTableRecord
@@ -258,14 +251,6 @@ internal sealed class DxfReader
             table.Records.Add(Add(rec, table.ObjectId, r.Hex(r.Type == "DIMSTYLE" ? 105 : 5)));
             XData(r, rec);
         }
-    }
-
-    private T Table<T>(ref ObjectId id, long handle) where T : SymbolTable, new()
-    {
-        if (id.Target is T t) return t;
-        t = new T();
-        id = Add(t, ObjectId.Null, handle);
-        return t;
     }
 
     private void Objects()
@@ -306,7 +291,6 @@ internal sealed class DxfReader
                         PlotCentered = (ps.Int(70) & 4) != 0, UseStandardScale = (ps.Int(70) & 16) != 0,
                     };
                     ((Layout)o).ModelType = ((Layout)o).LayoutName.Equals("Model", StringComparison.OrdinalIgnoreCase);
-                    owner = Id(r.Hex(330));
                     break;
                 case "IMAGEDEF":
                     var def = new RasterImageDef { SourceFileName = r.Str(1, ""), Size = new Vector2d(r.Dbl(10, 1), r.Dbl(20, 1)) };
@@ -403,7 +387,7 @@ internal sealed class DxfReader
         e.Layer = r.Str(8, "0");
         _layersUsed.Add(e.Layer);
         e.Linetype = r.Str(6, "ByLayer");
-        e.Color = AciColor(r.Int(62, 256));
+        e.Color = Color.FromIndex(r.Int(62, 256));
         e.LineWeight = (LineWeight)r.Int(370, -1);
         e.Visible = r.Int(60) != 1;
         XData(r, e);

@@ -131,7 +131,7 @@ public class Editor
             if (line.Length == 0 && o.AllowNone) return new PromptEntityResult(PromptStatus.None);
             if (TryPoint(line, out var p))
             {
-                var hit = Scan(e => Distance(e, p) <= PickTolerance).OrderBy(e => Distance(e, p)).FirstOrDefault();
+                var hit = Pick(p);
                 if (hit is null) Note("Nothing selected.");
                 else if (o.Allowed.Count > 0 && !o.Allowed.Any(a => a.ExactMatch ? hit.GetType() == a.Type : a.Type.IsInstanceOfType(hit)))
                     Note(o.RejectMessage.TrimStart('\n'));
@@ -186,13 +186,17 @@ public class Editor
             case "W" or "C" when words.Length == 3 && TryPoint(words[1], out var a) && TryPoint(words[2], out var b):
                 var (x0, x1, y0, y1) = (Math.Min(a.X, b.X), Math.Max(a.X, b.X), Math.Min(a.Y, b.Y), Math.Max(a.Y, b.Y));
                 bool window = words[0].Equals("W", StringComparison.OrdinalIgnoreCase);
-                return Scan(e => Extents(e) is { } x && (window
+                return Scan(e => e.TryExtents() is { } x && (window
                     ? x.MinPoint.X >= x0 && x.MaxPoint.X <= x1 && x.MinPoint.Y >= y0 && x.MaxPoint.Y <= y1
                     : x.MinPoint.X <= x1 && x.MaxPoint.X >= x0 && x.MinPoint.Y <= y1 && x.MaxPoint.Y >= y0));
         }
         if (words.Length != 1 || !TryPoint(words[0], out var p)) return null;
-        return Scan(e => Distance(e, p) <= PickTolerance).OrderBy(e => Distance(e, p)).Take(1).ToList();
+        return Pick(p) is { } hit ? [hit] : [];
     }
+
+    // The object nearest the point (the first drawn of equals) when it lies within the pick tolerance; else null.
+    private Entity? Pick(Point3d p) =>
+        Scan(_ => true).MinBy(e => Distance(e, p)) is { } near && Distance(near, p) <= PickTolerance ? near : null;
 
     // The entities of the current space, in drawing order, that the test admits.
     private List<Entity> Scan(Func<Entity, bool> test)
@@ -206,12 +210,6 @@ public class Editor
         return list;
     }
 
-    private static Extents3d? Extents(Entity e)
-    {
-        try { return e.GeometricExtents; }
-        catch (Runtime.Exception) { return null; }
-    }
-
     // The distance from a point to an object: to the curve itself, else to its extents (0 inside).
     private static double Distance(Entity e, Point3d p)
     {
@@ -221,7 +219,7 @@ public class Editor
             try { var q = c.GetClosestPointTo(flat, false); return new Point3d(q.X, q.Y, 0).DistanceTo(flat); }
             catch (Runtime.Exception) { }
         }
-        if (Extents(e) is not { } x) return double.MaxValue;
+        if (e.TryExtents() is not { } x) return double.MaxValue;
         double dx = Math.Max(0, Math.Max(x.MinPoint.X - p.X, p.X - x.MaxPoint.X));
         double dy = Math.Max(0, Math.Max(x.MinPoint.Y - p.Y, p.Y - x.MaxPoint.Y));
         return Math.Sqrt(dx * dx + dy * dy);
@@ -318,8 +316,6 @@ public class Editor
     public void DrawVector(Point3d from, Point3d to, int color, bool drawHighlighted) { }
 
     public void UpdateScreen() { }
-
-    public void Regen() { }
 
     public void PostCommandPrompt() { }
 
