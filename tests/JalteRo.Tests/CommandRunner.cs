@@ -86,3 +86,15 @@ public static class CommandRunner
 
 [CollectionDefinition(CommandRunner.Collection, DisableParallelization = true)]
 public class CommandCollection;
+
+/// <summary>A user file a test's command may write (a settings file, a cache): its bytes, or its absence, kept at
+/// construction and put back on Dispose (<c>using var _ = new KeptFile(path);</c>).</summary>
+public sealed class KeptFile(string path) : IDisposable
+{
+    private readonly byte[]? _kept = File.Exists(path) ? File.ReadAllBytes(path) : null;
+
+    public void Dispose()
+    {
+        if (_kept is null) File.Delete(path); else File.WriteAllBytes(path, _kept);
+    }
+}

@@ -60,18 +60,13 @@ public sealed class ExportCommandTests : IDisposable
     [Fact]
     public void ExportKmzPutsTheFdtFatAndHomepassPlacemarksInTheirFolders()
     {
-        string kmz = Path.Combine(_dir, "ds.kmz"), settings = Path.Combine(ToolSettings.AppDataFolder, "tools.json");
-        string? saved = File.Exists(settings) ? File.ReadAllText(settings) : null;
-        try
+        string kmz = Path.Combine(_dir, "ds.kmz");
+        // The command saves the user's tool settings: they are put back as they were.
+        using (new KeptFile(Path.Combine(ToolSettings.AppDataFolder, "tools.json")))
         {
             // DS, Auto IDs, the whole model space, the path.
             string said = CommandRunner.Run(_doc, "-KJTEXPORTKMZ", "DS", "Auto", "", kmz);
             Assert.Contains("-KJTEXPORTKMZ: Std IDs, FDT 1, FAT 1, POLE 4, CABLE 1, HOMEPASS_POLYGON 1, HOMEPASS_TEXT 3", said);
-        }
-        finally
-        {
-            // The command saves the user's tool settings: they are put back as they were.
-            if (saved is null) File.Delete(settings); else File.WriteAllText(settings, saved);
         }
         using ZipArchive zip = ZipFile.OpenRead(kmz);
         XDocument kml = XDocument.Load(zip.GetEntry("doc.kml")!.Open());

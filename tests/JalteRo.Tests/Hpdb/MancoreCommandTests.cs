@@ -14,8 +14,8 @@ public class MancoreCommandTests
         using var drawings = new ResourceCommandTests();
         Document doc = drawings.DsSmall();
         string book = Path.Combine(Path.GetDirectoryName(doc.Name)!, "MANCORE.xlsx");
-        string settings = Path.Combine(ToolSettings.AppDataFolder, "tools.json");
-        string? saved = File.Exists(settings) ? File.ReadAllText(settings) : null;
+        // The command remembers the workbook in the user's settings: they are put back as they were.
+        using var kept = new KeptFile(Path.Combine(ToolSettings.AppDataFolder, "tools.json"));
         var values = new Dictionary<string, string>(ToolSettings.Current.HpdbValues);
         try
         {
@@ -32,9 +32,7 @@ public class MancoreCommandTests
         finally
         {
             StandInHost.Close(doc);
-            // The command remembers the workbook in the user's settings: they are put back as they were.
             ToolSettings.Current.HpdbValues = values;
-            if (saved is null) File.Delete(settings); else File.WriteAllText(settings, saved);
         }
     }
 

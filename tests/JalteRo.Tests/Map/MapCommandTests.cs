@@ -48,8 +48,7 @@ public class MapCommandTests
     {
         Document doc = StandInHost.Open(Path.Combine(AppContext.BaseDirectory, "Data", "lines.dxf"));
         // Apply remembers the code in the user's map settings: they are put back as they were.
-        string settings = Path.Combine(MapSettings.AppDataFolder, "settings.json");
-        string? saved = File.Exists(settings) ? File.ReadAllText(settings) : null;
+        using var kept = new KeptFile(Path.Combine(MapSettings.AppDataFolder, "settings.json"));
         string last = MapSettings.Current.LastCoordinateSystem;
         try
         {
@@ -69,7 +68,6 @@ public class MapCommandTests
         {
             StandInHost.Close(doc);
             MapSettings.Current.LastCoordinateSystem = last;
-            if (saved is null) File.Delete(settings); else File.WriteAllText(settings, saved);
         }
     }
 

@@ -25,8 +25,7 @@ public class PluginLoadTests : DrawingTest
             tr.Commit();
         }
         // The load may migrate an old FtthMapTools settings file into the user's folder: it is taken away again.
-        string settings = Path.Combine(MapSettings.AppDataFolder, "settings.json");
-        bool had = File.Exists(settings);
+        using var kept = new KeptFile(Path.Combine(MapSettings.AppDataFolder, "settings.json"));
         var output = new StringWriter();
         TextWriter before = StandInHost.Output;
         StandInHost.Output = output;
@@ -46,7 +45,6 @@ public class PluginLoadTests : DrawingTest
         {
             StandInHost.Output = before;
             StandInHost.Commands.Remove("ERASE");
-            if (!had) File.Delete(settings);
         }
         Assert.Matches(@"ZALMEREL TOOL \d+\.\d+\.\d+ \(built [^)]+\) loaded - ribbon tab JALTERO", output.ToString());
         Assert.Contains("1 deleted map image(s) detached automatically.", output.ToString());

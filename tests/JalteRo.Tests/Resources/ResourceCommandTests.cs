@@ -7,6 +7,7 @@ using ClosedXML.Excel;
 using JalteRo.Cad;
 using JalteRo.Core.Boq;
 using JalteRo.Geo;
+using JalteRo.Settings;
 using JalteRo.Tests.Plugin;
 
 namespace JalteRo.Tests.Resources;
@@ -121,6 +122,9 @@ public sealed class ResourceCommandTests : IDisposable
     [Fact]
     public void SisirBothWritesTheManagementCoreAndTheDiagramSlide()
     {
+        // The command saves the user's tool settings and its answers cache: they are put back as they were.
+        using var settings = new KeptFile(Path.Combine(ToolSettings.AppDataFolder, "tools.json"));
+        using var cache = new KeptFile(Path.Combine(ToolSettings.AppDataFolder, "sisir_cache.json"));
         Document doc = DsSmall();
         try
         {
