@@ -14,10 +14,15 @@ public sealed class HpdbGeneratorTests : IClassFixture<LocalServices>, IDisposab
 {
     private readonly IHpdbGenerator _generator = new HpdbGenerator();
     private readonly string _dir = Directory.CreateTempSubdirectory("hpdb").FullName;
+    private readonly string _nominatimUrl = HpdbOptions.NominatimUrl;
 
     public HpdbGeneratorTests(LocalServices services) => HpdbOptions.NominatimUrl = services.Url;
 
-    public void Dispose() => Directory.Delete(_dir, true);
+    public void Dispose()
+    {
+        HpdbOptions.NominatimUrl = _nominatimUrl;
+        Directory.Delete(_dir, true);
+    }
 
     [Fact]
     public void GenerateWritesARowPerHomepassWithTheGeocodedRoadAndCity()
