@@ -10,13 +10,13 @@ using JalteRo.Hpdb;
 
 namespace JalteRo.Tests.Hpdb;
 
-public sealed class HpdbGeneratorTests : IClassFixture<LocalServices>, IDisposable
+public sealed class HpdbGeneratorTests : IDisposable
 {
     private readonly IHpdbGenerator _generator = new HpdbGenerator();
     private readonly string _dir = Directory.CreateTempSubdirectory("hpdb").FullName;
     private readonly string _nominatimUrl = HpdbOptions.NominatimUrl;
 
-    public HpdbGeneratorTests(LocalServices services) => HpdbOptions.NominatimUrl = services.Url;
+    public HpdbGeneratorTests() => HpdbOptions.NominatimUrl = LocalServices.Url;
 
     public void Dispose()
     {

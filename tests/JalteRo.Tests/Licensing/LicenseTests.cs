@@ -2,7 +2,7 @@ using JalteRo.Core.Licensing;
 
 namespace JalteRo.Tests.Licensing;
 
-public class LicenseTests(LocalServices services) : IClassFixture<LocalServices>
+public class LicenseTests
 {
     private static string TempFolder() => Directory.CreateTempSubdirectory("jaltero-lic-").FullName;
 
@@ -41,7 +41,7 @@ public class LicenseTests(LocalServices services) : IClassFixture<LocalServices>
     [Fact]
     public async Task ThePortalStandInsRefusalIsReadAndNothingIsGranted()
     {
-        var service = new LicenseService(services.Url, TempFolder(), "1.0.0");
+        var service = new LicenseService(LocalServices.Url, TempFolder(), "1.0.0");
         ApiResult r = await service.StartLoginAsync("someone@example.com");
         Assert.Equal(("refused", false, "The license portal refused the request."), (r.Error, r.Ok, r.Message));
 

@@ -7,7 +7,7 @@ using JalteRo.Settings;
 namespace JalteRo.Tests.Map;
 
 [Collection(CommandRunner.Collection)]
-public class MapClipInsertTests(LocalServices services) : IClassFixture<LocalServices>
+public class MapClipInsertTests
 {
     [Fact]
     public void MapClipInsertClipsTheTilesToTheSquareAndMapRefreshKeepsItsDrawOrder()
@@ -21,7 +21,7 @@ public class MapClipInsertTests(LocalServices services) : IClassFixture<LocalSer
             CacheFolder = Path.Combine(temp, "cache"),
             Output = OutputLocation.CustomFolder,
             CustomOutputFolder = Path.Combine(temp, "maps"),
-            Sources = [new TileSource { Name = "Local tiles", UrlTemplate = services.Url + "/tiles/{z}/{x}/{y}.png" }],
+            Sources = [new TileSource { Name = "Local tiles", UrlTemplate = LocalServices.Url + "/tiles/{z}/{x}/{y}.png" }],
             SelectedSource = "Local tiles",
         });
         Document doc = StandInHost.Open(Path.Combine(AppContext.BaseDirectory, "Data", "square.dxf"));

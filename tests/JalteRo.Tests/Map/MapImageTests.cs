@@ -5,7 +5,7 @@ using SkiaSharp;
 
 namespace JalteRo.Tests.Map;
 
-public class MapImageTests(LocalServices services) : IClassFixture<LocalServices>
+public class MapImageTests
 {
     private static MapSettings TempSettings(string sourceUrl) => new()
     {
@@ -34,7 +34,7 @@ public class MapImageTests(LocalServices services) : IClassFixture<LocalServices
     [Fact]
     public async Task TilesFromTheStandInAreCachedStitchedAndCroppedToTheWindow()
     {
-        var s = TempSettings(services.Url + "/tiles/{z}/{x}/{y}.png");
+        var s = TempSettings(LocalServices.Url + "/tiles/{z}/{x}/{y}.png");
         s.Format = OutputFormat.Png;
         // 400 x 300 px starting inside tile (104420, 67712): it touches 2 x 2 tiles.
         var window = new PixelWindow(17, 256L * 104420 + 100, 256L * 67712 + 50, 400, 300);
