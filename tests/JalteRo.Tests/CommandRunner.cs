@@ -23,18 +23,25 @@ public static class CommandRunner
             .Single(m => m.GetCustomAttributes<CommandMethodAttribute>().Any(a => a.GlobalName.Equals(command, StringComparison.OrdinalIgnoreCase)));
         MethodInfo body = Body(entry);
         var scope = (CommandScope)Activator.CreateInstance(typeof(CommandScope), All, null, [doc], null)!;
-        var output = new StringWriter();
-        TextWriter before = StandInHost.Output;
-        StandInHost.Input.Clear();
-        foreach (string line in input) StandInHost.Input.Enqueue(line);
-        StandInHost.Output = output;
-        try
+        return Capture(() =>
         {
             object? target = body.IsStatic ? null : Activator.CreateInstance(body.DeclaringType!, true);
             // A body that takes (Document, state) gets the document and a fresh state object.
             object?[] args = body.GetParameters() is [_, { ParameterType: var state }] ? [doc, Activator.CreateInstance(state, true)] : [scope];
             using (scope) body.Invoke(target, BindingFlags.DoNotWrapExceptions, null, args, null);
-        }
+        }, input);
+    }
+
+    /// <summary>Runs <paramref name="body"/> with the host's prompts answered from <paramref name="input"/> (one line an
+    /// answer, "" is Enter; what is left is dropped after it); returns the command line it wrote.</summary>
+    public static string Capture(Action body, params string[] input)
+    {
+        var output = new StringWriter();
+        TextWriter before = StandInHost.Output;
+        StandInHost.Input.Clear();
+        foreach (string line in input) StandInHost.Input.Enqueue(line);
+        StandInHost.Output = output;
+        try { body(); }
         finally
         {
             StandInHost.Output = before;

@@ -16,25 +16,20 @@ public class GatedCommandTests
     public void AGatedCommandRunFromItsStartRefusesAndDoesNothing()
     {
         Document doc = StandInHost.Open(null);
-        TextWriter before = StandInHost.Output;
-        var output = new StringWriter();
         try
         {
-            StandInHost.Output = output;
-            foreach (string line in new[] { "0,0", "10,0", "" }) StandInHost.Input.Enqueue(line);
-            DraftingCommands.Connect();
+            string said = CommandRunner.Capture(() =>
+            {
+                DraftingCommands.Connect();
+                // No prompt took an answer (checked before Capture drops what is left).
+                Assert.Equal(3, StandInHost.Input.Count);
+            }, "0,0", "10,0", "");
 
-            Assert.Contains("JALTERO can't be used: ", output.ToString());
-            Assert.Equal(3, StandInHost.Input.Count);
+            Assert.Contains("JALTERO can't be used: ", said);
             using var tr = doc.Database.TransactionManager.StartOpenCloseTransaction();
             Assert.Empty((BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(doc.Database), OpenMode.ForRead));
             Assert.Null(ProfileStore.ReadFromDrawing(doc.Database));
         }
-        finally
-        {
-            StandInHost.Output = before;
-            StandInHost.Input.Clear();
-            StandInHost.Close(doc);
-        }
+        finally { StandInHost.Close(doc); }
     }
 }

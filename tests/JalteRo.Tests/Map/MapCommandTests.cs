@@ -33,7 +33,7 @@ public class MapCommandTests
             }
 
             // Enter at the selection takes the last inserted map; then fade, brightness, contrast.
-            string said = After(() => Call<object>(nameof(MapAdjustCommand), "AdjustOnCommandLine", doc.Editor, db,
+            string said = CommandRunner.Capture(() => Call<object>(nameof(MapAdjustCommand), "AdjustOnCommandLine", doc.Editor, db,
                 Call<List<ObjectId>>(nameof(MapAdjustCommand), "SelectImages", doc.Editor, db, "adjust")), "", "30", "60", "");
             Assert.Contains("1 map image(s): fade 30, brightness 60, contrast 50.", said);
             using Transaction check = db.TransactionManager.StartOpenCloseTransaction();
@@ -54,7 +54,7 @@ public class MapCommandTests
         {
             Database db = doc.Database;
             string? code = null;
-            string said = After(() =>
+            string said = CommandRunner.Capture(() =>
             {
                 code = MapSettingsCommands.Ask(doc.Editor, last, null, false);
                 MapSettingsCommands.Apply(doc.Editor, db, code!, DrawingGeo.DefaultAnchor(db, code!), false);
@@ -74,20 +74,4 @@ public class MapCommandTests
     private static T Call<T>(string type, string method, params object[] args) =>
         (T)typeof(MapAdjustCommand).Assembly.GetType("JalteRo.Commands." + type)!
             .GetMethod(method, BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, args)!;
-
-    /// <summary>Runs the part after the gate with its prompts answered from <paramref name="input"/>; returns what it wrote.</summary>
-    private static string After(Action body, params string[] input)
-    {
-        var output = new StringWriter();
-        TextWriter before = StandInHost.Output;
-        foreach (string line in input) StandInHost.Input.Enqueue(line);
-        StandInHost.Output = output;
-        try { body(); }
-        finally
-        {
-            StandInHost.Output = before;
-            StandInHost.Input.Clear();
-        }
-        return output.ToString();
-    }
 }

@@ -26,28 +26,18 @@ public class PluginLoadTests : DrawingTest
         }
         // The load may migrate an old FtthMapTools settings file into the user's folder: it is taken away again.
         using var kept = new KeptFile(Path.Combine(MapSettings.AppDataFolder, "settings.json"));
-        var output = new StringWriter();
-        TextWriter before = StandInHost.Output;
-        StandInHost.Output = output;
         StandInHost.Commands["ERASE"] = () =>
         {
             using Transaction tr = db.TransactionManager.StartTransaction();
             tr.GetObject(imageId, OpenMode.ForWrite).Erase();
             tr.Commit();
         };
-        try
-        {
-            // What the host runs at load; MapCleanup then acts when a command that erased a map image ends.
-            new PluginEntry().Initialize();
-            StandInHost.Execute("ERASE");
-        }
-        finally
-        {
-            StandInHost.Output = before;
-            StandInHost.Commands.Remove("ERASE");
-        }
-        Assert.Matches(@"ZALMEREL TOOL \d+\.\d+\.\d+ \(built [^)]+\) loaded - ribbon tab JALTERO", output.ToString());
-        Assert.Contains("1 deleted map image(s) detached automatically.", output.ToString());
+        string said;
+        // What the host runs at load; MapCleanup then acts when a command that erased a map image ends.
+        try { said = CommandRunner.Capture(() => { new PluginEntry().Initialize(); StandInHost.Execute("ERASE"); }); }
+        finally { StandInHost.Commands.Remove("ERASE"); }
+        Assert.Matches(@"ZALMEREL TOOL \d+\.\d+\.\d+ \(built [^)]+\) loaded - ribbon tab JALTERO", said);
+        Assert.Contains("1 deleted map image(s) detached automatically.", said);
         using Transaction check = db.TransactionManager.StartOpenCloseTransaction();
         Assert.True(check.GetObject(defId, OpenMode.ForRead, true).IsErased);
     }
