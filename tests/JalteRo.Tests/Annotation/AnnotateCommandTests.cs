@@ -20,9 +20,7 @@ public class AnnotateCommandTests
     private static List<(Entity E, string Block)> Model(Database db)
     {
         using Transaction tr = db.TransactionManager.StartTransaction();
-        var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead);
-        return ms.Cast<ObjectId>().Select(id => (Entity)tr.GetObject(id, OpenMode.ForRead))
-            .Select(e => (e, e is BlockReference br ? CadUtil.EffectiveName(tr, br) : "")).ToList();
+        return DrawingTest.All<Entity>(db).Select(e => (e, e is BlockReference br ? CadUtil.EffectiveName(tr, br) : "")).ToList();
     }
 
     // The MASTER's objects lie left of x 824150 (its FAT AREA ends at 824142), the copy's right of it.

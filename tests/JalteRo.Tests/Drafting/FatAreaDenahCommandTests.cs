@@ -3,6 +3,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using JalteRo.Cad;
 using JalteRo.Core.Geo;
+using JalteRo.Tests.Plugin;
 
 namespace JalteRo.Tests.Drafting;
 
@@ -22,9 +23,9 @@ public sealed class FatAreaDenahCommandTests : IDisposable
     /// <summary>The model-space entities of type T on the layer; those matching <paramref name="erase"/> are erased.</summary>
     private List<T> On<T>(string layer, Func<T, bool>? erase = null) where T : Entity
     {
+        var all = DrawingTest.All<T>(_doc.Database).Where(e => e.Layer == layer).ToList();
         using Transaction tr = _doc.Database.TransactionManager.StartTransaction();
-        var all = CadUtil.ModelSpace(tr, _doc.Database).Cast<ObjectId>().Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<T>().Where(e => e.Layer == layer).ToList();
-        foreach (T e in all.Where(erase ?? (_ => false))) { e.UpgradeOpen(); e.Erase(); }
+        foreach (T e in all.Where(erase ?? (_ => false))) tr.GetObject(e.ObjectId, OpenMode.ForWrite).Erase();
         tr.Commit();
         return all;
     }

@@ -5,6 +5,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using JalteRo.Cad;
 using JalteRo.Settings;
+using JalteRo.Tests.Plugin;
 
 namespace JalteRo.Tests.Export;
 
@@ -35,7 +36,7 @@ public sealed class ExportCommandTests : IDisposable
         using (Transaction tr = db.TransactionManager.StartTransaction())
         {
             BlockTableRecord ms = CadUtil.ModelSpace(tr, db, OpenMode.ForWrite);
-            var fat = ms.Cast<ObjectId>().Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<BlockReference>().Single(b => b.Layer == "FAT");
+            var fat = DrawingTest.All<BlockReference>(db).Single(b => b.Layer == "FAT");
             foreach (ObjectId id in fat.AttributeCollection)
                 if (tr.GetObject(id, OpenMode.ForWrite) is AttributeReference { Tag: "NAME" } name) name.TextString = "VRZ-019.A01";
             var hp = new DBText { TextString = "HP 09", Layer = "HOMEPASS", Position = new Point3d(824060, 9755500, 0) };

@@ -3,6 +3,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using JalteRo.Cad;
 using JalteRo.Settings;
+using JalteRo.Tests.Plugin;
 
 namespace JalteRo.Tests.Map;
 
@@ -70,16 +71,7 @@ public class MapClipInsertTests
         }
     }
 
-    private static List<ObjectId> Order(Database db)
-    {
-        using Transaction tr = db.TransactionManager.StartTransaction();
-        var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead);
-        return ms.Cast<ObjectId>().Where(id => !id.IsErased).ToList();
-    }
+    private static List<ObjectId> Order(Database db) => DrawingTest.All<Entity>(db).ConvertAll(e => e.ObjectId);
 
-    private static List<ObjectId> Images(Database db)
-    {
-        using Transaction tr = db.TransactionManager.StartTransaction();
-        return Order(db).Where(id => tr.GetObject(id, OpenMode.ForRead) is RasterImage).ToList();
-    }
+    private static List<ObjectId> Images(Database db) => DrawingTest.All<RasterImage>(db).ConvertAll(i => i.ObjectId);
 }

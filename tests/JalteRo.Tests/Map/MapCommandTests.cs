@@ -6,6 +6,7 @@ using JalteRo.Cad;
 using JalteRo.Commands;
 using JalteRo.Geo;
 using JalteRo.Settings;
+using JalteRo.Tests.Plugin;
 
 namespace JalteRo.Tests.Map;
 
@@ -36,8 +37,7 @@ public class MapCommandTests
             string said = CommandRunner.Capture(() => Call<object>(nameof(MapAdjustCommand), "AdjustOnCommandLine", doc.Editor, db,
                 Call<List<ObjectId>>(nameof(MapAdjustCommand), "SelectImages", doc.Editor, db, "adjust")), "", "30", "60", "");
             Assert.Contains("1 map image(s): fade 30, brightness 60, contrast 50.", said);
-            using Transaction check = db.TransactionManager.StartOpenCloseTransaction();
-            var adjusted = (RasterImage)check.GetObject(CadUtil.ModelSpace(check, db).Cast<ObjectId>().Single(), OpenMode.ForRead);
+            var adjusted = (RasterImage)DrawingTest.All<Entity>(db).Single();
             Assert.Equal((30, 60, 50), (adjusted.Fade, adjusted.Brightness, adjusted.Contrast));
         }
         finally { StandInHost.Close(doc); }

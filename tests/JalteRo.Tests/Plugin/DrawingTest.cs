@@ -55,9 +55,12 @@ public abstract class DrawingTest : IDisposable
     }
 
     /// <summary>The model-space entities of type T, in drawing order (opened for read).</summary>
-    protected List<T> All<T>() where T : Entity
+    protected List<T> All<T>() where T : Entity => All<T>(Doc.Database);
+
+    /// <inheritdoc cref="All{T}()"/>
+    internal static List<T> All<T>(Database db) where T : Entity
     {
-        using Transaction tr = Doc.Database.TransactionManager.StartOpenCloseTransaction();
-        return CadUtil.ModelSpace(tr, Doc.Database).Cast<ObjectId>().Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<T>().ToList();
+        using Transaction tr = db.TransactionManager.StartOpenCloseTransaction();
+        return CadUtil.ModelSpace(tr, db).Cast<ObjectId>().Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<T>().ToList();
     }
 }

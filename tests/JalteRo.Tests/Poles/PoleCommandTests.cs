@@ -1,5 +1,6 @@
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
+using JalteRo.Tests.Plugin;
 
 namespace JalteRo.Tests.Poles;
 
@@ -26,14 +27,8 @@ public class PoleCommandTests
     }
 
     // The pole labels by their x, from the FDT outward.
-    private static List<string> Labels(Database db)
-    {
-        using Transaction tr = db.TransactionManager.StartOpenCloseTransaction();
-        var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead);
-        return ms.Cast<ObjectId>().Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<DBText>()
-            .Where(t => t is not AttributeReference && t.Layer.StartsWith("POLE"))
-            .OrderBy(t => t.AlignmentPoint.X).Select(t => t.TextString).ToList();
-    }
+    private static List<string> Labels(Database db) => DrawingTest.All<DBText>(db).Where(t => t is not AttributeReference && t.Layer.StartsWith("POLE"))
+        .OrderBy(t => t.AlignmentPoint.X).Select(t => t.TextString).ToList();
 
     private static string FatId(Database db)
     {

@@ -157,8 +157,7 @@ public sealed class ResourceCommandTests : IDisposable
 
             Assert.Contains("2 FAT NEW block(s) put on the poles the ARROW lines start from (3 homepasses)", said);
             using Transaction tr = doc.Database.TransactionManager.StartTransaction();
-            var fats = CadUtil.ModelSpace(tr, doc.Database).Cast<ObjectId>().Select(id => tr.GetObject(id, OpenMode.ForRead))
-                .OfType<BlockReference>().Where(b => b.Name == "FAT NEW")
+            var fats = DrawingTest.All<BlockReference>(doc.Database).Where(b => b.Name == "FAT NEW")
                 .Select(b => (b.Position.X - Base.X, b.Layer, CadUtil.Attribute(tr, b, "HP"))).OrderBy(f => f.Item1);
             Assert.Equal([(50.0, "FAT", "2"), (100.0, "FAT", "1")], fats);
         }
