@@ -36,9 +36,7 @@ public sealed class ExportCommandTests : IDisposable
         using (Transaction tr = db.TransactionManager.StartTransaction())
         {
             BlockTableRecord ms = CadUtil.ModelSpace(tr, db, OpenMode.ForWrite);
-            var fat = DrawingTest.All<BlockReference>(db).Single(b => b.Layer == "FAT");
-            foreach (ObjectId id in fat.AttributeCollection)
-                if (tr.GetObject(id, OpenMode.ForWrite) is AttributeReference { Tag: "NAME" } name) name.TextString = "VRZ-019.A01";
+            CadUtil.SetAttribute(tr, DrawingTest.All<BlockReference>(db).Single(b => b.Layer == "FAT"), "NAME", "VRZ-019.A01");
             var hp = new DBText { TextString = "HP 09", Layer = "HOMEPASS", Position = new Point3d(824060, 9755500, 0) };
             ms.AppendEntity(hp);
             tr.AddNewlyCreatedDBObject(hp, true);

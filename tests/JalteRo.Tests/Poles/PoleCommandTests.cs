@@ -1,5 +1,6 @@
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
+using JalteRo.Cad;
 using JalteRo.Tests.Plugin;
 
 namespace JalteRo.Tests.Poles;
@@ -18,9 +19,9 @@ public class PoleCommandTests
     {
         Document doc = StandInHost.Open(Path.Combine(AppContext.BaseDirectory, "Data", "route.dxf"));
         using Transaction tr = doc.Database.TransactionManager.StartTransaction();
-        FatName(tr, doc.Database, OpenMode.ForWrite).TextString = "ABC-001.B07";
-        var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(doc.Database), OpenMode.ForRead);
-        var poles = ms.Cast<ObjectId>().Select(id => tr.GetObject(id, OpenMode.ForWrite)).OfType<BlockReference>().Where(b => b.Layer == "POLE").ToList();
+        CadUtil.SetAttribute(tr, Fat(doc.Database), "NAME", "ABC-001.B07");
+        var poles = DrawingTest.All<BlockReference>(doc.Database).Where(b => b.Layer == "POLE")
+            .Select(b => (BlockReference)tr.GetObject(b.ObjectId, OpenMode.ForWrite)).ToList();
         (poles[0].Position, poles[1].Position) = (poles[1].Position, poles[0].Position);
         tr.Commit();
         return doc;
@@ -30,19 +31,14 @@ public class PoleCommandTests
     private static List<string> Labels(Database db) => DrawingTest.All<DBText>(db).Where(t => t is not AttributeReference && t.Layer.StartsWith("POLE"))
         .OrderBy(t => t.AlignmentPoint.X).Select(t => t.TextString).ToList();
 
-    private static string FatId(Database db)
+    // The NAME attribute of the one FAT.
+    private static string? FatId(Database db)
     {
         using Transaction tr = db.TransactionManager.StartOpenCloseTransaction();
-        return FatName(tr, db, OpenMode.ForRead).TextString;
+        return CadUtil.Attribute(tr, Fat(db), "NAME");
     }
 
-    // The NAME attribute of the one FAT.
-    private static AttributeReference FatName(Transaction tr, Database db, OpenMode mode)
-    {
-        var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead);
-        var fat = ms.Cast<ObjectId>().Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<BlockReference>().Single(b => b.Layer == "FAT");
-        return fat.AttributeCollection.Cast<ObjectId>().Select(id => (AttributeReference)tr.GetObject(id, mode)).Single(a => a.Tag == "NAME");
-    }
+    private static BlockReference Fat(Database db) => DrawingTest.All<BlockReference>(db).Single(b => b.Layer == "FAT");
 
     [Fact]
     public void AutoPoleNumbersThePolesFromTheFdtOutwardAndTheFatOnTheRoute()
