@@ -8,14 +8,6 @@ namespace JalteRo.Tests.Annotation;
 [Collection(CommandRunner.Collection)]
 public class AnnotateCommandTests
 {
-    /// <summary>Data/ds-small.dxf (four poles, FAT VRZ-018.A01, three homepasses and arrows), without its FDT when asked.</summary>
-    private static Document DsDrawing(bool withFdt = true)
-    {
-        Document doc = StandInHost.Open(Path.Combine(AppContext.BaseDirectory, "Data", "ds-small.dxf"));
-        if (!withFdt) DrawingTest.SetFdt(doc.Database, null);
-        return doc;
-    }
-
     /// <summary>The model-space entities with their block names ("" for other entities).</summary>
     private static List<(Entity E, string Block)> Model(Database db)
     {
@@ -32,7 +24,7 @@ public class AnnotateCommandTests
     [Fact]
     public void AnnotateMakesTheCopyToTheRightAndLeavesItAloneOnASecondRun()
     {
-        Document doc = DsDrawing();
+        Document doc = DrawingTest.OpenData("ds-small.dxf");
         try
         {
             string said = CommandRunner.Run(doc, "KJTANNOTATE", "", "");
@@ -56,7 +48,7 @@ public class AnnotateCommandTests
     [Fact]
     public void AbdAnnotateWithoutOtdrDataMakesTheCopyAndItsSheetsAfterTheSummary()
     {
-        Document doc = DsDrawing();
+        Document doc = DrawingTest.OpenData("ds-small.dxf");
         try
         {
             // Selection, FDT number, Yes, KOP style, Plan: all their defaults (the drawing has its coordinate system).
@@ -77,7 +69,7 @@ public class AnnotateCommandTests
     [Fact]
     public void KeymapCopiesTheWholeMasterWithPoleAndInfoBlocksAndNoArrow()
     {
-        Document doc = DsDrawing();
+        Document doc = DrawingTest.OpenData("ds-small.dxf");
         try
         {
             string said = CommandRunner.Run(doc, "KJTKEYMAP", "");
@@ -94,7 +86,7 @@ public class AnnotateCommandTests
     [Fact]
     public void AnnotateWithoutAnFdtSaysSoAndDrawsNothing()
     {
-        Document doc = DsDrawing(withFdt: false);
+        Document doc = DrawingTest.OpenDs(null);
         try
         {
             int before = Model(doc.Database).Count;

@@ -16,7 +16,7 @@ namespace JalteRo.Tests.Drafting;
 public sealed class FatAreaDenahCommandTests : IDisposable
 {
     private static readonly Point3d Fat = new(824120, 9755400, 0);
-    private readonly Document _doc = StandInHost.Open(Path.Combine(AppContext.BaseDirectory, "Data", "ds-small.dxf"));
+    private readonly Document _doc = DrawingTest.OpenData("ds-small.dxf");
 
     public void Dispose() => StandInHost.Close(_doc);
 

@@ -14,9 +14,7 @@ namespace JalteRo.Tests.Export;
 public sealed class ExportCommandTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("export").FullName;
-    private readonly Document _doc = Open("ds-small.dxf");
-
-    private static Document Open(string name) => StandInHost.Open(Path.Combine(AppContext.BaseDirectory, "Data", name));
+    private readonly Document _doc = DrawingTest.OpenData("ds-small.dxf");
 
     public void Dispose()
     {
@@ -51,7 +49,7 @@ public sealed class ExportCommandTests : IDisposable
     public void ExportDsAndSfPrintTheCountsHeadless()
     {
         Assert.Contains("11 objects read (Std IDs), 0 warning(s).", CommandRunner.Run(_doc, "KJTEXPORTDS", ""));
-        Document sf = Open("sf-small.dxf");
+        Document sf = DrawingTest.OpenData("sf-small.dxf");
         try { Assert.Contains("9 objects read (Std IDs), 0 warning(s).", CommandRunner.Run(sf, "KJTEXPORTSF", "")); }
         finally { StandInHost.Close(sf); }
     }

@@ -25,7 +25,7 @@ public class MapClipInsertTests
             Sources = [new TileSource { Name = "Local tiles", UrlTemplate = LocalServices.Url + "/tiles/{z}/{x}/{y}.png" }],
             SelectedSource = "Local tiles",
         });
-        Document doc = StandInHost.Open(Path.Combine(AppContext.BaseDirectory, "Data", "square.dxf"));
+        Document doc = DrawingTest.OpenData("square.dxf");
         try
         {
             Database db = doc.Database;

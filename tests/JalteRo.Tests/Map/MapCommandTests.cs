@@ -46,7 +46,7 @@ public class MapCommandTests
     [Fact]
     public void MapCoordSysRefusesAnUnknownCodeAsksAgainAndSetsUtm48S()
     {
-        Document doc = StandInHost.Open(Path.Combine(AppContext.BaseDirectory, "Data", "lines.dxf"));
+        Document doc = DrawingTest.OpenData("lines.dxf");
         // Apply remembers the code in the user's map settings: they are put back as they were.
         using var kept = new KeptFile(Path.Combine(MapSettings.AppDataFolder, "settings.json"));
         string last = MapSettings.Current.LastCoordinateSystem;

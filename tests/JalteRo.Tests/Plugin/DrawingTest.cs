@@ -44,6 +44,19 @@ public abstract class DrawingTest : IDisposable
         return pl;
     }
 
+    /// <summary>A shared drawing of Data/ (see its README.md) opened as the active document.</summary>
+    internal static Document OpenData(string name) => StandInHost.Open(Data(name));
+
+    private static string Data(string name) => Path.Combine(AppContext.BaseDirectory, "Data", name);
+
+    /// <summary>Data/ds-small.dxf with its FDT given the ID <paramref name="fdtId"/>, or erased with null.</summary>
+    internal static Document OpenDs(string? fdtId)
+    {
+        Document doc = OpenData("ds-small.dxf");
+        SetFdt(doc.Database, fdtId);
+        return doc;
+    }
+
     /// <summary>Gives the drawing's FDT block (a shared drawing of Data/ has one) the ID <paramref name="id"/>, or erases it with null.</summary>
     internal static void SetFdt(Database db, string? id)
     {

@@ -18,7 +18,7 @@ public class NavigatorAreaTests
     [InlineData("W")]
     public void KjtNavAreaStoresTheAnswer(params string[] input)
     {
-        Document doc = StandInHost.Open(Path.Combine(AppContext.BaseDirectory, "Data", "square.dxf"));
+        Document doc = DrawingTest.OpenData("square.dxf");
         try
         {
             Database db = doc.Database;

@@ -17,7 +17,7 @@ public class PoleCommandTests
     /// </summary>
     private static Document Route()
     {
-        Document doc = StandInHost.Open(Path.Combine(AppContext.BaseDirectory, "Data", "route.dxf"));
+        Document doc = DrawingTest.OpenData("route.dxf");
         using Transaction tr = doc.Database.TransactionManager.StartTransaction();
         CadUtil.SetAttribute(tr, Fat(doc.Database), "NAME", "ABC-001.B07");
         var poles = DrawingTest.All<BlockReference>(doc.Database).Where(b => b.Layer == "POLE")

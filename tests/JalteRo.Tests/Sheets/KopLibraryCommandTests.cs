@@ -1,6 +1,7 @@
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using JalteRo.Cad;
+using JalteRo.Tests.Plugin;
 
 namespace JalteRo.Tests.Sheets;
 
@@ -61,7 +62,7 @@ public class KopLibraryCommandTests : IDisposable
     [Fact]
     public void MakeBlockLibWritesTheProfilesBlocksAndAddBlockLibAddsOne()
     {
-        Document doc = StandInHost.Open(Path.Combine(AppContext.BaseDirectory, "Data", "ds-small.dxf"));
+        Document doc = DrawingTest.OpenData("ds-small.dxf");
         string lib = Path.Combine(_dir, "blocks.dwg");
         try
         {

@@ -15,19 +15,11 @@ namespace JalteRo.Tests.Sheets;
 [Collection(CommandRunner.Collection)]
 public class SummaryKopTests
 {
-    /// <summary>ds-small.dxf with its FDT given the ID <paramref name="fdtId"/> (the BLANK KOP has the coordinate fields FDT1..FDT4), or erased with null.</summary>
-    private static Document OpenDs(string? fdtId)
-    {
-        Document doc = StandInHost.Open(Path.Combine(AppContext.BaseDirectory, "Data", "ds-small.dxf"));
-        DrawingTest.SetFdt(doc.Database, fdtId);
-        return doc;
-    }
-
     /// <summary>Data/ds-small.dxf (FDT VRZ-018.1, three homepass) with the "FDT 18" sheet that -KJTSUMMARY makes
     /// with every answer left at its default.</summary>
     internal static Document SmallWithSheet()
     {
-        Document doc = StandInHost.Open(Path.Combine(AppContext.BaseDirectory, "Data", "ds-small.dxf"));
+        Document doc = DrawingTest.OpenData("ds-small.dxf");
         CommandRunner.Run(doc, "-KJTSUMMARY", "", "", "", "", "");
         return doc;
     }
@@ -79,7 +71,8 @@ public class SummaryKopTests
     [Fact]
     public void SummaryMakesTheFdtSheetWithItsKopAndDesignSummaryThatKopInfoAndPlotUse()
     {
-        Document doc = OpenDs("VRZ-001.1");
+        // FDT 1: the BLANK KOP has the coordinate fields FDT1..FDT4.
+        Document doc = DrawingTest.OpenDs("VRZ-001.1");
         string pdf = Path.Combine(Path.GetTempPath(), "kjt-" + Guid.NewGuid().ToString("N") + ".pdf");
         try
         {
@@ -114,7 +107,7 @@ public class SummaryKopTests
     [Fact]
     public void SummaryOfADrawingWithoutAnFdtSaysSo()
     {
-        Document doc = OpenDs(null);
+        Document doc = DrawingTest.OpenDs(null);
         try
         {
             string said = CommandRunner.Run(doc, "-KJTSUMMARY", "");
