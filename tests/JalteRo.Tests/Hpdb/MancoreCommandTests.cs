@@ -1,19 +1,22 @@
 using Autodesk.AutoCAD.ApplicationServices;
 using ClosedXML.Excel;
 using JalteRo.Settings;
-using JalteRo.Tests.Resources;
+using JalteRo.Tests.Plugin;
 
 namespace JalteRo.Tests.Hpdb;
 
 [Collection(CommandRunner.Collection)]
-public class MancoreCommandTests
+public sealed class MancoreCommandTests : IDisposable
 {
+    private readonly string _dir = Directory.CreateTempSubdirectory("mancore").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
     [Fact]
     public void MancoreWritesTheWorkbookAndASecondRunLeavesItsCellsAsTheyAre()
     {
-        using var drawings = new ResourceCommandTests();
-        Document doc = drawings.DsSmall();
-        string book = Path.Combine(Path.GetDirectoryName(doc.Name)!, "MANCORE.xlsx");
+        Document doc = DrawingTest.DsSmall(_dir);
+        string book = Path.Combine(_dir, "MANCORE.xlsx");
         // The command remembers the workbook in the user's settings: they are put back as they were.
         using var kept = new KeptFile(Path.Combine(ToolSettings.AppDataFolder, "tools.json"));
         var values = new Dictionary<string, string>(ToolSettings.Current.HpdbValues);

@@ -57,6 +57,19 @@ public abstract class DrawingTest : IDisposable
         return doc;
     }
 
+    /// <summary>
+    /// Data/ds-small.dxf copied into <paramref name="dir"/> as VRZ DS.dxf (what the commands write goes beside it), its
+    /// FDT given the MTI ID VRZ-018 that the MANAGEMENT CORE and the DIAGRAM SISIR read.
+    /// </summary>
+    internal static Document DsSmall(string dir)
+    {
+        string path = Path.Combine(dir, "VRZ DS.dxf");
+        File.Copy(Data("ds-small.dxf"), path);
+        Document doc = StandInHost.Open(path);
+        SetFdt(doc.Database, "VRZ-018");
+        return doc;
+    }
+
     /// <summary>Gives the drawing's FDT block (a shared drawing of Data/ has one) the ID <paramref name="id"/>, or erases it with null.</summary>
     internal static void SetFdt(Database db, string? id)
     {

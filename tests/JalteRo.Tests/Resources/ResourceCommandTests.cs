@@ -22,19 +22,6 @@ public sealed class ResourceCommandTests : IDisposable
     public void Dispose() => Directory.Delete(_dir, true);
 
     /// <summary>
-    /// Data/ds-small.dxf copied into the temp folder as VRZ DS.dxf (what the commands write goes beside it), its FDT
-    /// given the MTI ID VRZ-018 that the MANAGEMENT CORE and the DIAGRAM SISIR read.
-    /// </summary>
-    internal Document DsSmall()
-    {
-        string path = Path.Combine(_dir, "VRZ DS.dxf");
-        File.Copy(Path.Combine(AppContext.BaseDirectory, "Data", "ds-small.dxf"), path);
-        Document doc = StandInHost.Open(path);
-        DrawingTest.SetFdt(doc.Database, "VRZ-018");
-        return doc;
-    }
-
-    /// <summary>
     /// A small MYREP DS drawing saved as VRZ DS.dwg in UTM84-49S: FDT VRZ-018, two NP7250 poles on a 24-core
     /// cable, ARROW lines from the poles to three homepasses in two FAT AREAs, no FAT yet.
     /// </summary>
@@ -100,7 +87,7 @@ public sealed class ResourceCommandTests : IDisposable
     [Fact]
     public void BoqWritesTheDrawingsQuantitiesIntoTheTemplate()
     {
-        Document doc = DsSmall();
+        Document doc = DrawingTest.DsSmall(_dir);
         try
         {
             // DS (the default), the whole model space.
@@ -125,7 +112,7 @@ public sealed class ResourceCommandTests : IDisposable
         // The command saves the user's tool settings and its answers cache: they are put back as they were.
         using var settings = new KeptFile(Path.Combine(ToolSettings.AppDataFolder, "tools.json"));
         using var cache = new KeptFile(Path.Combine(ToolSettings.AppDataFolder, "sisir_cache.json"));
-        Document doc = DsSmall();
+        Document doc = DrawingTest.DsSmall(_dir);
         try
         {
             // The whole model space, Both, then Enter for every value and path shown.
