@@ -8,6 +8,14 @@ namespace JalteRo.Tests.Import;
 [Collection(CommandRunner.Collection)]
 public class KmzImportTests : DrawingTest
 {
+    private readonly string _dir = Directory.CreateTempSubdirectory("jaltero-kmz-").FullName;
+
+    public override void Dispose()
+    {
+        base.Dispose();
+        Directory.Delete(_dir, true);
+    }
+
     /// <summary>The folders the plug-in's own DS export writes: FDT, CABLE, and a line with its FAT and HP COVER.</summary>
     private const string Kml = """
         <?xml version="1.0" encoding="utf-8"?>
@@ -29,7 +37,7 @@ public class KmzImportTests : DrawingTest
     {
         ProfileStore.SaveToDrawing(Doc.Database, new ToolProfile());
         DrawingGeo.SetCoordinateSystem(Doc.Database, "UTM84-49S", DrawingGeo.DefaultAnchor(Doc.Database, "UTM84-49S"));
-        string kml = Path.Combine(Directory.CreateTempSubdirectory("jaltero-kmz-").FullName, "VRZ-018.kml");
+        string kml = Path.Combine(_dir, "VRZ-018.kml");
         File.WriteAllText(kml, Kml);
 
         // Homepass as text, the cable on, FAT and FDT as blocks, NN numbering as it is.

@@ -2,15 +2,16 @@ using JalteRo.Core.Licensing;
 
 namespace JalteRo.Tests.Licensing;
 
-public class LicenseTests
+public sealed class LicenseTests : IDisposable
 {
-    private static string TempFolder() => Directory.CreateTempSubdirectory("jaltero-lic-").FullName;
+    private readonly string _dir = Directory.CreateTempSubdirectory("jaltero-lic-").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, true);
 
     [Fact]
     public void NoSessionOrAStoredPassThePortalHasNotConfirmedIsNotUsable()
     {
-        string folder = TempFolder();
-        var fresh = new LicenseService("https://portal.example/", folder, "1.0.0");
+        var fresh = new LicenseService("https://portal.example/", _dir, "1.0.0");
         Assert.Equal(LicenseKind.NotLoggedIn, fresh.Status().Kind);
         Assert.False(fresh.Status().CanUse);
 
@@ -18,7 +19,7 @@ public class LicenseTests
         fresh.Store.Token = "written-by-hand";
         fresh.Store.Pass = new LicensePass { Plan = "yearly", PaidUntil = DateTime.UtcNow.AddYears(5) };
         fresh.Store.Save();
-        LicenseStatus stored = new LicenseService("https://portal.example/", folder, "1.0.0").Status();
+        LicenseStatus stored = new LicenseService("https://portal.example/", _dir, "1.0.0").Status();
         Assert.Equal(LicenseKind.NeedsOnline, stored.Kind);
         Assert.False(stored.CanUse);
     }
@@ -41,7 +42,7 @@ public class LicenseTests
     [Fact]
     public async Task ThePortalStandInsRefusalIsReadAndNothingIsGranted()
     {
-        var service = new LicenseService(LocalServices.Url, TempFolder(), "1.0.0");
+        var service = new LicenseService(LocalServices.Url, _dir, "1.0.0");
         ApiResult r = await service.StartLoginAsync("someone@example.com");
         Assert.Equal(("refused", false, "The license portal refused the request."), (r.Error, r.Ok, r.Message));
 

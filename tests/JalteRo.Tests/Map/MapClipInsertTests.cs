@@ -68,6 +68,7 @@ public class MapClipInsertTests
         {
             StandInHost.Close(doc);
             current.SetValue(null, saved);
+            Directory.Delete(temp, true);
         }
     }
 

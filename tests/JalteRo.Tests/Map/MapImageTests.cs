@@ -5,11 +5,15 @@ using SkiaSharp;
 
 namespace JalteRo.Tests.Map;
 
-public class MapImageTests
+public sealed class MapImageTests : IDisposable
 {
-    private static MapSettings TempSettings(string sourceUrl) => new()
+    private readonly string _dir = Directory.CreateTempSubdirectory("jaltero-map-").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    private MapSettings TempSettings(string sourceUrl) => new()
     {
-        CacheFolder = Directory.CreateTempSubdirectory("jaltero-tiles-").FullName,
+        CacheFolder = Directory.CreateDirectory(Path.Combine(_dir, "tiles")).FullName,
         Sources = [new TileSource { Name = "Local tiles", UrlTemplate = sourceUrl, MaxZoom = 20 }],
         SelectedSource = "Local tiles",
     };
@@ -48,7 +52,7 @@ public class MapImageTests
 
         // The bottom-right tile missing: its part of the image is grey.
         plan[3].Cached = false;
-        var path = Path.Combine(Directory.CreateTempSubdirectory("jaltero-maps-").FullName, "maps", "map.png");
+        var path = Path.Combine(_dir, "maps", "map.png");
         ImageBuilder.BuildAndSave(window, plan, s, path);
         using var image = SKBitmap.Decode(path);
         Assert.Equal((400, 300), (image.Width, image.Height));

@@ -10,7 +10,7 @@ public abstract class DrawingTest : IDisposable
 {
     protected readonly Document Doc = StandInHost.Open(null);
 
-    public void Dispose() => StandInHost.Close(Doc);
+    public virtual void Dispose() => StandInHost.Close(Doc);
 
     /// <summary>Adds the entities to model space, each on its layer (made when missing).</summary>
     protected void Add(params Entity[] entities)
