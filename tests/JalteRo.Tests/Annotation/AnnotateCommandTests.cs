@@ -8,21 +8,11 @@ namespace JalteRo.Tests.Annotation;
 [Collection(CommandRunner.Collection)]
 public class AnnotateCommandTests
 {
-    /// <summary>Data/ds-small.dxf (four poles, FAT VRZ-018.A01, three homepasses and arrows), without its FDT when asked.</summary>
-    private static Document DsDrawing(bool withFdt = true)
-    {
-        Document doc = StandInHost.Open(Path.Combine(AppContext.BaseDirectory, "Data", "ds-small.dxf"));
-        if (!withFdt) DrawingTest.SetFdt(doc.Database, null);
-        return doc;
-    }
-
     /// <summary>The model-space entities with their block names ("" for other entities).</summary>
     private static List<(Entity E, string Block)> Model(Database db)
     {
         using Transaction tr = db.TransactionManager.StartTransaction();
-        var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead);
-        return ms.Cast<ObjectId>().Select(id => (Entity)tr.GetObject(id, OpenMode.ForRead))
-            .Select(e => (e, e is BlockReference br ? CadUtil.EffectiveName(tr, br) : "")).ToList();
+        return DrawingTest.All<Entity>(db).Select(e => (e, e is BlockReference br ? CadUtil.EffectiveName(tr, br) : "")).ToList();
     }
 
     // The MASTER's objects lie left of x 824150 (its FAT AREA ends at 824142), the copy's right of it.
@@ -34,7 +24,7 @@ public class AnnotateCommandTests
     [Fact]
     public void AnnotateMakesTheCopyToTheRightAndLeavesItAloneOnASecondRun()
     {
-        Document doc = DsDrawing();
+        Document doc = DrawingTest.OpenData("ds-small.dxf");
         try
         {
             string said = CommandRunner.Run(doc, "KJTANNOTATE", "", "");
@@ -58,7 +48,7 @@ public class AnnotateCommandTests
     [Fact]
     public void AbdAnnotateWithoutOtdrDataMakesTheCopyAndItsSheetsAfterTheSummary()
     {
-        Document doc = DsDrawing();
+        Document doc = DrawingTest.OpenData("ds-small.dxf");
         try
         {
             // Selection, FDT number, Yes, KOP style, Plan: all their defaults (the drawing has its coordinate system).
@@ -79,7 +69,7 @@ public class AnnotateCommandTests
     [Fact]
     public void KeymapCopiesTheWholeMasterWithPoleAndInfoBlocksAndNoArrow()
     {
-        Document doc = DsDrawing();
+        Document doc = DrawingTest.OpenData("ds-small.dxf");
         try
         {
             string said = CommandRunner.Run(doc, "KJTKEYMAP", "");
@@ -96,7 +86,7 @@ public class AnnotateCommandTests
     [Fact]
     public void AnnotateWithoutAnFdtSaysSoAndDrawsNothing()
     {
-        Document doc = DsDrawing(withFdt: false);
+        Document doc = DrawingTest.OpenDs(null);
         try
         {
             int before = Model(doc.Database).Count;

@@ -5,6 +5,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using JalteRo.Cad;
 using JalteRo.Settings;
+using JalteRo.Tests.Plugin;
 
 namespace JalteRo.Tests.Export;
 
@@ -13,9 +14,7 @@ namespace JalteRo.Tests.Export;
 public sealed class ExportCommandTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("export").FullName;
-    private readonly Document _doc = Open("ds-small.dxf");
-
-    private static Document Open(string name) => StandInHost.Open(Path.Combine(AppContext.BaseDirectory, "Data", name));
+    private readonly Document _doc = DrawingTest.OpenData("ds-small.dxf");
 
     public void Dispose()
     {
@@ -35,9 +34,7 @@ public sealed class ExportCommandTests : IDisposable
         using (Transaction tr = db.TransactionManager.StartTransaction())
         {
             BlockTableRecord ms = CadUtil.ModelSpace(tr, db, OpenMode.ForWrite);
-            var fat = ms.Cast<ObjectId>().Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<BlockReference>().Single(b => b.Layer == "FAT");
-            foreach (ObjectId id in fat.AttributeCollection)
-                if (tr.GetObject(id, OpenMode.ForWrite) is AttributeReference { Tag: "NAME" } name) name.TextString = "VRZ-019.A01";
+            CadUtil.SetAttribute(tr, DrawingTest.All<BlockReference>(db).Single(b => b.Layer == "FAT"), "NAME", "VRZ-019.A01");
             var hp = new DBText { TextString = "HP 09", Layer = "HOMEPASS", Position = new Point3d(824060, 9755500, 0) };
             ms.AppendEntity(hp);
             tr.AddNewlyCreatedDBObject(hp, true);
@@ -52,7 +49,7 @@ public sealed class ExportCommandTests : IDisposable
     public void ExportDsAndSfPrintTheCountsHeadless()
     {
         Assert.Contains("11 objects read (Std IDs), 0 warning(s).", CommandRunner.Run(_doc, "KJTEXPORTDS", ""));
-        Document sf = Open("sf-small.dxf");
+        Document sf = DrawingTest.OpenData("sf-small.dxf");
         try { Assert.Contains("9 objects read (Std IDs), 0 warning(s).", CommandRunner.Run(sf, "KJTEXPORTSF", "")); }
         finally { StandInHost.Close(sf); }
     }
@@ -60,18 +57,13 @@ public sealed class ExportCommandTests : IDisposable
     [Fact]
     public void ExportKmzPutsTheFdtFatAndHomepassPlacemarksInTheirFolders()
     {
-        string kmz = Path.Combine(_dir, "ds.kmz"), settings = Path.Combine(ToolSettings.AppDataFolder, "tools.json");
-        string? saved = File.Exists(settings) ? File.ReadAllText(settings) : null;
-        try
+        string kmz = Path.Combine(_dir, "ds.kmz");
+        // The command saves the user's tool settings: they are put back as they were.
+        using (new KeptFile(Path.Combine(ToolSettings.AppDataFolder, "tools.json")))
         {
             // DS, Auto IDs, the whole model space, the path.
             string said = CommandRunner.Run(_doc, "-KJTEXPORTKMZ", "DS", "Auto", "", kmz);
             Assert.Contains("-KJTEXPORTKMZ: Std IDs, FDT 1, FAT 1, POLE 4, CABLE 1, HOMEPASS_POLYGON 1, HOMEPASS_TEXT 3", said);
-        }
-        finally
-        {
-            // The command saves the user's tool settings: they are put back as they were.
-            if (saved is null) File.Delete(settings); else File.WriteAllText(settings, saved);
         }
         using ZipArchive zip = ZipFile.OpenRead(kmz);
         XDocument kml = XDocument.Load(zip.GetEntry("doc.kml")!.Open());

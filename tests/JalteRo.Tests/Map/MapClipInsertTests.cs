@@ -3,11 +3,12 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using JalteRo.Cad;
 using JalteRo.Settings;
+using JalteRo.Tests.Plugin;
 
 namespace JalteRo.Tests.Map;
 
 [Collection(CommandRunner.Collection)]
-public class MapClipInsertTests(LocalServices services) : IClassFixture<LocalServices>
+public class MapClipInsertTests
 {
     [Fact]
     public void MapClipInsertClipsTheTilesToTheSquareAndMapRefreshKeepsItsDrawOrder()
@@ -21,10 +22,10 @@ public class MapClipInsertTests(LocalServices services) : IClassFixture<LocalSer
             CacheFolder = Path.Combine(temp, "cache"),
             Output = OutputLocation.CustomFolder,
             CustomOutputFolder = Path.Combine(temp, "maps"),
-            Sources = [new TileSource { Name = "Local tiles", UrlTemplate = services.Url + "/tiles/{z}/{x}/{y}.png" }],
+            Sources = [new TileSource { Name = "Local tiles", UrlTemplate = LocalServices.Url + "/tiles/{z}/{x}/{y}.png" }],
             SelectedSource = "Local tiles",
         });
-        Document doc = StandInHost.Open(Path.Combine(AppContext.BaseDirectory, "Data", "square.dxf"));
+        Document doc = DrawingTest.OpenData("square.dxf");
         try
         {
             Database db = doc.Database;
@@ -67,19 +68,11 @@ public class MapClipInsertTests(LocalServices services) : IClassFixture<LocalSer
         {
             StandInHost.Close(doc);
             current.SetValue(null, saved);
+            Directory.Delete(temp, true);
         }
     }
 
-    private static List<ObjectId> Order(Database db)
-    {
-        using Transaction tr = db.TransactionManager.StartTransaction();
-        var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead);
-        return ms.Cast<ObjectId>().Where(id => !id.IsErased).ToList();
-    }
+    private static List<ObjectId> Order(Database db) => DrawingTest.All<Entity>(db).ConvertAll(e => e.ObjectId);
 
-    private static List<ObjectId> Images(Database db)
-    {
-        using Transaction tr = db.TransactionManager.StartTransaction();
-        return Order(db).Where(id => tr.GetObject(id, OpenMode.ForRead) is RasterImage).ToList();
-    }
+    private static List<ObjectId> Images(Database db) => DrawingTest.All<RasterImage>(db).ConvertAll(i => i.ObjectId);
 }

@@ -6,6 +6,7 @@ using JalteRo.Cad;
 using JalteRo.Commands;
 using JalteRo.Geo;
 using JalteRo.Settings;
+using JalteRo.Tests.Plugin;
 
 namespace JalteRo.Tests.Map;
 
@@ -33,11 +34,10 @@ public class MapCommandTests
             }
 
             // Enter at the selection takes the last inserted map; then fade, brightness, contrast.
-            string said = After(() => Call<object>(nameof(MapAdjustCommand), "AdjustOnCommandLine", doc.Editor, db,
+            string said = CommandRunner.Capture(() => Call<object>(nameof(MapAdjustCommand), "AdjustOnCommandLine", doc.Editor, db,
                 Call<List<ObjectId>>(nameof(MapAdjustCommand), "SelectImages", doc.Editor, db, "adjust")), "", "30", "60", "");
             Assert.Contains("1 map image(s): fade 30, brightness 60, contrast 50.", said);
-            using Transaction check = db.TransactionManager.StartOpenCloseTransaction();
-            var adjusted = (RasterImage)check.GetObject(CadUtil.ModelSpace(check, db).Cast<ObjectId>().Single(), OpenMode.ForRead);
+            var adjusted = (RasterImage)DrawingTest.All<Entity>(db).Single();
             Assert.Equal((30, 60, 50), (adjusted.Fade, adjusted.Brightness, adjusted.Contrast));
         }
         finally { StandInHost.Close(doc); }
@@ -46,16 +46,15 @@ public class MapCommandTests
     [Fact]
     public void MapCoordSysRefusesAnUnknownCodeAsksAgainAndSetsUtm48S()
     {
-        Document doc = StandInHost.Open(Path.Combine(AppContext.BaseDirectory, "Data", "lines.dxf"));
+        Document doc = DrawingTest.OpenData("lines.dxf");
         // Apply remembers the code in the user's map settings: they are put back as they were.
-        string settings = Path.Combine(MapSettings.AppDataFolder, "settings.json");
-        string? saved = File.Exists(settings) ? File.ReadAllText(settings) : null;
+        using var kept = new KeptFile(Path.Combine(MapSettings.AppDataFolder, "settings.json"));
         string last = MapSettings.Current.LastCoordinateSystem;
         try
         {
             Database db = doc.Database;
             string? code = null;
-            string said = After(() =>
+            string said = CommandRunner.Capture(() =>
             {
                 code = MapSettingsCommands.Ask(doc.Editor, last, null, false);
                 MapSettingsCommands.Apply(doc.Editor, db, code!, DrawingGeo.DefaultAnchor(db, code!), false);
@@ -69,27 +68,10 @@ public class MapCommandTests
         {
             StandInHost.Close(doc);
             MapSettings.Current.LastCoordinateSystem = last;
-            if (saved is null) File.Delete(settings); else File.WriteAllText(settings, saved);
         }
     }
 
     private static T Call<T>(string type, string method, params object[] args) =>
         (T)typeof(MapAdjustCommand).Assembly.GetType("JalteRo.Commands." + type)!
             .GetMethod(method, BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, args)!;
-
-    /// <summary>Runs the part after the gate with its prompts answered from <paramref name="input"/>; returns what it wrote.</summary>
-    private static string After(Action body, params string[] input)
-    {
-        var output = new StringWriter();
-        TextWriter before = StandInHost.Output;
-        foreach (string line in input) StandInHost.Input.Enqueue(line);
-        StandInHost.Output = output;
-        try { body(); }
-        finally
-        {
-            StandInHost.Output = before;
-            StandInHost.Input.Clear();
-        }
-        return output.ToString();
-    }
 }

@@ -5,11 +5,15 @@ using SkiaSharp;
 
 namespace JalteRo.Tests.Map;
 
-public class MapImageTests(LocalServices services) : IClassFixture<LocalServices>
+public sealed class MapImageTests : IDisposable
 {
-    private static MapSettings TempSettings(string sourceUrl) => new()
+    private readonly string _dir = Directory.CreateTempSubdirectory("jaltero-map-").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    private MapSettings TempSettings(string sourceUrl) => new()
     {
-        CacheFolder = Directory.CreateTempSubdirectory("jaltero-tiles-").FullName,
+        CacheFolder = Directory.CreateDirectory(Path.Combine(_dir, "tiles")).FullName,
         Sources = [new TileSource { Name = "Local tiles", UrlTemplate = sourceUrl, MaxZoom = 20 }],
         SelectedSource = "Local tiles",
     };
@@ -34,7 +38,7 @@ public class MapImageTests(LocalServices services) : IClassFixture<LocalServices
     [Fact]
     public async Task TilesFromTheStandInAreCachedStitchedAndCroppedToTheWindow()
     {
-        var s = TempSettings(services.Url + "/tiles/{z}/{x}/{y}.png");
+        var s = TempSettings(LocalServices.Url + "/tiles/{z}/{x}/{y}.png");
         s.Format = OutputFormat.Png;
         // 400 x 300 px starting inside tile (104420, 67712): it touches 2 x 2 tiles.
         var window = new PixelWindow(17, 256L * 104420 + 100, 256L * 67712 + 50, 400, 300);
@@ -48,7 +52,7 @@ public class MapImageTests(LocalServices services) : IClassFixture<LocalServices
 
         // The bottom-right tile missing: its part of the image is grey.
         plan[3].Cached = false;
-        var path = Path.Combine(Directory.CreateTempSubdirectory("jaltero-maps-").FullName, "maps", "map.png");
+        var path = Path.Combine(_dir, "maps", "map.png");
         ImageBuilder.BuildAndSave(window, plan, s, path);
         using var image = SKBitmap.Decode(path);
         Assert.Equal((400, 300), (image.Width, image.Height));

@@ -10,7 +10,7 @@ public abstract class DrawingTest : IDisposable
 {
     protected readonly Document Doc = StandInHost.Open(null);
 
-    public void Dispose() => StandInHost.Close(Doc);
+    public virtual void Dispose() => StandInHost.Close(Doc);
 
     /// <summary>Adds the entities to model space, each on its layer (made when missing).</summary>
     protected void Add(params Entity[] entities)
@@ -44,6 +44,32 @@ public abstract class DrawingTest : IDisposable
         return pl;
     }
 
+    /// <summary>A shared drawing of Data/ (see its README.md) opened as the active document.</summary>
+    internal static Document OpenData(string name) => StandInHost.Open(Data(name));
+
+    private static string Data(string name) => Path.Combine(AppContext.BaseDirectory, "Data", name);
+
+    /// <summary>Data/ds-small.dxf with its FDT given the ID <paramref name="fdtId"/>, or erased with null.</summary>
+    internal static Document OpenDs(string? fdtId)
+    {
+        Document doc = OpenData("ds-small.dxf");
+        SetFdt(doc.Database, fdtId);
+        return doc;
+    }
+
+    /// <summary>
+    /// Data/ds-small.dxf copied into <paramref name="dir"/> as VRZ DS.dxf (what the commands write goes beside it), its
+    /// FDT given the MTI ID VRZ-018 that the MANAGEMENT CORE and the DIAGRAM SISIR read.
+    /// </summary>
+    internal static Document DsSmall(string dir)
+    {
+        string path = Path.Combine(dir, "VRZ DS.dxf");
+        File.Copy(Data("ds-small.dxf"), path);
+        Document doc = StandInHost.Open(path);
+        SetFdt(doc.Database, "VRZ-018");
+        return doc;
+    }
+
     /// <summary>Gives the drawing's FDT block (a shared drawing of Data/ has one) the ID <paramref name="id"/>, or erases it with null.</summary>
     internal static void SetFdt(Database db, string? id)
     {
@@ -55,9 +81,12 @@ public abstract class DrawingTest : IDisposable
     }
 
     /// <summary>The model-space entities of type T, in drawing order (opened for read).</summary>
-    protected List<T> All<T>() where T : Entity
+    protected List<T> All<T>() where T : Entity => All<T>(Doc.Database);
+
+    /// <inheritdoc cref="All{T}()"/>
+    internal static List<T> All<T>(Database db) where T : Entity
     {
-        using Transaction tr = Doc.Database.TransactionManager.StartOpenCloseTransaction();
-        return CadUtil.ModelSpace(tr, Doc.Database).Cast<ObjectId>().Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<T>().ToList();
+        using Transaction tr = db.TransactionManager.StartOpenCloseTransaction();
+        return CadUtil.ModelSpace(tr, db).Cast<ObjectId>().Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<T>().ToList();
     }
 }

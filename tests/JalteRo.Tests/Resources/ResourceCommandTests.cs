@@ -7,6 +7,7 @@ using ClosedXML.Excel;
 using JalteRo.Cad;
 using JalteRo.Core.Boq;
 using JalteRo.Geo;
+using JalteRo.Settings;
 using JalteRo.Tests.Plugin;
 
 namespace JalteRo.Tests.Resources;
@@ -19,19 +20,6 @@ public sealed class ResourceCommandTests : IDisposable
     private readonly string _dir = Directory.CreateTempSubdirectory("res").FullName;
 
     public void Dispose() => Directory.Delete(_dir, true);
-
-    /// <summary>
-    /// Data/ds-small.dxf copied into the temp folder as VRZ DS.dxf (what the commands write goes beside it), its FDT
-    /// given the MTI ID VRZ-018 that the MANAGEMENT CORE and the DIAGRAM SISIR read.
-    /// </summary>
-    internal Document DsSmall()
-    {
-        string path = Path.Combine(_dir, "VRZ DS.dxf");
-        File.Copy(Path.Combine(AppContext.BaseDirectory, "Data", "ds-small.dxf"), path);
-        Document doc = StandInHost.Open(path);
-        DrawingTest.SetFdt(doc.Database, "VRZ-018");
-        return doc;
-    }
 
     /// <summary>
     /// A small MYREP DS drawing saved as VRZ DS.dwg in UTM84-49S: FDT VRZ-018, two NP7250 poles on a 24-core
@@ -99,7 +87,7 @@ public sealed class ResourceCommandTests : IDisposable
     [Fact]
     public void BoqWritesTheDrawingsQuantitiesIntoTheTemplate()
     {
-        Document doc = DsSmall();
+        Document doc = DrawingTest.DsSmall(_dir);
         try
         {
             // DS (the default), the whole model space.
@@ -121,7 +109,10 @@ public sealed class ResourceCommandTests : IDisposable
     [Fact]
     public void SisirBothWritesTheManagementCoreAndTheDiagramSlide()
     {
-        Document doc = DsSmall();
+        // The command saves the user's tool settings and its answers cache: they are put back as they were.
+        using var settings = new KeptFile(Path.Combine(ToolSettings.AppDataFolder, "tools.json"));
+        using var cache = new KeptFile(Path.Combine(ToolSettings.AppDataFolder, "sisir_cache.json"));
+        Document doc = DrawingTest.DsSmall(_dir);
         try
         {
             // The whole model space, Both, then Enter for every value and path shown.
@@ -153,8 +144,7 @@ public sealed class ResourceCommandTests : IDisposable
 
             Assert.Contains("2 FAT NEW block(s) put on the poles the ARROW lines start from (3 homepasses)", said);
             using Transaction tr = doc.Database.TransactionManager.StartTransaction();
-            var fats = CadUtil.ModelSpace(tr, doc.Database).Cast<ObjectId>().Select(id => tr.GetObject(id, OpenMode.ForRead))
-                .OfType<BlockReference>().Where(b => b.Name == "FAT NEW")
+            var fats = DrawingTest.All<BlockReference>(doc.Database).Where(b => b.Name == "FAT NEW")
                 .Select(b => (b.Position.X - Base.X, b.Layer, CadUtil.Attribute(tr, b, "HP"))).OrderBy(f => f.Item1);
             Assert.Equal([(50.0, "FAT", "2"), (100.0, "FAT", "1")], fats);
         }
