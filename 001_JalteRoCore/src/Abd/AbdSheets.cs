@@ -45,9 +45,9 @@ public static class AbdSheets
     /// <c>FDT-48-A2</c> has 48 — rounded up to a multiple of 24, at least 48.</summary>
     public static int PortsOf(string fdtType)
     {
-        // A type with no leading digits, or an empty one, falls back to 48. A value too large for
+        // A type with no digits, or an empty one, falls back to 48. A value too large for
         // int also fails TryParse and falls back to 48.
-        int n = int.TryParse(new string(fdtType.Trim().TakeWhile(char.IsDigit).ToArray()),
+        int n = int.TryParse(new string(fdtType.Trim().SkipWhile(c => !char.IsDigit(c)).TakeWhile(char.IsDigit).ToArray()),
             out var v) ? v : 48;
         // Rounds up to a multiple of 24 with a floor of 48. Example: 60 gives (60+23)/24*24 = 72,
         // and 12 gives 48.
