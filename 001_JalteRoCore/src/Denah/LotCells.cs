@@ -233,11 +233,16 @@ namespace JalteRo.Core.Denah
                     var centre = cur_cell.Centroid;
 
                     // Arah tepi jalan terdekat di sekitar pusat sel.
-                    var along = new LengthIndexedLine(road.OrderBy(r => r.Distance(centre)).First());
-                    double at = along.Project(centre.Coordinate);
-                    var before = along.ExtractPoint(at - 2.0);
-                    var after = along.ExtractPoint(at + 2.0);
-                    double sx = after.X - before.X, sy = after.Y - before.Y;
+                    var nearest = road.OrderBy(r => r.Distance(centre)).FirstOrDefault();
+                    double sx = 0, sy = 0;
+                    if (nearest != null)
+                    {
+                        var along = new LengthIndexedLine(nearest);
+                        double at = along.Project(centre.Coordinate);
+                        var before = along.ExtractPoint(at - 2.0);
+                        var after = along.ExtractPoint(at + 2.0);
+                        sx = after.X - before.X; sy = after.Y - before.Y;
+                    }
                     double len = Math.Sqrt(sx * sx + sy * sy);
                     // With no usable road direction the x axis is used so the split still
                     // proceeds.
