@@ -292,9 +292,16 @@ public static class DropLength
 				}
 			}
 
+			HashSet<int> vertexNodes = [];
 			for (int line = 0; line < polylines.Count; line++)
 			{
 				_lineEdges.Add([]);
+				for (int i = 1; i + 1 < polylines[line].Count; i++)
+				{
+					int vertex = Node(polylines[line][i]);
+					vertexNodes.Add(vertex);
+					snaps[line].Add((cum[line][i], vertex));
+				}
 				List<(double At, int Node)> ordered = [.. snaps[line].OrderBy(s => s.At)];
 				for (int i = 0; i + 1 < ordered.Count; i++)
 					Edge(ordered[i].Node, ordered[i + 1].Node, line);
@@ -304,9 +311,9 @@ public static class DropLength
 				Edge(a, b, -1);
 
 			// Only nodes that have edges are indexed, so a start is never placed on a node that
-			// leads nowhere.
+			// leads nowhere. Interior line vertices are not indexed either.
 			for (int n = 0; n < _nodes.Count; n++)
-				if (_adj[n].Count > 0)
+				if (_adj[n].Count > 0 && !vertexNodes.Contains(n))
 					_nodeIndex.Insert(new(_nodes[n].X, _nodes[n].X, _nodes[n].Y, _nodes[n].Y), n);
 		}
 
