@@ -376,7 +376,17 @@ public static class FatAreaBuilder
 
                 // This runs after the cut-back pass and reports any overlap over 0.5 m2 that
                 // remains.
-                var inter = ((Geometry)finals[ai].Poly).Intersection(finals[bi].Poly);
+                Geometry inter;
+                try
+                {
+                    inter = ((Geometry)finals[ai].Poly).Intersection(finals[bi].Poly);
+                }
+                catch (Exception)
+                {
+                    Warn($"FAT AREAs of {finals[ai].Fat.Id} and {finals[bi].Fat.Id} may overlap - check them by hand.", finals[ai].Fat.Point);
+                    continue;
+                }
+
                 if (inter.Area > 0.5)
                 {
                     Warn($"FAT AREAs of {finals[ai].Fat.Id} and {finals[bi].Fat.Id} overlap ({F(inter.Area)} m2).", new XY(inter.Centroid.X, inter.Centroid.Y));
@@ -932,7 +942,7 @@ public static class FatAreaBuilder
             // For example, a gap of 10 tries edge lengths 15, 30 and 60. Each is at least twice
             // Bridge.
             var chain = ConcaveHull(all, Math.Max(gap * reach, 2.0 * o.Bridge));
-            var one = Polygons(clear.IsEmpty ? chain : chain.Difference(clear)).Where(p => p.Area > 0.5).ToList();
+            var one = Polygons(clear.IsEmpty ? chain : chain.Difference(clear)).Where(p => p.Area > 0.5).OrderByDescending(p => p.Area).ToList();
             // Pieces of 0.5 m2 or less are already dropped. Extra pieces under 2 m2 count as
             // crumbs and are discarded.
             if (one.Count == 1 || (one.Count > 1 && one.Skip(1).All(r => r.Area < 2.0)))
