@@ -85,7 +85,8 @@ public static class IdParser
         {
             if (GetMtiPoleKind(pole) == MtiPoleKind.None) return 0;
             var p = MtiSplit(pole);
-            return Atoi(p[p.Count - 1]);
+            string seg = p[p.Count - 1];
+            return Atoi(seg.Length > 0 && char.IsLetter(seg[0]) ? seg.Substring(1) : seg);
         }
         int last = pole.LastIndexOf('.');
         if (last < 0) return 0;
