@@ -57,11 +57,12 @@ namespace JalteRo.Core.Sisir {
                                    SisirRules rules, int year) {
             var book = new XlBook();
             var all = fdts.ToList();
+            var usedNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "MAINCORE CABLE" };
             foreach (var it in all) {
                 var fdt = it.fdt;      var f = it.f;
-                var allocName = SheetName("Alokasi Port " + fdt.Id);
+                var allocName = UniqueSheetName(SheetName("Alokasi Port " + fdt.Id), usedNames);
                 var alloc   = new XlSheet { Name = allocName };
-                var sheet   = new XlSheet { Name = SheetName(f.Feeder + "-" + fdt.Id) };
+                var sheet   = new XlSheet { Name = UniqueSheetName(SheetName(f.Feeder + "-" + fdt.Id), usedNames) };
                 var allocRows = WriteAlokasi(alloc, fdt, f, rules);
                 WriteMain(sheet, allocName, allocRows, fdt, f, rules, year);
                 book.Sheets.Add(sheet);
@@ -69,6 +70,15 @@ namespace JalteRo.Core.Sisir {
             }
             if (all.Count > 0) book.Sheets.Add(MainCoreCable(all, rules));
             return book;
+        }
+
+        private static string UniqueSheetName(string name, HashSet<string> used) {
+            var n = name;
+            for (int i = 2; !used.Add(n); i++) {
+                var suffix = "~" + i.ToString(CultureInfo.InvariantCulture);
+                n = name.Substring(0, Math.Min(name.Length, 31 - suffix.Length)) + suffix;
+            }
+            return n;
         }
 
         /// <summary>PIPE-title id: "MOflP.SXGE.D29" → "MOflP-SXGE";
@@ -131,7 +141,7 @@ namespace JalteRo.Core.Sisir {
 
         /// <summary>Patch Panel In = "PP-Txx" + nomor port (12 port per tray).</summary>
         public static (string tray, int port) PatchIn(int splitter)
-            => ($"PP-T{(splitter - 1) / 12 + 1:00}", splitter);
+            => ($"PP-T{(splitter - 1) / 12 + 1:00}", (splitter - 1) % 12 + 1);
 
         /// <summary>Patch Panel Out = "PP-Txx" + nomor port. Output disusun
         /// berurutan per tray memakai seluruh 12 port per tray (tray =
@@ -508,8 +518,8 @@ namespace JalteRo.Core.Sisir {
         /// <summary>Nama sheet Excel: karakter terlarang → '-', maksimal 31 karakter.</summary>
         public static string SheetName(string name) {
             // Excel forbids these characters in sheet names and caps names at 31 characters;
-            // cutting them short can make two names equal, so two FDTs whose ids share the first
-            // 31 characters collide.
+            // cutting them short can make two names equal, so Build makes each name unique within
+            // the workbook.
             var clean = new string(name.Select(c => Polyfills.Polyfill.Contains("[]:*?/\\", c) ? '-' : c).ToArray());
             return clean.Length <= 31 ? clean : clean.Substring(0, 31);
         }
