@@ -44,8 +44,8 @@ public static class SisirPptx
         var presentation = TemplateText(template, templatePath, "ppt/presentation.xml");
         var presRels = TemplateText(template, templatePath, "ppt/_rels/presentation.xml.rels");
         var contentTypes = TemplateText(template, templatePath, "[Content_Types].xml");
-        // Parts in this set are regenerated below; every other template entry is copied through
-        // byte for byte.
+        // Parts in this set are regenerated below; every other template entry except the slide
+        // parts is copied through byte for byte.
         var own = new HashSet<string>
         {
             SlidePart, SlideRels, "ppt/presentation.xml", "ppt/_rels/presentation.xml.rels",
@@ -62,7 +62,8 @@ public static class SisirPptx
                 using var w = new StreamWriter(zip.CreateEntry(name, CompressionLevel.Optimal).Open(), new UTF8Encoding(false));
                 w.Write(text);
             }
-            foreach (var e in template.Entries.Where(e => !own.Contains(e.FullName)))
+            foreach (var e in template.Entries.Where(e => !own.Contains(e.FullName)
+                && !Regex.IsMatch(e.FullName, "^ppt/slides/(_rels/)?slide\\d+\\.xml(\\.rels)?$")))
             {
                 using var src = e.Open();
                 using var dst = zip.CreateEntry(e.FullName, CompressionLevel.Optimal).Open();
