@@ -39,7 +39,7 @@ public static class Kop
         // word (APD, ABD, AS PLAN, AS BUILT, REROUTE), so hyphenated place names
         // survive when no such prefix precedes them.
         if (sep > 0 && Regex.IsMatch(name.Substring(0, sep),
-            @"\b(APD|ABD|AS\s*PLAN|AS\s*BUILT|REROUTE)\b", RegexOptions.IgnoreCase))
+            @"\b(APD|ABD|AS\s*PLAN|AS\s*BUILT|REROUTE)(?![A-Z])", RegexOptions.IgnoreCase))
             name = name.Substring(sep + 1);
         // Peel every trailing revision mark, in whatever order and count
         // they repeat — "-REV 01-REV 01", "-Revisi 2", a bare "_REV1" — then
