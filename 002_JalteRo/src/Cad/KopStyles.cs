@@ -175,6 +175,7 @@ public static class KopStyles
             // Cloning doesn't redraw existing inserts; Refresh marks them.
             ObjectId def = ((BlockTable)fix.GetObject(db.BlockTableId, OpenMode.ForRead))[block];
             Refresh(fix, def);
+            fix.Commit();
             return def;
         }
         // The built EXAMPLE is used only when neither library carries it.
