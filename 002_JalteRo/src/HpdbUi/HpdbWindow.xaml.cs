@@ -167,7 +167,9 @@ public partial class HpdbWindow : Window
         if (DrawingKey.Length > 0) _settings.Set(key + "|" + DrawingKey, value.Trim());
     }
 
-    private void KeepLine(string key, string value) => _settings.Set(key, value.Trim());
+    private void KeepLine(string key, string value) => _settings.Set(key + "|" + DrawingKey, value.Trim());
+
+    private string GetLine(string key) => _settings.Get(key + "|" + DrawingKey);
 
     private void LoadItFields()
     {
@@ -196,7 +198,7 @@ public partial class HpdbWindow : Window
         foreach (var l in mti.Where(_ => _mti))
         {
             // A new drawing gets its cluster from its own name, not any past drawing.
-            var cluster = _settings.Get(LineKey(l.FdtId, l.Line, "Cluster"));
+            var cluster = GetLine(LineKey(l.FdtId, l.Line, "Cluster"));
             // Only the first row can fall back to the drawing's cluster name; later rows with
             // nothing remembered start empty.
             if (cluster.Length == 0 && _itLines.Count == 0)
@@ -205,9 +207,9 @@ public partial class HpdbWindow : Window
             {
                 FdtId = l.FdtId, Line = l.Line, Fats = l.Fats,
                 Cluster = cluster,
-                SfCable = _settings.Get(LineKey(l.FdtId, l.Line, "SfCable")),
-                OltPort = _settings.Get(LineKey(l.FdtId, l.Line, "OltPort")),
-                OtbPort = _settings.Get(LineKey(l.FdtId, l.Line, "OtbPort"))
+                SfCable = GetLine(LineKey(l.FdtId, l.Line, "SfCable")),
+                OltPort = GetLine(LineKey(l.FdtId, l.Line, "OltPort")),
+                OtbPort = GetLine(LineKey(l.FdtId, l.Line, "OtbPort"))
             });
         }
         var vis = _mti ? Visibility.Collapsed : Visibility.Visible;
