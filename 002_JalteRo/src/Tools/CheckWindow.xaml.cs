@@ -118,6 +118,13 @@ public partial class CheckWindow : Window
         // quotes doubled. X and Y stay empty without a location.
         foreach (var item in _items)
             sb.Append($"{item.Severity},{item.Category},\"{item.Message.Replace("\"", "\"\"")}\",{item.Location?.X.ToString(CultureInfo.InvariantCulture)},{item.Location?.Y.ToString(CultureInfo.InvariantCulture)}\n");
-        File.WriteAllText(dlg.FileName, sb.ToString(), new System.Text.UTF8Encoding(true));
+        try
+        {
+            File.WriteAllText(dlg.FileName, sb.ToString(), new System.Text.UTF8Encoding(true));
+        }
+        catch (System.Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            MessageBox.Show(this, ex.Message, Title, MessageBoxButton.OK, MessageBoxImage.Error);
+        }
     }
 }
