@@ -94,10 +94,6 @@ public sealed class NavigatorControl : UserControl
             // different drawings.
             _prev = new();
             _now = new();
-            // A scope whose FDT number is absent from the new drawing is cleared. The single-FDT
-            // view in Cables looks the FDT up with First, which needs the number to be present.
-            if (snap is { } s && _scope is { } sc && (s.Quantities is null || s.Quantities.Fdts.All(f => f.Num != sc)))
-                _scope = null;   // pindah drawing: FDT nomor sama belum tentu hadir
         }
         else
         {
@@ -105,6 +101,11 @@ public sealed class NavigatorControl : UserControl
             // shows its change since the previous refresh. Render refills _now through Number.
             _prev = _now;
         }
+        // A scope whose FDT number is absent from the snapshot (another drawing, or this one after
+        // the FDT was deleted or renumbered) is cleared. The single-FDT view in Cables looks the
+        // FDT up with First, which needs the number to be present.
+        if (snap is { } s && _scope is { } sc && (s.Quantities is null || s.Quantities.Fdts.All(f => f.Num != sc)))
+            _scope = null;   // pindah drawing: FDT nomor sama belum tentu hadir
         // _now must be empty before Render, which fills it cell by cell.
         _now = new();
         _lastDrawing = snap?.DrawingPath ?? "";
