@@ -85,8 +85,8 @@ public class PoleCommands
 
         // The continuation point is where the last finished run actually stopped - found
         // from the numbers already on the drawing. When none are found it falls back to 1.
-        o.NewStart = NextFree(db, profile, o.NewFormat, o.Fdt, o.Segment, parentId);
-        o.ExistingStart = NextFree(db, profile, o.ExistingFormat, o.Fdt, o.Segment, parentId);
+        o.NewStart = NextFree(db, profile, o.NewFormat, o.Fdt, o.Segment, parentId ?? (string.IsNullOrEmpty(ownFdtId) ? null : ownFdtId));
+        o.ExistingStart = NextFree(db, profile, o.ExistingFormat, o.Fdt, o.Segment, parentId ?? (string.IsNullOrEmpty(ownFdtId) ? null : ownFdtId));
 
         // Without a UI the dialog is skipped and the saved options are used.
         if (PluginEntry.HasUi && !ShowDialog(profile, o))
