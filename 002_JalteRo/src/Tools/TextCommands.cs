@@ -193,10 +193,12 @@ public class TextCommands
                 var nearText = texts.OrderBy(t => Planar.Distance(CadUtil.XY(TextLocation(t)), pos)).First();
                 var angle = Planar.ReadableAngle(Rotation(nearText));
                 b.UpgradeOpen();
+                var spin = Autodesk.AutoCAD.Geometry.Matrix3d.Rotation(angle - b.Rotation, b.Normal, b.Position);
                 b.Rotation = angle;
                 foreach (var idAtt in CadUtil.AttributeIds(b))
                 {
                     var a = (AttributeReference)tr.GetObject(idAtt, OpenMode.ForWrite);
+                    a.TransformBy(spin);
                     a.Rotation = angle;
                     // Justified attributes must recompute their position after the rotation
                     // changes.

@@ -14,6 +14,8 @@ public class BlockReference : Entity
     public BlockReference(Point3d position, ObjectId blockTableRecord) { Position = position; BlockTableRecord = blockTableRecord; }
     public Point3d Position { get; set; }
     public double Rotation { get; set; }
+    /// <summary>Inserts lie in the XY plane here.</summary>
+    public Vector3d Normal => Vector3d.ZAxis;
     public Scale3d ScaleFactors { get; set; } = new(1);
     public ObjectId BlockTableRecord { get; set; }
     public string Name => (BlockTableRecord.Target as BlockTableRecord)?.Name ?? "";
