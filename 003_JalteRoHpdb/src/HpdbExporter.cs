@@ -150,9 +150,9 @@ public sealed class HpdbExporter
                 object polelng = pole.Location is { } pg ? Coord6(pg.Longitude) : "N/A";
                 int numHps = fat.NumHps;
 
-                // A FAT with no connected homes still takes two rows so both cores of its pair are
-                // written.
-                int emit = numHps > 0 ? numHps : 2;
+                // A FAT with fewer than two connected homes still takes two rows so both cores of its
+                // pair are written.
+                int emit = Math.Max(numHps, 2);
                 for (int hi = 1; hi <= emit; hi++)
                 {
                     // Keys are home positions starting at 1; a gap in the keys leaves that row's
