@@ -102,7 +102,11 @@ namespace JalteRo.Hpdb
                     // truncated name, so ids alike in their first 31 characters are still numbered
                     // rather than colliding.
                     for (int n = 2; !names.Add(sheet); n++)
-                        sheet = SheetName($"{g.FdtId} ({n})"); // numbered rather than dropped
+                    {
+                        string suffix = $" ({n})";
+                        string stem = SheetName(g.FdtId);
+                        sheet = stem.Substring(0, Math.Min(stem.Length, 31 - suffix.Length)) + suffix; // numbered rather than dropped
+                    }
                     WriteSheet(wb.Worksheets.Add(sheet), g, it, lines, defaultCluster, area, log);
                 }
                 wb.SaveAs(outputPath);
