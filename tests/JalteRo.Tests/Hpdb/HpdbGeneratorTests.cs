@@ -60,6 +60,36 @@ public sealed class HpdbGeneratorTests : IDisposable
     }
 
     [Fact]
+    public void GenerateNumbersSheetsOfLongFdtIdsAndWritesBothCoresOfAOneHomeFat()
+    {
+        // Two FDTs whose ids agree in their first 31 characters, each with one FAT serving one home.
+        var d = new DrawingData();
+        foreach (var (n, y) in new[] { (1, 0), (2, 100) })
+        {
+            d.Fdts.Add(new FdtBlock($"PALANGKARAYAKENANGANCLUSTERNORTH-00{n}.1", new XY(-20, y), "OLT1", "F1"));
+            d.Fats.Add(new FatBlock($"PALANGKARAYAKENANGANCLUSTERNORTH-00{n}.A01", new XY(0, y), $"A{n}"));
+            d.FatAreas.Add(new PolylineData("FAT AREA", [new(10, y + 10), new(20, y + 10), new(20, y + 20), new(10, y + 20)]));
+            d.HomepassTexts.Add(new PointText($"HP {n}", new XY(15, y + 15), $"H{n}"));
+            d.Arrows.Add(new Segment(new XY(0, y), new XY(15, y + 15)));
+        }
+        ExportModel m = DsAssembler.Assemble(d, IdScheme.Std, "PLK");
+        KmzExporter.ConvertCoordinates(m.Entities, (x, y) => new LonLat(113.92 + x * 1e-5, -2.21 + y * 1e-5));
+        string kml = KmlWriter.ToXml(KmzExporter.Build(m.Entities, Preset.LoadBuiltIn("MYREP"), "PLK"));
+
+        foreach (HpdbItValues? it in new[] { null, new HpdbItValues() })
+        {
+            string path = Path.Combine(_dir, $"PLK_HPDB{it is null}.xlsx");
+            Task run = Task.Run(() => _generator.Generate(kml, path, new HpdbOptions { RandomSeed = 1, It = it }, _ => { }));
+            Assert.True(run.Wait(TimeSpan.FromSeconds(30)), "the export hangs");
+            using var wb = new XLWorkbook(path);
+            if (it is null)
+                Assert.Equal([XLDataType.Number, XLDataType.Number], new[] { 9, 10 }.Select(r => wb.Worksheet(1).Cell(r, 6).DataType));
+            else
+                Assert.Equal(["PALANGKARAYAKENANGANCLUSTERNORT", "PALANGKARAYAKENANGANCLUSTER (2)"], wb.Worksheets.Select(w => w.Name));
+        }
+    }
+
+    [Fact]
     public void UpdateMancoreTwiceWritesTheBlockOnceAndKeepsTypedCells()
     {
         var request = new MancoreRequest
