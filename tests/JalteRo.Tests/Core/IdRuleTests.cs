@@ -24,6 +24,7 @@ public class IdRuleTests
         Assert.Equal(21, IdParser.ParseFdtNumber("MTI-ABC-D021", IdScheme.Mti));
         Assert.Equal(new FatIdParts("MTI-ABC-D021", "B", "03"), IdParser.ParseFatId("MTI-ABC-D021-S2-A03", IdScheme.Mti));
         Assert.Equal(MtiPoleKind.Feeder, IdParser.GetMtiPoleKind("ABC-X-F01-P007"));
+        Assert.Equal(5, IdParser.ParsePoleSequence("SIT-KAP-D06-S01-A05", IdScheme.Mti));
         Assert.Equal(IdScheme.Mti, IdParser.DetectScheme(["SIT-KAP-D02", "VRZ-018.1"]));
         Assert.Equal(IdScheme.Std, IdParser.DetectScheme([]));
     }

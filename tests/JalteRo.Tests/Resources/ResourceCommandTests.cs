@@ -6,6 +6,7 @@ using Autodesk.AutoCAD.Geometry;
 using ClosedXML.Excel;
 using JalteRo.Cad;
 using JalteRo.Core.Boq;
+using JalteRo.Core.Sisir;
 using JalteRo.Geo;
 using JalteRo.Settings;
 using JalteRo.Tests.Plugin;
@@ -122,6 +123,8 @@ public sealed class ResourceCommandTests : IDisposable
             Assert.Contains("MANAGEMENT CORE: 1 FDT(s)", said);
             Assert.Contains("DIAGRAM SISIR: 1 FDT(s), 2 slide(s)", said);
             using (var wb = new XLWorkbook(xlsx)) Assert.Equal(["F01-VRZ-018", "Alokasi Port VRZ-018", "MAINCORE CABLE"], wb.Worksheets.Select(w => w.Name));
+            // Patch panel in ports run 1..12 on each tray: splitter 13 is the first port of the second tray.
+            Assert.Equal(("PP-T02", 1), ManagementCore.PatchIn(13));
             using ZipArchive zip = ZipFile.OpenRead(pptx);
             string slides = string.Concat(zip.Entries.Where(e => Regex.IsMatch(e.FullName, @"^ppt/slides/slide\d+\.xml$"))
                 .Select(e => new StreamReader(e.Open()).ReadToEnd()));
