@@ -231,11 +231,11 @@ public partial class AnnotateCommands
         // The first candidate is the region's width plus the gap, rounded up to 100. A width of
         // 430 and a gap of 20 give 500, so the copy never overlaps its source.
         double shift = Math.Ceiling((maxX - minX + gap) / 100) * 100;
-        while (shift < tiled && Free(shift))
+        while (shift < tiled && Taken(shift))
             shift += 100;
         // Whether the region moved this far, grown by the margin, still overlaps something already drawn (the
         // step goes on while it does).
-        bool Free(double dx) => others.Any(o => o.MinPoint.X <= maxX + dx + margin && o.MaxPoint.X >= minX + dx - margin
+        bool Taken(double dx) => others.Any(o => o.MinPoint.X <= maxX + dx + margin && o.MaxPoint.X >= minX + dx - margin
                                                 && o.MinPoint.Y <= maxY + margin && o.MaxPoint.Y >= minY - margin);
         // The shift never goes beyond the past-the-extents value.
         shift = Math.Min(shift, tiled);
