@@ -91,13 +91,13 @@ public sealed class ExcelTable : IDisposable
 
         cells.Font.Name = "Calibri";
         cells.Font.Size = 11;
-        cells.Font.Color = 0;                    // black letters
-        cells.HorizontalAlignment = -4108;       // center
-        cells.VerticalAlignment = -4108;
+        cells.Font.Color = Black;                // black letters
+        cells.HorizontalAlignment = XlCenter;    // center
+        cells.VerticalAlignment = XlCenter;
 
-        cells.Borders.LineStyle = 1;             // a box around every cell
-        cells.Borders.Weight = 2;                // ... thin
-        cells.Borders.Color = 0;
+        cells.Borders.LineStyle = XlContinuous;  // a box around every cell
+        cells.Borders.Weight = XlThin;           // ... thin
+        cells.Borders.Color = Black;
 
         for (int r = 0; r < rows; r++)
         {

@@ -86,11 +86,11 @@ public static class FdtLayouts
             findings.Add($"Layout(s) {string.Join(", ", unresolved.Select(b => $"\"{b.Name}\""))} show no FAT - "
                 + $"not renamed; rename them to the FDT code (e.g. \"{Kop.SheetName(p.SummaryLayout, fdtsOrdered[0].N, true)}\") by hand.");
 
-        var names2 = plan.ToDictionary(kv => kv.Key, kv => Kop.SheetName(p.SummaryLayout, kv.Value.N, true), StringComparer.OrdinalIgnoreCase);
-        var dupes = names2.GroupBy(kv => kv.Value, StringComparer.OrdinalIgnoreCase).Where(g => g.Count() > 1).ToList();
+        var newNames = plan.ToDictionary(kv => kv.Key, kv => Kop.SheetName(p.SummaryLayout, kv.Value.N, true), StringComparer.OrdinalIgnoreCase);
+        var dupes = newNames.GroupBy(kv => kv.Value, StringComparer.OrdinalIgnoreCase).Where(g => g.Count() > 1).ToList();
         // names holds every paper-space layout as it was before any rename, so a new name matching
         // any of them blocks the run, even one this run would rename away.
-        var clash = names2.Where(kv => names.Contains(kv.Value, StringComparer.OrdinalIgnoreCase)).ToList();
+        var clash = newNames.Where(kv => names.Contains(kv.Value, StringComparer.OrdinalIgnoreCase)).ToList();
         // One duplicate or clash stops every rename, and only the findings are returned.
         if (dupes.Count > 0 || clash.Count > 0)
         {
@@ -102,7 +102,7 @@ public static class FdtLayouts
         }
 
         var mgr = LayoutManager.Current;
-        foreach (var (old, now) in names2.OrderBy(kv => kv.Value))
+        foreach (var (old, now) in newNames.OrderBy(kv => kv.Value))
         {
             mgr.RenameLayout(old, now);
             findings.Add($"Layout \"{old}\" renamed \"{now}\" ({plan[old].How}).");

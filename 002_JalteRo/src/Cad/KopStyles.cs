@@ -490,12 +490,12 @@ public static class KopStyles
         BlockTable bt = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForWrite);
         string newBlock = KopStyleNames.BlockName(newStyle);
         BlockReference? source = null;
-        ObjectId sk = ObjectId.Null;
+        ObjectId sourceSpace = ObjectId.Null;
         if (fromLayout != null && p != null)
         {
-            sk = SummaryLayout.Space(tr, db, fromLayout)
+            sourceSpace = SummaryLayout.Space(tr, db, fromLayout)
                 ?? throw new System.InvalidOperationException($"No layout \"{fromLayout}\".");
-            BlockReference kop = KopLayout.FindKop(tr, sk, p, OpenMode.ForRead)
+            BlockReference kop = KopLayout.FindKop(tr, sourceSpace, p, OpenMode.ForRead)
                 ?? throw new System.InvalidOperationException(L.T(
                     $"No KOP block ({p.KopBlock}) on layout \"{fromLayout}\".",
                     $"Tidak ada blok KOP ({p.KopBlock}) di layout \"{fromLayout}\"."));
@@ -536,7 +536,7 @@ public static class KopStyles
         if (source != null && p != null)
         {
             ObjectIdCollection logos = new();
-            foreach (var (vid, _, _) in KopLayout.VendorPaperItems(tr, sk, source, p))
+            foreach (var (vid, _, _) in KopLayout.VendorPaperItems(tr, sourceSpace, source, p))
                 logos.Add(vid);
             if (logos.Count > 0)
             {
@@ -604,8 +604,8 @@ public static class KopStyles
                     }
                     // remaining fields stay at the style's own template values
                 }
-                ((DBObject)kop).UpgradeOpen();
-                ((DBObject)kop).Erase();
+                kop.UpgradeOpen();
+                kop.Erase();
                 changed++;
             }
             tr.Commit();
@@ -767,9 +767,9 @@ public static class KopStyles
         if (!result.ContainsKey("EXAMPLE"))
             try
             {
-                using Database ex = new(true, true);
-                BuildExample(ex);
-                KopPreview? pv = Preview(ex, "EXAMPLE");
+                using Database scratch = new(true, true);
+                BuildExample(scratch);
+                KopPreview? pv = Preview(scratch, "EXAMPLE");
                 if (pv != null) result["EXAMPLE"] = pv;
             }
             catch (System.Exception) { }

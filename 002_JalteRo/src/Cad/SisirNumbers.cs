@@ -24,15 +24,15 @@ public static class SisirNumbers
         // Finds the block displayed under this id, matching case-insensitively, and returns its
         // own Id. The given id is returned when no block matches. Both the MTI check and the
         // number parsing use the returned value.
-        string ShownId(string id) =>
+        string OwnId(string id) =>
             blocks.FirstOrDefault(b => b.ShownId.Equals(id,
                 StringComparison.OrdinalIgnoreCase))?.Id ?? id;
         // First pass: MTI FDT ids keep the number in their id. A number of zero or less, or one
         // already taken, is skipped, and that FDT is handled by the later passes.
         foreach (SisirFdt f in
-            fdts.Where(f => IdParser.IsMtiFdtId(ShownId(f.Id))))
+            fdts.Where(f => IdParser.IsMtiFdtId(OwnId(f.Id))))
         {
-            int n = IdNumber(ShownId(f.Id));
+            int n = IdNumber(OwnId(f.Id));
             if (n > 0 && numbers.Add(n))
             {
                 result[f.Id] = n;
@@ -107,7 +107,7 @@ public static class SisirNumbers
         {
             // Fallback: use the id's number. If it is not positive or is already used, take the
             // smallest free number from 1 up.
-            int n = IdNumber(ShownId(f.Id));
+            int n = IdNumber(OwnId(f.Id));
             if (n <= 0 || numbers.Contains(n))
             {
                 n = 1;

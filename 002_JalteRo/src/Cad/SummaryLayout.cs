@@ -443,17 +443,17 @@ public static class SummaryLayout
             // Nilai bisa lebih panjang dari template: lebar huruf diperkecil sampai pas ruangnya.
             for (int i = 0; y != null && i < 3; i++)
             {
-                double text;
+                double width;
                 try
                 {
                     var ex = x.GeometricExtents;
-                    text = ex.MaxPoint.X - ex.MinPoint.X;
+                    width = ex.MaxPoint.X - ex.MinPoint.X;
                 }
                 catch (Autodesk.AutoCAD.Runtime.Exception) { break; }   // span yang tak bisa dihitung: biarkan
                 // At most three passes. Stop once the text fits, has no measurable width, or the
                 // width factor reaches 0.3.
-                if (text <= room || text <= 0 || x.WidthFactor <= 0.3) break;
-                x.WidthFactor = Math.Max(x.WidthFactor * room / text, 0.3);
+                if (width <= room || width <= 0 || x.WidthFactor <= 0.3) break;
+                x.WidthFactor = Math.Max(x.WidthFactor * room / width, 0.3);
                 x.AdjustAlignment(db);
             }
             if (before.TextStyleId != x.TextStyleId
@@ -601,7 +601,7 @@ public static class SummaryLayout
             Name = DefaultTextStyle,
             FileName = "simplex.shx",
             TextSize = 0,
-            XScale = 0.7,
+            XScale = WidthFactor,
         };
         var id = styles.Add(st);
         tr.AddNewlyCreatedDBObject(st, true);

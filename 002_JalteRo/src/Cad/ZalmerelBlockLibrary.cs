@@ -46,10 +46,9 @@ namespace JalteRo.Cad
                 }
                 if (want.Count > 0)
                 {
-                    var map = new IdMapping();
                     // Only names absent from db were collected, and Ignore keeps any definition db
                     // already holds.
-                    lib.WblockCloneObjects(want, db.BlockTableId, map, DuplicateRecordCloning.Ignore, false);
+                    lib.WblockCloneObjects(want, db.BlockTableId, new IdMapping(), DuplicateRecordCloning.Ignore, false);
                     // Lists only the names that are now present, not every name requested.
                     log?.Invoke("Imported block definition(s) from the library: " + string.Join(", ", missing.Where(n => Has(db, n))));
                 }
@@ -109,8 +108,7 @@ namespace JalteRo.Cad
             // With no matches, an empty drawing is still written to outputPath.
             if (ids.Count > 0)
             {
-                var map = new IdMapping();
-                source.WblockCloneObjects(ids, lib.BlockTableId, map, DuplicateRecordCloning.Ignore, false);
+                source.WblockCloneObjects(ids, lib.BlockTableId, new IdMapping(), DuplicateRecordCloning.Ignore, false);
             }
             lib.SaveAs(outputPath, DwgVersion.AC1027);
             return ids.Count;

@@ -73,10 +73,10 @@ public class MapClipInsertCommand
         {
             ed.WriteMessage(L.T("\nThis drawing has no coordinate system yet.", "\nDrawing ini belum punya sistem koordinat."));
             var center0 = boundary.Centroid();
-            var wkt = MapSettingsCommands.Ask(ed, settings.LastCoordinateSystem, center0, PluginEntry.HasUi);
-            if (wkt is null) { ed.WriteMessage(L.T("\nNo coordinate system chosen. Command cancelled.", "\nTidak ada sistem koordinat dipilih. Perintah dibatalkan.")); return; }
+            var code = MapSettingsCommands.Ask(ed, settings.LastCoordinateSystem, center0, PluginEntry.HasUi);
+            if (code is null) { ed.WriteMessage(L.T("\nNo coordinate system chosen. Command cancelled.", "\nTidak ada sistem koordinat dipilih. Perintah dibatalkan.")); return; }
             // The drawing had no coordinate system, so Apply reports it as newly set.
-            MapSettingsCommands.Apply(ed, db, wkt, center0, hadPrevious: false);
+            MapSettingsCommands.Apply(ed, db, code, center0, hadPrevious: false);
         }
 
         // Zoom choice is per insert: pick it per job. Auto zoom fits this job's size and quality target.
@@ -174,9 +174,9 @@ public class MapClipInsertCommand
         {
             var geo = DrawingGeo.Open(tr, db);
             var lonlat = ring.Select(p => geo.TransformToLonLatAlt(p)).ToList();
-            var boundCenter = lonlat.Average(p => p.X);        // centre of the boundary, for the log
+            var boundLon = lonlat.Average(p => p.X);        // centre of the boundary, for the log
             boundLat = lonlat.Average(p => p.Y);
-            ed.WriteMessage(L.T($"\nCoordinate system: {DrawingGeo.ToCode(geo.CoordinateSystem)}. Boundary centre: lat {boundLat:F5}, lon {boundCenter:F5}.", $"\nSistem koordinat: {DrawingGeo.ToCode(geo.CoordinateSystem)}. Tengah batas: lat {boundLat:F5}, lon {boundCenter:F5}."));
+            ed.WriteMessage(L.T($"\nCoordinate system: {DrawingGeo.ToCode(geo.CoordinateSystem)}. Boundary centre: lat {boundLat:F5}, lon {boundLon:F5}.", $"\nSistem koordinat: {DrawingGeo.ToCode(geo.CoordinateSystem)}. Tengah batas: lat {boundLat:F5}, lon {boundLon:F5}."));
 
             // A wrong coordinate system puts the boundary off the map; say how to fix it.
             if (lonlat.Any(p => double.IsNaN(p.X) || double.IsNaN(p.Y) || Math.Abs(p.Y) > 85))

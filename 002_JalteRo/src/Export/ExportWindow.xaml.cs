@@ -72,7 +72,7 @@ public partial class ExportWindow : Window
             // user's choice survives reloads.
             if (IconFullRadio.IsChecked != true && IconSmallRadio.IsChecked != true)
             {
-                (run.Profile.KmlPreset.Equals("MTI", StringComparison.OrdinalIgnoreCase) ? IconSmallRadio : (RadioButton)IconFullRadio).IsChecked = true;
+                (run.Profile.KmlPreset.Equals("MTI", StringComparison.OrdinalIgnoreCase) ? IconSmallRadio : IconFullRadio).IsChecked = true;
             }
 
             CountsList.ItemsSource = s.Counts.ToList();
@@ -96,10 +96,10 @@ public partial class ExportWindow : Window
             _slings.Clear();
             _fdtTypes.Clear();
             // Sling and FDT type rows share the same keys, one row per FDT display key.
-            foreach (string slack in s.FdtDisplayKeys)
+            foreach (string fdtKey in s.FdtDisplayKeys)
             {
-                _slings.Add(new EditRow { Label = slack, Key = slack });
-                _fdtTypes.Add(new EditRow { Label = slack, Key = slack });
+                _slings.Add(new EditRow { Label = fdtKey, Key = fdtKey });
+                _fdtTypes.Add(new EditRow { Label = fdtKey, Key = fdtKey });
             }
 
             _existing.Clear();

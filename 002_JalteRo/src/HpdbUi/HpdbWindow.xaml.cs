@@ -190,12 +190,12 @@ public partial class HpdbWindow : Window
     {
         _itLines.Clear();
         var generator = _generator();
-        var mti = generator?.ReadLines(kml).ToList() ?? new List<HpdbLineKey>();
+        var lines = generator?.ReadLines(kml).ToList() ?? new List<HpdbLineKey>();
         // MTI mode needs at least one LINE and every LINE flagged Mti; an empty or mixed set falls
         // back to the normal layout.
-        _mti = mti.Count > 0 && mti.All(l => l.Mti);
+        _mti = lines.Count > 0 && lines.All(l => l.Mti);
         // When not MTI this yields nothing, so the grid stays empty.
-        foreach (var l in mti.Where(_ => _mti))
+        foreach (var l in lines.Where(_ => _mti))
         {
             // A new drawing gets its cluster from its own name, not any past drawing.
             var cluster = GetLine(LineKey(l.FdtId, l.Line, "Cluster"));
@@ -224,8 +224,8 @@ public partial class HpdbWindow : Window
             // Replaces the name SetSource chose; with no cluster name it becomes "HOMEPASS
             // DATABASE_MTI - FORMAT IT.xlsx".
             OutputBox.Text = Path.Combine(folder, "HOMEPASS DATABASE_" + (folderPart.Length > 0 ? folderPart : "MTI") + " - FORMAT IT.xlsx");
-            LogBox.AppendText(JalteRo.Core.Text.L.T($"MTI drawing: {mti.Count} LINE(s) - the HPDB is written in the FORMAT IT layout." + Environment.NewLine,
-                $"Drawing MTI: {mti.Count} LINE - HPDB ditulis dengan layout FORMAT IT." + Environment.NewLine));
+            LogBox.AppendText(JalteRo.Core.Text.L.T($"MTI drawing: {lines.Count} LINE(s) - the HPDB is written in the FORMAT IT layout." + Environment.NewLine,
+                $"Drawing MTI: {lines.Count} LINE - HPDB ditulis dengan layout FORMAT IT." + Environment.NewLine));
         }
     }
 

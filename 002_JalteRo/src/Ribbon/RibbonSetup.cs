@@ -239,9 +239,9 @@ public static partial class RibbonSetup
                 L.T("Selects the texts inside closed boundaries. They stay selected for the next command.",
                     "Memilih teks di dalam batas tertutup. Tetap terpilih untuk perintah berikutnya.")));
 
-            var dimLabels = Panel(tabRoot, L.T("Poles & Text", "Tiang & Teks"));
+            var poles = Panel(tabRoot, L.T("Poles & Text", "Tiang & Teks"));
             accent = RibbonIcons.Accent.Poles;
-            dimLabels.Items.Add(Split(dark, accent,
+            poles.Items.Add(Split(dark, accent,
                 Item(L.T("Auto Pole", "Auto Tiang"), "KJTAUTOPOLE", "pole",
                     L.T("Names the poles along one cable LINE, starting at the FDT. The names are " +
                         "previewed before anything is written.",
@@ -252,7 +252,7 @@ public static partial class RibbonSetup
                         "poles and the ANNOTATION copy stay.",
                         "Menomori ulang tiang NEW dan ID FAT setelah rute berubah. Tiang EXISTING " +
                         "dan salinan ANNOTATION tetap."))));
-            dimLabels.Items.Add(Stack(
+            poles.Items.Add(Stack(
                 Small(dark, accent, L.T("Rotate Text", "Putar Teks"), "KJTROTTEXT", "rottext",
                     L.T("Rotates texts to follow a picked line or cable.",
                         "Memutar teks mengikuti line atau kabel yang dipilih.")),
@@ -561,7 +561,7 @@ public static partial class RibbonSetup
     {
         // The raw command stays in CommandParameter for CommandHandler. Only the id is sanitised
         // through IdPart.
-        var button = new W.RibbonButton
+        return new W.RibbonButton
         {
             Text = label,
             Id = "ZALMEREL_BTN_" + IdPart(command),
@@ -575,7 +575,6 @@ public static partial class RibbonSetup
             CommandParameter = command,
             CommandHandler = CommandHandler.Instance
         };
-        return button;
     }
 
     /// <summary>Command name -> help file name: lower case, without a leading ZALMEREL prefix.</summary>

@@ -63,8 +63,7 @@ public sealed class ToolSettings
         {
             if (File.Exists(SettingsPath))
             {
-                var s = JsonSerializer.Deserialize<ToolSettings>(File.ReadAllText(SettingsPath), Json) ?? new ToolSettings();
-                return s;
+                return JsonSerializer.Deserialize<ToolSettings>(File.ReadAllText(SettingsPath), Json) ?? new ToolSettings();
             }
         }
         catch (Exception) { }

@@ -91,13 +91,13 @@ public class DialogHeader : UserControl
       texts.Children.Add(_title);
       texts.Children.Add(_subtitle);
 
-      var grid = new DockPanel();
+      var dock = new DockPanel();
       // The end panel is added before texts because a DockPanel's last child fills what's left.
       // The texts then wrap in the remaining width instead of running under the buttons.
-      grid.Children.Add(end);
-      grid.Children.Add(texts);
+      dock.Children.Add(end);
+      dock.Children.Add(texts);
 
-      var bar = new Border {Padding = new Thickness(14, 10, 14, 10), Child = grid};
+      var bar = new Border {Padding = new Thickness(14, 10, 14, 10), Child = dock};
       bar.SetResourceReference(Border.BackgroundProperty, "HeaderBg");
       Content = bar;
    }
