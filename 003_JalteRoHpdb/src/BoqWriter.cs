@@ -151,7 +151,7 @@ internal static class BoqWriter
         // Column E is the pattern copied into F and into every inserted column, up to column
         // 3+fdts. For example, fdts 5 fills F, G and H.
         var block = ws.Range(1, 5, lastRow, 5);
-        for (int column = 6; column < 4 + fdts; column++)
+        for (int column = anchor; column < 4 + fdts; column++)
         {
             block.CopyTo(ws.Cell(1, column));
             ws.Column(column).Width = ws.Column(5).Width;

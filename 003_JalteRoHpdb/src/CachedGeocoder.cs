@@ -7,7 +7,7 @@ using System.Text.Json;
 namespace JalteRo.Hpdb;
 
 /// <summary>
-/// Decorator that caches reverse-geocoding results on disk, per HSBM file, so repeated builds
+/// Decorator that caches reverse-geocoding results on disk, per source file (drawing or KMZ), so repeated builds
 /// do not request the same coordinates again.
 /// </summary>
 public sealed class CachedGeocoder : IGeocoder
@@ -32,7 +32,7 @@ public sealed class CachedGeocoder : IGeocoder
         _known = Load(file);
     }
 
-    /// <summary>Cache file for an HSBM workbook - keyed by its trimmed name, stored with LocalAppData.</summary>
+    /// <summary>Cache file for a source drawing or KMZ - keyed by its trimmed name, stored with LocalAppData.</summary>
     public static string FileFor(string sourceFileName)
     {
         // Names that differ only in surrounding spaces or extension share one cache file, and

@@ -88,9 +88,9 @@ public sealed class HpdbExporter
             Border(st);
         }
 
-        // Data rows start below the header block (rows 1-6) and the column header row 8; arowNo
+        // Data rows start below the header block (rows 1-6) and the column header row 8; fatNo
         // counts FATs across all lines of the group.
-        int startRow = 9, arowNo = 0;
+        int startRow = 9, fatNo = 0;
         var consistentAddr = ConsistentAddress(g);
 
         // Shared across lines, so a FAT whose road lookup fails can borrow the nearest road found
@@ -98,9 +98,9 @@ public sealed class HpdbExporter
         var streetTable = new List<(string Road, double Lat, double Lon)>();
         foreach (var line in g.Lines)
         {
-            // hcor and the pair generator restart for every line, so tube numbers and core pairs
+            // fatInLine and the pair generator restart for every line, so tube numbers and core pairs
             // are per cable.
-            int hcor = 0;
+            int fatInLine = 0;
             var pairGen = new CorePairGenerator();
 
             var fatStreets = new List<(FatInfo Fat, string Road)>();
@@ -127,8 +127,8 @@ public sealed class HpdbExporter
 
             foreach (var (fat, fatRoad) in fatStreets)
             {
-                arowNo++;
-                hcor++;
+                fatNo++;
+                fatInLine++;
 
                 // ClosestRoad can still return "ROAD NOT FOUND" when no FAT so far had a usable
                 // road.
@@ -137,11 +137,11 @@ public sealed class HpdbExporter
                 var hp0 = fat.ClosestHomepass;
                 var addressvalue = hp0 is not null && hp0.Name.Length > 0 && hp0.Name != "N/A" ? fstreet + ", " + hp0.Name : fstreet;
 
-                string hctValue = _random.Next(o.RtMin, o.RtMax + 1).ToString(System.Globalization.CultureInfo.InvariantCulture);
+                string rtValue = _random.Next(o.RtMin, o.RtMax + 1).ToString(System.Globalization.CultureInfo.InvariantCulture);
                 // Groups of eight FATs: rows 1-8 get G1, 9-16 get G2, and so on.
-                string hctAreaName = $"G{(arowNo - 1) / 8 + 1}";
+                string trayName = $"G{(fatNo - 1) / 8 + 1}";
                 // Five FATs per tube: the 1st-5th FAT on a line are tube 1, the 6th-10th tube 2.
-                int mainno = (hcor - 1) / 5 + 1;
+                int tubeNo = (fatInLine - 1) / 5 + 1;
                 var pair = pairGen.Next();
                 int hpcorea = pair.Open, hpcoreb = pair.Close;
 
@@ -158,55 +158,55 @@ public sealed class HpdbExporter
                     // Keys are home positions starting at 1; a gap in the keys leaves that row's
                     // home fields blank.
                     fat.ConnectedHps.TryGetValue(hi, out var hp);
-                    object hpidValue, hplatValue, hplngValue, hpcoordValue, hpCoordPair, hpxValue, hpyValue, cleanstreet;
+                    object poleIdValue, poleLatValue, poleLngValue, homeNumberValue, hpCoordPair, hpLatValue, hpLngValue, cleanstreet;
                     if (hp is not null)
                     {
                         // Columns I-K carry the pole's id and coordinates, while the home's own
                         // name and position go to AK, AO, AX and AY.
-                        hpidValue = pole.Id;
-                        hplatValue = polelat;
-                        hplngValue = polelng;
-                        hpcoordValue = hp.Name;
+                        poleIdValue = pole.Id;
+                        poleLatValue = polelat;
+                        poleLngValue = polelng;
+                        homeNumberValue = hp.Name;
                         hpCoordPair = hp.Location is { } h1 ? Coord6(h1.Latitude) + "," + Coord6(h1.Longitude) : "";
-                        hpxValue = hp.Location is { } h2 ? Coord6(h2.Latitude) : "";
-                        hpyValue = hp.Location is { } h3 ? Coord6(h3.Longitude) : "";
+                        hpLatValue = hp.Location is { } h2 ? Coord6(h2.Latitude) : "";
+                        hpLngValue = hp.Location is { } h3 ? Coord6(h3.Longitude) : "";
                         cleanstreet = poleStreetLine.TryGetValue(pole.Id, out var ps) && !string.IsNullOrEmpty(ps)
                             ? CleanStreet(ps) : CleanStreet(fstreet);
                     }
                     else
                     {
-                        hpidValue = hplatValue = hplngValue = hpcoordValue = hpCoordPair = hpxValue = hpyValue = "";
+                        poleIdValue = poleLatValue = poleLngValue = homeNumberValue = hpCoordPair = hpLatValue = hpLngValue = "";
                         cleanstreet = CleanStreet(fstreet);
                     }
                     // With no homes the rows stay empty even if the dictionary lookup found
                     // something.
-                    if (numHps == 0) { hpidValue = hplatValue = hplngValue = hpcoordValue = hpCoordPair = hpxValue = hpyValue = ""; cleanstreet = CleanStreet(fstreet); }
+                    if (numHps == 0) { poleIdValue = poleLatValue = poleLngValue = homeNumberValue = hpCoordPair = hpLatValue = hpLngValue = ""; cleanstreet = CleanStreet(fstreet); }
 
                     // The first two rows of a FAT carry its core pair and identity columns; later
                     // rows repeat only the per-home data.
                     bool isFirst = hi <= 2;
                     object?[] vals =
                     {
-                        isFirst ? hctAreaName : "",        // A
-                        isFirst ? (object)arowNo : "",     // B
+                        isFirst ? trayName : "",           // A
+                        isFirst ? (object)fatNo : "",      // B
                         isFirst ? line.LineName : "",      // C
                         isFirst ? line.LineCapacity : "",  // D
-                        isFirst ? (object)mainno : "",     // E
+                        isFirst ? (object)tubeNo : "",     // E
                         hi switch { 1 => hpcorea, 2 => hpcoreb, _ => "" }, // F
                         isFirst ? fat.FatId : "",          // G
                         hi,                                // H
-                        hpidValue, hplatValue, hplngValue, addressvalue, // I-L
+                        poleIdValue, poleLatValue, poleLngValue, addressvalue, // I-L
                         consistentAddr.Province, consistentAddr.City, consistentAddr.District, // M-O
                         consistentAddr.Subdistrict, consistentAddr.Postal, // P-Q
                         "-", "C", "3", "FTTH", "2",          // R-V
                         "General Retail", projectName, "-", projectName, projectName, // W-AA
                         rw,                                  // AB
-                        hctValue,                            // AC
+                        rtValue,                            // AC
                         "JALAN",                             // AD
                         cleanstreet,                         // AE
                         null, null, null, null,              // AF-AI
                         "-",                                 // AJ
-                        hpcoordValue,                        // AK
+                        homeNumberValue,                        // AK
                         "Single Dwelling Unit",              // AL
                         null, null,                          // AM, AN
                         hpCoordPair,                         // AO
@@ -214,7 +214,7 @@ public sealed class HpdbExporter
                         "-",                                 // AR
                         olt, "-",                            // AS, AT
                         g.FdtId, fat.FatId,                  // AU, AV
-                        null, hpxValue, hpyValue,            // AW, AX, AY
+                        null, hpLatValue, hpLngValue,            // AW, AX, AY
                         null,                                // AZ
                         true, true, true,                    // BA-BC
                         "AE", true, "RFS", null, "31",       // BD-BH
@@ -232,7 +232,7 @@ public sealed class HpdbExporter
                         if (isFirst || col >= 7) Border(st);
                     }
                     // Column 5 is E, the tube number, coloured by tube index.
-                    if (isFirst && HpdbConstants.TubeColors.TryGetValue(mainno, out var tube))
+                    if (isFirst && HpdbConstants.TubeColors.TryGetValue(tubeNo, out var tube))
                         ws.Cell(startRow, 5).Style.Fill.BackgroundColor = XLColor.FromHtml(tube);
                     startRow++;
                 }

@@ -174,12 +174,12 @@ public static class HpdbExtractor
 
         foreach (var line in lines)
         {
-            var floats = ChildFolders(line).FirstOrDefault(f => Name(f) == "FAT");
+            var fatFolder = ChildFolders(line).FirstOrDefault(f => Name(f) == "FAT");
             var hpCover = ChildFolders(line).FirstOrDefault(f => Name(f) == "HP COVER");
             // A line without a "FAT" folder is left out of the group's Lines entirely, not just
             // shown with zero FATs.
-            if (floats == null) continue;
-            var fatCount = Placemarks(floats).Count();
+            if (fatFolder == null) continue;
+            var fatCount = Placemarks(fatFolder).Count();
             var dist = ChildFolders(line).FirstOrDefault(f => Name(f) == "DISTRIBUTION CABLE");
             var li = new LineInfo
             {
@@ -191,7 +191,7 @@ public static class HpdbExtractor
             // Homepasses with no readable point are dropped here. This is why ClosestHomepass can
             // use Location! without a check.
             var hps = hpCover == null ? new List<HpPoint>() : Placemarks(hpCover).Select(pm => new HpPoint { Name = HasName(pm) ? Name(pm).Trim() : "N/A", Location = PointOf(pm) }).Where(h => h.Location != null).ToList();
-            foreach (var fat in Placemarks(floats))
+            foreach (var fat in Placemarks(fatFolder))
             {
                 var fatName = HasName(fat) ? Name(fat).Trim() : "Unnamed_FAT";
                 var id = ParseFatId(fatName);

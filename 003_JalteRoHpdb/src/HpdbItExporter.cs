@@ -198,15 +198,15 @@ namespace JalteRo.Hpdb
                         {
                             var cell = ws.Cell(dataRow, c);
                             Set(cell, values[c - 1]);
-                            var cells = cell.Style;
-                            cells.Font.FontName = "Calibri";     // the data body font — Calibri 10
-                            cells.Font.FontSize = 10;            // (the header row alone is Arial)
-                            cells.Alignment.Horizontal = XLAlignmentHorizontalValues.Left;
-                            Border(cells);
+                            var style = cell.Style;
+                            style.Font.FontName = "Calibri";     // the data body font — Calibri 10
+                            style.Font.FontSize = 10;            // (the header row alone is Arial)
+                            style.Alignment.Horizontal = XLAlignmentHorizontalValues.Left;
+                            Border(style);
                             // fatSeq reaches total only on the FAT's last homepass, e.g. 3
                             // homepasses give plain, plain, yellow.
                             if (fatSeq == total)
-                                cells.Fill.BackgroundColor = XLColor.FromHtml("#FFFF00"); // last HP of each FAT is highlighted
+                                style.Fill.BackgroundColor = XLColor.FromHtml("#FFFF00"); // last HP of each FAT is highlighted
                         }
                         // Column 37 is the RFS date column, so this depends on the values order
                         // above.

@@ -90,13 +90,13 @@ public static class MancoreWriter
             var subCore = NextSfCore(ws, f.SfCable, start, need, oldStart, oldEnd, lastRow);
 
             var (cells, merges) = MancoreLayout.Build(f, MancoreLayout.CoreOfRow(start), subCore, spare);
-            var none = new HashSet<string>(cells.Select(c => ((object)ws.Cell(c.Row, c.Col).Address).ToString()!), StringComparer.OrdinalIgnoreCase);
+            var newCells = new HashSet<string>(cells.Select(c => ((object)ws.Cell(c.Row, c.Col).Address).ToString()!), StringComparer.OrdinalIgnoreCase);
 
             // Gone formula rows: clear them, but not where the team has typed something.
             var kept = 0; var keptSample = new List<string>();
             foreach (var (cellRef, r) in records.Where(r => string.Equals(r.Value.Fdt, f.FdtId, StringComparison.OrdinalIgnoreCase)).ToList())
             {
-                if (none.Contains(cellRef)) continue;
+                if (newCells.Contains(cellRef)) continue;
                 var c = ws.Cell(cellRef);
                 if (c.GetString() == r.Value) c.Clear(XLClearOptions.Contents);   // our own formula, not there any more
                 records.Remove(cellRef);
