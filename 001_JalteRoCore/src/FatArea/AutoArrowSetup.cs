@@ -306,15 +306,15 @@ public sealed class AutoArrowSetup
 		// limit, so groups chain: A–B and B–C merge even when A and C are far apart.
 		int Find(int i) => parent[i] == i ? i : parent[i] = Find(parent[i]);
 		var tree = new STRtree<int>();
-		for (int i = 0; i < list.Count; i++) tree.Insert(Env(shift(list[i]), 0), i);
+		for (int i = 0; i < list.Count; i++) tree.Insert(Env(GroupPoint(list[i]), 0), i);
 		for (int i = 0; i < list.Count; i++)
-			foreach (int k in tree.Query(Env(shift(list[i]), far)))
-				if (k > i && Planar.Distance(shift(list[i]), shift(list[k])) <= far) parent[Find(k)] = Find(i);
+			foreach (int k in tree.Query(Env(GroupPoint(list[i]), far)))
+				if (k > i && Planar.Distance(GroupPoint(list[i]), GroupPoint(list[k])) <= far) parent[Find(k)] = Find(i);
 		var result = new List<MissingPolePlace>();
 		foreach (var group in Enumerable.Range(0, list.Count).GroupBy(Find))
 		{
 			var members = group.Select(i => list[i]).ToList();
-			var centre = new XY(members.Average(h => shift(h).X), members.Average(h => shift(h).Y));
+			var centre = new XY(members.Average(h => GroupPoint(h).X), members.Average(h => GroupPoint(h).Y));
 			// On the nearest road segment when the drawing has roads, else at the group's centre.
 			var at = _roadSegments.Count == 0 ? centre
 				: _roadSegments.Select(s => Planar.ClosestPointOnSegment(centre, s.A, s.B)).MinBy(q => Planar.Distance(q, centre));
@@ -327,7 +327,7 @@ public sealed class AutoArrowSetup
 
 		// Grouping and the pole place use the road point of a homepass's first front, so homes
 		// facing one road cluster along it. Homes without a front use their own point.
-		XY shift(PointText h) => _fronts.TryGetValue(h, out var fs) ? fs[0].Road : h.Point;
+		XY GroupPoint(PointText h) => _fronts.TryGetValue(h, out var fs) ? fs[0].Road : h.Point;
 	}
 
 	/// <summary>
@@ -393,7 +393,7 @@ public sealed class AutoArrowSetup
 			return s;
 		}
 		// Room left per site from the current assignment; a new site left with nobody is closed again.
-		void Reachers()
+		void RecountRoom()
 		{
 			Array.Copy(cap, room, m);
 			for (int i = 0; i < n; i++) if (at[i] >= 0) room[at[i]]--;
@@ -438,7 +438,7 @@ public sealed class AutoArrowSetup
 				room[r.site] -= r.carried.Count;
 			}
 		}
-		Reachers();
+		RecountRoom();
 		double cost = Cost();
 		// At most ten rounds of reassign-and-prune run. The loop stops as soon as a round fails to
 		// lower the total cost by more than 1e-6.
@@ -454,7 +454,7 @@ public sealed class AutoArrowSetup
 			// including those the greedy start had placed.
 			var part = MinCostFlow.Assign(weights, sites.Select(j => cap[j]).ToList(), AutoArrowPlanner.UnplacedCost);
 			for (int i = 0; i < n; i++) at[i] = part[i] < 0 ? -1 : sites[part[i]];
-			Reachers();
+			RecountRoom();
 			// A new site's homepass move together to a closed new site all of them reach, when that costs less.
 			foreach (int j in Enumerable.Range(0, m).Where(j => open[j] && !_sites[j].Existing).ToList())
 			{
@@ -483,7 +483,7 @@ public sealed class AutoArrowSetup
 					foreach (int i in group) at[i] = to;
 				}
 			}
-			Reachers();
+			RecountRoom();
 			// A new site is closed when its homepass all fit on other open sites for less extra than a new FAT
 			// costs - the least used first.
 			foreach (int j in Enumerable.Range(0, m).Where(j => open[j] && !_sites[j].Existing && room[j] > 0).OrderBy(j => cap[j] - room[j]).ToList())
@@ -508,17 +508,17 @@ public sealed class AutoArrowSetup
 				{
 					foreach (var (i, t) in carried) at[i] = t;
 					// room takes the trial counts, and the closed site's room is reset to full,
-					// keeping room consistent without calling Reachers.
+					// keeping room consistent without calling RecountRoom.
 					open[j] = false; room = trial; room[j] = cap[j];
 				}
 			}
-			Reachers();
+			RecountRoom();
 			double again = Cost();
 			// Cost includes FatCost for open new sites, so closing sites counts as progress here.
 			if (again >= cost - 1e-6) break;
 			cost = again;
 		}
-		Reachers();
+		RecountRoom();
 
 		// Crossing arrows: swap the two homepass' sites when each can use the other's, else move one of them to a
 		// site with room where it crosses fewer arrows.

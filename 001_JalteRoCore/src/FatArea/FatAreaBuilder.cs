@@ -153,11 +153,11 @@ public static class FatAreaBuilder
 
         // Lots are only built from DENAH lines near the selected FATs, which keeps polygonizing
         // local.
-        var cap = Lots(denah, env, o.GapClose);
-        var capTree = new STRtree<(Polygon Geom, IPreparedGeometry Prep)>();
-        foreach (var poly in cap)
+        var lots = Lots(denah, env, o.GapClose);
+        var lotTree = new STRtree<(Polygon Geom, IPreparedGeometry Prep)>();
+        foreach (var poly in lots)
         {
-            capTree.Insert(poly.EnvelopeInternal, (poly, PreparedGeometryFactory.Prepare(poly)));
+            lotTree.Insert(poly.EnvelopeInternal, (poly, PreparedGeometryFactory.Prepare(poly)));
         }
 
         var pieces = new Dictionary<FatBlock, List<Geometry>>();
@@ -178,7 +178,7 @@ public static class FatAreaBuilder
             var pt = Point(hp.Point);
             // When several lots contain the text, the smallest one is taken. If none does, the
             // default tuple gives a null Geom and the text counts as open land.
-            var lot = capTree.Query(pt.EnvelopeInternal)
+            var lot = lotTree.Query(pt.EnvelopeInternal)
                 .Where(c => c.Prep.Contains(pt))
                 .OrderBy(c => c.Geom.Area)
                 .FirstOrDefault().Geom;
@@ -301,7 +301,7 @@ public static class FatAreaBuilder
                 {
                     // If the intersection throws, this pair is left as it is. The final overlap
                     // check below will still report it.
-                    inter = ((Geometry)finals[ai].Poly).Intersection(finals[bi].Poly);
+                    inter = finals[ai].Poly.Intersection(finals[bi].Poly);
                 }
                 catch (Exception)
                 {
@@ -379,7 +379,7 @@ public static class FatAreaBuilder
                 Geometry inter;
                 try
                 {
-                    inter = ((Geometry)finals[ai].Poly).Intersection(finals[bi].Poly);
+                    inter = finals[ai].Poly.Intersection(finals[bi].Poly);
                 }
                 catch (Exception)
                 {
@@ -495,7 +495,7 @@ public static class FatAreaBuilder
             var final = Polygons(poly).OrderByDescending(p => p.Area).First();
 
             // Only the exterior ring is kept, so the final polygon never has holes.
-            finals.Add((fat, new Polygon((LinearRing)(Geometry)final.ExteriorRing.Copy(), Gf)));
+            finals.Add((fat, new Polygon((LinearRing)final.ExteriorRing.Copy(), Gf)));
         }
 
         // The polygon with the overlap piece (grown by the inset) cut away,
@@ -507,13 +507,13 @@ public static class FatAreaBuilder
             {
                 // The piece is grown by Inset, so a gap of about Inset is left against the other
                 // polygon.
-                var parts = Polygons(((Geometry)f.Poly).Difference(BufferOp.Buffer(piece, o.Inset, Mitre))).Where(x => x.Area > 0.5).ToList();
+                var parts = Polygons(f.Poly.Difference(BufferOp.Buffer(piece, o.Inset, Mitre))).Where(x => x.Area > 0.5).ToList();
                 if (parts.Count != 1)
                 {
                     return null;
                 }
 
-                var smaller = Gf.CreatePolygon((LinearRing)(Geometry)parts[0].ExteriorRing.Copy());
+                var smaller = Gf.CreatePolygon((LinearRing)parts[0].ExteriorRing.Copy());
                 // Texts that the polygon did not cover before the cut do not count against it.
                 return output.Links[f.Fat].All(h => !f.Poly.Covers(Point(h.Point)) || smaller.Covers(Point(h.Point))) ? smaller : null;
             }
@@ -1127,10 +1127,10 @@ public static class FatAreaBuilder
             return p;
         }
 
-        Geometry rings = Gf.CreatePolygon((LinearRing)(Geometry)p.ExteriorRing.Copy());
+        Geometry rings = Gf.CreatePolygon((LinearRing)p.ExteriorRing.Copy());
         foreach (var r in p.InteriorRings)
         {
-            var hole = Gf.CreatePolygon((LinearRing)(Geometry)r.Copy());
+            var hole = Gf.CreatePolygon((LinearRing)r.Copy());
             var prep = PreparedGeometryFactory.Prepare(hole);
             // Only texts that do not belong to this FAT are checked. A hole holding just this
             // FAT's texts is filled.

@@ -46,12 +46,12 @@ namespace JalteRo.Core.FatArea
                     if (Planar.Distance(line[i], line[i + 1]) > 1e-9)
                         road.Insert(new Envelope(line[i].X, line[i + 1].X, line[i].Y, line[i + 1].Y), (line[i], line[i + 1]));
 
-            Envelope lotBounds;
+            Envelope houseBox;
             var tree = new STRtree<PointText>();
             foreach (var house in houses)
             {
-                lotBounds = new Envelope(house.Point.X, house.Point.X, house.Point.Y, house.Point.Y);
-                tree.Insert(lotBounds, house);
+                houseBox = new Envelope(house.Point.X, house.Point.X, house.Point.Y, house.Point.Y);
+                tree.Insert(houseBox, house);
             }
 
             foreach (var lot in lots)

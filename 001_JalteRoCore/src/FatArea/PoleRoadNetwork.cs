@@ -46,7 +46,7 @@ namespace JalteRo.Core.FatArea
                     // A third pole near the middle of the span blocks it, so lines only run
                     // between neighbours.
                     if (InBetween(poles, tree, i, j)) continue;
-                    if (LongSpan(poles[i], poles[j], road, roadSegments, roadReach, step)) output.Add((i, j));
+                    if (SpanOnRoad(poles[i], poles[j], road, roadSegments, roadReach, step)) output.Add((i, j));
                 }
 
             return output;
@@ -96,7 +96,7 @@ namespace JalteRo.Core.FatArea
         /// <summary>
         /// Adakah laluan antara dua tiang sepenuhnya di atas jalan? Tanpa sebarang jalan, setiap laluan diterima.
         /// </summary>
-        static bool LongSpan(XY a, XY b, STRtree<(XY A, XY B)> road, int roadSegments, double roadReach, double step)
+        static bool SpanOnRoad(XY a, XY b, STRtree<(XY A, XY B)> road, int roadSegments, double roadReach, double step)
         {
             // With no road segments at all, every span within reach is accepted.
             if (roadSegments == 0) return true;
@@ -108,8 +108,8 @@ namespace JalteRo.Core.FatArea
             for (int i = 0; i <= steps; i++)
             {
                 var t = (double)i / (double)steps;
-                var whichPoint = new XY(a.X + (b.X - a.X) * t, a.Y + (b.Y - a.Y) * t);
-                if (!OnRoad(whichPoint, road, roadReach)) return false;
+                var sample = new XY(a.X + (b.X - a.X) * t, a.Y + (b.Y - a.Y) * t);
+                if (!OnRoad(sample, road, roadReach)) return false;
             }
             return true;
         }

@@ -38,7 +38,7 @@ namespace JalteRo.Core.Geo
             // the kept ones union to the polygon.
             var (alphaShapePolygon, actualAlpha) = AlphaShape(pts);
             Geometry core;
-            double largestGap;
+            double simplifyTolerance;
             if (alphaShapePolygon == null)           // fallback: no alpha shape → convex hull
             {
                 var hull = Factory.CreateMultiPointFromCoords(
@@ -48,21 +48,21 @@ namespace JalteRo.Core.Geo
                 core = hull;
                 // The simplify tolerance is half the buffer margin, so simplifying cannot cut into
                 // the buffered edge by more than that.
-                largestGap = margin * 0.5;
+                simplifyTolerance = margin * 0.5;
             }
             else
             {
                 core = alphaShapePolygon;
                 // The tolerance is the larger of half the margin and 0.3 of the median edge. For
                 // example, a median edge of 1e-4° gives 3e-5°.
-                largestGap = Math.Max(margin * 0.5, actualAlpha * 0.3);
+                simplifyTolerance = Math.Max(margin * 0.5, actualAlpha * 0.3);
             }
 
             // The buffer runs on the core in degrees, so the margin is in degrees too.
             var buf = BufferOp.Buffer(core, margin, Round);
             if (buf.IsEmpty) return new List<LonLat>();
-            // Simplify with tolerance largestGap.
-            buf = TopologyPreservingSimplifier.Simplify(buf, largestGap);
+            // Simplify with tolerance simplifyTolerance.
+            buf = TopologyPreservingSimplifier.Simplify(buf, simplifyTolerance);
             if (buf.IsEmpty) return new List<LonLat>();
 
             var polys = Polygons(buf).Where(p => !p.IsEmpty).ToList();
@@ -72,8 +72,7 @@ namespace JalteRo.Core.Geo
             {
                 // Separate pieces are joined by their convex hull, so the result is always a
                 // single polygon, even when it covers the gaps between clusters.
-                var u = CascadedPolygonUnion.Union(polys.Cast<Geometry>().ToList()).ConvexHull();
-                merged = u;
+                merged = CascadedPolygonUnion.Union(polys.Cast<Geometry>().ToList()).ConvexHull();
                 if (merged.IsEmpty) return new List<LonLat>();
             }
             if (!(merged is Polygon final)) return new List<LonLat>();
@@ -87,7 +86,7 @@ namespace JalteRo.Core.Geo
         /// <summary>Alpha-shape boundary polygon — Delaunay median edge × <paramref name="alphaMultiplier"/> as the
         /// longest side a kept triangle may have. Returns the shape and the median edge, or (null, 0) when no shape
         /// results — the caller then uses the convex hull.</summary>
-        private static (NetTopologySuite.Geometries.Geometry Polygon, double FineGrain) AlphaShape(List<LonLat> pts, double alphaMultiplier = 2.5)
+        private static (NetTopologySuite.Geometries.Geometry Polygon, double MedianEdge) AlphaShape(List<LonLat> pts, double alphaMultiplier = 2.5)
         {
             // Fewer than four points gives only one triangle, too few for a median. The caller
             // then falls back to the convex hull.

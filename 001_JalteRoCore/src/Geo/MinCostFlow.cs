@@ -9,9 +9,9 @@ public static class MinCostFlow
     /// Распределяет задачи по вариантам с ограниченной ёмкостью потоком минимальной стоимости.
     /// Возвращает для каждой задачи номер выбранного варианта или -1, если задача не размещена.
     /// </summary>
-    public static int[] Assign(IReadOnlyList<IReadOnlyList<(int Cap, double Cost)>> options, IReadOnlyList<int> capacity, double unplacedCost)
+    public static int[] Assign(IReadOnlyList<IReadOnlyList<(int Variant, double Cost)>> options, IReadOnlyList<int> capacity, double unplacedCost)
     {
-        // Nodes 0..t-1 are tasks, t..t+u-1 are variants (an option's Cap field is used as the
+        // Nodes 0..t-1 are tasks, t..t+u-1 are variants (an option's Variant field is used as the
         // variant index), and node s = t+u is the single sink.
         int t = options.Count;
         int u = capacity.Count;
@@ -46,7 +46,7 @@ public static class MinCostFlow
             {
                 // Negative costs are clamped to zero so all initial reduced costs stay
                 // non-negative and Dijkstra needs no Bellman-Ford start.
-                Edge(i, t + o.Cap, 1, Math.Max(0, o.Cost));
+                Edge(i, t + o.Variant, 1, Math.Max(0, o.Cost));
             }
             // Every task also has a direct edge to the sink, so a path always exists and an
             // unplaced task just costs unplacedCost.
@@ -103,20 +103,20 @@ public static class MinCostFlow
                         continue;
                     }
 
-                    int to2 = to[id];
-                    if (vis[to2])
+                    int head = to[id];
+                    if (vis[head])
                     {
                         continue;
                     }
 
                     // Reduced cost with potentials; Math.Max(0, ...) absorbs tiny negative values
                     // from floating rounding.
-                    double nd = dv + Math.Max(0, cost[id] + pot[v] - pot[to2]);
-                    if (nd < dist[to2])
+                    double nd = dv + Math.Max(0, cost[id] + pot[v] - pot[head]);
+                    if (nd < dist[head])
                     {
-                        dist[to2] = nd;
-                        pre[to2] = id;
-                        pq.Enqueue(to2, nd);
+                        dist[head] = nd;
+                        pre[head] = id;
+                        pq.Enqueue(head, nd);
                     }
                 }
             }

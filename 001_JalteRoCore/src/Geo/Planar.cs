@@ -39,8 +39,8 @@ public static class Planar
 
         // Projection parameter clamped to [0, 1]; for v1=(0,0), v2=(10,0), p=(15,3) it is 1.5 ->
         // 1, giving distance from (10,0) = 3.
-        double pt = Polyfill.Clamp((((p.X - v1.X) * dx) + ((p.Y - v1.Y) * dy)) / squared, 0, 1);
-        return Distance(p, new XY(v1.X + (pt * dx), v1.Y + (pt * dy)));
+        double t = Polyfill.Clamp((((p.X - v1.X) * dx) + ((p.Y - v1.Y) * dy)) / squared, 0, 1);
+        return Distance(p, new XY(v1.X + (t * dx), v1.Y + (t * dy)));
     }
 
     /// <summary>

@@ -85,25 +85,25 @@ namespace JalteRo.Core.Geo
             }
 
             // τ' and the longitude offset from the central meridian
-            double psi = Math.Sin(xiP) / Math.Sqrt(Math.Pow(Math.Sinh(etaP), 2) + Math.Pow(Math.Cos(xiP), 2));
+            double tauPrime = Math.Sin(xiP) / Math.Sqrt(Math.Pow(Math.Sinh(etaP), 2) + Math.Pow(Math.Cos(xiP), 2));
             double lamDelta = Math.Atan2(Math.Sinh(etaP), Math.Cos(xiP));
 
             // Newton iteration for τ = tan φ
             double et = Math.Sqrt(F * (2 - F));     // eccentricity e
-            // phi here holds tan φ, not an angle. It starts from the conformal τ′ and is refined
+            // tau holds tan φ, not an angle. It starts from the conformal τ′ and is refined
             // by Newton steps until the step is below 1e-14.
-            double phi = psi;
+            double tau = tauPrime;
             for (int i = 0; i < 10; i++)
             {
-                double t1 = Math.Sinh(et * Atanh(et * phi / Math.Sqrt(1 + phi * phi)));
-                double t2 = phi * Math.Sqrt(1 + t1 * t1) - t1 * Math.Sqrt(1 + phi * phi);
-                double deriv = (psi - t2) / Math.Sqrt(1 + t2 * t2) * (1 + (1 - et * et) * phi * phi)
-                    / ((1 - et * et) * Math.Sqrt(1 + phi * phi));
-                phi += deriv;
+                double t1 = Math.Sinh(et * Atanh(et * tau / Math.Sqrt(1 + tau * tau)));
+                double t2 = tau * Math.Sqrt(1 + t1 * t1) - t1 * Math.Sqrt(1 + tau * tau);
+                double deriv = (tauPrime - t2) / Math.Sqrt(1 + t2 * t2) * (1 + (1 - et * et) * tau * tau)
+                    / ((1 - et * et) * Math.Sqrt(1 + tau * tau));
+                tau += deriv;
                 if (Math.Abs(deriv) < 1e-14) break;
             }
 
-            double latDeg = Math.Atan(phi) * 180.0 / Math.PI;
+            double latDeg = Math.Atan(tau) * 180.0 / Math.PI;
             // The central meridian of the zone is −180 + 6(zone − 1) + 3. For zone 51 this is
             // 123°, and the offset from the series is added to it.
             double lonDeg = (_zone - 1) * 6 - 180 + 3 + lamDelta * 180 / Math.PI;

@@ -42,8 +42,8 @@ public static class FatNames
             int line = int.Parse(m.Groups["line"].Value);
             return line is >= 1 and <= 26 ? ((char)('A' + line - 1)).ToString() : "?";
         }
-        var tail = fatId.Split('.');
-        string last = tail[tail.Length - 1];
+        var parts = fatId.Split('.');
+        string last = parts[parts.Length - 1];
         return last.Length > 0 ? last.Substring(0, 1).ToUpperInvariant() : "?";
     }
 

@@ -64,8 +64,7 @@ public static class RouteLine
     {
         // The fallback runs only when the first scheme gives no hit; a weak result is never
         // compared with the other scheme.
-        var genuine = FromFats(vertices, fats, scheme, tolerance);
-        return genuine ?? FromFats(vertices, fats,
+        return FromFats(vertices, fats, scheme, tolerance) ?? FromFats(vertices, fats,
             scheme == IdScheme.Mti ? IdScheme.Std : IdScheme.Mti, tolerance);
     }
 }

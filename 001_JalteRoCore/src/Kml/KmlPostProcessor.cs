@@ -121,10 +121,10 @@ public static class KmlPostProcessor
             var hpCoverFolder = folder.Folder("HP COVER");
             if (hpCoverFolder != null)
             {
-                var flintCounts = new Dictionary<string, int>();
+                var hpPerFat = new Dictionary<string, int>();
                 foreach (var fp in hpCoverFolder.Folders)
-                    flintCounts[fp.Name] = fp.AllPlacemarks().Count();
-                ctx.HpCoverData[linePath] = flintCounts;
+                    hpPerFat[fp.Name] = fp.AllPlacemarks().Count();
+                ctx.HpCoverData[linePath] = hpPerFat;
             }
 
             var slackFolder = folder.Folder("SLACK HANGER");
@@ -154,19 +154,19 @@ public static class KmlPostProcessor
     /// <summary>Scales each FDT's sling pieces to its override total; ROUND_HALF_EVEN, residue onto largest remainders.</summary>
     private static Dictionary<string, double> ComputeSlingTargets(Context ctx)
     {
-        var byLine = new Dictionary<string, Dictionary<string, long>>();
+        var byFdt = new Dictionary<string, Dictionary<string, long>>();
         foreach (var (linePath, total) in ctx.SlingTotals)
         {
             // The key is the "FDT n" part of "FDT n/LINE x", so every line of one FDT shares that
             // FDT's override total.
             string fdtNum = linePath.Split('/')[0];
-            if (!byLine.TryGetValue(fdtNum, out var group))
-                byLine[fdtNum] = group = new Dictionary<string, long>();
+            if (!byFdt.TryGetValue(fdtNum, out var group))
+                byFdt[fdtNum] = group = new Dictionary<string, long>();
             group[linePath] = total;
         }
 
         var result = new Dictionary<string, double>();
-        foreach (var (fdtNum, group) in byLine)
+        foreach (var (fdtNum, group) in byFdt)
         {
             long rawSum = group.Values.Sum();
             // With no override for this FDT, or no measured sling length at all, each line keeps
@@ -302,7 +302,7 @@ public static class KmlPostProcessor
     private static void ProcessBoundary(KmlFolder folder, Context ctx, List<string> path)
     {
         string? linePath = LinePath(path, ctx);
-        if (linePath == null || !ctx.HpCoverData.TryGetValue(linePath, out var flintCounts))
+        if (linePath == null || !ctx.HpCoverData.TryGetValue(linePath, out var hpPerFat))
         {
             ctx.Log?.Invoke($"WARNING: BOUNDARY folder - line_path not found: {linePath}");
             return;
@@ -312,9 +312,9 @@ public static class KmlPostProcessor
             string fatName = ph.Name.Trim();
             // Lookup tries the exact FAT name first, then the first uppercase-letters-plus-digits
             // token, falling back to 0 HP. Zero leaves the description untouched.
-            int hp = flintCounts.TryGetValue(fatName, out int exact)
+            int hp = hpPerFat.TryGetValue(fatName, out int exact)
                 ? exact
-                : flintCounts.GetValueOrDefault(ExtractFatValue(fatName));
+                : hpPerFat.GetValueOrDefault(ExtractFatValue(fatName));
             if (hp > 0)
                 ph.Description = FatNames.IsMtiFat(fatName)
                     ? hp.ToString(System.Globalization.CultureInfo.InvariantCulture)
@@ -354,8 +354,7 @@ public static class KmlPostProcessor
             {
                 linePath = $"FDT {fdtNum}/{part}";
                 fdtNumStr = fdtNum;
-                var bits = part.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-                linePart = bits[^1];
+                linePart = part.Split(' ', StringSplitOptions.RemoveEmptyEntries)[^1];
                 break;
             }
         }
@@ -364,9 +363,7 @@ public static class KmlPostProcessor
         int fatCount = ctx.LineFatCounts.GetValueOrDefault(linePath);
         int slackCount = ctx.SlackHangerCounts.GetValueOrDefault(linePath);
 
-        string? fdtLabelNum = null;
-        string? fdtExtractNum = ExtractFdtNumber($"FDT {fdtNumStr}");
-        if (fdtExtractNum != null) fdtLabelNum = fdtExtractNum;
+        string? fdtLabelNum = ExtractFdtNumber($"FDT {fdtNumStr}");
         string fdtLabel = fdtLabelNum != null
             ? ctx.FdtNames.GetValueOrDefault(fdtLabelNum, $"FDT-{fdtLabelNum}")
             : "FDT Unknown";

@@ -45,15 +45,15 @@ public sealed class ImportMapping
                 Geometry = byKind.Key.Item2.ToString(),
                 On = on,
 
-                Draw = SameOnBranch(r => r.Draw.ToString()),
-                Block = SameOnBranch(r => r.Block),
-                Layer = SameOnBranch(r => r.Layer)
+                Draw = SameAcrossKind(r => r.Draw.ToString()),
+                Block = SameAcrossKind(r => r.Block),
+                Layer = SameAcrossKind(r => r.Layer)
             };
             m.Entries.Add(entry);
 
             // A kind-wide field is null unless every rule of the kind holds the same value, so
             // Apply leaves that field at the guess for folders with no entry of their own.
-            T SameOnBranch<T>(Func<ImportRule, T> f) where T : class => list.Select(f).Distinct().Count() == 1
+            T SameAcrossKind<T>(Func<ImportRule, T> f) where T : class => list.Select(f).Distinct().Count() == 1
                 ? f(list[0])
                 : null;
 

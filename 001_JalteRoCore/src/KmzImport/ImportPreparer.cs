@@ -75,13 +75,13 @@ public static class ImportPreparer
 
                 if (nn is not null && it.Label.Length > 0)
                 {
-                    string raw = nn.Apply(it.Label);
-                    if (raw != it.Label)
+                    string numbered = nn.Apply(it.Label);
+                    if (numbered != it.Label)
                     {
-                        pre.Numbered.Add((it.Label, raw));
+                        pre.Numbered.Add((it.Label, numbered));
                         // ImportItem is init-only, so a renumbered label needs a new item; the
                         // layer is kept from the first one.
-                        it = new ImportItem { Rule = r, Placemark = p, Label = raw, Layer = it.Layer };
+                        it = new ImportItem { Rule = r, Placemark = p, Label = numbered, Layer = it.Layer };
                     }
                 }
 

@@ -314,13 +314,13 @@ public sealed class AutoPolePlanner
     private bool IsCrossCableSling(List<XY> sling)
     {
         if (sling.Count < 2) return false;
-        int loose = 0;
+        int endsOnCable = 0;
         foreach (XY end in new[] { sling[0], sling[^1] })
             if (_cables.Any(c => c.Any(p => end.Distance(p) < SlingTolerance)))
-                loose++;
-        // Both ends count as loose when each lies within SlingTolerance of any cable, and that
+                endsOnCable++;
+        // Both ends count when each lies within SlingTolerance of any cable, and that
         // includes the parent cable.
-        return loose >= 2;
+        return endsOnCable >= 2;
     }
 
     /// <summary>Czy zawijas dochodzi do innego stanowiska trasy (dalej niż 1 m od bieżącego).</summary>
@@ -349,16 +349,16 @@ public sealed class AutoPolePlanner
         // The first closest pair wins on ties. For an empty sling this would throw at sling[0]
         // before the loop.
         double best = 1e99;
-        XY track = sling[0];
+        XY closest = sling[0];
         foreach (XY p in sling)
         {
             foreach (XY q in parent)
             {
                 double d = p.Distance(q);
-                if (d < best) { best = d; track = p; }
+                if (d < best) { best = d; closest = p; }
             }
         }
-        return track;
+        return closest;
     }
 
     public List<(PoleBlockInfo Block, int Segment)> Walked { get; } = new();

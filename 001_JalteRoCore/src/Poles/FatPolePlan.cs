@@ -46,11 +46,11 @@ public static class FatPolePlanner
             var candidates = sIsHp == eIsHp
                 ? new[] { true, false }                       // 兩端同性：先試 s
                 : new[] { !sIsHp };                           // 一端住戶：只試另一端
-            PolePoint? pole = null; bool startIsS = true;
-            foreach (var useS in candidates)
+            PolePoint? pole = null; bool poleAtStart = true;
+            foreach (var tryStart in candidates)
             {
-                pole = PolePointAt(useS ? a.Start : a.End);
-                startIsS = useS;
+                pole = PolePointAt(tryStart ? a.Start : a.End);
+                poleAtStart = tryStart;
                 if (pole != null) break;
             }
             // With both ends tried, an unmatched line is reported at its start; with one candidate
@@ -75,11 +75,11 @@ public static class FatPolePlanner
             }
             fp.Arrows.Add(a);
             // 桿側端點沒落在桿心 → 記一筆吸附
-            if (Planar.Distance(startIsS ? a.Start : a.End, pole.Point) > 0.001)
-                fp.Snaps.Add(new ArrowSnap(a, startIsS));
+            if (Planar.Distance(poleAtStart ? a.Start : a.End, pole.Point) > 0.001)
+                fp.Snaps.Add(new ArrowSnap(a, poleAtStart));
             // The far end is stored in a set, so several lines reaching the same homepass point
             // count it once for this pole.
-            homepassAt[fp].Add(startIsS ? a.End : a.Start);
+            homepassAt[fp].Add(poleAtStart ? a.End : a.Start);
         }
         // Homepass counts are filled only after every line is assigned, because later lines can
         // still add to a pole's set.

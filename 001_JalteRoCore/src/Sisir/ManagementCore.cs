@@ -306,12 +306,12 @@ namespace JalteRo.Core.Sisir {
                     }
                 }
 
-                s.Set(r0, 2, SlotOf(pon), XlStyle.Body);                       // SLOT
-                s.Set(r0, 3, pon, XlStyle.Body);                               // PON PORT
-                s.Set(r0, 4, OtbPort(f, otb), XlStyle.Body);                 // OTB (N)
+                s.Set(r0, CSlot, SlotOf(pon), XlStyle.Body);                       // SLOT
+                s.Set(r0, CPon, pon, XlStyle.Body);                               // PON PORT
+                s.Set(r0, COtb, OtbPort(f, otb), XlStyle.Body);                 // OTB (N)
                 s.Set(r0, CSplitter, $"Splitter L{n}", XlStyle.Body);
                 // grup Frame..Splitter bergabung sepanjang membership
-                foreach (var col in new[] { 1, 2, 3, 4, CSplitter })
+                foreach (var col in new[] { CSubrack, CSlot, CPon, COtb, CSplitter })
                     s.Merge(r0, col, cur - 1, col);
             }
             // ── core cadangan distribusi: fiber fisik pada tube/core distribusi yang
@@ -355,21 +355,21 @@ namespace JalteRo.Core.Sisir {
             int core     = (n - 1) % CoresPerFeederTube + 1;
             // Branch tube and core come from the splitter number using the rule's CoresPerTube,
             // not the fixed 12 of the feeder.
-            int ftTube   = (splitter - 1) / r.CoresPerTube + 1;
-            int ftCore   = (splitter - 1) % r.CoresPerTube + 1;
+            int branchTube   = (splitter - 1) / r.CoresPerTube + 1;
+            int branchCore   = (splitter - 1) % r.CoresPerTube + 1;
             // kolom Core Feeder/tube (CFeeder..CFCore = 5..7)
-            s.Set(row, 5, FeederCable(f), XlStyle.Body);    // "U01-02-K"
-            s.Set(row, 6, tube, XlStyle.Body);     // Tube (Inner Layer)
-            s.Set(row, 7, core, XlStyle.Body);     // Core (Inner Layer)
+            s.Set(row, CFeeder, FeederCable(f), XlStyle.Body);    // "U01-02-K"
+            s.Set(row, CFTube, tube, XlStyle.Body);     // Tube (Inner Layer)
+            s.Set(row, CFCore, core, XlStyle.Body);     // Core (Inner Layer)
             if (f.HasJointBox) {
-                s.Set(row, 8, JointBoxName(f), XlStyle.Body);                           // Joint Box
-                s.Set(row, 9, BranchCable(f), XlStyle.Body);                          // Branching Cable
-                s.Set(row, CBTube, ftTube, XlStyle.Body);                                // Branch Tube
-                s.Set(row, CBCore, ftCore, XlStyle.Body);                                // Branch Core
+                s.Set(row, CJb, JointBoxName(f), XlStyle.Body);                           // Joint Box
+                s.Set(row, CBranch, BranchCable(f), XlStyle.Body);                          // Branching Cable
+                s.Set(row, CBTube, branchTube, XlStyle.Body);                                // Branch Tube
+                s.Set(row, CBCore, branchCore, XlStyle.Body);                                // Branch Core
             }
                 var (trayIn, portIn)   = PatchIn(splitter);
                 var (trayOut, portOut) = PatchOut(splitter, output, outputs);
-                s.Set(row, 12, trayIn,  XlStyle.Body);   // Patch Panel In
+                s.Set(row, CPpIn, trayIn,  XlStyle.Body);   // Patch Panel In
                 s.Set(row, CPpInPort,  portIn,  XlStyle.Body);
                 s.Set(row, COut, output,XlStyle.Body);
                 s.Set(row, CPpOut, trayOut,XlStyle.Body);
@@ -405,38 +405,38 @@ namespace JalteRo.Core.Sisir {
             int tubes = System.Math.Max(1, feederCores / CoresPerFeederTube);
             for (int rr = 1; rr <= 3; rr++)
                 for (int c = 1; c <= 55; c++) s.Set(rr, c, null, XlStyle.HeaderBrown);
-            void bd(int row, int col, string text, int row2 = 0, int col2 = 0) {
+            void HeaderCell(int row, int col, string text, int row2 = 0, int col2 = 0) {
                 s.Set(row, col, text, XlStyle.HeaderBrown);
                 s.Merge(row, col, row2 == 0 ? row : row2, col2 == 0 ? col : col2);
             }
-            bd(1, 1, "OLT SITE", 3, 1);
-            bd(1, 3, "ODF/OTB", 1, 4);
-            bd(2, 2, "Main Feeder"); bd(3, 2, "Cable Type");
-            bd(2, 3, "Tray No.", 3, 3);
-            bd(2, 4, "Port No.", 3, 4);
-            bd(2, 5, "Tube"); 
-            bd(3, 5, "Number");
-            bd(2, 6, "Tube"); 
-            bd(3, 6, "Colour");
-            bd(2, 7, "Fiber"); 
-            bd(3, 7, "Core No.");
+            HeaderCell(1, 1, "OLT SITE", 3, 1);
+            HeaderCell(1, 3, "ODF/OTB", 1, 4);
+            HeaderCell(2, 2, "Main Feeder"); HeaderCell(3, 2, "Cable Type");
+            HeaderCell(2, 3, "Tray No.", 3, 3);
+            HeaderCell(2, 4, "Port No.", 3, 4);
+            HeaderCell(2, 5, "Tube"); 
+            HeaderCell(3, 5, "Number");
+            HeaderCell(2, 6, "Tube"); 
+            HeaderCell(3, 6, "Colour");
+            HeaderCell(2, 7, "Fiber"); 
+            HeaderCell(3, 7, "Core No.");
             string[] closures = { "1st Closure", "2nd Closure", "3rd Closure", "4th Closure" };
-            for (int k = 0; k < 4; k++) {
-                int c0 = 8 + k * 12;
-                bd(1, c0 + 6, "FDT Input Splicing & Termination Module", 1, c0 + 8);
-                bd(2, c0, closures[k]); bd(3, c0, "(Distance)");
-                bd(2, c0 + 1, "Sub Feeder"); 
-                bd(3, c0 + 1, "Cable Type");
-                bd(2, c0 + 2, "Tube"); 
-                bd(3, c0 + 2, "Number");
-                bd(2, c0 + 3, "Tube"); 
-                bd(3, c0 + 3, "Colour");
-                bd(2, c0 + 4, "Fiber"); 
-                bd(3, c0 + 4, "Core No.");
-                bd(2, c0 + 5, "OLT-FDT"); 
-                bd(3, c0 + 5, "Length");
+            for (int k = 0; k < Groups; k++) {
+                int c0 = FirstGroupCol + k * GroupCols;
+                HeaderCell(1, c0 + 6, "FDT Input Splicing & Termination Module", 1, c0 + 8);
+                HeaderCell(2, c0, closures[k]); HeaderCell(3, c0, "(Distance)");
+                HeaderCell(2, c0 + 1, "Sub Feeder"); 
+                HeaderCell(3, c0 + 1, "Cable Type");
+                HeaderCell(2, c0 + 2, "Tube"); 
+                HeaderCell(3, c0 + 2, "Number");
+                HeaderCell(2, c0 + 3, "Tube"); 
+                HeaderCell(3, c0 + 3, "Colour");
+                HeaderCell(2, c0 + 4, "Fiber"); 
+                HeaderCell(3, c0 + 4, "Core No.");
+                HeaderCell(2, c0 + 5, "OLT-FDT"); 
+                HeaderCell(3, c0 + 5, "Length");
                 string[] sub = { "Cluster Name", "FDT ID", "HP", "Tray No.", "Port No.", "Splitter Module No." };
-                for (int j = 0; j < sub.Length; j++) bd(2, c0 + 6 + j, sub[j], 3, c0 + 6 + j);
+                for (int j = 0; j < sub.Length; j++) HeaderCell(2, c0 + 6 + j, sub[j], 3, c0 + 6 + j);
             }
 
             // Baris per feeder core + warna tube standar (MancoreLayout.TubeColor)
@@ -460,32 +460,32 @@ namespace JalteRo.Core.Sisir {
                                                   && x.f.FeederCores == first.FeederCores)) {
                 int splitters = FeederChain.Splitters(fdt);
                 int total = splitters + r.SpareFeederCores.Count;
-                int row0 = Row(FeederCore(f, 1)), row9 = Row(FeederCore(f, total));
+                int row0 = Row(FeederCore(f, 1)), lastRow = Row(FeederCore(f, total));
                 // An FDT with no splitters, or whose core range runs past the cable's last core,
                 // is skipped instead of writing out of range.
-                if (splitters == 0 || row9 > Row(feederCores)) continue;
+                if (splitters == 0 || lastRow > Row(feederCores)) continue;
                 // Branch tube count is BranchCores / CoresPerTube, at least 1, so 24 cores at 12
                 // per tube gives "24/2T".
-                int slot = System.Math.Max(1, f.BranchCores / r.CoresPerTube);
+                int branchTubes = System.Math.Max(1, f.BranchCores / r.CoresPerTube);
                 string jb = f.JointBox.Trim().Length > 0 ? f.JointBox.Trim() : "JC";
                 // Only the first two of the four closure groups get filled; columns 8-19 and
                 // 20-31.
                 for (int k = 0; k < 2; k++) {
-                    int c0 = 8 + k * 12;
+                    int c0 = FirstGroupCol + k * GroupCols;
                     s.Fill(row0, c0, jb, "#5B9BD5", XlStyle.Body);
-                    s.Merge(row0, c0, row9, c0);
+                    s.Merge(row0, c0, lastRow, c0);
                     for (int n = 1; n <= total; n++) {
                         int rr = Row(FeederCore(f, n));
                         int tube  = (n - 1) / r.CoresPerTube + 1;
                         var color = MancoreLayout.TubeColor(tube);
-                        s.Set(rr, c0 + 1, $"{f.BranchCores}/{slot}T", XlStyle.Body);     // Branching Cable Type
+                        s.Set(rr, c0 + 1, $"{f.BranchCores}/{branchTubes}T", XlStyle.Body);     // Branching Cable Type
                         s.Set(rr, c0 + 2, tube, XlStyle.Body);                           // Tube Number
                         s.Fill(rr, c0 + 3, color, FibreFill[color], XlStyle.Body);           // Tube Colour
                         s.Set(rr, c0 + 4, n, XlStyle.Body);                              // Core No.
                     }
                     // OLT-FDT Length sekali per FDT
                     s.Fill(row0, c0 + 5, f.FeederLength > 0 ? Math.Round(f.FeederLength) : (object?)null, "#FFD966", XlStyle.Body);
-                    s.Merge(row0, c0 + 5, row9, c0 + 5);
+                    s.Merge(row0, c0 + 5, lastRow, c0 + 5);
                 }
                 int sp = CSplitter;
                 s.Set(row0, sp, f.Cluster.Length > 0 ? f.Cluster : null, XlStyle.Body);
@@ -500,17 +500,17 @@ namespace JalteRo.Core.Sisir {
                 // Column 26 falls inside the second closure group, so this merge and the FDT label
                 // in column 27 land on cells that group also writes.
                 int e0 = 26; // per-FDT
-                s.Merge(row0, e0, row9, e0); s.Set(row0, e0 + 1, FdtLabel(fdt.Id), XlStyle.Body); 
-                s.Merge(row0, e0 + 1, row9, e0 + 1);
+                s.Merge(row0, e0, lastRow, e0); s.Set(row0, e0 + 1, FdtLabel(fdt.Id), XlStyle.Body); 
+                s.Merge(row0, e0 + 1, lastRow, e0 + 1);
             }
             FillBorders(s, 4, Row(feederCores), 55);
             // Lebar kolom 55: A lebar, B sedang; sisanya standar
             s.Widths[1] = 24; s.Widths[2] = 10;
             for (int c = 3; c <= 7; c++) s.Widths[c] = c == 6 ? 9 : 6.5;
-            for (int k = 0; k < 4; k++) {
-                int c0 = 8 + k * 12;
+            for (int k = 0; k < Groups; k++) {
+                int c0 = FirstGroupCol + k * GroupCols;
                 var widths = new double[] { 26, 10, 7, 9, 6.5, 9, 14, 12, 6, 6, 6, 9 };
-                for (int j = 0; j < 12; j++) s.Widths[c0 + j] = widths[j];
+                for (int j = 0; j < GroupCols; j++) s.Widths[c0 + j] = widths[j];
             }
             return s;
         }
@@ -535,21 +535,21 @@ namespace JalteRo.Core.Sisir {
             }
             // Header grup
 
-            void aeu(int row, int col, string text, 
+            void HeaderCell(int row, int col, string text, 
                      int row2 = 0, int col2 = 0) {
                 s.Set(row, col, text, XlStyle.Header);
                 s.Merge(row, col, row2==0? row:row2, col2==0? col:col2);
             }
-            aeu(8, 3, "POP", 8, 11);
-            aeu(8, 12, "FDT (D)", 8, 27); aeu(8, CLat, "FAT (A)", 8, 36);
-            aeu(8, CRemarks, "Remarks", 11, CRemarks);
-            aeu(9, 1, "Frame / Subrack", 11, 1); aeu(9, 2, "SLOT", 11, 2);
-            aeu(9, 3, "PON PORT", 11, 3);          aeu(9, 4, "OTB (N)", 11, 4);
-            aeu(9, 5, "FEEDER (F)", 9, 11);
-            aeu(9, 12, "Patch Panel (T)", 9, 18); aeu(9, 19, "Status", 9, 20);
-            aeu(9, 21, "DISTRIBUTION (S)", 9, 27);
-            aeu(9, CLat, "Coordinat", 9, CLon); aeu(9, CFatId, "ID", 11, CFatId); aeu(9, CPort, "Port", 11, CPort);
-            aeu(9, 32, "IKR", 9, 36);
+            HeaderCell(8, 3, "POP", 8, 11);
+            HeaderCell(8, 12, "FDT (D)", 8, 27); HeaderCell(8, CLat, "FAT (A)", 8, 36);
+            HeaderCell(8, CRemarks, "Remarks", 11, CRemarks);
+            HeaderCell(9, 1, "Frame / Subrack", 11, 1); HeaderCell(9, 2, "SLOT", 11, 2);
+            HeaderCell(9, 3, "PON PORT", 11, 3);          HeaderCell(9, 4, "OTB (N)", 11, 4);
+            HeaderCell(9, 5, "FEEDER (F)", 9, 11);
+            HeaderCell(9, 12, "Patch Panel (T)", 9, 18); HeaderCell(9, 19, "Status", 9, 20);
+            HeaderCell(9, 21, "DISTRIBUTION (S)", 9, 27);
+            HeaderCell(9, CLat, "Coordinat", 9, CLon); HeaderCell(9, CFatId, "ID", 11, CFatId); HeaderCell(9, CPort, "Port", 11, CPort);
+            HeaderCell(9, 32, "IKR", 9, 36);
             var leaves = new[] { "Main", "Tube\n(Inner Layer)", "Core\n(Inner Layer)", "Joint Box ( C )", "Branching",
                          "Tube", "Core", "Patch Panel In", "Port", "Splitter (L)",
                          "Out", "Patch Panel Out", "Port", "Description", "Splitter",
@@ -557,18 +557,18 @@ namespace JalteRo.Core.Sisir {
                          "Tube", "Core", "Latitude", "Longitude" };
             // Leaf captions fill columns 5 through 29 on rows 10-11, so their order must match the
             // column constants above.
-            for (int i = 0; i < leaves.Length; i++) aeu(10, 5 + i, leaves[i], 11, 5 + i);
-            aeu( 10, 32, "Customer Coordinat", 10, 33);
-            aeu(11, 32, "Latitude"); aeu(11, 33, "Longitude");
-            aeu(10, 34, "Address", 11, 34); aeu(10, 35, "Customer ID", 11, 35);
-            aeu(10, 36, "Description", 11, 36);
+            for (int i = 0; i < leaves.Length; i++) HeaderCell(10, 5 + i, leaves[i], 11, 5 + i);
+            HeaderCell( 10, 32, "Customer Coordinat", 10, 33);
+            HeaderCell(11, 32, "Latitude"); HeaderCell(11, 33, "Longitude");
+            HeaderCell(10, 34, "Address", 11, 34); HeaderCell(10, 35, "Customer ID", 11, 35);
+            HeaderCell(10, 36, "Description", 11, 36);
 
             // sisa sel header baris 8-11
             var used = s.Cells.Select(c => (c.Row, c.Col)).ToHashSet();
             // Header cells left unwritten still get the header style so the band from 8 to 11 is
             // filled through Remarks.
             for (int rr = 8; rr <= 11; rr++)
-                for (int c = 1; c <= 37; c++)
+                for (int c = 1; c <= CRemarks; c++)
                     if (!used.Contains((rr, c))) s.Set(rr, c, null, XlStyle.Header);
             // lebar kolom
             var widths = new[] { 10.8, 6.2, 11.2, 36, 21, 7, 7, 24, 24, 6.2, 6, 13.5, 5.5, 14, 6.8,

@@ -70,10 +70,10 @@ namespace JalteRo.Core.Sisir
 
                 // The line letter becomes the cable number: A is 1, B is 2. Only the first
                 // character of the line is used.
-                int letter = parts.Line[0] - 'A' + 1;
-                var key = (owner, letter);
+                int number = parts.Line[0] - 'A' + 1;
+                var key = (owner, number);
                 if (!cables.TryGetValue(key, out var cable))
-                    cables[key] = cable = new SisirCable { Number = letter, Letter = parts.Line };
+                    cables[key] = cable = new SisirCable { Number = number, Letter = parts.Line };
 
                 cable.Fats.Add(new SisirFat { Id = fat.Id, Seq = IdParser.Atoi(parts.Sequence), Point = fat.Point,
                                               LonLat = toLonLat?.Invoke(fat.Point) });

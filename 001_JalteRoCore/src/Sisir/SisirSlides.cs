@@ -174,26 +174,26 @@ public static class SisirSlides
             var ids = group.OrderBy(i => Math.Abs(rowY[i] - fdtY)).ToList();
             for (int j = 0; j < ids.Count; j++) fdtPaths[ids[j]] = Math.Max(2_300_000, pathX - j * rowStep);
         }
-        var clusterFDTDocket = new System.Collections.Generic.HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
+        var labelledClusters = new System.Collections.Generic.HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
         for (int i = 0; i < rows.Count; i++)
         {
             SisirCable c = rows[i];
             long y = rowY[i];
             long branchPathX = fdtPaths[i];
             S.Add(Line(branchPathX, i < above ? fdtTop : fdtBottom, branchPathX, y, "92D050"));
-            var (docketRight, docketBelow) = Row(S, fdt, c, branchPathX, y, s);
+            var (cableEndX, labelsBelow) = Row(S, fdt, c, branchPathX, y, s);
             string cluster = sheet.ClusterOf(c);
             // Only the first row of each cluster gets the cluster total. The total sums the length
             // of every cable in that cluster, not just this row.
-            if (clusterFDTDocket.Add(cluster))
+            if (labelledClusters.Add(cluster))
             {
                 double tot = fdt.Cables.Where(c => sheet.ClusterOf(c).Equals(cluster, System.StringComparison.OrdinalIgnoreCase)).Sum(c => c.Length);
                 double clusterH = 12 * s; string tx = cluster + " = " + M(tot) + "M";
                 // When the chainage labels hang below the line, the cluster label moves lower to
                 // clear them. Its width is capped at the cable's end so it stays clear of the
                 // length text.
-                S.Add(Label(branchPathX + 60_000, y + (docketBelow ? 250_000 : 50_000),
-                    Math.Min(TextWidth(tx, clusterH) + 50_000, docketRight - branchPathX), tx, clusterH));
+                S.Add(Label(branchPathX + 60_000, y + (labelsBelow ? 250_000 : 50_000),
+                    Math.Min(TextWidth(tx, clusterH) + 50_000, cableEndX - branchPathX), tx, clusterH));
             }
         }
         return S;
@@ -211,16 +211,16 @@ public static class SisirSlides
             pt, "000000", false, false, 270, false, true, PAlign.Center);
     }
 
-    private static (long DocketRight, bool DocketBelow) Row(System.Collections.Generic.List<PShape> S, SisirFdt fdt, SisirCable cable,
+    private static (long CableEndX, bool LabelsBelow) Row(System.Collections.Generic.List<PShape> S, SisirFdt fdt, SisirCable cable,
                                long x0, long y, double s)
     {
         int n = cable.Fats.Count;
         // Spreads FATs over at most 3,850,000 EMU, with each gap capped at 560,000; e.g. 10 FATs
         // give 427,777. A single FAT gets a gap of 0.
-        long gap = n <= 1 ? 0 : Math.Min(560_000, 3_850_000 / (n - 1));
+        long gap = n <= 1 ? 0 : Math.Min(MaxFatStep, 3_850_000 / (n - 1));
         // Gaps under 500,000 are too tight for chainage text above the line, so it is slanted
         // downward below the line instead.
-        bool auto = n > 1 && gap < 500_000;
+        bool labelsBelow = n > 1 && gap < CrowdedStep;
         // Font shrinks with the gap, about 1 pt per 36,000 EMU, and stays between 4 and 7 pt; e.g.
         // a 216,000 gap gives 6 pt.
         double fs = Clamp(Math.Min(7 * s, n <= 1 ? 7 : gap / 36_000.0), 4, 7);
@@ -229,8 +229,8 @@ public static class SisirSlides
         // its width.
         long w = (long)Clamp(gap * 0.6, 150_000, 300_000); long h = w * 7 / 10;
         // The cable ends 250,000 past the right edge of the last FAT triangle.
-        long xSale = FirstFatX + (n - 1) * gap + w / 2 + 250_000;
-        S.Add(Line(x0, y, xSale, y, "92D050"));
+        long cableEndX = FirstFatX + (n - 1) * gap + w / 2 + 250_000;
+        S.Add(Line(x0, y, cableEndX, y, "92D050"));
         double a53 = 0.9250245035569946;
         for (int i = 0; i < n; i++)
         {
@@ -248,21 +248,21 @@ public static class SisirSlides
                               ay + Math.Cos(a53) * gapAlong - Math.Sin(a53) * 60_000,
                               PowerBudget.Format(d), dsRagam, true, DbmColor));
             }
-            string urlA = M(f.Chainage) + " M";
-            long upDx = TextWidth(urlA, fs) + 20_000;
-            S.Add(auto
-                ? Slanted(fx - w / 2 + 10_000, y + 40_000, urlA, fs, down: true)
-                : Slanted(fx - w / 2 - Math.Cos(a53) * upDx - 10_000, y - 45_000, urlA, fs));
+            string chainageText = M(f.Chainage) + " M";
+            long upDx = TextWidth(chainageText, fs) + 20_000;
+            S.Add(labelsBelow
+                ? Slanted(fx - w / 2 + 10_000, y + 40_000, chainageText, fs, down: true)
+                : Slanted(fx - w / 2 - Math.Cos(a53) * upDx - 10_000, y - 45_000, chainageText, fs));
         }
         // ความยาวสาย
-        string urlBranch = M(cable.Length) + " M";
-        long urlBranchW = TextWidth(urlBranch, 7, true) + 30_000;
-        S.Add(Label(xSale + 40_000, y - TextHeight(7) / 2, urlBranchW, urlBranch, 7, bold: true));
+        string lengthText = M(cable.Length) + " M";
+        long lengthTextW = TextWidth(lengthText, 7, true) + 30_000;
+        S.Add(Label(cableEndX + 40_000, y - TextHeight(7) / 2, lengthTextW, lengthText, 7, bold: true));
 
-        long labelX = xSale + 40_000 + urlBranchW + 60_000, labelW = AreaR - labelX;
+        long labelX = cableEndX + 40_000 + lengthTextW + 60_000, labelW = AreaR - labelX;
         S.Add(new PShape(PKind.Text, labelX, y - TextHeight(7), labelW,
             TextHeight(7) * 2, CableLabel(fdt, cable), 7, "000000", false, false, 0, false, true, PAlign.Left));
-        return (xSale, auto);
+        return (cableEndX, labelsBelow);
     }
 
     private static string Num(double v) => v.ToString("0.###", Ci);
