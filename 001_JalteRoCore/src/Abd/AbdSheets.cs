@@ -133,23 +133,23 @@ public static class AbdSheets
         double scaled = tableAspect > 0 ? tableWidth * tableAspect : table.Rows.Count * TableRowHeight;
         // The block and table are centred on a common line 101 mm up. Once the table is taller
         // than 202 mm, the block moves up so that it stays centred on the table.
-        double tableTop = Math.Max(0, scaled / 2 - 101);
+        double blockY = Math.Max(0, scaled / 2 - 101);
         // bodyTop is the table's top edge. The table is drawn downward from here, so it spans
-        // tableTop + 101 ± scaled/2.
-        double bodyTop = tableTop + 101 + scaled / 2;
+        // blockY + 101 ± scaled/2.
+        double bodyTop = blockY + 101 + scaled / 2;
         if (tableAspect <= 0)
             items.AddRange(TableDrawing(table, bodyTop));
         double blockX = tableWidth + 25;
         int splitters = Splitters(fdt.Fats.Count());
-        items.Add(new PBlock(CabinetBlock, new XY(blockX, tableTop)));
-        items.Add(new PText(new(blockX + 138, tableTop + 187), 8.84, fdt.Id,
+        items.Add(new PBlock(CabinetBlock, new XY(blockX, blockY)));
+        items.Add(new PText(new(blockX + 138, blockY + 187), 8.84, fdt.Id,
             Gray, Align.Center, 0, 150));
-        items.Add(new PText(new(blockX + 206.2, tableTop + 61.5), 2.3,
+        items.Add(new PText(new(blockX + 206.2, blockY + 61.5), 2.3,
             $"{splitters} X Splitter 1:8 ({splitters} Active)", White, Align.Left, 0, 0, TextFont.Label));
         // perRow doubles as the panel column count: one panel column per 24 ports.
-        Panel(items, new(blockX, tableTop), perRow, fdt.Fats.Count(), splitters);
+        Panel(items, new(blockX, blockY), perRow, fdt.Fats.Count(), splitters);
         var diagram = new Diagram(items, blockX + 260,
-            Math.Max(bodyTop, tableTop + 192) + 5);
+            Math.Max(bodyTop, blockY + 192) + 5);
         return new FdtLayoutSheet(diagram, new(0, bodyTop), tableWidth, scaled);
     }
     /// <summary>Width of one PORT / FRONT / REAR group and the height of one
@@ -229,7 +229,7 @@ public static class AbdSheets
              P(x0 + AdapterW, yc + 0.77), P(x0, yc + 0.77)];
         // The block itself carries the first two columns; only the third
         // is drawn.
-        for (int column = 2; column < Math.Min(columns, PanelColumns) && column < 3; column++)
+        for (int column = 2; column < Math.Min(columns, PanelColumns) && column < PanelColumns; column++)
         {
             // The legs are 1.8 mm out from the adapter on each side: blue on the left, yellow on
             // the right.
@@ -333,8 +333,8 @@ public static class AbdSheets
                 items.Add(new PLine([new(46.42, leadY),
                     new(59.62, leadY)], White, false, Thin));
                 items.Add(new PCircle(new(60.05, leadY), 0.43,
-                    White, 0));
-                if (lead is 1 or 8)
+                    White, Thin));
+                if (lead is 1 or SplitterOutputs)
                 {
                     items.Add(new PLine([new(46.42, leadY),
                         new(48.61, leadY)], White, false, Heavy));
@@ -374,14 +374,14 @@ public static class AbdSheets
             items.Add(new PText(new(cabinet + 48.37, top - 12.7), 2.26, $"FO C ({cable.Cores} C)",
                 Purple, Align.Left, 0, 0, TextFont.Title));
             // where each fed core ends: its first FAT's landing
-            var counterRail = new Dictionary<int, double>();
+            var landingX = new Dictionary<int, double>();
             for (int i = 0; i < cable.Fats.Count; i++)
             {
                 SheetFat f = cable.Fats[i];
                 // Only the first FAT on a core decides where the core's line stops. Cores outside
                 // 1..Cores are ignored.
-                if (f.Core > 0 && f.Core <= cable.Cores && !counterRail.ContainsKey(f.Core))
-                    counterRail[f.Core] = cabinet + FatX0 + i * FatStep + 5.42 - 0.68;
+                if (f.Core > 0 && f.Core <= cable.Cores && !landingX.ContainsKey(f.Core))
+                    landingX[f.Core] = cabinet + FatX0 + i * FatStep + 5.42 - 0.68;
             }
             // cores into the box; the first and last of each tube and the
             // cable's last core are labelled
@@ -389,37 +389,37 @@ public static class AbdSheets
             {
                 double cy = RowOf(core);
                 // Cores not fed by any FAT run to the box's inner right edge.
-                double apex = counterRail.TryGetValue(core, out double vertex) ? vertex : innerRight;
+                double coreEnd = landingX.TryGetValue(core, out double landing) ? landing : innerRight;
                 int inTube = (core - 1) % 12 + 1;
                 // the last two cores of each tube are magenta
-                bool offset = inTube >= 11;
-                short core_color = offset ? Magenta : White;
-                double weight = offset ? 0.05 : 0;
+                bool tubeEnd = inTube >= 11;
+                short core_color = tubeEnd ? Magenta : White;
+                double weight = tubeEnd ? 0.05 : 0;
                 if (inTube == 1 || inTube == 12 || core == cable.Cores)
                 {
                     items.Add(new PLine([new(cabinet + 2.25, cy), new(cabinet + 32.6, cy)],
                         core_color, false, weight));
                     // Labelled cores leave a gap between 32.6 and 37.6 for their number. The right
                     // part is drawn only if it ends past that gap.
-                    if (apex > cabinet + 37.6)
-                        items.Add(new PLine([new(cabinet + 37.6, cy), new(apex, cy)],
+                    if (coreEnd > cabinet + 37.6)
+                        items.Add(new PLine([new(cabinet + 37.6, cy), new(coreEnd, cy)],
                             core_color, false, weight));
                     items.Add(new PText(new(cabinet + 35.1, cy), 1.42, $"{core}F",
                         core_color, Align.Center, 0, 0, TextFont.Core, -1, 1.2));
                 }
                 else
                 {
-                    items.Add(new PLine([new(cabinet + 2.25, cy), new(apex, cy)],
+                    items.Add(new PLine([new(cabinet + 2.25, cy), new(coreEnd, cy)],
                         core_color, false, weight));
                 }
             }
             // tubes: colour-coded bracket with the tube number beside it
-            for (int first = 1; (first - 1) * 12 < cable.Cores; first++)
+            for (int tube = 1; (tube - 1) * 12 < cable.Cores; tube++)
             {
-                int a = (first - 1) * 12 + 1, b = Math.Min(first * 12, cable.Cores);
-                short color = TubeColors[(first - 1) % TubeColors.Length];
+                int a = (tube - 1) * 12 + 1, b = Math.Min(tube * 12, cable.Cores);
+                short color = TubeColors[(tube - 1) % TubeColors.Length];
                 items.Add(new PText(new(cabinet + 45.46, RowOf(a) + 1.9),
-                    1.67, $"Tube {first:00}", color, Align.Left, 0, 0, TextFont.Title));
+                    1.67, $"Tube {tube:00}", color, Align.Left, 0, 0, TextFont.Title));
                 items.Add(new PLine([new(cabinet + 48.4, RowOf(a) + 0.8),
                     new(cabinet + 48.4, RowOf(b) - 0.8)], color, false, Bold, [-0.3, 0]));
             }

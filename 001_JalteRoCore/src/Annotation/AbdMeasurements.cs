@@ -65,18 +65,18 @@ public static class AbdMeasurements
             var kind = lenCol >= 0 && fileCol >= 0 ? Kind.Otdr
                 : powCol >= 0 && fatCol >= 0 ? Kind.Opm : Kind.Unknown;
             if (kind == Kind.Unknown) continue;
-            var name = kind == Kind.Otdr ? fileCol : fatCol;
-            var value = kind == Kind.Otdr ? lenCol : powCol;
+            var nameCol = kind == Kind.Otdr ? fileCol : fatCol;
+            var valueCol = kind == Kind.Otdr ? lenCol : powCol;
             foreach (var row in rows.Skip(h + 1))
             {
                 string Cell(int i) => i < row.Length ? row[i].Trim() : "";
                 // Fully blank rows are ignored silently; a row with only one of name or value goes
                 // to the skipped list.
-                if (Cell(name).Length == 0 && Cell(value).Length == 0) continue;
-                var key = FatKey(Cell(name));
-                if (key == null || Cell(value).Length == 0)
-                    skipped.Add(Cell(name));
-                else values[key] = kind == Kind.Otdr ? Distance(Cell(value)) : Cell(value);
+                if (Cell(nameCol).Length == 0 && Cell(valueCol).Length == 0) continue;
+                var key = FatKey(Cell(nameCol));
+                if (key == null || Cell(valueCol).Length == 0)
+                    skipped.Add(Cell(nameCol));
+                else values[key] = kind == Kind.Otdr ? Distance(Cell(valueCol)) : Cell(valueCol);
             }
             return new(kind, values, skipped);
         }

@@ -403,10 +403,9 @@ public static class InfoPlacer
                 // 法線のどちらが土地の外側かは、ポリゴンの向きで決まる
                 var probe = new Coordinate((coords[k].X + coords[k + 1].X) / 2 + nx * 1e-2,
                                            (coords[k].Y + coords[k + 1].Y) / 2 + ny * 1e-2);
-                var pp = Gf.CreatePoint(probe);
                 // Buffer output may wind either way. The probe just off the edge midpoint decides
                 // which side is outside.
-                if (poly.Contains(pp)) { nx = -nx; ny = -ny; }
+                if (poly.Contains(Gf.CreatePoint(probe))) { nx = -nx; ny = -ny; }
 
                 // Sampling starts at each vertex, so every edge, even one shorter than step, gets
                 // at least one point.

@@ -90,12 +90,12 @@ public static class MeasurementPdf
         var notFound = new List<string>();
         // Reports that carry FDT ids in their file names restrict to the requested FDT;
         // reports that don't keep all runs.
-        var anyFat = runs.Any(t => SorFolder.FdtOf(t.File).HasValue);
+        var anyFdt = runs.Any(t => SorFolder.FdtOf(t.File).HasValue);
         var best = new Dictionary<string, (double Wave, double Meters)>(StringComparer.OrdinalIgnoreCase);
         foreach (var (fileName, wv, meters) in runs)
         {
             // A run whose own name has no FDT is kept even when other runs do carry one.
-            if (fdt > 0 && anyFat && SorFolder.FdtOf(fileName) is { } rf && rf != fdt) continue;
+            if (fdt > 0 && anyFdt && SorFolder.FdtOf(fileName) is { } rf && rf != fdt) continue;
             var key = SorFolder.FatKey(fileName);
             if (key == null || meters <= 0)
             {
@@ -153,10 +153,10 @@ public static class MeasurementPdf
         }
         var result = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         var notFound = new List<string>();
-        var anyFat = records.Any(x => x.Fdt.HasValue);
+        var anyFdt = records.Any(x => x.Fdt.HasValue);
         foreach (var (rf, rFat, val) in records)
         {
-            if (fdt > 0 && anyFat && rf is { } rv && rv != fdt) continue;
+            if (fdt > 0 && anyFdt && rf is { } rv && rv != fdt) continue;
             if (double.TryParse(val.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var d))
                 result[rFat] = d.ToString("0.00", CultureInfo.InvariantCulture);
             else
@@ -229,19 +229,19 @@ public static class MeasurementPdf
         // siblings of that same form.
         if (Regex.IsMatch(Path.GetFileName(dir), @"^LINE\s*[A-Z]$", RegexOptions.IgnoreCase)
             && Path.GetDirectoryName(dir) is { } parent)
-            scan.AddRange(Pdfs(() => Directory.GetDirectories(parent))
+            scan.AddRange(ListOrEmpty(() => Directory.GetDirectories(parent))
                 .Where(d => !d.Equals(dir, StringComparison.OrdinalIgnoreCase)
                     && Regex.IsMatch(Path.GetFileName(d), @"^LINE\s*[A-Z]$", RegexOptions.IgnoreCase)));
         // A folder that can't be listed adds no files instead of failing the whole scan; results
         // are sorted case-insensitively with duplicates removed.
         return scan
-            .SelectMany(d => Pdfs(() => Directory.GetFiles(d, "*.pdf")))
+            .SelectMany(d => ListOrEmpty(() => Directory.GetFiles(d, "*.pdf")))
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .OrderBy(f => f, StringComparer.OrdinalIgnoreCase)
             .ToList();
     }
 
-    private static IEnumerable<string> Pdfs(Func<string[]> list)
+    private static IEnumerable<string> ListOrEmpty(Func<string[]> list)
     {
         try { return list(); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return Array.Empty<string>(); }
@@ -272,5 +272,5 @@ public static class MeasurementPdf
     }
 
     internal static string? Pick(string d)
-        => Pdfs(() => Directory.GetFiles(d, "*.pdf")).OrderBy(f => f, StringComparer.OrdinalIgnoreCase).FirstOrDefault();
+        => ListOrEmpty(() => Directory.GetFiles(d, "*.pdf")).OrderBy(f => f, StringComparer.OrdinalIgnoreCase).FirstOrDefault();
 }

@@ -37,7 +37,7 @@ public static class SfAnnotation {
         }
         // 纜端也是路由樞紐;若纜端沒對到任何節點則補上以維持連通性。
         foreach (var c in cables.Where(c => c.Vertices.Count > 1)) {
-            // Cable ends are added as nodes before adj and passing are sized at 45, so a graph
+            // Cable ends are added as nodes before adj and passing are sized below, so a graph
             // built later would miss them.
             Find(c.Vertices[0], true);
             Find(c.Vertices[^1], true);
@@ -80,7 +80,7 @@ public static class SfAnnotation {
         // closure already reached from an earlier root is not restarted, so each node belongs to
         // exactly one tree.
         foreach (int root in Enumerable.Range(0, jcs.Count)
-            .OrderByDescending(actorKey).ThenBy(j => j)) {
+            .OrderByDescending(RootPriority).ThenBy(j => j)) {
             if (parent[root] != -2) continue;
             parent[root] = -1;
             var q = new Queue<int>(); q.Enqueue(root);
@@ -117,7 +117,7 @@ public static class SfAnnotation {
         }
 
         // 根之優先順序 :接頭芯數。
-        int actorKey(int j) => Cores(jcs[j].Cores);
+        int RootPriority(int j) => Cores(jcs[j].Cores);
     }
 
     /// <summary>把容量等字串(如 <c>432</c>、<c>288芯</c>)解析為整數芯數;無法解析回傳 0。</summary>
@@ -189,7 +189,7 @@ public static class SfAnnotation {
             // 方框緣離路線至少 clearance;
             // 以 step 為單位向外擴層,四個方向各側移 -6..6 步尋找不相交位置。
             Placed? best = null;
-            double amount = double.MaxValue;
+            double bestDist = double.MaxValue;
             // The search stops at the first ring that yields any candidate. Within that ring the
             // shortest leader wins.
             for (int r = 0; r < 40 && best is null; r++) {
@@ -204,14 +204,14 @@ public static class SfAnnotation {
                         double dist = Planar.Distance(b.Anchor, c.EdgeToward(b.Anchor));
                         // Only a strictly shorter leader replaces the current best, so on ties the
                         // earlier offset and direction are kept.
-                        if (dist >= amount) continue;
+                        if (dist >= bestDist) continue;
                         if (placed.Any(o => Overlap(o, c, gap))) continue;
                         if (segs.Any(sg => SegmentToBox(sg.A, sg.B, c) < clearance)) continue;
                         // 引線不得靠近已置放之方框,新方框亦不得靠近既有引線(門檻 gap/2)
                         var edge = c.EdgeToward(b.Anchor);
                         if (placed.Any(o => SegmentToBox(b.Anchor, edge, o) < gap / 2)) continue;
                         if (leaders.Any(l => SegmentToBox(l.A, l.B, c) < gap / 2)) continue;
-                        best = c; amount = dist;
+                        best = c; bestDist = dist;
                     }
                 }
             }

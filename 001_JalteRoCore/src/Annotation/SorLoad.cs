@@ -54,9 +54,9 @@ public sealed class SorTrace
             if (v2) r.Pos = 4;
             // The block count includes the map itself, so only blocks - 1 entries follow. The
             // map's own length is where the first listed block starts.
-            r.U16(); var fileLength = r.I32(); var blocks = r.I16();
+            r.U16(); var mapLength = r.I32(); var blocks = r.I16();
             var starts = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
-            var at = fileLength;
+            var at = mapLength;
             for (var i = 0; i < blocks - 1; i++)
             {
                 // Each block starts where the previous one ended; offsets come only from the
@@ -86,14 +86,14 @@ public sealed class SorTrace
             for (var i = 0; i < n; i++)
             {
                 r.U16();
-                var pointsAtWavelength = r.I32();
+                var timeOfTravel = r.I32();
                 r.Pos += 8;
                 var type = System.Text.Encoding.ASCII.GetString(b, r.Pos, 8); r.Pos += 8;
                 if (v2) r.Pos += 20;
                 r.Str();
                 // The event's time field is in units of 100 ps; time times c over the group index
                 // gives metres. For example 100000 units at index 1.5 is 10 µs, about 1998.6 m.
-                events.Add(new SorEvent(pointsAtWavelength * 1e-10 * LightSpeed / t.GroupIndex, type));
+                events.Add(new SorEvent(timeOfTravel * 1e-10 * LightSpeed / t.GroupIndex, type));
             }
             t.Events = events;
             return t;

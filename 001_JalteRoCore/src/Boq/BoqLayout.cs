@@ -372,7 +372,7 @@ public static class BoqLayout
         }
 
         // Values are written in uppercase.
-        var cells = new List<BoqCell>
+        return new List<BoqCell>
         {
             new(Cluster, "O2", null, olt.Trim().ToUpperInvariant(), null),
             new(Cluster, "O3", null, cluster.Trim().ToUpperInvariant(), null),
@@ -380,7 +380,6 @@ public static class BoqLayout
                 ? new BoqCell(Cluster, "O5", 0, null, null)
                 : new BoqCell(Cluster, "O5", null, null, "=" + string.Join("+", homepass.Select(Num))),
         };
-        return cells;
     }
 
     /// <summary>KMZ length = route + (reserve loops in cable length per unit) + tolerance round up.</summary>

@@ -126,13 +126,13 @@ public static class HomepassFit
         double run = 0;
         if (rect.Length >= 4)
         {
-            double d1 = Math.Atan2(rect[1].Y - rect[0].Y, rect[1].X - rect[0].X);
-            double l1 = rect[0].Distance(rect[1]);
-            double l2 = Math.Atan2(rect[2].Y - rect[1].Y, rect[2].X - rect[1].X);
-            double w2 = rect[1].Distance(rect[2]);
+            double angle1 = Math.Atan2(rect[1].Y - rect[0].Y, rect[1].X - rect[0].X);
+            double len1 = rect[0].Distance(rect[1]);
+            double angle2 = Math.Atan2(rect[2].Y - rect[1].Y, rect[2].X - rect[1].X);
+            double len2 = rect[1].Distance(rect[2]);
             // Takes the direction of the longer rectangle side; for a 10 by 4 rectangle the 10
             // side gives the run.
-            run = l1 >= w2 ? d1 : l2;
+            run = len1 >= len2 ? angle1 : angle2;
         }
 
         // The label's own angle comes first, so on a tie it wins through the strict comparison

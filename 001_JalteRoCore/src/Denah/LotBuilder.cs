@@ -45,7 +45,7 @@ public static class LotBuilder
     Polygon? Block(XY at)
     {
       var p = new Coordinate(at.X, at.Y);
-      return blockTree.Query(new Envelope(p)).Cast<Polygon>().FirstOrDefault(b => b.Covers(Gf.CreatePoint(p)));
+      return blockTree.Query(new Envelope(p)).FirstOrDefault(b => b.Covers(Gf.CreatePoint(p)));
     }
 
     var all = texts.Select(t => Assign(t, roads, roadTree, o.MaxRoadDistance)).ToList();
@@ -403,8 +403,8 @@ public static class LotBuilder
   private static void Widen(List<Lot> lots, LotOptions o)
   {
     if (o.MinWidth <= 0) return;
-    // The list is taken once up front; lots widened earlier in the loop are checked again at line
-    // 365, because a neighbour's change can alter them.
+    // The list is taken once up front; lots widened earlier in the loop are checked again in its
+    // body, because a neighbour's change can alter them.
     foreach (var place in lots.Where(l => l.Houses.Count == 1 && Width(l.Shape) < o.MinWidth).ToList())
     {
       var w0 = Width(place.Shape);
@@ -485,7 +485,7 @@ public static class LotBuilder
 
   // --- sides of the carriageway ---------------------------------------
 
-  private static double Near(XY at, Point c) => Math.Sqrt((at.X - c.X) * (at.X - c.X) + (at.Y - c.Y) * (at.Y - c.Y));
+  private static double DistanceTo(XY at, Point c) => Math.Sqrt((at.X - c.X) * (at.X - c.X) + (at.Y - c.Y) * (at.Y - c.Y));
 
   /// <summary>
   /// The angle between two directions, 0 to 180.
@@ -626,10 +626,10 @@ public static class LotBuilder
       var pl = road.At(l.Left); var pr = road.At(l.Right);
       l.U0 = run.U(pl);
       l.U1 = run.U(pr);
-      var du = Depth(pl, run.NX, run.NY, road, l.Left, own, roads, tree, rows, o);
-      var dv = Depth(pr, run.NX, run.NY, road, l.Right, own, roads, tree, rows, o);
-      var a = run.V(pl) + du; // run local frame: u along, v positive to the own side
-      var b = run.V(pr) + dv;
+      var depthLeft = Depth(pl, run.NX, run.NY, road, l.Left, own, roads, tree, rows, o);
+      var depthRight = Depth(pr, run.NX, run.NY, road, l.Right, own, roads, tree, rows, o);
+      var a = run.V(pl) + depthLeft; // run local frame: u along, v positive to the own side
+      var b = run.V(pr) + depthRight;
       ends[l] = (a, b);
     }
     // Bands: neighbouring lots whose mean depths lie within one depth step.
@@ -658,11 +658,11 @@ public static class LotBuilder
   /// a lot misses the line by more than half a depth step, the band is cut at
   /// the worst one and each half is fit again.
   /// </summary>
-  private static void Fit(List<RowLot> g, Dictionary<RowLot, (double A, double B)> at, LotOptions o)
+  private static void Fit(List<RowLot> g, Dictionary<RowLot, (double A, double B)> ends, LotOptions o)
   {
     if (g.Count == 1)
     {
-      var (x, y) = at[g[0]];
+      var (x, y) = ends[g[0]];
       // A single lot whose two ends differ by more than DepthStep gets a level back at their mean.
       if (Math.Abs(x - y) > o.DepthStep) { x = y = (x + y) / 2; }
       g[0].B0 = x;
@@ -670,7 +670,7 @@ public static class LotBuilder
       return;
     }
     // Least squares of back depth against U across both ends of every lot.
-    var pts = g.SelectMany(l => new[] { (l.U0, at[l].A), (l.U1, at[l].B) }).ToList();
+    var pts = g.SelectMany(l => new[] { (l.U0, ends[l].A), (l.U1, ends[l].B) }).ToList();
     var mu = pts.Average(p => p.Item1);
     var mv = pts.Average(p => p.Item2);
     var den = pts.Sum(p => (p.Item1 - mu) * (p.Item1 - mu));
@@ -680,7 +680,7 @@ public static class LotBuilder
     var err = o.DepthStep / 2;
     for (var i = 0; i < g.Count; i++)
     {
-      var m = Math.Max(Math.Abs(Back(g[i].U0) - at[g[i]].A), Math.Abs(Back(g[i].U1) - at[g[i]].B));
+      var m = Math.Max(Math.Abs(Back(g[i].U0) - ends[g[i]].A), Math.Abs(Back(g[i].U1) - ends[g[i]].B));
       if (m > err) { err = m; cut = i; }
     }
     if (cut >= 0)
@@ -688,8 +688,8 @@ public static class LotBuilder
       // A cut at the first lot still leaves it alone on one side, so each recursion is strictly
       // smaller.
       var i = Math.Max(1, cut);
-      Fit(g.GetRange(0, i), at, o);
-      Fit(g.GetRange(i, g.Count - i), at, o);
+      Fit(g.GetRange(0, i), ends, o);
+      Fit(g.GetRange(i, g.Count - i), ends, o);
       return;
     }
     foreach (var l in g) { l.B0 = Back(l.U0); l.B1 = Back(l.U1); }
@@ -721,9 +721,9 @@ public static class LotBuilder
       }
     }
     if (bestRoad < 0 || bestP is null) return o.DefaultDepth;
-    var NR = roads[bestRoad];
-    var s2 = NR.Index.Project(bestP);
-    var (tx, ty) = Tangent(NR, s2, .5);
+    var hitRoad = roads[bestRoad];
+    var s2 = hitRoad.Index.Project(bestP);
+    var (tx, ty) = Tangent(hitRoad, s2, .5);
     // Which side of the hit road the foot lies on, found the same way as in Assign.
     var cc = tx * (foot.Y - bestP.Y) - ty * (foot.X - bestP.X) >= 0 ? 1 : -1;
     // No row of lots facing back within 30 m of the hit (the own row near
@@ -733,7 +733,7 @@ public static class LotBuilder
     // A row facing back across the same road edge: the two sides meet at half the distance.
     if (bestRoad == own.Road) return best / 2;
     var g = (LineString)road.Index.ExtractLine(Math.Max(0, s - 60), Math.Min(road.Length, s + 60));
-    var h = (LineString)NR.Index.ExtractLine(Math.Max(0, s2 - 60), Math.Min(NR.Length, s2 + 60));
+    var h = (LineString)hitRoad.Index.ExtractLine(Math.Max(0, s2 - 60), Math.Min(hitRoad.Length, s2 + 60));
     var lo = 0.0;
     var hi = best;
     // Bisection for the point equally far from both edges' nearby stretches (60 m each way); 40
@@ -794,9 +794,9 @@ public static class LotBuilder
     for (var i = 0; i < far.Count; i++)
     for (var j = i + 1; j < far.Count; j++)
     {
-      var ds = far[i].Text.Point.X - far[j].Text.Point.X;
-      var dp = far[i].Text.Point.Y - far[j].Text.Point.Y;
-      if (ds * ds + dp * dp <= 225) par[F(i)] = F(j);
+      var dx = far[i].Text.Point.X - far[j].Text.Point.X;
+      var dy = far[i].Text.Point.Y - far[j].Text.Point.Y;
+      if (dx * dx + dy * dy <= 225) par[F(i)] = F(j);
     }
     var hw = o.HalfWidth;
     var hd = o.DefaultDepth / 4;
@@ -815,8 +815,7 @@ public static class LotBuilder
           var cand = tree.Query(near).Select(i => (Road: i, Dist: roads[i].Line.Distance(pt))).Where(c => c.Dist <= reach).OrderBy(c => c.Dist).ToList();
           if (cand.Count > 0)
           {
-            var (utx, uty) = Tangent(roads[cand[0].Road], roads[cand[0].Road].Index.Project(mid), 2);
-            { tx = utx; ty = uty; }
+            (tx, ty) = Tangent(roads[cand[0].Road], roads[cand[0].Road].Index.Project(mid), 2);
             break;
           }
           reach *= 2;
@@ -905,7 +904,7 @@ public static class LotBuilder
         if (both.Area < 0.5) continue;
         var c = both.Centroid;
         // By default the lot whose point is nearer the overlap's centroid keeps it.
-        var winner = Near(lots[i].At, c) <= Near(lots[j].At, c);
+        var winner = DistanceTo(lots[i].At, c) <= DistanceTo(lots[j].At, c);
         var mine = lots[i].Houses.Any(h => both.Covers(Gf.CreatePoint(new Coordinate(h.Point.X, h.Point.Y))));
         var others = lots[j].Houses.Any(h => both.Covers(Gf.CreatePoint(new Coordinate(h.Point.X, h.Point.Y))));
         if (mine && others)
@@ -921,8 +920,8 @@ public static class LotBuilder
         else if (mine || others)
           winner = mine; // own houses outstand the other lot's
         // The loser is the one that gives up the overlap.
-        var host = winner ? j : i;
-        lots[host].Shape = Own(Op(lots[host].Shape, both, SpatialFunction.Difference), lots[host].Houses, lots[host].At);
+        var loser = winner ? j : i;
+        lots[loser].Shape = Own(Op(lots[loser].Shape, both, SpatialFunction.Difference), lots[loser].Houses, lots[loser].At);
       }
     }
   }

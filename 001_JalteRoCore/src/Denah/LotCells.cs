@@ -85,14 +85,14 @@ namespace JalteRo.Core.Denah
                 if (all[i].IsClosed) continue;
                 foreach (var end in new[] { all[i].StartPoint, all[i].EndPoint })
                 {
-                    var q = ((Geometry)end).EnvelopeInternal; q.ExpandBy(1.0);
+                    var q = end.EnvelopeInternal; q.ExpandBy(Gap);
                     var near = tree.Query(q).Where(j => j != i)
                         .Select(j => (j, g: all[j].Distance(end))).OrderBy(x => x.Item2).FirstOrDefault();
                     // Only ends lying more than 0.001 and at most 1.0 from another line get a
                     // bridge; an end already touching (distance about 0) needs none. A default
                     // tuple from an empty query has j = 0, so the last clause keeps an isolated
                     // line 0 from bridging to itself.
-                    if (near.j != i && near.Item2 > 0.001 && near.Item2 <= 1.0 &&
+                    if (near.j != i && near.Item2 > 0.001 && near.Item2 <= Gap &&
                         !tree.Query(q).All(j => j == i))
                         bridges.Add(Gf.CreateLineString(new[] { end.Coordinate,
                             DistanceOp.NearestPoints(all[near.j], end)[0] }));
@@ -127,10 +127,10 @@ namespace JalteRo.Core.Denah
 
             // Potongan garis persil = segmen hasil union yang titik tengahnya
             // menempel garis biru tetapi tidak menempel tepi jalan.
+            var lotLineTree = new STRtree<LineString>();
+            foreach (var l in blue) lotLineTree.Insert(l.EnvelopeInternal, l);
             var roadTree = new STRtree<LineString>();
-            foreach (var l in blue) roadTree.Insert(l.EnvelopeInternal, l);
-            var roadOnly = new STRtree<LineString>();
-            foreach (var r in road) roadOnly.Insert(r.EnvelopeInternal, r);
+            foreach (var r in road) roadTree.Insert(r.EnvelopeInternal, r);
             // Walks the noded union rather than the input lines, so each piece matches a
             // polygonizer edge and its key lines up with the Loose keys.
             for (int pi = 0; pi < g.NumGeometries; pi++)
@@ -142,8 +142,8 @@ namespace JalteRo.Core.Denah
                     var q = mid.EnvelopeInternal; q.ExpandBy(0.01);
                     // A piece counts as lot line only if it lies on a blue line and not on a road
                     // edge; segments shared by both stay with the road and are never pruned.
-                    if (roadTree.Query(q).Any(l => l.Distance(mid) < 0.005) &&
-                        !roadOnly.Query(q).Any(r => r.Distance(mid) < 0.005))
+                    if (lotLineTree.Query(q).Any(l => l.Distance(mid) < 0.005) &&
+                        !roadTree.Query(q).Any(r => r.Distance(mid) < 0.005))
                         net.LotPieces.Add((c[i], c[i + 1]));
                 }
             }
@@ -252,14 +252,14 @@ namespace JalteRo.Core.Denah
                     var pair = hs.SelectMany((a, i) => hs.Skip(i + 1).Select(b => (A: a, B: b)))
                         .OrderBy(x => Dist(x.A.Point, x.B.Point)).First();
                     double dx = pair.B.Point.X - pair.A.Point.X, dy = pair.B.Point.Y - pair.A.Point.Y;
-                    // near is the pair's offset along the road, cross its offset across it.
-                    // Example: road along x, texts 6 apart in x and 1 in y give near 6, cross 1,
+                    // alongRoad is the pair's offset along the road, cross its offset across it.
+                    // Example: road along x, texts 6 apart in x and 1 in y give alongRoad 6, cross 1,
                     // so with parallelMin above 1 the cut runs across the road.
-                    double near = dx * sx + dy * sy, cross = -dx * sy + dy * sx;
+                    double alongRoad = dx * sx + dy * sy, cross = -dx * sy + dy * sx;
                     double nx, ny;
                     // Teks berjejer sepanjang jalan → garis bagi tegak lurus jalan;
                     // selain itu garis bagi sejajar jalan.
-                    if (Math.Abs(cross) < parallelMin && Math.Abs(near) > Math.Abs(cross)) { nx = sx; ny = sy; }
+                    if (Math.Abs(cross) < parallelMin && Math.Abs(alongRoad) > Math.Abs(cross)) { nx = sx; ny = sy; }
                     else { nx = -sy; ny = sx; }
                     double mx = (pair.A.Point.X + pair.B.Point.X) / 2.0, my = (pair.A.Point.Y + pair.B.Point.Y) / 2.0;
 

@@ -69,15 +69,15 @@ public static class LotLines
     // terminates on the boundary beside it. Road edges aren't touched here.
     private static void Touch(List<Seg> lines)
     {
-        var roads = new STRtree<Seg>();
-        foreach (var s in lines) roads.Insert(s.Env, s);
+        var index = new STRtree<Seg>();
+        foreach (var s in lines) index.Insert(s.Env, s);
         foreach (var s in lines)
             for (int e = 0; e < 2; e++)
             {
                 var p = s.End(e);
                 var env = new Envelope(p);
                 env.ExpandBy(0.05);
-                var near = roads.Query(env).Where(k => !ReferenceEquals(k, s) && DistSeg(p, k) <= 0.05).ToList();
+                var near = index.Query(env).Where(k => !ReferenceEquals(k, s) && DistSeg(p, k) <= 0.05).ToList();
                 // An end that already sits on a line's endpoint is a proper junction and is left
                 // unchanged.
                 if (near.Count == 0 || near.Any(k => k.A.Distance(p) < 1e-6 || k.B.Distance(p) < 1e-6)) continue;

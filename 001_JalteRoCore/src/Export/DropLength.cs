@@ -214,7 +214,7 @@ public static class DropLength
 			int PoleNode(int pole)
 				=> poleNode.TryGetValue(pole, out int node) ? node : poleNode[pole] = Node(poles[pole]);
 
-			(double At, XY Point, double Off) CrossPoint(int line, XY p)
+			(double At, XY Point, double Off) ClosestOnLine(int line, XY p)
 			{
 				List<XY> v = polylines[line];
 				(double At, XY Point, double Off) best = (0, v[0], double.PositiveInfinity);
@@ -274,7 +274,7 @@ public static class DropLength
 					box.ExpandBy(joinTolerance);
 					List<(int Line, (double At, XY Point, double Off) Hit)> hits = [.. lineIndex.Query(box)
 						.Where(o => o != line)
-						.Select(o => (o, CrossPoint(o, end)))
+						.Select(o => (o, ClosestOnLine(o, end)))
 						.Where(x => x.Item2.Off <= joinTolerance)
 						.OrderBy(x => x.Item2.Off)];
 					// Only the closest other line is linked; further lines within tolerance are

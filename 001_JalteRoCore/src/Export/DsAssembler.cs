@@ -24,8 +24,7 @@ public sealed class DsAssembler
 
     public static ExportModel Assemble(DrawingData data, IdScheme scheme, string drawingName, Action<string>? log = null)
     {
-        var a = new DsAssembler(scheme);
-        return a.Run(data, drawingName, log);
+        return new DsAssembler(scheme).Run(data, drawingName, log);
     }
 
     private void Warn(string message, XY? at = null, params string[] handles)
@@ -87,29 +86,29 @@ public sealed class DsAssembler
             data.Cables, data.Fats.Select(f => f.Point).Concat(data.Fdts.Select(f => f.Point)), data.Poles));
         _warnings.AddRange(ExportChecks.LonelyPoles(poles, data.Cables.Concat(data.Slings)));
 
-        var entities = new ExportModel { Mode = ExportMode.DS };
+        var model = new ExportModel { Mode = ExportMode.DS };
         foreach (var g in groups)
         {
-            entities.Entities.Add(new ExportEntity { Type = "FDT", FdtNum = IdParser.ParseFdtNumber(g.Fdt.Id, _scheme),
+            model.Entities.Add(new ExportEntity { Type = "FDT", FdtNum = IdParser.ParseFdtNumber(g.Fdt.Id, _scheme),
                 Layer = "FDT", Text = g.Fdt.ShownId, Point = g.Fdt.Point });
             foreach (var line in g.Lines)
             {
                 var fdtNum = IdParser.ParseFdtNumber(g.Fdt.Id, _scheme);
                 foreach (var fat in line.Fats)
-                    entities.Entities.Add(new ExportEntity { Type = "FAT", FdtNum = fdtNum, LineLetter = line.Letter,
+                    model.Entities.Add(new ExportEntity { Type = "FAT", FdtNum = fdtNum, LineLetter = line.Letter,
                         FatId = fat.Id, Layer = "FAT", Text = fat.Id, Point = fat.Point, Handle = fat.Handle });
                 foreach (var p in line.Poles)
-                    entities.Entities.Add(new ExportEntity { Type = "POLE", FdtNum = fdtNum, LineLetter = line.Letter,
+                    model.Entities.Add(new ExportEntity { Type = "POLE", FdtNum = fdtNum, LineLetter = line.Letter,
                         Classification = p.Class ?? "", Layer = p.Layer, Text = p.Text, Point = p.Point, Handle = p.Handle });
                 foreach (var c in line.Cables)
-                    entities.Entities.Add(new ExportEntity { Type = "CABLE", FdtNum = fdtNum, LineLetter = line.Letter,
+                    model.Entities.Add(new ExportEntity { Type = "CABLE", FdtNum = fdtNum, LineLetter = line.Letter,
                         Layer = c.Layer, Point = c.Vertices[0], GeometryType = "LINESTRING", Vertices = c.Vertices, Handle = c.Handle });
                 foreach (var s in line.Slings)
-                    entities.Entities.Add(new ExportEntity { Type = "SLING", FdtNum = fdtNum, LineLetter = line.Letter,
+                    model.Entities.Add(new ExportEntity { Type = "SLING", FdtNum = fdtNum, LineLetter = line.Letter,
                         Layer = s.Layer, Point = s.Vertices[0], GeometryType = "LINESTRING", Vertices = s.Vertices, Handle = s.Handle });
             }
         }
-        // fatHp is keyed by FAT ID. FATs whose FDT is missing still get homepass entities here,
+        // fatHp is keyed by FAT ID. FATs whose FDT is missing still get homepass model here,
         // with the FDT number taken from their ID.
         foreach (var (fatId, hpPolys, hpTexts) in fatHp)
         {
@@ -117,18 +116,18 @@ public sealed class DsAssembler
             int fdtNum = IdParser.ParseFdtNumber(p.Prefix, _scheme);
             // One entity per FAT AREA polygon.
             foreach (var hp in hpPolys)
-                entities.Entities.Add(new ExportEntity { Type = "HOMEPASS_POLYGON", FdtNum = fdtNum, LineLetter = p.Line, FatId = fatId,
+                model.Entities.Add(new ExportEntity { Type = "HOMEPASS_POLYGON", FdtNum = fdtNum, LineLetter = p.Line, FatId = fatId,
                     Layer = "FAT AREA", Point = hp.Vertices[0], GeometryType = "POLYGON", Vertices = hp.Vertices });
             foreach (var t in hpTexts)
-                entities.Entities.Add(new ExportEntity { Type = "HOMEPASS_TEXT", FdtNum = fdtNum, LineLetter = p.Line, FatId = fatId,
+                model.Entities.Add(new ExportEntity { Type = "HOMEPASS_TEXT", FdtNum = fdtNum, LineLetter = p.Line, FatId = fatId,
                     Layer = "HOMEPASS", Text = t.Text, Point = t.Point });
         }
 
         // All warnings must be added before this point. FillSummary copies _warnings, and later
         // Warn calls would not reach the summary.
-        FillSummary(entities.Summary, groups, fatHp, drawingName);
+        FillSummary(model.Summary, groups, fatHp, drawingName);
         foreach (var w in _warnings) log?.Invoke($"WARNING: {w.Message}");
-        return entities;
+        return model;
     }
 
     private sealed class LineGroup
@@ -385,8 +384,8 @@ public sealed class DsAssembler
         // Sequence correction runs after the positional passes and before the MTI ID override. For
         // MTI, a line it sets by neighbours can still be replaced by the line read from the pole
         // ID.
-        var p3 = SequenceCorrection(groups, poles, assigned, done);
-        CheckSequenceGaps(p3);
+        var sequenced = SequenceCorrection(groups, poles, assigned, done);
+        CheckSequenceGaps(sequenced);
 
         if (_scheme == IdScheme.Mti)
             ApplyMtiIds(groups, assigned, segs.Concat(slingSegs).ToList(), 3);
@@ -396,7 +395,7 @@ public sealed class DsAssembler
                 l.Poles.AddRange(assigned.Where(a => a.Fdt == g.Key && a.Line == l.Letter).Select(a => a.Pole));
     }
 
-    private sealed class P3Item
+    private sealed class SequencedPole
     {
         public int Seq;
         public string? Line;
@@ -404,14 +403,14 @@ public sealed class DsAssembler
         public PoleText Pole = null!;
     }
 
-    private List<P3Item> SequenceCorrection(List<FdtGroup> groups, List<PoleText> poles, List<Assigned> assigned, HashSet<PoleText> done)
+    private List<SequencedPole> SequenceCorrection(List<FdtGroup> groups, List<PoleText> poles, List<Assigned> assigned, HashSet<PoleText> done)
     {
-        var p3 = new List<P3Item>();
+        var sequenced = new List<SequencedPole>();
         foreach (var a in assigned)
         {
             if (IsExisting(a.Pole) || IsP001(a.Pole)) continue;
             int seq = IdParser.ParsePoleSequence(a.Pole.Text, _scheme);
-            if (seq > 0) p3.Add(new P3Item { Seq = seq, Line = a.Line, Fdt = a.Fdt, Pole = a.Pole });
+            if (seq > 0) sequenced.Add(new SequencedPole { Seq = seq, Line = a.Line, Fdt = a.Fdt, Pole = a.Pole });
         }
         foreach (var p in poles.Where(p => !IsExisting(p) && !IsP001(p) && !done.Contains(p)))
         {
@@ -419,38 +418,38 @@ public sealed class DsAssembler
             int num = IdParser.ParseFdtNumber(IdParser.ParsePoleFdtPrefix(p.Text, _scheme), _scheme);
             var fdtKey = groups.LastOrDefault(g => g.Number == num)?.Key;
             if (fdtKey is not null && seq > 0)
-                p3.Add(new P3Item { Seq = seq, Line = null, Fdt = fdtKey, Pole = p });
+                sequenced.Add(new SequencedPole { Seq = seq, Line = null, Fdt = fdtKey, Pole = p });
         }
-        p3 = p3.OrderBy(i => FdtNumber(i.Fdt)).ThenBy(i => i.Seq).ToList();
+        sequenced = sequenced.OrderBy(i => FdtNumber(i.Fdt)).ThenBy(i => i.Seq).ToList();
 
-        var corrections = new List<(P3Item Item, string Label)>();
-        for (int k = 0; k < p3.Count; k++)
+        var corrections = new List<(SequencedPole Item, string Label)>();
+        for (int k = 0; k < sequenced.Count; k++)
         {
-            var item = p3[k];
+            var item = sequenced[k];
             string? lineBefore = null, lineAfter = null;
             // Walk back to the nearest pole of the same FDT whose line is known. It counts only
             // when its own predecessor is on the same line, is in another FDT, or is absent, so a
             // pole that sits alone at a line change is not trusted.
             for (int i = k - 1; i >= 0 && lineBefore is null; i--)
             {
-                var o = p3[i];
-                // p3 is sorted by FDT number, then by sequence. A change of FDT ends the search,
+                var o = sequenced[i];
+                // sequenced is sorted by FDT number, then by sequence. A change of FDT ends the search,
                 // so neighbours never come from another FDT.
                 if (o.Fdt != item.Fdt) break;
                 if (o.Line is not null)
                 {
-                    var prev = i - 1 >= 0 ? p3[i - 1] : null;
+                    var prev = i - 1 >= 0 ? sequenced[i - 1] : null;
                     if (prev is null || prev.Fdt != item.Fdt || prev.Line == o.Line)
                         lineBefore = o.Line;
                 }
             }
-            for (int i = k + 1; i < p3.Count && lineAfter is null; i++)
+            for (int i = k + 1; i < sequenced.Count && lineAfter is null; i++)
             {
-                var o = p3[i];
+                var o = sequenced[i];
                 if (o.Fdt != item.Fdt) break;
                 if (o.Line is not null)
                 {
-                    var nxt = i + 1 < p3.Count ? p3[i + 1] : null;
+                    var nxt = i + 1 < sequenced.Count ? sequenced[i + 1] : null;
                     if (nxt is null || nxt.Fdt != item.Fdt || nxt.Line == o.Line)
                         lineAfter = o.Line;
                 }
@@ -472,7 +471,7 @@ public sealed class DsAssembler
             if (existing is not null) existing.Line = line;
             else { assigned.Add(new Assigned { Pole = item.Pole, Fdt = item.Fdt, Line = line }); done.Add(item.Pole); }
         }
-        return p3;
+        return sequenced;
     }
 
     /// <summary>
@@ -481,13 +480,13 @@ public sealed class DsAssembler
     /// </summary>
     private static int FdtNumber(string key) => int.Parse(key[3..], CultureInfo.InvariantCulture);
 
-    private void CheckSequenceGaps(List<P3Item> p3)
+    private void CheckSequenceGaps(List<SequencedPole> sequenced)
     {
         bool mti = _scheme == IdScheme.Mti;
         // MTI ignores FDT boundaries and checks one sequence across the whole set, hence
         // "Cluster". Other schemes use the FDT-then-sequence order from SequenceCorrection and
         // only compare poles of the same FDT.
-        var listing = mti ? p3.OrderBy(i => i.Seq).ToList() : p3;
+        var listing = mti ? sequenced.OrderBy(i => i.Seq).ToList() : sequenced;
 
         static string Label(PoleText p)
         {
@@ -497,7 +496,7 @@ public sealed class DsAssembler
             return layerSuffix.Length > 0 ? $"{p.Text}({layerSuffix})" : p.Text;
         }
 
-        P3Item? prev = null;
+        SequencedPole? prev = null;
         foreach (var item in listing)
         {
             // Example: P3 followed by P6 warns for P4 and P5. A repeated or lower number gives no
@@ -588,7 +587,7 @@ public sealed class DsAssembler
 
     /// <summary>Homepass assignment independent of the DS group assembly. Keyed by FAT block here.</summary>
     public static List<(FatBlock Fat, List<PointText> Texts)> HomepassByFat(DrawingData data)
-        => AssignHomepass(data.Fats, data.FatAreas, data.HomepassTexts, data.Arrows, (_, _, _) => { }, f => (object)f)
+        => AssignHomepass(data.Fats, data.FatAreas, data.HomepassTexts, data.Arrows, (_, _, _) => { }, f => f)
             .Select(x => (x.Item1, x.Item3)).ToList();
 
     /// <summary>

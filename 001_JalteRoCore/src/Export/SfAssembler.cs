@@ -31,7 +31,7 @@ namespace JalteRo.Core.Export
             if (scheme == IdScheme.Std && fdt.Length > 0) fdt = IdParser.ClusterCode(fdt);
 
             var jcs = data.Jcs.Where(j => !j.Layer.ToUpperInvariant().Contains("EXISTING")).ToList();
-            var jx = data.Jcs.Where(j => j.Layer.ToUpperInvariant().Contains("EXISTING")).ToList();
+            var existingJcs = data.Jcs.Where(j => j.Layer.ToUpperInvariant().Contains("EXISTING")).ToList();
             var jrows = new List<(string Name, JcBlock Jc)>();
             var feeders = scheme == IdScheme.Mti ? SfCableIds.FeederPoles(data) : new List<(string, int, XY)>();
             var loops = new Dictionary<string, int>();
@@ -44,8 +44,7 @@ namespace JalteRo.Core.Export
                 if (cap != "OTHER") cap = cap.Substring(0, cap.Length - 1);
                 if (feeders.Count > 0)
                 {
-                    var f = feeders.MinBy(fp => Planar.Distance(fp.Item3, j.Jc.Point));
-                    var feeder = f.Item1;
+                    var feeder = feeders.MinBy(fp => Planar.Distance(fp.Item3, j.Jc.Point)).Item1;
                     // Loop numbers count per feeder in route order, so the first JC nearest feeder
                     // X is JB1 and the next is JB2.
                     loops[feeder] = loops.GetValueOrDefault(feeder) + 1;
@@ -63,20 +62,20 @@ namespace JalteRo.Core.Export
                 // even when feeder names are used.
                 seq++;
             }
-            for (int i = 0; i < jx.Count; i++) { var name = $"EXISTING JC {(i + 1).ToString("00", CultureInfo.InvariantCulture)}"; jrows.Add((name, jx[i])); s.ExistingJcNames.Add(name); }
+            for (int i = 0; i < existingJcs.Count; i++) { var name = $"EXISTING JC {(i + 1).ToString("00", CultureInfo.InvariantCulture)}"; jrows.Add((name, existingJcs[i])); s.ExistingJcNames.Add(name); }
 
             foreach (var j in jcs) if (RoutePosition(j.Point, data).Item1 >= 1e10) s.Warnings.Add(new ExportWarning(WarningKind.Issue, $"JC {j.Value} not near any cable", j.Point, null, null, new[] { j.Handle }));
 
-            var exSlacks = data.Slacks.Where(x => !x.Layer.ToUpperInvariant().Contains("EXISTING")).ToList();
-            var slacks = SfRoute.Order(data.Cables, data.Fdts.Select(f => (f.Point, IdParser.ParseFdtNumber(f.Id, scheme))).ToList(), exSlacks.Select(x => x.Point).ToList(), data.Jcs.Select(j => (j.Point, JalteRo.Core.Annotation.SfAnnotation.Cores(JcCapacity(j.Value)))).ToList()).ToList();
-            var exSlacks2 = data.Slacks.Where(x => x.Layer.ToUpperInvariant().Contains("EXISTING")).ToList();
+            var newSlacks = data.Slacks.Where(x => !x.Layer.ToUpperInvariant().Contains("EXISTING")).ToList();
+            var slacks = SfRoute.Order(data.Cables, data.Fdts.Select(f => (f.Point, IdParser.ParseFdtNumber(f.Id, scheme))).ToList(), newSlacks.Select(x => x.Point).ToList(), data.Jcs.Select(j => (j.Point, JalteRo.Core.Annotation.SfAnnotation.Cores(JcCapacity(j.Value)))).ToList()).ToList();
+            var existingSlacks = data.Slacks.Where(x => x.Layer.ToUpperInvariant().Contains("EXISTING")).ToList();
             var srows = new List<(string Name, SlackBlock Slack, bool Existing)>();
             var fseen = new Dictionary<string, int>();
             seq = 1;
             // The slack at index i must line up with slacks[i], so the projection runs before any
             // sorting. Slacks with no spot go last, and the rest sort by FDT number, network, then
             // distance.
-            foreach (var slack in exSlacks.Select((x, i) => (Slack: x, Pos: RoutePosition(x.Point, data), Spot: slacks[i])).OrderBy(t => !t.Spot.HasValue).ThenBy(t => t.Spot?.FdtNumber).ThenBy(t => t.Spot?.Network).ThenBy(t => t.Spot?.Distance))
+            foreach (var slack in newSlacks.Select((x, i) => (Slack: x, Pos: RoutePosition(x.Point, data), Spot: slacks[i])).OrderBy(t => !t.Spot.HasValue).ThenBy(t => t.Spot?.FdtNumber).ThenBy(t => t.Spot?.Network).ThenBy(t => t.Spot?.Distance))
             {
                 var nearest = data.Fdts.MinBy(f => Planar.Distance(f.Point, slack.Slack.Point));
                 // A slack within 6 m of an FDT gets an EXT.SLACK name instead of a sequence
@@ -99,7 +98,7 @@ namespace JalteRo.Core.Export
                     seq++;
                 }
             }
-            for (int i = 0; i < exSlacks2.Count; i++) { var name = $"EXISTING SLACK {(i + 1).ToString("00", CultureInfo.InvariantCulture)}"; s.SlackDefaultNames[exSlacks2[i].Handle] = name; srows.Add((Named(exSlacks2[i], name), exSlacks2[i], true)); s.ExistingSlackNames.Add(Named(exSlacks2[i], name)); }
+            for (int i = 0; i < existingSlacks.Count; i++) { var name = $"EXISTING SLACK {(i + 1).ToString("00", CultureInfo.InvariantCulture)}"; s.SlackDefaultNames[existingSlacks[i].Handle] = name; srows.Add((Named(existingSlacks[i], name), existingSlacks[i], true)); s.ExistingSlackNames.Add(Named(existingSlacks[i], name)); }
 
             foreach (var f in data.Fdts) m.Entities.Add(new ExportEntity { Mode = ExportMode.SF, Type = "FDT", Layer = "FDT", Text = f.ShownId, FdtId = f.ShownId, OltId = f.OltId ?? "", Point = f.Point });
             foreach (var jc in jrows.GroupBy(j => JcCapacity(j.Jc.Value))) foreach (var (name, j) in jc) m.Entities.Add(new ExportEntity { Mode = ExportMode.SF, Type = "JC", Capacity = jc.Key, Layer = j.Layer.Length > 0 ? j.Layer : "JC", Text = name, Point = j.Point, Handle = j.Handle });

@@ -21,10 +21,10 @@ public static class SfRoute
         var parent = Enumerable.Repeat(-2, n).ToArray();
         var start = new double[n];
         var reversed = new bool[n];
-        var group = new int[n];
-        var seq = new int[n];
+        var fdtNumber = new int[n];
+        var network = new int[n];
         var len = c.Select(x => Planar.Length(x.Vertices)).ToArray();
-        var seqv = 0;
+        var networkCount = 0;
         while (true)
         {
             var ends = Enumerable.Range(0, n).Where(k => parent[k] == -2)
@@ -39,7 +39,7 @@ public static class SfRoute
                 .ThenByDescending(e => fdts.Count == 0 ? 0 : fdts.Min(f => Planar.Distance(f.Pt, e.p))).ThenBy(e => e.p.X).ThenBy(e => e.p.Y).First();
             parent[f.k] = -1;
             reversed[f.k] = f.fwd;
-            seq[f.k] = seqv;
+            network[f.k] = networkCount;
             var q = new Queue<int>();
             q.Enqueue(f.k);
             while (q.Count > 0)
@@ -55,14 +55,14 @@ public static class SfRoute
                     var rev = a && b ? Along(t, j) < Along(s, j) : b;
                     // Start offsets add up along the chain, so a distance is measured from the
                     // walk's root.
-                    parent[k] = j; reversed[k] = rev; start[k] = start[j] + Along(rev ? t : s, j); seq[k] = seqv;
+                    parent[k] = j; reversed[k] = rev; start[k] = start[j] + Along(rev ? t : s, j); network[k] = networkCount;
                     q.Enqueue(k);
                 }
             }
-            seqv++;
+            networkCount++;
         }
         for (var k = 0; k < n; k++)
-            group[k] = fdts.Where(f => DistanceTo(f.Pt, c[k].Vertices) < Tolerance).Select(f => f.FdtNumber).DefaultIfEmpty(int.MaxValue).Min();
+            fdtNumber[k] = fdts.Where(f => DistanceTo(f.Pt, c[k].Vertices) < Tolerance).Select(f => f.FdtNumber).DefaultIfEmpty(int.MaxValue).Min();
         var changed = true;
         // The lowest terminal number spreads from child to parent until nothing changes, so a
         // whole branch toward the root takes the smallest number it touches.
@@ -70,11 +70,11 @@ public static class SfRoute
         {
             changed = false;
             for (var k = 0; k < n; k++)
-                if (parent[k] >= 0 && group[k] < group[parent[k]]) { group[parent[k]] = group[k]; changed = true; }
+                if (parent[k] >= 0 && fdtNumber[k] < fdtNumber[parent[k]]) { fdtNumber[parent[k]] = fdtNumber[k]; changed = true; }
         }
         // どのFDTにも触れないものは最も近いFDTに入れる
         for (var k = 0; k < n; k++)
-            if (group[k] == int.MaxValue) group[k] = fdts.Count == 0 ? 0 : fdts.MinBy(f => DistanceTo(f.Pt, c[k].Vertices)).FdtNumber;
+            if (fdtNumber[k] == int.MaxValue) fdtNumber[k] = fdts.Count == 0 ? 0 : fdts.MinBy(f => DistanceTo(f.Pt, c[k].Vertices)).FdtNumber;
 
         return points.Select<XY, Spot?>(p =>
         {
@@ -82,8 +82,8 @@ public static class SfRoute
             if (hit.Count == 0) return null;
             // Distances are rounded to half metres so a point on a joint between two cables
             // prefers the lower terminal number, then the nearer cable.
-            var (k, _, along) = hit.Select(x => (x.k, x.d, s: start[x.k] + Along(p, x.k))).OrderBy(x => Math.Round(x.s * 2) / 2).ThenBy(x => group[x.k]).ThenBy(x => x.d).First();
-            return new Spot(group[k], seq[k], along);
+            var (k, _, along) = hit.Select(x => (x.k, x.d, s: start[x.k] + Along(p, x.k))).OrderBy(x => Math.Round(x.s * 2) / 2).ThenBy(x => fdtNumber[x.k]).ThenBy(x => x.d).First();
+            return new Spot(fdtNumber[k], network[k], along);
         }).ToList();
 
         double Along(XY p, int k)

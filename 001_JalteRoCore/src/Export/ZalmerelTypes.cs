@@ -63,18 +63,18 @@ public static class KeptNames
         }
 
         // Names compare ignoring case, so "Pole" and "pole" count as the same name.
-        var unique = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        var savedCounts = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+        var savedNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var unsavedCounts = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
 
         foreach (KeptName block in cleaned)
         {
             if (block.Handle == block.SavedHandle)
             {
-                unique.Add(block.Name.Trim());
+                savedNames.Add(block.Name.Trim());
             }
             else
             {
-                savedCounts[block.Name.Trim()] = savedCounts.TryGetValue(block.Name.Trim(), out int count) ? count + 1 : 1;
+                unsavedCounts[block.Name.Trim()] = unsavedCounts.TryGetValue(block.Name.Trim(), out int count) ? count + 1 : 1;
             }
         }
 
@@ -85,9 +85,9 @@ public static class KeptNames
             string name = block.Name.Trim();
             // A block whose handle equals its saved handle always keeps its name; any other keeps
             // it only if no saved block uses the name and exactly one unsaved block has it.
-            // savedCounts[name] always exists here, since the first check failing means it was
+            // unsavedCounts[name] always exists here, since the first check failing means it was
             // counted.
-            if (block.Handle == block.SavedHandle || (!unique.Contains(name) && savedCounts[name] == 1))
+            if (block.Handle == block.SavedHandle || (!savedNames.Contains(name) && unsavedCounts[name] == 1))
             {
                 result[block.Handle] = name;
             }
