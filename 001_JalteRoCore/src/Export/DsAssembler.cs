@@ -108,7 +108,7 @@ public sealed class DsAssembler
                         Layer = s.Layer, Point = s.Vertices[0], GeometryType = "LINESTRING", Vertices = s.Vertices, Handle = s.Handle });
             }
         }
-        // fatHp is keyed by FAT ID. FATs whose FDT is missing still get homepass model here,
+        // fatHp is keyed by FAT ID. FATs whose FDT is missing still get homepass entities here,
         // with the FDT number taken from their ID.
         foreach (var (fatId, hpPolys, hpTexts) in fatHp)
         {

@@ -246,7 +246,7 @@ public partial class AnnotateCommands
 
             var ring = rest.Where(f => outlines.ContainsKey(f.FdtNum!.Value))
 
-                           .Select(f => (FdtId: f, Outline: Ring(db, outlines[f.FdtNum!.Value]))).ToList();
+                           .Select(f => (Fdt: f, Outline: Ring(db, outlines[f.FdtNum!.Value]))).ToList();
 
             // Every copy gets its own band to the right of the drawing, so they never grow into
 
@@ -269,7 +269,7 @@ public partial class AnnotateCommands
 
             {
 
-                var fdtId = ring[i].FdtId.FdtNum!.Value;
+                var fdtId = ring[i].Fdt.FdtNum!.Value;
 
                 // Copies shift along X only, so each keeps the vertical position of its source.
                 var move = Matrix3d.Displacement(new Vector3d(shifts[i], 0, 0));
@@ -278,9 +278,9 @@ public partial class AnnotateCommands
 
                 var cables = model.Entities.Where(e => e.FdtNum == fdtId && e.Type is "CABLE" or "SLING").Select(e => e.Vertices).ToList();
 
-                var poleFats = new List<ObjectId>();
+                var homepassTexts = new List<ObjectId>();
 
-                var moves = CopyRegion(db, profile, among, fdtId, settled, cables, move, out var line, dims, poleFats);
+                var moves = CopyRegion(db, profile, among, fdtId, settled, cables, move, out var denah, dims, homepassTexts);
 
                 // moved holds only the copied outlines. The cleanup and the pole scaling below
                 // work from these.
@@ -288,13 +288,13 @@ public partial class AnnotateCommands
 
                 moved.Add(copied);
 
-                int trimmed = Trim(db, line, copied);
+                int trimmed = Trim(db, denah, copied);
 
-                scope.Write(L.T($"FDT {fdtId} ({ring[i].FdtId.Text}): {moves} object(s) copied {shifts[i]:0} m to the right, {trimmed} DENAH line(s) trimmed at the outline.",
+                scope.Write(L.T($"FDT {fdtId} ({ring[i].Fdt.Text}): {moves} object(s) copied {shifts[i]:0} m to the right, {trimmed} DENAH line(s) trimmed at the outline.",
 
-                    $"FDT {fdtId} ({ring[i].FdtId.Text}): {moves} objek disalin {shifts[i]:0} m ke kanan, {trimmed} garis DENAH dipotong di garis batas."));
+                    $"FDT {fdtId} ({ring[i].Fdt.Text}): {moves} objek disalin {shifts[i]:0} m ke kanan, {trimmed} garis DENAH dipotong di garis batas."));
 
-                scope.Write(FitHomepasses(db, profile, poleFats));
+                scope.Write(FitHomepasses(db, profile, homepassTexts));
 
             }
 
@@ -326,7 +326,7 @@ public partial class AnnotateCommands
 
             foreach (var n in report.Notes) scope.Write(n);
 
-            int dimmed = PolesAtScaleOne(db, profile, moved);
+            int sized = PolesAtScaleOne(db, profile, moved);
 
             int spanned = Dimension(db, dims);
 
@@ -336,7 +336,7 @@ public partial class AnnotateCommands
 
                 + L.T($"{report.FatsMoved} FAT(s) moved above the pole, {report.InfoPlaced} INFO block(s), {spanned} span dimension(s)",
 
-                $"{report.FatsMoved} FAT dipindah ke atas tiang, {report.InfoPlaced} blok INFO, {spanned} dimensi bentang") + (dimmed > 0 ? L.T($", {dimmed} pole block(s) set to scale 1.", $", {dimmed} blok tiang diset ke skala 1.") : "."));
+                $"{report.FatsMoved} FAT dipindah ke atas tiang, {report.InfoPlaced} blok INFO, {spanned} dimensi bentang") + (sized > 0 ? L.T($", {sized} pole block(s) set to scale 1.", $", {sized} blok tiang diset ke skala 1.") : "."));
 
         });
 

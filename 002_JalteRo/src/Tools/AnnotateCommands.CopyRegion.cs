@@ -30,7 +30,7 @@ public partial class AnnotateCommands
         {
             // The class name is checked before opening, so other entities are never opened.
             if (id.ObjectClass.DxfName != "INSERT") continue;
-            if ((DBObject)tr.GetObject(id, OpenMode.ForRead) is not BlockReference br) continue;
+            if (tr.GetObject(id, OpenMode.ForRead) is not BlockReference br) continue;
             if (!poles.Contains(CadUtil.EffectiveName(tr, br)) && !Wildcard.IsMatch(br.Layer, p.PoleLayerPattern)) continue;
             var sc = br.ScaleFactors;
             // Poles already at 1 on every axis within 1e-9 are left alone and not counted.
@@ -71,7 +71,7 @@ public partial class AnnotateCommands
         foreach (var id in CadUtil.ModelSpace(tr, db))
         {
             if (id.ObjectClass.DxfName != "LWPOLYLINE") continue;
-            if ((DBObject)tr.GetObject(id, OpenMode.ForRead) is not Polyline pl) continue;
+            if (tr.GetObject(id, OpenMode.ForRead) is not Polyline pl) continue;
             var tag = Tag(pl);
             // If two outlines carry the same plan number, the last one read wins.
             if (tag is ("AREA", var fdt)) d[fdt] = id;
@@ -86,7 +86,7 @@ public partial class AnnotateCommands
         foreach (var id in CadUtil.ModelSpace(tr, db))
         {
             if (id.ObjectClass.DxfName != "LWPOLYLINE") continue;
-            if ((DBObject)tr.GetObject(id, OpenMode.ForRead) is not Polyline pl) continue;
+            if (tr.GetObject(id, OpenMode.ForRead) is not Polyline pl) continue;
             // Rings with fewer than three vertices get no box. The tuple is (min X, min Y, max X,
             // max Y).
             if (Tag(pl) is ("COPY", var fdt) && CadUtil.Vertices(tr, pl) is { Count: > 2 } r)

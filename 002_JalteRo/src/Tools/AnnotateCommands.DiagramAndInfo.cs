@@ -351,8 +351,7 @@ public partial class AnnotateCommands
         // The layout is copied before the transaction starts, and is then looked up by name.
         KopLayout.CopyLayout(template, name);
         using var tr = db.TransactionManager.StartTransaction();
-        var id = LayoutManager.Current.GetLayoutId(name);
-        var layout = (Layout)tr.GetObject(id, OpenMode.ForRead);
+        var layout = (Layout)tr.GetObject(LayoutManager.Current.GetLayoutId(name), OpenMode.ForRead);
         EraseSummary(tr, layout.BlockTableRecordId, p);
         var vp = KopLayout.MainViewport(tr, layout.BlockTableRecordId, OpenMode.ForWrite);
         // Without a main viewport, the sheet is left unzoomed.

@@ -116,7 +116,7 @@ public partial class AnnotateCommands
 
         var bottom = r.Fdts.Min(f => f.Point.Y) - 150;   // under every FDT marker with room to spare
         double? rowCentre = null, top = null;
-        var clip = Kop.AreaName(scope.Document.Name);    // the drawing's area
+        var area = Kop.AreaName(scope.Document.Name);    // the drawing's area
         var preset = Presets.Load(p.KmlPreset);
         // The FDT capacities typed for the drawing: kept in the drawing, else in the pre-build cache.
         var stored = SiteStore.ReadPreAbd(db)?.FdtTypes;
@@ -192,7 +192,7 @@ public partial class AnnotateCommands
             {
             // An aspect of 0 is passed when there is no Excel picture.
             var layout = AbdSheets.FdtLayout(sheet, ports, excelTable?.Aspect ?? 0);
-            var main = AbdSheets.MainCore(sheet, area: clip);
+            var main = AbdSheets.MainCore(sheet, area: area);
             // The FDT LAYOUT and MAIN CORE drawings stand side by side on one baseline, a margin apart.
             var diag = layout.Diagram;
             // The margin is twice the largest side of either drawing. Sizes 40x30 and 60x50 give

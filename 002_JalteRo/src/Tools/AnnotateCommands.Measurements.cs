@@ -209,7 +209,7 @@ public partial class AnnotateCommands
     private static Core.Annotation.AbdMeasurements.Sheet? ReadSource(string path, bool otdr, int fdt,
         OtdrSource source, Action<string> write)
     {
-        var forOtdr = otdr ? "OTDR" : "OPM";
+        var kind = otdr ? "OTDR" : "OPM";
         var isPdf = path.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase);
         // && binds tighter than ||, so a folder is read as PDFs only for OPM or for OTDR in PDF
         // mode. In Sor or Excel mode, an OTDR folder falls through to the .sor branch.
@@ -221,7 +221,7 @@ public partial class AnnotateCommands
                     ? isPdf ? [path] : Directory.GetFiles(path, "*.pdf").OrderBy(f => f, StringComparer.OrdinalIgnoreCase).ToList()
                     : Core.Annotation.MeasurementPdf.OtdrFiles(path))
                 .ToList();
-            return ReadPdfs(write, files, forOtdr, fdt);
+            return ReadPdfs(write, files, kind, fdt);
         }
 
         if (otdr && (Directory.Exists(path) || path.EndsWith(".sor", StringComparison.OrdinalIgnoreCase)))

@@ -45,7 +45,7 @@ public partial class AnnotateCommands
 
         // Symbols without an insertion point are ignored, and only cables with at least one
         // segment are kept.
-        List<ExportEntity> box = model.Entities
+        List<ExportEntity> fdtEntities = model.Entities
             .Where(e => e.Type is "FDT" && e.Point is not null).ToList();
         List<ExportEntity> joint = model.Entities
             .Where(e => e.Type is "JC" && e.Point is not null).ToList();
@@ -57,7 +57,7 @@ public partial class AnnotateCommands
 
         // BALIKPAPAN: the same FDT id on a second FDT block further away than the copy distance
         // means the SF annotation copy is already there, so the command stops and points at it.
-        foreach (ExportEntity f in box)
+        foreach (ExportEntity f in fdtEntities)
         {
             // A block with the same id within CopyMinDistance is this FDT itself. Only one farther
             // away counts, and the nearest such block is reported.
@@ -81,15 +81,15 @@ public partial class AnnotateCommands
 
         // BALIKPAPAN: the real homepass and FAT port count per FDT, read from the DS drawing.
         // Cancel or "-" leaves them "-".
-        Dictionary<string, (int Head, int Port)> ds = DsCounts(scope, ed, doc.Name, p, box);
+        Dictionary<string, (int Hp, int Fat)> ds = DsCounts(scope, ed, doc.Name, p, fdtEntities);
 
         // BALIKPAPAN: the copied region is the closed outline - one already drawn is reused,
         // else it is drawn around the design and the user confirms before anything is copied.
         ObjectId outline = SfOutline(db);
-        List<XY> ruler;
+        List<XY> ring;
         if (outline.IsNull)
         {
-            ruler = AnnotationPlan.Region(
+            ring = AnnotationPlan.Region(
                 design.Select(c => (IReadOnlyList<XY>)c.Vertices)
                     .Concat(model.Entities
                         .Where(e => e.Type is "POLE" or "FDT" or "JC" or "SLACK" && e.Point is not null)
@@ -98,7 +98,7 @@ public partial class AnnotateCommands
                 p.AnnotationMargin);
             // Fewer than three points cannot enclose an area, which means nothing was found to
             // copy.
-            if (ruler.Count < 3)
+            if (ring.Count < 3)
             {
                 scope.Write(L.T("Nothing to copy (no cable, pole or FDT in the selection).",
                                 "Tidak ada yang disalin (tidak ada kabel, tiang atau FDT di pilihan)."));
@@ -107,7 +107,7 @@ public partial class AnnotateCommands
 
             // Tagged SfArea, which is what SfOutline looks for, so the next run reuses this
             // outline instead of drawing a new one.
-            outline = DrawOutline(db, p, ruler, SfArea, 0);
+            outline = DrawOutline(db, p, ring, SfArea, 0);
             scope.Write(L.T("Outline of the SF region drawn on layer \"" + p.AnnotationLayer + "\" (everything inside is copied). ",
                             "Garis batas region SF digambar di layer \"" + p.AnnotationLayer + "\" (semua di dalamnya disalin). ")
                         + L.T("To change it, answer No, move its grips and run KJTANNOTATE again.",
@@ -126,19 +126,19 @@ public partial class AnnotateCommands
         db.UpdateExt(true);
         // The ring is re-read from the outline entity itself, so a reused outline whose grips were
         // moved is copied by its current shape, not by the computed region.
-        ruler = Ring(db, outline);
+        ring = Ring(db, outline);
 
         // The copy's left edge lands AnnotationGap to the right of everything already drawn. For
         // example, with Extmax.X = 5000, a gap of 200 and an outline whose leftmost X is 1000, dx
         // = 5000 + 200 - 1000 = 4200, so the copy starts at X = 5200.
-        double dx = db.Extmax.X + p.AnnotationGap - ruler.Min(v => v.X);
+        double dx = db.Extmax.X + p.AnnotationGap - ring.Min(v => v.X);
         Matrix3d moveRight = Matrix3d.Displacement(new Vector3d(dx, 0, 0));
 
         // BALIKPAPAN: everything inside the outline is copied, except what is on the arrow layer
         // and the annotation layer.
         ObjectIdCollection everything = new();
         using (OpenCloseTransaction trx = db.TransactionManager.StartOpenCloseTransaction())
-            foreach (ObjectId id in AreaInput.ObjectsIn(db, ruler, outline))
+            foreach (ObjectId id in AreaInput.ObjectsIn(db, ring, outline))
             {
                 string layer = ((Entity)trx.GetObject(id, OpenMode.ForRead)).Layer;
                 // Layer names are matched as wildcard patterns, so either profile setting can
@@ -148,14 +148,14 @@ public partial class AnnotateCommands
                     everything.Add(id);
             }
 
-        List<ObjectId> cops = new();
-        int items = CloneMoved(db, p, everything, moveRight, out List<ObjectId> poleText, cops, null);
+        List<ObjectId> lines = new();
+        int items = CloneMoved(db, p, everything, moveRight, out List<ObjectId> denah, lines, null);
 
         // The outline of the copied region is copied too, marked as the copy's outline.
         ObjectId outlineCopy = CopyOutline(db, outline, 0, moveRight, SfCopy);
 
         // The copied DENAH lines are trimmed at the copied outline.
-        int cut = Trim(db, poleText, outlineCopy);
+        int cut = Trim(db, denah, outlineCopy);
         scope.Write(L.T($"SF: {items} object(s) copied {dx:0} m to the right, {cut} DENAH line(s) trimmed at the outline.",
                         $"SF: {items} objek disalin {dx:0} m ke kanan, {cut} garis DENAH dipotong di garis batas."));
 
@@ -190,12 +190,12 @@ public partial class AnnotateCommands
         // Runs after the cleanup transaction is committed, on the replaced pole blocks inside the
         // copy.
         int scaled = PolesAtScaleOne(db, p, new List<ObjectId> { outlineCopy });
-        int dims = Dimension(db, cops);
+        int dims = Dimension(db, lines);
 
         // BALIKPAPAN: the FDT, closure and COIL information is placed at the copied positions.
         XY by = new(dx, 0);
         var (count, closures, coils) = SfInfo(
-            db, p, doc.Name, box, joint, slack, design, data.Poles,
+            db, p, doc.Name, fdtEntities, joint, slack, design, data.Poles,
             ds, v => new XY(v.X + by.X, v.Y + by.Y));
         scope.Write(L.T($"SF annotation: {done.PolesReplaced} pole block(s), {done.TextsMoved} label(s) below the pole, {done.FdtsMoved} FDT(s) above the pole, ",
                         $"Anotasi SF: {done.PolesReplaced} blok tiang, {done.TextsMoved} label di bawah tiang, {done.FdtsMoved} FDT di atas tiang, ")
@@ -227,12 +227,12 @@ public partial class AnnotateCommands
     /// BALIKPAPAN: {FDT id -> (homepass, FAT)} from the DS drawing. Empty ("-" everywhere) when
     /// no DS drawing is picked.
     /// </summary>
-    private static Dictionary<string, (int Head, int Port)> DsCounts(
+    private static Dictionary<string, (int Hp, int Fat)> DsCounts(
         CommandScope scope, Editor ed, string sfPath, ToolProfile p, List<ExportEntity> fdts)
     {
         // Case-insensitive, matching the case-insensitive id comparison against the DS FDT blocks
         // below.
-        Dictionary<string, (int Head, int Port)> counts = new(StringComparer.OrdinalIgnoreCase);
+        Dictionary<string, (int Hp, int Fat)> counts = new(StringComparer.OrdinalIgnoreCase);
         // With no FDT in the selection there are no boxes to fill, so the user is not asked for a
         // DS drawing.
         if (fdts.Count == 0)

@@ -282,7 +282,7 @@ public partial class AnnotateCommands
         return tiles.Count;
     }
 
-    private static readonly Dictionary<TextFont, (string Face, string Bigface, string Typeface, double Scale)> DiagramStyles = new()
+    private static readonly Dictionary<TextFont, (string Name, string FileName, string Typeface, double Scale)> DiagramStyles = new()
     {
         [TextFont.Plain] = ("ZALMEREL ABD", "simplex.shx", "", 0.8),
         [TextFont.Title] = ("ZALMEREL ABD TITLE", "simsun.ttc", "SimSun", 0.7),
@@ -294,9 +294,9 @@ public partial class AnnotateCommands
     /// <summary>依副檔名選擇來源（.sor、.pdf，其餘視為 Excel / CSV）讀取量測表。</summary>
     internal static AbdMeasurements.Sheet ReadSheet(string path, bool otdr, int fdt, Action<string> log)
     {
-        var kind = Path.GetExtension(path).ToLowerInvariant();
+        var extension = Path.GetExtension(path).ToLowerInvariant();
         // The extension match ignores case; anything else, including no extension, is read as a sheet (Excel / CSV).
-        var src = kind == ".sor" ? OtdrSource.Sor : kind == ".pdf" ? OtdrSource.Pdf : OtdrSource.Excel;
+        var src = extension == ".sor" ? OtdrSource.Sor : extension == ".pdf" ? OtdrSource.Pdf : OtdrSource.Excel;
         return ReadSource(path, otdr, fdt, src, log);
     }
 

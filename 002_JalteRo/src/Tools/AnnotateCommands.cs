@@ -165,7 +165,7 @@ public partial class AnnotateCommands
     {
         // Homepass polygons go to Region apart from the other entities. The other entities give
         // their vertices, or their single point, or nothing.
-        var scope = new List<XY>(AnnotationPlan.Region(
+        var region = new List<XY>(AnnotationPlan.Region(
             model.Entities.Where(e => e.Type != "HOMEPASS_POLYGON")
                 .Select(e => e.Vertices.Count > 0 ? e.Vertices :
                     e.Point is { } at ? new List<XY> { at } : new List<XY>()),
@@ -174,10 +174,10 @@ public partial class AnnotateCommands
         var no = new AbdCopyResult(0, 0, new List<ObjectId>(), false, false, ObjectId.Null, 0, "");
         // A region with fewer than three vertices has no area, so nothing is copied and the empty
         // result is returned.
-        if (scope.Count < 3)
+        if (region.Count < 3)
             return no;
-        bool master = false;
-        bool any = false;
+        bool hasInfo = false;
+        bool hasDims = false;
 
         var copied = new ObjectIdCollection();
         var source = new HashSet<ObjectId>();
@@ -190,17 +190,17 @@ public partial class AnnotateCommands
         {
             // Entities on the arrow or annotation layers (wildcard match) are left out, as are OLE
             // frames and raster images.
-            foreach (ObjectId id in AreaInput.ObjectsIn(db, scope, default))
+            foreach (ObjectId id in AreaInput.ObjectsIn(db, region, default))
                 if (tx.GetObject(id, OpenMode.ForRead) is Entity e
                     && e is not Ole2Frame and not RasterImage
                     && !Wildcard.IsMatch(e.Layer, profile.ArrowLayer) && !Wildcard.IsMatch(e.Layer, profile.AnnotationLayer))
                 {
                     copied.Add(id);
                     source.Add(id);
-                    any |= e is Dimension;
+                    hasDims |= e is Dimension;
                     // Set when any copied block's effective name equals the FAT INFO block name,
                     // ignoring case.
-                    master |= tx.GetObject(id, OpenMode.ForRead) is BlockReference masterFat
+                    hasInfo |= tx.GetObject(id, OpenMode.ForRead) is BlockReference masterFat
                               && CadUtil.EffectiveName(tx, masterFat).Equals(profile.FatInfoBlock, StringComparison.OrdinalIgnoreCase);
                 }
 
@@ -216,7 +216,7 @@ public partial class AnnotateCommands
         if (copied.Count == 0)
             return no;
 
-        double minX = scope.Min(v => v.X), maxX = scope.Max(v => v.X), minY = scope.Min(v => v.Y), maxY = scope.Max(v => v.Y);
+        double minX = region.Min(v => v.X), maxX = region.Max(v => v.X), minY = region.Min(v => v.Y), maxY = region.Max(v => v.Y);
 
         // Extents are refreshed first so that Extmax includes everything now in model space.
         db.UpdateExt(true);
@@ -240,17 +240,17 @@ public partial class AnnotateCommands
         // The shift never goes beyond the past-the-extents value.
         shift = Math.Min(shift, tiled);
 
-        var cloned = new List<ObjectId>();
-        var wanted = new List<ObjectId>();
-        int pole = CloneMoved(db, profile, copied,
-            Matrix3d.Displacement(new Vector3d(shift, 0, 0)), out var ids, cloned, wanted);
+        var lines = new List<ObjectId>();
+        var homepassTexts = new List<ObjectId>();
+        int count = CloneMoved(db, profile, copied,
+            Matrix3d.Displacement(new Vector3d(shift, 0, 0)), out var denah, lines, homepassTexts);
 
         // The outline is the region moved by the same shift, and it is the boundary the clones are
         // trimmed to.
         var outline = DrawOutline(db, profile,
-            scope.Select(v => new XY(v.X + shift, v.Y)).ToList(), "ABDCOPY", 0);
-        int trimmed = Trim(db, ids, outline);
-        return new AbdCopyResult(pole, shift, cloned, master, any, outline, trimmed, FitHomepasses(db, profile, wanted));
+            region.Select(v => new XY(v.X + shift, v.Y)).ToList(), "ABDCOPY", 0);
+        int trimmed = Trim(db, denah, outline);
+        return new AbdCopyResult(count, shift, lines, hasInfo, hasDims, outline, trimmed, FitHomepasses(db, profile, homepassTexts));
     }
 
     /// <summary>

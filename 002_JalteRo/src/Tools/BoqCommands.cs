@@ -176,7 +176,7 @@ public class BoqCommands
     private static BoqFillRequest Ds(Cad.CommandScope scope, ExportRun run, SiteInfo site, List<string> notes, List<string> info)
     {
         // Copies of the design in the drawing: the BOQ should count the MASTER only.
-        (int copies, XY resultMaster)? design = DesignCopies.Detect(run.Data.Fats);
+        (int Count, XY Median)? design = DesignCopies.Detect(run.Data.Fats);
         if (design is { } dc) scope.Write(DesignCopies.Message(dc, "FAT IDs") + L.T(" - select the MASTER only.", " - pilih MASTER saja."));
         PreAbdValues preAbd = Cad.SiteStore.PreAbdValuesOf(scope.Document.Database, scope.Document.Name);
         DsBoq ds = BoqQuantities.Ds(run.Model, Presets.Load(run.Profile.KmlPreset), NavigatorData.LengthOf, preAbd, site.OltName, site.Cluster);
@@ -198,7 +198,7 @@ public class BoqCommands
     /// <summary>The SF quantities plus the FAT and homepass counts per FDT read from the DS KMZ found near the drawing; without one, a note says Total Core SF and HP are 0.</summary>
     private static BoqFillRequest Sf(Cad.CommandScope scope, ExportRun run, SiteInfo site, List<string> notes, List<string> info)
     {
-        (int copies, XY resultMaster)? fdtCopies = DesignCopies.Detect(run.Data.Fdts.Select(f => (f.Id, f.Point)));
+        (int Count, XY Median)? fdtCopies = DesignCopies.Detect(run.Data.Fdts.Select(f => (f.Id, f.Point)));
         if (fdtCopies is { } dc) scope.Write(DesignCopies.Message(dc, "FDT IDs") + L.T(" - select the MASTER only.", " - pilih MASTER saja."));
         List<string> fdts = BoqQuantities.FdtIds(run.Model);
         List<DsFdtCount> counts = new();

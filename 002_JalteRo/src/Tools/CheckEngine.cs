@@ -66,14 +66,14 @@ public static class CheckEngine
         if (missing.Count > 0)
             Add(Severity.Info, "Blocks", L.T("Block definitions not in this drawing yet (imported from the library when a tool needs them): " + string.Join(", ", missing) + ".", "Definisi blok yang belum ada di drawing ini (diambil dari library saat tool memerlukannya): " + string.Join(", ", missing) + "."));
 
-        int newPoles = 0, existingLayerPoles = 0, hidden = 0;
+        int newPoles = 0, newLayerLabels = 0, hidden = 0;
         var visiblePoles = new List<XY>();           // blok tiang yang terlihat
-        var exConvert = new[] { p.NewPoleBlock, p.PoleBlock }.Concat(p.ExistingPoleBlockList).ToList();
+        var poleBlocks = new[] { p.NewPoleBlock, p.PoleBlock }.Concat(p.ExistingPoleBlockList).ToList();
         var expLayers = (p.FdtLayer + "," + p.FatLayer + "," + p.PoleLayerPattern + "," + p.CableLayerPattern + "," + p.FatAreaLayer + "," + p.HomepassLayer + "," + p.ArrowLayer + "," + p.SlingLayers)
             .Split(',').ToArray();
         // With a selection only those objects are scanned; without one, the whole model space.
-        var nms = selection ?? CadUtil.ModelSpace(tr, db, OpenMode.ForRead).Cast<ObjectId>().ToList();
-        foreach (var id in nms) // Fix/preview: seleksi ruang kerja; Periksa: seluruh model space
+        var toScan = selection ?? CadUtil.ModelSpace(tr, db, OpenMode.ForRead).Cast<ObjectId>().ToList();
+        foreach (var id in toScan) // Fix/preview: seleksi ruang kerja; Periksa: seluruh model space
         {
             var e = (Entity)tr.GetObject(id, OpenMode.ForRead);
             // The export layer patterns are joined into one comma list, so an object counts as
@@ -86,7 +86,7 @@ public static class CheckEngine
                     if (n.Equals(p.NewPoleBlock, StringComparison.OrdinalIgnoreCase)) newPoles++;
                     // Pole blocks of any kind (new, converted or existing) count as visible poles
                     // only when shown; these are preferred later for distances.
-                    if (CadUtil.IsVisible(tr, br) && exConvert.Any(name => name.Equals(n, StringComparison.OrdinalIgnoreCase))) visiblePoles.Add(CadUtil.XY(br.Position));
+                    if (CadUtil.IsVisible(tr, br) && poleBlocks.Any(name => name.Equals(n, StringComparison.OrdinalIgnoreCase))) visiblePoles.Add(CadUtil.XY(br.Position));
                     // The else-if means a block on both the FDT and FAT layers is reported at most
                     // once, as an FDT problem.
                     if (Wildcard.IsMatch(br.Layer, p.FdtLayer) && CadUtil.Attribute(tr, br, p.FdtIdTag) == null)
@@ -96,7 +96,7 @@ public static class CheckEngine
                     break;
                 // Labels are counted only when they sit exactly on the new-pole layer
                 // (case-insensitive).
-                case DBText t when t.Layer.Equals(p.NewPoleLayer, StringComparison.OrdinalIgnoreCase): existingLayerPoles++; break;
+                case DBText t when t.Layer.Equals(p.NewPoleLayer, StringComparison.OrdinalIgnoreCase): newLayerLabels++; break;
                 // Only open curves on the FAT AREA layer are reported.
                 case Curve c when Wildcard.IsMatch(c.Layer, p.FatAreaLayer) && !CadUtil.IsClosed(c):
                     Add(Severity.Error, "Geometry", L.T("FAT AREA polyline is not closed - its homepasses are not counted.", "Polyline FAT AREA tidak tertutup - homepass-nya tidak dihitung."), CadUtil.XY(c.StartPoint)); break;
@@ -105,8 +105,8 @@ public static class CheckEngine
 
         if (newPoles > 0)
             Add(Severity.Info, "Blocks", L.T($"{newPoles} {p.NewPoleBlock} block(s) not replaced by {p.PoleBlock} - fine in the MASTER; the annotation copies (Annotation Copy / Keymap) get {p.PoleBlock} blocks.", $"{newPoles} blok {p.NewPoleBlock} belum diganti dengan {p.PoleBlock} - wajar di MASTER; salinan anotasi (Salinan Anotasi / Keymap) mendapat blok {p.PoleBlock}."));
-        if (existingLayerPoles > 0)
-            Add(Severity.Warning, "Layers", L.T($"{existingLayerPoles} pole label(s) still on layer {p.NewPoleLayer} - move them to their size layer ({p.LayerAtFdt} / {p.LayerAtFatOrTurn} / {p.LayerStraight}); KJTAUTOPOLE does it for the labels it writes.", $"{existingLayerPoles} label tiang masih di layer {p.NewPoleLayer} - pindahkan ke layer ukurannya ({p.LayerAtFdt} / {p.LayerAtFatOrTurn} / {p.LayerStraight}); KJTAUTOPOLE melakukannya untuk label yang ditulisnya."));
+        if (newLayerLabels > 0)
+            Add(Severity.Warning, "Layers", L.T($"{newLayerLabels} pole label(s) still on layer {p.NewPoleLayer} - move them to their size layer ({p.LayerAtFdt} / {p.LayerAtFatOrTurn} / {p.LayerStraight}); KJTAUTOPOLE does it for the labels it writes.", $"{newLayerLabels} label tiang masih di layer {p.NewPoleLayer} - pindahkan ke layer ukurannya ({p.LayerAtFdt} / {p.LayerAtFatOrTurn} / {p.LayerStraight}); KJTAUTOPOLE melakukannya untuk label yang ditulisnya."));
         if (hidden > 0)
             Add(Severity.Warning, "Layers", L.T($"{hidden} object(s) on export layers are hidden (frozen/off layer or invisible) and will not be exported.", $"{hidden} objek di layer export tersembunyi (layer frozen/off atau tidak terlihat) dan tidak akan di-export."));
 
@@ -159,15 +159,15 @@ public static class CheckEngine
         foreach (var d in drops.Where(d => d.Length > p.MaxDropLength).OrderByDescending(d => d.Length))
         {
             // Straight-line FAT-to-house distance, shown next to the routed length.
-            var cat = Planar.Distance(d.Fat.Point, d.Homepass.Point);
-            var cmd = d.ViaPole
+            var direct = Planar.Distance(d.Fat.Point, d.Homepass.Point);
+            var firstLeg = d.ViaPole
                 ? L.T($"{d.Straight:0} m to the nearest pole (no cable/sling of this FAT within {p.MaxPoleToHomepass:0} m)", $"{d.Straight:0} m ke tiang terdekat (tidak ada kabel/sling FAT ini dalam {p.MaxPoleToHomepass:0} m)")
                 : L.T($"{d.Straight:0} m to the cable/sling", $"{d.Straight:0} m ke kabel/sling");
             // Adds a detour note when the routed drop is more than three times the straight line.
             // For example, 300 m routed against 80 m straight: 300 > 240, so the note is added.
-            var col = d.Length > 3 * cat ? L.T(" - the cables that reach this FAT run far around", " - kabel yang mencapai FAT ini memutar jauh") : "";
-            Add(Severity.Warning, "Drop length", L.T($"Homepass \"{d.Homepass.Text}\" is {d.Length:0} m from FAT {d.Fat.Id}: {cmd}, then along the cables ", $"Homepass \"{d.Homepass.Text}\" berjarak {d.Length:0} m dari FAT {d.Fat.Id}: {cmd}, lalu mengikuti kabel ") +
-                L.T($"(max {p.MaxDropLength:0} m; {cat:0} m in a straight line{col}).", $"(maks {p.MaxDropLength:0} m; {cat:0} m garis lurus{col})."),
+            var detourNote = d.Length > 3 * direct ? L.T(" - the cables that reach this FAT run far around", " - kabel yang mencapai FAT ini memutar jauh") : "";
+            Add(Severity.Warning, "Drop length", L.T($"Homepass \"{d.Homepass.Text}\" is {d.Length:0} m from FAT {d.Fat.Id}: {firstLeg}, then along the cables ", $"Homepass \"{d.Homepass.Text}\" berjarak {d.Length:0} m dari FAT {d.Fat.Id}: {firstLeg}, lalu mengikuti kabel ") +
+                L.T($"(max {p.MaxDropLength:0} m; {direct:0} m in a straight line{detourNote}).", $"(maks {p.MaxDropLength:0} m; {direct:0} m garis lurus{detourNote})."),
                 d.Homepass.Point);
         }
         // One message per FAT, carrying the number of homepasses it affects, instead of one per

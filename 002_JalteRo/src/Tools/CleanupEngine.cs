@@ -192,8 +192,8 @@ public sealed class CleanupEngine
             // state.
             if (_p.PoleVisibility.TryGetValue(layer, out var vis)) SetVisibility(br, vis);
 
-            ((DBObject)o).UpgradeOpen();
-            ((DBObject)o).Erase();
+            o.UpgradeOpen();
+            o.Erase();
             _report.PolesReplaced++;
         }
     }
@@ -456,8 +456,7 @@ public sealed class CleanupEngine
         var pairs = Enumerable.Range(0, records.Count)
             .SelectMany(r => Enumerable.Range(0, slots.Count).Select(s =>
             {
-                var ci = records[r].pole.Position;
-                return (dist: ci.DistanceTo(new Point3d(slots[s].X, slots[s].Y, records[r].pole.Position.Z)),
+                return (dist: records[r].pole.Position.DistanceTo(new Point3d(slots[s].X, slots[s].Y, records[r].pole.Position.Z)),
                         r, s);
             })).OrderBy(x => x.dist).ToList();
         var usedR = new HashSet<int>();

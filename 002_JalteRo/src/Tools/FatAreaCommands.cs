@@ -53,7 +53,7 @@ public class FatAreaCommands
                 .ToHashSet(StringComparer.OrdinalIgnoreCase);
             // The pole block names are the new, plain and existing pole blocks; unset entries are
             // dropped.
-            var fatBlocks = new[] { profile.NewPoleBlock, profile.PoleBlock }.Concat(profile.ExistingPoleBlockList)
+            var poleBlocks = new[] { profile.NewPoleBlock, profile.PoleBlock }.Concat(profile.ExistingPoleBlockList)
                 .Where(n => n.Length > 0).ToHashSet(StringComparer.OrdinalIgnoreCase);
             var cableLayers = profile.SlingLayerList.ToList();
             var poles = new List<XY>();
@@ -64,7 +64,7 @@ public class FatAreaCommands
             var areas = new List<FatAreaRing>();
             var denah = new List<IReadOnlyList<XY>>();
             var roads = new List<IReadOnlyList<XY>>();         // DENAH polylines only
-            var ownAreas = new List<ObjectId>();               // the red circles of an earlier run
+            var ownCircles = new List<ObjectId>();               // the red circles of an earlier run
             var cables = new List<IReadOnlyList<XY>>();
 
             // The whole drawing is read; only this plugin's own arrows that end in the chosen area
@@ -91,7 +91,7 @@ public class FatAreaCommands
                     {
                         fats.Add(new FatBlock(CadUtil.Attribute(tr, block, profile.FatIdTag) ?? "", at, CadUtil.Handle(block)));
                     }
-                    else if (fatBlocks.Contains(name) || Wildcard.IsMatch(layer, profile.PoleLayerPattern))
+                    else if (poleBlocks.Contains(name) || Wildcard.IsMatch(layer, profile.PoleLayerPattern))
                     {
                         poles.Add(at);
                     }
@@ -122,7 +122,7 @@ public class FatAreaCommands
                     {
                         if (stamp != null && InArea(CadUtil.XY(circle.Center)))
                         {
-                            ownAreas.Add(id);
+                            ownCircles.Add(id);
                         }
                     }
                     break;
@@ -265,7 +265,7 @@ public class FatAreaCommands
             }
             // Arrows or circles left by an earlier run still mean work: they are erased and
             // redrawn even when no homepass needs an arrow.
-            if (prep.ToAssign == 0 && ownArrows.Count == 0 && ownAreas.Count == 0)
+            if (prep.ToAssign == 0 && ownArrows.Count == 0 && ownCircles.Count == 0)
             {
                 s.Write(L.T("Every homepass in the area has an ARROW line - nothing to do.",
                     "Semua homepass di area sudah punya garis ARROW - tidak ada yang dikerjakan."));
@@ -340,7 +340,7 @@ public class FatAreaCommands
                 // is disposed uncommitted and the old arrows and circles stay.
                 tr.GetObject(oldArrow, OpenMode.ForWrite).Erase();
             }
-            foreach (var old in ownAreas)
+            foreach (var old in ownCircles)
             {
                 tr.GetObject(old, OpenMode.ForWrite).Erase();
             }
@@ -889,7 +889,7 @@ public class FatAreaCommands
 
             // A block named or layered as a FAT is an existing FAT; poles count only in the chosen area,
             // an arrow when either of its ends is in it.
-            var fatBlocks = new[] { p.NewPoleBlock, p.PoleBlock }.Concat(p.ExistingPoleBlockList)
+            var poleBlocks = new[] { p.NewPoleBlock, p.PoleBlock }.Concat(p.ExistingPoleBlockList)
                 .Where(n => n.Length > 0).ToHashSet(StringComparer.OrdinalIgnoreCase);
             var poles = new List<PolePoint>();
             var fatXYs = new List<XY>();
@@ -916,7 +916,7 @@ public class FatAreaCommands
                     {
                         fatXYs.Add(at);
                     }
-                    else if ((fatBlocks.Contains(name) || Wildcard.IsMatch(layer, p.PoleLayerPattern)) && InArea(at))
+                    else if ((poleBlocks.Contains(name) || Wildcard.IsMatch(layer, p.PoleLayerPattern)) && InArea(at))
                     {
                         poles.Add(new PolePoint(id, at));
                     }

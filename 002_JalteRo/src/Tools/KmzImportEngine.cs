@@ -166,14 +166,14 @@ public static class KmzImportEngine
         // pass, only objects that are drawn this run (inside the area, not already there).
         result.Prepared = ImportPreparer.Prepare(rules, o, labels, item =>
         {
-            List<XY> start = [.. Grid(item.Placemark).Select(CadUtil.XY)];
-            bool polygonPoint = item.Rule.Geometry == PlacemarkGeometry.Point;
+            List<XY> points = [.. Grid(item.Placemark).Select(CadUtil.XY)];
+            bool isPoint = item.Rule.Geometry == PlacemarkGeometry.Point;
             // The area test runs before the existing test, so an object outside the area is
             // counted only as OutsideArea, never as SkippedExisting. Points test their first
             // coordinate inside the parcel. Lines and areas pass if any part touches it.
             if (area is not null
-                && !(polygonPoint ? Planar.PointInPolygon(start[0], area)
-                                  : Planar.CurveTouchesPolygon(start, area)))
+                && !(isPoint ? Planar.PointInPolygon(points[0], area)
+                                  : Planar.CurveTouchesPolygon(points, area)))
             {
                 result.OutsideArea++;
                 return false;
@@ -183,7 +183,7 @@ public static class KmzImportEngine
             DrawAs drawAs = item.Rule.Draw;
             // The label is drawn TextBelowBlock under the block: an object whose label
             // already sits there counts as drawn too.
-            XY taggedLabel = new(start[0].X, start[0].Y - o.TextBelowBlock);
+            XY taggedLabel = new(points[0].X, points[0].Y - o.TextBelowBlock);
             // What a block or POINT was drawn as, by its anchor point alone.
             string? drawn = ImportPlanner.UsesBlock(drawAs) ? BlockMarker(item.Rule.Block)
                           : drawAs == DrawAs.Point ? PointMarker : null;
@@ -191,11 +191,11 @@ public static class KmzImportEngine
             // BlockAndLabel, or when the same block or a POINT sits at the anchor. A text-drawn
             // point with an empty label can never match. Lines and areas match by layer, vertices
             // and closedness.
-            bool exists = polygonPoint
-                ? (item.Label.Length > 0 && (existing.HasLabel(item.Label, start[0])
+            bool exists = isPoint
+                ? (item.Label.Length > 0 && (existing.HasLabel(item.Label, points[0])
                        || (drawAs == DrawAs.BlockText && existing.HasLabel(item.Label, taggedLabel))))
-                  || (drawn is not null && existing.HasLabel(drawn, start[0]))
-                : existing.HasShape(item.Layer, start, item.Rule.Geometry == PlacemarkGeometry.Polygon);
+                  || (drawn is not null && existing.HasLabel(drawn, points[0]))
+                : existing.HasShape(item.Layer, points, item.Rule.Geometry == PlacemarkGeometry.Polygon);
             if (exists) result.SkippedExisting++;
             return !exists;
         });
@@ -205,7 +205,7 @@ public static class KmzImportEngine
         foreach (var item in result.Prepared.Items)
         {
             ImportRule rule = item.Rule;
-            var start = Grid(item.Placemark);
+            var points = Grid(item.Placemark);
             var polygon = rule.Geometry == PlacemarkGeometry.Polygon;
             var drawAs = rule.Draw;
             var block = rule.Block.Trim();
@@ -220,28 +220,28 @@ public static class KmzImportEngine
             switch (drawAs)
             {
                 case DrawAs.Text:
-                    AddText(tr, db, ms, item.Label, start[0], item.Layer, o.TextHeight, textStyle);
+                    AddText(tr, db, ms, item.Label, points[0], item.Layer, o.TextHeight, textStyle);
                     break;
                 case DrawAs.Point:
-                    Add(tr, ms, new DBPoint(start[0]) { Layer = item.Layer });
+                    Add(tr, ms, new DBPoint(points[0]) { Layer = item.Layer });
                     break;
                 case DrawAs.Block:
                 case DrawAs.BlockText:
-                    var br = InsertBlock(tr, ms, bt[block], start[0], item.Layer, o.BlockScale);
+                    var br = InsertBlock(tr, ms, bt[block], points[0], item.Layer, o.BlockScale);
                     // The profile's ID tag is tried only for the FAT and FDT kinds. Every other
                     // kind goes straight to the LabelTags order.
                     SetLabel(tr, br, item.Label, rule.Kind == "FAT" ? p.FatIdTag : rule.Kind == "FDT" ? p.FdtIdTag : null);
                     if (drawAs == DrawAs.BlockText)
                         AddText(tr, db, ms, item.Label,
-                            new Point3d(start[0].X, start[0].Y - o.TextBelowBlock, 0), item.Layer, o.TextHeight, textStyle);
+                            new Point3d(points[0].X, points[0].Y - o.TextBelowBlock, 0), item.Layer, o.TextHeight, textStyle);
                     break;
                 default: // polyline / polygon
-                    var pl = new Polyline(start.Count) { Layer = item.Layer, Closed = polygon };
-                    for (int i = 0; i < start.Count; i++) pl.AddVertexAt(i, new Point2d(start[i].X, start[i].Y), 0, 0, 0);
+                    var pl = new Polyline(points.Count) { Layer = item.Layer, Closed = polygon };
+                    for (int i = 0; i < points.Count; i++) pl.AddVertexAt(i, new Point2d(points[i].X, points[i].Y), 0, 0, 0);
                     Add(tr, ms, pl);
                     break;
             }
-            foreach (Point3d q in start) result.Grow(q);
+            foreach (Point3d q in points) result.Grow(q);
             // The block name is part of the key only for block draws, so text and point counts are
             // never split by the rule's block.
             result.Drawn[(item.Layer, rule.Geometry, drawAs, ImportPlanner.UsesBlock(drawAs) ? block : "")] =

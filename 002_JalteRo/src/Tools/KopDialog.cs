@@ -28,16 +28,16 @@ public sealed class KopContext
     /// Styles and Kops start empty rather than null.
     /// </summary>
     public List<string> Styles { get; init; } = new();
-    public string CurrentOnPc { get; init; }            // styles.xml funnet på PC-en, ellers null
+    public string CurrentOnPc { get; init; }            // KopStyles.dwg funnet på PC-en, ellers null
     public bool CurrentNewer { get; init; }             // PC-en er nyere enn den innlåste
-    /// <summary>Hente KOP-ene på nytt fra styles.xml.</summary>
+    /// <summary>Hente KOP-ene på nytt fra KOP-biblioteket.</summary>
     public Func<List<KopItem>> ReloadKops { get; init; }
     public List<KopItem> Kops { get; init; } = new();
     /// <summary>
     /// This defaults to true, so a context built without setting it allows the editor.
     /// </summary>
     public bool EditorAllowed { get; init; } = true;   // settes av eieren – ikke her
-    public bool HasKop { get; init; }                   // styles.xml finnes
+    public bool HasKop { get; init; }                   // malarket har en KOP-blokk
     public string Date { get; init; } = "";             // ---KOPXX----YYMMDD
     public string DefaultStyle { get; init; } = "BLANK"; // i styleteksten
     /// <summary>Nr → pantenes (X, Z) i FDT-en – til replasementet.</summary>

@@ -170,11 +170,11 @@ public class KopStyleCommands
         // after the stamp in this drawing. For example, saved at +5 s against a stamp at +3 s
         // counts as drifted, but +4 s against +3.5 s does not. Built-in styles never drift this
         // way.
-        var moved = byId is not null && !result.BuiltIn && result.Saved is { } s && saved is { } w && s > w.AddSeconds(1);
+        var drifted = byId is not null && !result.BuiltIn && result.Saved is { } s && saved is { } w && s > w.AddSeconds(1);
         // An id match under a different name means the style was renamed in the library, so the
         // sheet counts as drifted too.
-        if (byId is not null && !byId.Name.Equals(KopStyleNames.Clean(current), StringComparison.OrdinalIgnoreCase)) moved = true;
-        return (result.Name, moved);
+        if (byId is not null && !byId.Name.Equals(KopStyleNames.Clean(current), StringComparison.OrdinalIgnoreCase)) drifted = true;
+        return (result.Name, drifted);
     }
 
     private static string? CurrentSheetStyle(Database db, Profiles.ToolProfile p)

@@ -19,15 +19,15 @@ public class MaintenanceCommands
     {
         CommandScope.Run("-KJTMAKEBLOCKLIB", scope =>
         {
-            var ce = scope.Editor.GetString(new PromptStringOptions("\nOutput DWG") { AllowSpaces = true });
-            CommandScope.Check(ce.Status);
+            var outputReply = scope.Editor.GetString(new PromptStringOptions("\nOutput DWG") { AllowSpaces = true });
+            CommandScope.Check(outputReply.Status);
             var p = ToolProfile.Obritec();
             // The profile's blocks and its existing pole blocks are combined, and Distinct drops
             // repeats so each definition is written once.
             var blocks = new[] { p.NewPoleBlock, p.PoleBlock, p.FatBlock, p.FdtBlock, p.FatInfoBlock, p.FdtInfoBlock, "NP9 NEW" }
                 .Concat(p.ExistingPoleBlockList).Distinct().ToList();
-            var count = ZalmerelBlockLibrary.Build(scope.Document.Database, blocks, ce.StringResult);
-            scope.Write($"-KJTMAKEBLOCKLIB: {count} block definition(s) -> {ce.StringResult}");
+            var count = ZalmerelBlockLibrary.Build(scope.Document.Database, blocks, outputReply.StringResult);
+            scope.Write($"-KJTMAKEBLOCKLIB: {count} block definition(s) -> {outputReply.StringResult}");
         });
     }
 
@@ -36,16 +36,16 @@ public class MaintenanceCommands
     {
         CommandScope.Run("-KJTADDBLOCKLIB", scope =>
         {
-            var ce = scope.Editor.GetString(new PromptStringOptions("\nBlock names (comma separated)") { AllowSpaces = true });
-            CommandScope.Check(ce.Status);
-            var ce2 = scope.Editor.GetString(new PromptStringOptions("\nLibrary DWG") { AllowSpaces = true });
-            CommandScope.Check(ce2.Status);
+            var namesReply = scope.Editor.GetString(new PromptStringOptions("\nBlock names (comma separated)") { AllowSpaces = true });
+            CommandScope.Check(namesReply.Status);
+            var libraryReply = scope.Editor.GetString(new PromptStringOptions("\nLibrary DWG") { AllowSpaces = true });
+            CommandScope.Check(libraryReply.Status);
             // Names are trimmed and empty entries dropped, e.g. "A, B,,C " gives A, B, C.
-            var names = ce.StringResult.Split(',').Select(n => n.Trim()).Where(n => n.Length > 0).ToList();
+            var names = namesReply.StringResult.Split(',').Select(n => n.Trim()).Where(n => n.Length > 0).ToList();
             // Surrounding quotes are stripped so a pasted quoted path works. The count can be
             // below names.Count, and both are reported.
-            var count = ZalmerelBlockLibrary.Add(scope.Document.Database, names, ce2.StringResult.Trim().Trim('"'));
-            scope.Write($"-KJTADDBLOCKLIB: {count} of {names.Count} block definition(s) -> {ce2.StringResult.Trim()}");
+            var count = ZalmerelBlockLibrary.Add(scope.Document.Database, names, libraryReply.StringResult.Trim().Trim('"'));
+            scope.Write($"-KJTADDBLOCKLIB: {count} of {names.Count} block definition(s) -> {libraryReply.StringResult.Trim()}");
         });
     }
 
@@ -54,14 +54,14 @@ public class MaintenanceCommands
     {
         CommandScope.Run("-KJTMAKEKOPBLANK", scope =>
         {
-            var ce = scope.Editor.GetString(new PromptStringOptions("\nLayout <FDT 1>") { AllowSpaces = true });
-            CommandScope.Check(ce.Status);
-            var ce3 = scope.Editor.GetString(new PromptStringOptions("\nLibrary DWG") { AllowSpaces = true });
-            CommandScope.Check(ce3.Status);
+            var layoutReply = scope.Editor.GetString(new PromptStringOptions("\nLayout <FDT 1>") { AllowSpaces = true });
+            CommandScope.Check(layoutReply.Status);
+            var libraryReply = scope.Editor.GetString(new PromptStringOptions("\nLibrary DWG") { AllowSpaces = true });
+            CommandScope.Check(libraryReply.Status);
             // An empty reply uses the default "FDT 1" shown in the prompt.
-            var layout = ce.StringResult.Trim().Length > 0 ? ce.StringResult.Trim() : "FDT 1";
+            var layout = layoutReply.StringResult.Trim().Length > 0 ? layoutReply.StringResult.Trim() : "FDT 1";
             var db = scope.Document.Database;
-            scope.Write("-KJTMAKEKOPBLANK " + KopStyles.BuildBlank(db, layout, ProfileStore.ForCommand(db), ce3.StringResult.Trim().Trim('"')));
+            scope.Write("-KJTMAKEKOPBLANK " + KopStyles.BuildBlank(db, layout, ProfileStore.ForCommand(db), libraryReply.StringResult.Trim().Trim('"')));
         });
     }
 
@@ -70,9 +70,9 @@ public class MaintenanceCommands
     {
         CommandScope.Run("-KJTKOPINFO", scope =>
         {
-            var ce = scope.Editor.GetString(new PromptStringOptions("\nLayout <FDT 1>") { AllowSpaces = true });
-            CommandScope.Check(ce.Status);
-            var layout = ce.StringResult.Trim().Length > 0 ? ce.StringResult.Trim() : "FDT 1";
+            var layoutReply = scope.Editor.GetString(new PromptStringOptions("\nLayout <FDT 1>") { AllowSpaces = true });
+            CommandScope.Check(layoutReply.Status);
+            var layout = layoutReply.StringResult.Trim().Length > 0 ? layoutReply.StringResult.Trim() : "FDT 1";
             var db = scope.Document.Database;
             var p = ProfileStore.ForCommand(db);
             // The lookup only reads, so the transaction is never committed.

@@ -109,7 +109,7 @@ public class MancoreCommands
 
         // 3. The Mancore workbook path + which sheet this feeder's block lives in.
         // With the UI on screen the command line would not have been heard - the choice is one
-        // window; without it the question goes to the command line (KJTNOUI drawings).
+        // window; without it the question goes to the command line (PluginEntry.HasUi false).
         var hpdb = HpdbHost.Generator;
         var rememberedPath = ToolSettings.Current.HpdbValues.GetValueOrDefault("Mancore.Path", "");
         var rememberedSheet = ToolSettings.Current.HpdbValues.GetValueOrDefault("Mancore.Sheet", "");
@@ -151,7 +151,7 @@ public class MancoreCommands
     });
 
     /// <summary>
-    /// The no-window path (KJTNOUI drawings): the same decisions, asked one by one on the
+    /// The no-window path (PluginEntry.HasUi false): the same decisions, asked one by one on the
     /// command line - path, sheet, SF cable names, first cores. Escape cancels, Enter keeps
     /// the offered value.
     /// </summary>
@@ -160,14 +160,14 @@ public class MancoreCommands
     {
         var hpdb = HpdbHost.Generator;
         var path = AskPath(ed, remembered, folder);
-        var books = hpdb.WorkbookSheets(path);
+        var sheets = hpdb.WorkbookSheets(path);
         // The remembered sheet is offered only if it exists in the workbook, or if the workbook
         // has no sheets yet. Otherwise the first existing sheet is offered. "FEEDER - 144" is used
         // only when there is neither.
-        var offer = rememberedSheet.Length > 0 && (books.Count == 0 || books.Contains(rememberedSheet))
-            ? rememberedSheet : books.FirstOrDefault() ?? "FEEDER - 144";
+        var offer = rememberedSheet.Length > 0 && (sheets.Count == 0 || sheets.Contains(rememberedSheet))
+            ? rememberedSheet : sheets.FirstOrDefault() ?? "FEEDER - 144";
         var r = ed.GetString(new PromptStringOptions(
-            $"\nSheet of the feeder{(books.Count > 0 ? " [existing: " + string.Join(", ", books) + "]" : " (new workbook)")} <{offer}>: ")
+            $"\nSheet of the feeder{(sheets.Count > 0 ? " [existing: " + string.Join(", ", sheets) + "]" : " (new workbook)")} <{offer}>: ")
         { AllowSpaces = true });
         CommandScope.Check(r.Status);
         var typed = r.StringResult.Trim();
@@ -175,7 +175,7 @@ public class MancoreCommands
         var request = new MancoreRequest { Path = path, Sheet = sheet, Fdts = fdts, SpareRows = spares };
         // Feeder core count is asked only for a sheet the workbook does not have yet. Enter leaves
         // FeederCores unset.
-        if (!books.Contains(sheet))
+        if (!sheets.Contains(sheet))
         {
             var c = ed.GetInteger(new PromptIntegerOptions(L.T($"\nNew sheet \"{sheet}\" - feeder cable cores <144>: ",
                 $"\nSheet baru \"{sheet}\" - jumlah core kabel feeder <144>: ")) { AllowNone = true, LowerLimit = 12, UpperLimit = 576 });

@@ -386,7 +386,7 @@ public sealed class NavigatorControl : UserControl
             pre.On ? Small("PRE ABD", Sub, true, true) : null);
 
         // cakupan nilai mengikuti pilihan FDT (semua / satu FDT)
-        var mode = new PreAbdValues();     // nilai hitungan (tanpa PRE ABD)
+        var calc = new PreAbdValues();     // nilai hitungan (tanpa PRE ABD)
         // Total scope: one row per cable type. Typing per LINE is offered only when a single FDT
         // is chosen.
         if (f is null)
@@ -397,7 +397,7 @@ public sealed class NavigatorControl : UserControl
             // A type row is kept if either the PRE ABD or the calculated counting has lines of
             // that type, because a typed PRE ABD cable type can move lines to another type. n is
             // counted under the PRE ABD values.
-            if (n == 0 && q.CableLines(t, null, mode) == 0) continue;
+            if (n == 0 && q.CableLines(t, null, calc) == 0) continue;
             var label = new TextBlock();
             label.Inlines.Add(new Run(t) { Foreground = Fg });
             label.Inlines.Add(new Run(L.T($"  {n} line{(n == 1 ? "" : "s")}", $"  {n} line"))
@@ -405,18 +405,18 @@ public sealed class NavigatorControl : UserControl
             // Handles follow the PRE ABD type, so both columns of the row select the same lines.
             var lines = q.Lines(null).Where(l => pre.Type(l) == t).SelectMany(l => l.Handles).ToList();
             AddCells(g, label,
-                Number("cc:" + t, q.Cable(t, null, mode), lines, Fg),
+                Number("cc:" + t, q.Cable(t, null, calc), lines, Fg),
                 pre.On ? Number("cu:" + t, q.Cable(t, null, pre), lines, Typed) : null);
         }
         AddCells(g, Text(L.T("Cable total", "Total kabel"), Fg, true),
-            Number("ct", q.CableTotal(null, mode), null, Fg, false, true),
+            Number("ct", q.CableTotal(null, calc), null, Fg, false, true),
             pre.On ? Number("ctu", q.CableTotal(null, pre), null, Typed, false, true) : null, topLine: true);
 
         var allSling = q.Fdts.SelectMany(x => x.SlingHandles).ToList();
         AddCells(g, Text("Sling wire", Fg),
-            Number("sc", q.Sling(null, mode), allSling, Fg),
+            Number("sc", q.Sling(null, calc), allSling, Fg),
             pre.On ? Number("su", q.Sling(null, pre), allSling, Typed) : null);
-        RouteRows(g, q, pre, mode, null);
+        RouteRows(g, q, pre, calc, null);
         sp.Children.Add(Pad(g, 10, 0));
         if (pre.On) sp.Children.Add(Pad(Wrap(Small(L.T(
             "Pick one FDT above to type the PRE ABD values per LINE.",
@@ -451,7 +451,7 @@ public sealed class NavigatorControl : UserControl
                     pre.Short(ln), ln.Calculated) : null);
         }
         AddCells(g, Text(L.T("Cable total", "Total kabel"), Fg, true),
-            Number("ct" + f, q.CableTotal(f, mode), null, Fg, false, true),
+            Number("ct" + f, q.CableTotal(f, calc), null, Fg, false, true),
             pre.On ? Number("ctu" + f, q.CableTotal(f, pre), null, Typed, false, true) : null, topLine: true);
 
         // sling: isi = total FDT ini, dibagi ke LINE menurut rasio
@@ -464,7 +464,7 @@ public sealed class NavigatorControl : UserControl
             Number("sc" + f, fdt.Sling, fdt.SlingHandles, Fg),
             pre.On ? PreBox("sling", fdt.Key, pre.SlingTotals.TryGetValue(fdt.Key, out var sg) ? sg : null,
                 pre.SlingShort(fdt), fdt.Sling) : null);
-        RouteRows(g, q, pre, mode, f);
+        RouteRows(g, q, pre, calc, f);
         sp.Children.Add(Pad(g, 10, 0));
         if (pre.On) sp.Children.Add(Pad(Wrap(Small(L.T(
             "Leave a value empty to use the calculated one. Saved in the drawing; Export KMZ uses the same values.",
@@ -660,7 +660,7 @@ public sealed class NavigatorControl : UserControl
             cells.AddRange(q.Fdts.Select(f =>
             {
                 var n = q.Poles(key, f.Num);
-                return (FrameworkElement)Number($"m:{key}:{f.Num}", n, Handles(q, key, f.Num),
+                return Number($"m:{key}:{f.Num}", n, Handles(q, key, f.Num),
                     flag && n > 0 ? Flag : Fg, dim: n == 0);
             }));
             var all = q.Poles(key, null);
@@ -704,21 +704,21 @@ public sealed class NavigatorControl : UserControl
             AddCells(g, cells.ToArray());
         }
         var cables = new List<FrameworkElement> { Text(L.T("Cable total", "Total kabel"), Fg, true) };
-        cables.AddRange(q.Fdts.Select(f => (FrameworkElement)Number($"mct:{f.Num}", q.CableTotal(f.Num, mode), null, Fg, false, true)));
+        cables.AddRange(q.Fdts.Select(f => Number($"mct:{f.Num}", q.CableTotal(f.Num, mode), null, Fg, false, true)));
         cables.Add(Number("mct", q.CableTotal(null, mode), null, Fg, false, true));
         AddCells(g, cables.ToArray(), topLine: true);
         var sling = new List<FrameworkElement> { Text("Sling wire", Fg) };
         sling.AddRange(q.Fdts.Select(f =>
-            (FrameworkElement)Number($"ms:{f.Num}", mode.Sling(f), f.SlingHandles,
+            Number($"ms:{f.Num}", mode.Sling(f), f.SlingHandles,
                 pre.SlingShort(f) ? Flag : pre.SlingTyped(f) ? Typed : Fg)));
         sling.Add(Number("ms", q.Sling(null, mode), null, Fg, false, true));
         AddCells(g, sling.ToArray());
         var ar = new List<FrameworkElement> { Text(L.T("Aerial route", "Rute aerial"), Fg) };
-        ar.AddRange(q.Fdts.Select(f => (FrameworkElement)Number($"mar:{f.Num}", q.AerialRoute(f.Num, mode), null, Fg)));
+        ar.AddRange(q.Fdts.Select(f => Number($"mar:{f.Num}", q.AerialRoute(f.Num, mode), null, Fg)));
         ar.Add(Number("mar", q.AerialRoute(null, mode), null, Fg, false, true));
         AddCells(g, ar.ToArray(), topLine: true);
         var tr = new List<FrameworkElement> { Text(L.T("Total route", "Total rute"), Fg, true) };
-        tr.AddRange(q.Fdts.Select(f => (FrameworkElement)Number($"mtr:{f.Num}", q.TotalRoute(f.Num, mode), null, Fg, false, true)));
+        tr.AddRange(q.Fdts.Select(f => Number($"mtr:{f.Num}", q.TotalRoute(f.Num, mode), null, Fg, false, true)));
         tr.Add(Number("mtr", q.TotalRoute(null, mode), null, Fg, false, true));
         AddCells(g, tr.ToArray());
         // TIPE FDT per FDT (auto = dari jumlah FAT)

@@ -11,7 +11,7 @@ using JalteRo.Profiles;
 
 namespace JalteRo.Tools;
 
-/// <summary>One drawing's Navigator data: bill of quantities, pre-ABD values, ENID warnings.</summary>
+/// <summary>One drawing's Navigator data: bill of quantities, pre-ABD values, duplicate ID warnings.</summary>
 public sealed class NavigatorSnapshot
 {
     public string DrawingPath { get; init; } = "";
@@ -33,7 +33,7 @@ public sealed class NavigatorSnapshot
 }
 
 /// <summary>Builds a Navigator snapshot for a document: reads the inside-the-area objects
-/// under the active scope, warns about ENIDs that several objects share, and builds the
+/// under the active scope, warns about IDs that several objects share, and builds the
 /// bill of quantities.</summary>
 public static class NavigatorData
 {
@@ -81,7 +81,7 @@ public static class NavigatorData
             var preset = Presets.Load(profile.KmlPreset);
 
             // Design copies first: when copies are found, duplicate IDs are not looked for.
-            (int id, XY at)? copies = mode == ExportMode.SF
+            (int Count, XY Median)? copies = mode == ExportMode.SF
                 ? DesignCopies.Detect(data.Poles.Select(p => (p.Text, p.Point)))
                 : DesignCopies.Detect(data.Fats);
             // When copies are found, Duplicates is an empty list, never null.

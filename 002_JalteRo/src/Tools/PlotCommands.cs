@@ -112,18 +112,17 @@ public class PlotCommands
         if (layouts.Count == 0) { scope.Write(L.T("No layout chosen.", "Tidak ada layout dipilih.")); return; }
 
         foreach (var line in KopLayout.PutKopsBack(db, layouts, p)) scope.Write(line);
-        var missing = ApplyTexts(db, p, layouts, texts);
+        var filled = ApplyTexts(db, p, layouts, texts);
         // Stored before plotting, so the choice is the next default even if the plot fails.
         SheetTextStore.Write(db, texts.Area, texts.Date, texts.AsBuilt);
-        // missing holds what ApplyTexts returns, the sheets that had a title or a KOP block, so
-        // this line reports the filled ones.
-        if (missing > 0)
-            scope.Write(L.T($"{missing} sheet(s): \"{texts.Area} - {(DwgReader.ResolveScheme(db, p) == IdScheme.Mti ? "Dnn" : "FDT n")}\", date {texts.Date}, {(texts.AsBuilt ? "AS BUILT" : "AS PLAN")}.",
-                            $"{missing} sheet: \"{texts.Area} - {(DwgReader.ResolveScheme(db, p) == IdScheme.Mti ? "Dnn" : "FDT n")}\", tanggal {texts.Date}, {(texts.AsBuilt ? "AS BUILT" : "AS PLAN")}."));
+        // ApplyTexts counts the sheets that had a title or a KOP block: the filled ones.
+        if (filled > 0)
+            scope.Write(L.T($"{filled} sheet(s): \"{texts.Area} - {(DwgReader.ResolveScheme(db, p) == IdScheme.Mti ? "Dnn" : "FDT n")}\", date {texts.Date}, {(texts.AsBuilt ? "AS BUILT" : "AS PLAN")}.",
+                            $"{filled} sheet: \"{texts.Area} - {(DwgReader.ResolveScheme(db, p) == IdScheme.Mti ? "Dnn" : "FDT n")}\", tanggal {texts.Date}, {(texts.AsBuilt ? "AS BUILT" : "AS PLAN")}."));
         // Names with no layout count here too, since ApplyTexts skips them without counting.
-        if (missing < layouts.Count)
-            scope.Write(L.T($"{layouts.Count - missing} sheet(s) without a KOP block ({p.KopBlock}) or title - their texts are left as they are.",
-                            $"{layouts.Count - missing} sheet tanpa blok KOP ({p.KopBlock}) atau judul - teksnya dibiarkan."));
+        if (filled < layouts.Count)
+            scope.Write(L.T($"{layouts.Count - filled} sheet(s) without a KOP block ({p.KopBlock}) or title - their texts are left as they are.",
+                            $"{layouts.Count - filled} sheet tanpa blok KOP ({p.KopBlock}) atau judul - teksnya dibiarkan."));
 
         // The folder is created first so a path into a new folder can be written; a relative name
         // resolves against the current directory.
@@ -157,8 +156,7 @@ public class PlotCommands
             {
                 // Checked sheets appear twice in this sequence; the break after the first layout
                 // found means no sheet is read twice and only that sheet is read.
-                var layoutId = SummaryLayout.Space(tr, db, s.Name);
-                if (layoutId is not { } id) continue;
+                if (SummaryLayout.Space(tr, db, s.Name) is not { } id) continue;
                 if (SummaryLayout.ReadTitle(tr, id, p).Text is { Length: > 0 } t) area = Kop.AreaOf(t);
                 // With no KOP block on that first sheet, the state stays Plan (false) and no later
                 // sheet is tried.
@@ -180,7 +178,7 @@ public class PlotCommands
     /// <summary>The area, date and Plan/Built of each layout's own. Returns how many had a title or a KOP block.</summary>
     private static int ApplyTexts(Database db, ToolProfile p, List<string> layouts, SheetTexts t)
     {
-        bool text = DwgReader.ResolveScheme(db, p) == IdScheme.Mti;
+        bool mti = DwgReader.ResolveScheme(db, p) == IdScheme.Mti;
         var site = SiteStore.Read(db);
         var siteFields = site is null ? null : Kop.SiteFields(site);
 
@@ -200,7 +198,7 @@ public class PlotCommands
                     // With an FDT number the title is built from area and number; without one it
                     // is the area alone.
                     SummaryLayout.Write(tr, layoutId, p,
-                        new Dictionary<string, string>(), fdt is { } f ? Kop.Title(t.Area, f, text) : t.Area);
+                        new Dictionary<string, string>(), fdt is { } f ? Kop.Title(t.Area, f, mti) : t.Area);
                     SummaryLayout.Standardize(tr, layoutId, p);
                 }
                 var kop = KopLayout.FindKop(tr, layoutId, p, OpenMode.ForRead);

@@ -7,7 +7,7 @@ using JalteRo.Profiles;
 namespace JalteRo.Tools;
 
 /// <summary>
-/// Tool 2 - the per-pole decision table:
+/// The per-pole decision table:
 ///   near an FDT                                   -> LayerAtFdt
 ///   near an FAT                                   -> LayerAtFatOrTurn
 ///   on a cable vertex, angle above StraightAngle  -> LayerStraight

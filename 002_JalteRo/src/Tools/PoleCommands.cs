@@ -181,10 +181,10 @@ public class PoleCommands
         }
         // The fdtId! is only evaluated when numbering is still true, which the check above allows
         // only for a non-empty ID.
-        var depth = numbering && IdParser.IsMtiFdtId(fdtId!) ? IdScheme.Mti : IdScheme.Std;
+        var scheme = numbering && IdParser.IsMtiFdtId(fdtId!) ? IdScheme.Mti : IdScheme.Std;
 
         var fts = data.FatBlocks.Select(f => new FatInfo(f.Id, f.Text, f.Position)).ToList();
-        var renumbered = RouteRenumber.NumberFats(planner.Walked, data.Blocks, fts, depth, fdtId ?? "", profile.FatRadius);
+        var renumbered = RouteRenumber.NumberFats(planner.Walked, data.Blocks, fts, scheme, fdtId ?? "", profile.FatRadius);
 
         // The HP a FAT covers, counted once for the whole drawing and kept by its handle.
         var counts = FatPolePlanner.HomepassCounts(
@@ -395,9 +395,9 @@ public class PoleCommands
 
         // Handles are read as hexadecimal. Text that is not hex makes Convert throw, which ends
         // the command.
-        ObjectId Pole(string h) => db.GetObjectId(false, new Handle(Convert.ToInt64(h, 16)), 0);
+        ObjectId FromHandle(string h) => db.GetObjectId(false, new Handle(Convert.ToInt64(h, 16)), 0);
 
-        var fdtId = Ask("\nFDT handle");
+        var fdtHandle = Ask("\nFDT handle");
         // Empty entries, such as one left by a trailing comma, are dropped.
         var routeHandles = Ask("\nRoute handles (comma separated)").Split(',').Select(h => h.Trim()).Where(h => h.Length > 0).ToArray();
         var outputPath = Ask("\nOutput file");
@@ -406,7 +406,7 @@ public class PoleCommands
         RouteData data;
         using (var tr = db.TransactionManager.StartOpenCloseTransaction())
         {
-            fdtPos = CadUtil.XY(((BlockReference)tr.GetObject(Pole(fdtId), OpenMode.ForRead)).Position);
+            fdtPos = CadUtil.XY(((BlockReference)tr.GetObject(FromHandle(fdtHandle), OpenMode.ForRead)).Position);
             data = Collect(tr, db, profile);
         }
 
@@ -422,7 +422,7 @@ public class PoleCommands
 
         // Every part is given segment 1. A handle that is not a stored curve makes the dictionary
         // lookup throw.
-        var plan = planner.Plan(fdtPos, routeHandles.Select(h => new RoutePart(data.Curves[Pole(h)], 1)));
+        var plan = planner.Plan(fdtPos, routeHandles.Select(h => new RoutePart(data.Curves[FromHandle(h)], 1)));
         using var tr2 = db.TransactionManager.StartOpenCloseTransaction();
         var classifier = new PoleClassifier(tr2, db, profile);
         // Each line reads "name;x;y;layer". Only NEW poles go through the classifier.
@@ -811,15 +811,15 @@ public class PoleCommands
 
         // This is true when the saved options were stamped with a different profile name. In that
         // case the saved formats below are replaced by this profile's defaults.
-        var sameProfile = !o.Profile.Equals(p.Name, StringComparison.OrdinalIgnoreCase);
-        if (sameProfile || string.IsNullOrWhiteSpace(o.NewFormat))
+        var otherProfile = !o.Profile.Equals(p.Name, StringComparison.OrdinalIgnoreCase);
+        if (otherProfile || string.IsNullOrWhiteSpace(o.NewFormat))
         {
             o.NewFormat = p.NewPoleFormat;
         }
         // Only the NEW format is upgraded on every load. The EXISTING format is used as it was
         // stored.
         o.NewFormat = ToolProfile.UpgradePoleFormat(o.NewFormat);
-        if (sameProfile || string.IsNullOrWhiteSpace(o.ExistingFormat))
+        if (otherProfile || string.IsNullOrWhiteSpace(o.ExistingFormat))
         {
             o.ExistingFormat = p.ExistingPoleFormat;
         }

@@ -44,7 +44,7 @@ public class RenumberCommands
             CommandScope.Check(fdtPick.Status);
             if (fdtPick.Status != PromptStatus.OK) { return; }
 
-            XY site;
+            XY fdtPos;
             string fdtId;
             PoleCommands.RouteData data;
             using (var tr = db.TransactionManager.StartOpenCloseTransaction())
@@ -55,7 +55,7 @@ public class RenumberCommands
                     scope.Write(L.T("That is not a block.", "Itu bukan blok."));
                     return;
                 }
-                site = CadUtil.XY(fdt.Position);
+                fdtPos = CadUtil.XY(fdt.Position);
                 fdtId = CadUtil.Attribute(tr, fdt, profile.FdtIdTag)?.Trim();
                 data = PoleCommands.Collect(tr, db, profile);
             }
@@ -101,7 +101,7 @@ public class RenumberCommands
                 $"{RouteRenumber.FatId(scheme, fdtId, 1, 1)} ...",
                 $"FDT {fdtId}: tiang {Pole(1, 1)} ..., FAT " +
                 $"{RouteRenumber.FatId(scheme, fdtId, 1, 1)} ..."));
-            // A local function, so the summary at 101 can call it before this line. The plan gets
+            // A local function, so the summary above can call it before this line. The plan gets
             // it as the pole namer, with the format, FDT number and FDT ID bound here.
             string Pole(int segment, int n) => profile.FormatPole(format, n, fdtNum, segment, fdtId);
 
@@ -154,7 +154,7 @@ public class RenumberCommands
             // FatInfo carries the block's ObjectId as Key and the current FAT text as Id. The
             // write step and Warnings cast Key back to ObjectId.
             var fats = data.FatBlocks.Select(f => new FatInfo(f.Id, f.Text, f.Position)).ToList();
-            var plan = RouteRenumber.Plan(site, segments, blocks, data.Slings, data.Cables, fats, scheme, fdtId,
+            var plan = RouteRenumber.Plan(fdtPos, segments, blocks, data.Slings, data.Cables, fats, scheme, fdtId,
                 Pole, firstNumber, profile.BlockOnPathTolerance, profile.SlingJoinTolerance, profile.FatRadius);
 
             foreach (var w in plan.Walked.Where(b => feeder.ContainsKey(b.Id)))

@@ -13,7 +13,6 @@ using JalteRo.Export;
 using JalteRo.Core.Summary;
 using JalteRo.Profiles;
 using JalteRo.Ui;
-using JalteRo.Cad;
 using KAcad = Autodesk.AutoCAD.ApplicationServices.Application;
 using JalteRo.Core.Text;
 using AcadDb = Autodesk.AutoCAD.DatabaseServices;
@@ -278,10 +277,10 @@ namespace JalteRo.Tools
             // Quantities are made only with PRE ABD on. Otherwise rows stay null and no navigator
             // value is filled in.
             var quantities = preAbd.On ? Quantities.From(model, preset, Length) : null;
-            var unmatchedTexts = model.Entities.Count(e => e.Type == "HOMEPASS_TEXT");
+            var matchedTexts = model.Entities.Count(e => e.Type == "HOMEPASS_TEXT");
             // The difference between the HOMEPASS texts read and the HOMEPASS_TEXT entities left
             // in the model is reported as not counted.
-            var unmatchedAbove = run.Data.HomepassTexts.Count - unmatchedTexts;
+            var unmatchedAbove = run.Data.HomepassTexts.Count - matchedTexts;
 
             var result = new List<SummaryFdt>();
             string? first = null;
@@ -431,7 +430,7 @@ namespace JalteRo.Tools
             var current = style.Length > 0 ? style : null;
             var placement = KopStyleCommands.Match(db, current);
             var saved = SheetTextStore.Read(db);
-            var ctx = new KopContext
+            return new KopContext
             {
                 Template = template,
                 Area = SheetTextStore.Area(db, file),
@@ -454,7 +453,6 @@ namespace JalteRo.Tools
                 ViewOffsets = offsets,
                 AnnotationBoxes = boxes,
             };
-            return ctx;
         }
 
         /// <summary>Each FDT's box in the annotation copy - its copy outline, else its model box moved
@@ -545,11 +543,11 @@ namespace JalteRo.Tools
             if (kop.MakeLayouts && template == null && writes.FirstOrDefault(w => !w.Fdt.LayoutExists && !made.Contains(w.Fdt.Layout)) is SummaryWrite firstWrite)
             {
                 var style = kop.Style.Length > 0 ? kop.Style : ctx.DefaultStyle;
-                var tag = KopStyles.CreateSheet(db, firstWrite.Fdt.Layout, style, p, firstWrite.Title ?? firstWrite.Fdt.Title, firstWrite.Address ?? "");
+                var note = KopStyles.CreateSheet(db, firstWrite.Fdt.Layout, style, p, firstWrite.Title ?? firstWrite.Fdt.Title, firstWrite.Address ?? "");
                 made.Add(firstWrite.Fdt.Layout);
                 template = firstWrite.Fdt.Layout;
                 drawingKop = true;
-                scope.Write(L.T($"Layout \"{firstWrite.Fdt.Layout}\" made from KOP style {KopStyleNames.Clean(style)}", $"Layout \"{firstWrite.Fdt.Layout}\" dibuat dari style KOP {KopStyleNames.Clean(style)}") + (tag.Length > 0 ? " - " + tag : "."));
+                scope.Write(L.T($"Layout \"{firstWrite.Fdt.Layout}\" made from KOP style {KopStyleNames.Clean(style)}", $"Layout \"{firstWrite.Fdt.Layout}\" dibuat dari style KOP {KopStyleNames.Clean(style)}") + (note.Length > 0 ? " - " + note : "."));
             }
             if (kop.MakeLayouts && template != null)
             {
@@ -673,8 +671,8 @@ namespace JalteRo.Tools
             var model = run.Model;
             // Duplicated pole labels mean a copy is in the selection, so it stops before AUDIT and
             // before any sheet.
-            var closures = DesignCopies.Detect(run.Data.Poles.Select(x => (x.Text, x.Point)));
-            if (closures is var dup && dup != null)
+            var copies = DesignCopies.Detect(run.Data.Poles.Select(x => (x.Text, x.Point)));
+            if (copies is var dup && dup != null)
             {
                 scope.Write(DesignCopies.Message(dup.Value, "pole labels") +
                     L.T(" - the SF sheets are made from the MASTER only (select it, or set the MASTER area with KJTNAVAREA).", " - sheet SF dibuat dari MASTER saja (pilih MASTER, atau atur area MASTER dengan KJTNAVAREA)."));
@@ -684,11 +682,11 @@ namespace JalteRo.Tools
             var preset = Presets.Load(p.KmlPreset);
             double Length(ExportEntity c) => c.VerticesWgs84.Count > 1 ? Geodesy.PathLength(c.VerticesWgs84) : Planar.Length(c.Vertices);
             var calculated = SfSummary.Compute(model, SfQuantities.From(model, preset, Length));
-            var warnings = SfSummary.Format(calculated);
+            var formatted = SfSummary.Format(calculated);
             // Only non-zero rows are printed; every row is still written to the sheets.
             foreach (var r in SfSummary.Rows.Where(r => calculated[r.Key] > 0))
             {
-                scope.Write($"  SF {r.Label.Trim(),-34} {warnings[r.Key],7} {r.Unit}");
+                scope.Write($"  SF {r.Label.Trim(),-34} {formatted[r.Key],7} {r.Unit}");
             }
             // {N} in the profile's sheet name is replaced by the number, so "SF-{N}" gives "SF-3".
             // An empty name gives just the number.
@@ -704,7 +702,7 @@ namespace JalteRo.Tools
                 }
                 if (LayoutExists(db, keymap)) { existing.Add(keymap); }
                 if (existing.Count == 0) { scope.Write(L.T("No SF sheet in the drawing yet - run KJTSUMMARY first (it makes the sheets).", "Belum ada sheet SF di drawing - jalankan KJTSUMMARY dulu (perintah itu membuat sheet-nya).")); return; }
-                foreach (var layout in existing) { WriteSfSummary(scope, p, layout, warnings, null); }
+                foreach (var layout in existing) { WriteSfSummary(scope, p, layout, formatted, null); }
                 return;
             }
             // The copy offset is found by matching the selected cables with those of the whole
@@ -747,10 +745,10 @@ namespace JalteRo.Tools
                 // No sheet to copy yet: sheet 1 is made from the profile's KOP style.
                 var style = p.KopStyle.Trim().Length > 0 ? KopStyleNames.Clean(p.KopStyle) : "BLANK";
                 // A sheet made here carries the SF rows, not the FDT rows.
-                var made = KopStyles.CreateSheet(db, Num(1), style, p, title, "", SfSummary.Rows);
+                var note = KopStyles.CreateSheet(db, Num(1), style, p, title, "", SfSummary.Rows);
                 template = Num(1);
                 createdHere.Add(template);
-                scope.Write(L.T($"Sheet \"{template}\" made from KOP style {style}", $"Sheet \"{template}\" dibuat dari style KOP {style}") + (made.Length > 0 ? " - " + made : "."));
+                scope.Write(L.T($"Sheet \"{template}\" made from KOP style {style}", $"Sheet \"{template}\" dibuat dari style KOP {style}") + (note.Length > 0 ? " - " + note : "."));
             }
             // The map area of a sheet is the template's main viewport; the KEYMAP corner keeps the
             // summary table free.
@@ -820,14 +818,14 @@ namespace JalteRo.Tools
             var site = SiteStore.Read(db);
             var navigatorFields = site != null ? Kop.SiteFields(site) : null;
             // These bounds of all tiles are what the KEYMAP is zoomed to.
-            var tx = tiles.Min(t => t.X);
-            var ty = tiles.Min(t => t.Y);
-            var tr2 = tiles.Max(t => t.Right);
-            var tb = tiles.Max(t => t.Top);
+            var minX = tiles.Min(t => t.X);
+            var minY = tiles.Min(t => t.Y);
+            var maxX = tiles.Max(t => t.Right);
+            var maxY = tiles.Max(t => t.Top);
             for (var i = 0; i < names.Count; i++)
             {
                 var name = names[i];
-                WriteSfSummary(scope, p, name, warnings, null);
+                WriteSfSummary(scope, p, name, formatted, null);
                 using var tr = db.TransactionManager.StartTransaction();
                 var space = SummaryLayout.Space(tr, db, name)!.Value;
                 var lines = new List<string>();
@@ -842,7 +840,7 @@ namespace JalteRo.Tools
                     }
                     else
                     {
-                        var zoom = KopLayout.ZoomTo(vp, tx, ty, tr2, tb);
+                        var zoom = KopLayout.ZoomTo(vp, minX, minY, maxX, maxY);
                         lines.Add(L.T($"whole route at 1:{zoom}", $"seluruh rute pada 1:{zoom}"));
                     }
                 }

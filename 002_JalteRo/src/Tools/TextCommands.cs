@@ -55,9 +55,9 @@ public class TextCommands
             {
                 var e = tr.GetObject(id, OpenMode.ForRead) as Entity;
                 if (e is not (DBText or MText) || !e.Layer.Equals(textLayer, StringComparison.OrdinalIgnoreCase)) continue;
-                var from = NearestSegment(CadUtil.XY(TextLocation(e)), segments);
-                // Vertical mode turns the text a further 90° from the segment direction.
-                var angle = Math.Atan2(from.To.Y - from.From.Y, from.To.X - from.From.X)
+                var near = NearestSegment(CadUtil.XY(TextLocation(e)), segments);
+                // Vertical mode turns the text a further 90° near the segment direction.
+                var angle = Math.Atan2(near.To.Y - near.From.Y, near.To.X - near.From.X)
                             + (vertical ? Math.PI / 2 : 0);
                 while (angle <= -Math.PI / 2) angle += Math.PI;   // readable: keep angle in (-90, 90]
                 while (angle > Math.PI / 2) angle -= Math.PI;

@@ -276,7 +276,7 @@ public partial class SisirWindow : Window
         var f = item.Feeder;
         int fats = item.Fdt.Fats.Count();
         int ports = FeederChain.Splitters(item.Fdt);
-        int fdtFat = _rules.FatsPerSplitter;
+        int fatsPerPort = _rules.FatsPerSplitter;
         var spare = _rules.SpareFeederCores;
         // This is the last feeder core this FDT takes: its splitter ports first, then the spare
         // cores after them.
@@ -284,8 +284,8 @@ public partial class SisirWindow : Window
 
         var rows = new List<(string, string)>
         {
-            ("FAT", L.T($"{fats} FAT  ->  {ports} OLT port(s)   ({fdtFat} FAT per port, FDT splitter 1:{_rules.SplitterOutputs})",
-                        $"{fats} FAT  ->  {ports} port OLT   ({fdtFat} FAT per port, splitter FDT 1:{_rules.SplitterOutputs})")),
+            ("FAT", L.T($"{fats} FAT  ->  {ports} OLT port(s)   ({fatsPerPort} FAT per port, FDT splitter 1:{_rules.SplitterOutputs})",
+                        $"{fats} FAT  ->  {ports} port OLT   ({fatsPerPort} FAT per port, splitter FDT 1:{_rules.SplitterOutputs})")),
             (L.T("OLT ports", "Port OLT"),
              ports > 0 ? $"{ManagementCore.PonPort(f, 1)}  ...  {ManagementCore.PonPort(f, ports)}" : "-"),
             (L.T("Feeder cores / OTB ports", "Core feeder / port OTB"),
