@@ -124,13 +124,13 @@ public static class ExtFdtStore
                 return pickedId;
             foreach (var other in CadUtil.ModelSpace(tr, db, OpenMode.ForRead))
             {
-                if (other == picked || tr.GetObject(other, OpenMode.ForRead) is not BlockReference other2)
+                if (other == picked || tr.GetObject(other, OpenMode.ForRead) is not BlockReference otherBlock)
                     continue;
                 // Only fdt-layer blocks whose insertion point lies within 0.5 drawing units of the
                 // picked one count as the same spot.
-                if (!Wildcard.IsMatch(other2.Layer, p.FdtLayer) || other2.Position.DistanceTo(b.Position) >= 0.5)
+                if (!Wildcard.IsMatch(otherBlock.Layer, p.FdtLayer) || otherBlock.Position.DistanceTo(b.Position) >= 0.5)
                     continue;
-                var id = CadUtil.Attribute(tr, other2, p.FdtIdTag);
+                var id = CadUtil.Attribute(tr, otherBlock, p.FdtIdTag);
                 // Duplicate ids are dropped ignoring case, so an id written twice on the same spot
                 // is offered once.
                 if (id != null && !here.Contains(id.Trim(), StringComparer.OrdinalIgnoreCase))

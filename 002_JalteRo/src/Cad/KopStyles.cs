@@ -116,13 +116,13 @@ public static class KopStyles
 
     private static void EnsureApp(Transaction tr, Database db)
     {
-        RegAppTable ratbl = (RegAppTable)tr.GetObject(db.RegAppTableId, OpenMode.ForRead);
-        if (ratbl.Has(StampApp)) return;
+        RegAppTable regApps = (RegAppTable)tr.GetObject(db.RegAppTableId, OpenMode.ForRead);
+        if (regApps.Has(StampApp)) return;
         // The table is upgraded only when the app is missing.
-        ratbl.UpgradeOpen();
-        RegAppTableRecord rat = new() { Name = StampApp };
-        ratbl.Add(rat);
-        tr.AddNewlyCreatedDBObject(rat, true);
+        regApps.UpgradeOpen();
+        RegAppTableRecord record = new() { Name = StampApp };
+        regApps.Add(record);
+        tr.AddNewlyCreatedDBObject(record, true);
     }
 
     /// <summary>Provenance stamp of a style's block in a drawing. Read-only,
@@ -340,9 +340,9 @@ public static class KopStyles
                 // Company text is dropped when its box starts at most 1 left of the zone, more
                 // than 0.5 above its bottom, and ends at most 1 above its top. With a zone bottom
                 // of 100, text starting at 100.3 stays.
-                if (en is { } zone && zone.MinPoint.X >= KopLayout.CompanyZone.MinPoint.X - 1
-                    && zone.MinPoint.Y > KopLayout.CompanyZone.MinPoint.Y + 0.5
-                    && zone.MaxPoint.Y <= KopLayout.CompanyZone.MaxPoint.Y + 1)
+                if (en is { } textExtents && textExtents.MinPoint.X >= KopLayout.CompanyZone.MinPoint.X - 1
+                    && textExtents.MinPoint.Y > KopLayout.CompanyZone.MinPoint.Y + 0.5
+                    && textExtents.MaxPoint.Y <= KopLayout.CompanyZone.MaxPoint.Y + 1)
                 {
                     skippedLetterhead++;
                     continue;
@@ -522,13 +522,13 @@ public static class KopStyles
             newId = bt.Add(createdBtr);
             tr.AddNewlyCreatedDBObject(createdBtr, true);
         }
-        BlockTableRecord source1 = (BlockTableRecord)tr.GetObject(baseId, OpenMode.ForRead);
+        BlockTableRecord baseBlock = (BlockTableRecord)tr.GetObject(baseId, OpenMode.ForRead);
         BlockTableRecord target = (BlockTableRecord)tr.GetObject(newId, OpenMode.ForWrite);
-        target.Origin = source1.Origin;
+        target.Origin = baseBlock.Origin;
         // a new style starts unstamped - it must not carry the source's provenance
         WriteStamp(tr, target, "", null);
         ObjectIdCollection kids = new();
-        foreach (ObjectId child in source1)
+        foreach (ObjectId child in baseBlock)
             kids.Add(child);
         // DeepCloneObjects is skipped for an empty block, which is left with no entities.
         if (kids.Count > 0) db.DeepCloneObjects(kids, newId, new IdMapping(), false);

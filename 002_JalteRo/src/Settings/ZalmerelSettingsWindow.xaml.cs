@@ -167,14 +167,14 @@ public partial class ZalmerelSettingsWindow : Window
         }
         // Numbers get a narrow fixed-width box, while everything else stretches across the column.
         var numeric = type == typeof(double) || type == typeof(int);
-        var box2 = new TextBox
+        var textBox = new TextBox
         {
             Width = numeric ? 100 : double.NaN,
             HorizontalAlignment = numeric ? HorizontalAlignment.Left : HorizontalAlignment.Stretch,
         };
         // InvariantCulture makes the boxes show and parse numbers with a '.' decimal point
         // whatever the machine's culture is.
-        box2.SetBinding(System.Windows.Controls.TextBox.TextProperty, new Binding(prop)
+        textBox.SetBinding(System.Windows.Controls.TextBox.TextProperty, new Binding(prop)
         {
             UpdateSourceTrigger = UpdateSourceTrigger.LostFocus,
             ConverterCulture = CultureInfo.InvariantCulture,
@@ -182,9 +182,9 @@ public partial class ZalmerelSettingsWindow : Window
         });
         // Registered boxes are the ones Commit pushes and MarkInvalid checks. _boxTab records the
         // main tab that owns each box.
-        _boxes.Add(box2);
-        _boxTab[box2] = owner;
-        return box2;
+        _boxes.Add(textBox);
+        _boxTab[textBox] = owner;
+        return textBox;
     }
 
     /// <summary>The pole-layer → visibility-state table (which block versions of a pole's layer stay after
