@@ -41,7 +41,7 @@ public static class SfCableIds
     /// <summary>フィーダの電柱：キー（先頭3要素を大文字で）、番号、座標</summary>
     public static List<(string FeederKey, int PoleNo, XY Point)> FeederPoles(DrawingData data)
         => data.Poles.Where(p => IdParser.GetMtiPoleKind(p.Text) == MtiPoleKind.Feeder)
-            .Select(p => { var parts = IdParser.MtiSplit(p.Text); return (string.Join("-", parts.Take(3)).ToUpperInvariant(), IdParser.Atoi(parts[3]), p.Point); }).ToList();
+            .Select(p => { var parts = IdParser.MtiSplit(p.Text); return (string.Join("-", parts.Take(3)).ToUpperInvariant(), IdParser.ParsePoleSequence(p.Text, IdScheme.Mti), p.Point); }).ToList();
 
     /// <summary>SF Drop Cableの管ID：一番近いフィーダのキーと層の芯数から作り、末尾は未定の印</summary>
     public static Dictionary<string, string> Generate(DrawingData data)
