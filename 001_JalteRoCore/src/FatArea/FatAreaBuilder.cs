@@ -947,7 +947,7 @@ public static class FatAreaBuilder
             // crumbs and are discarded.
             if (one.Count == 1 || (one.Count > 1 && one.Skip(1).All(r => r.Area < 2.0)))
             {
-                return new List<Polygon> { one.OrderByDescending(r => r.Area).First() };
+                return new List<Polygon> { one[0] };
             }
         }
 
