@@ -85,8 +85,9 @@ public class PoleCommands
 
         // The continuation point is where the last finished run actually stopped - found
         // from the numbers already on the drawing. When none are found it falls back to 1.
-        o.NewStart = NextFree(db, profile, o.NewFormat, o.Fdt, o.Segment, parentId ?? (string.IsNullOrEmpty(ownFdtId) ? null : ownFdtId));
-        o.ExistingStart = NextFree(db, profile, o.ExistingFormat, o.Fdt, o.Segment, parentId ?? (string.IsNullOrEmpty(ownFdtId) ? null : ownFdtId));
+        string? narrowTo = parentId ?? (string.IsNullOrEmpty(ownFdtId) ? null : ownFdtId);
+        o.NewStart = NextFree(db, profile, o.NewFormat, o.Fdt, o.Segment, narrowTo);
+        o.ExistingStart = NextFree(db, profile, o.ExistingFormat, o.Fdt, o.Segment, narrowTo);
 
         // Without a UI the dialog is skipped and the saved options are used.
         if (PluginEntry.HasUi && !ShowDialog(profile, o))
