@@ -269,8 +269,8 @@ public sealed class AutoPolePlanner
         int i = 0;
         while (i < v.Count && Planar.Distance(pt, v[i]) > SlingTolerance)
         {
-            if (i > 0) d += Planar.Distance(v[i - 1], v[i]);
             i++;
+            if (i < v.Count) d += Planar.Distance(v[i - 1], v[i]);
         }
         // If no vertex is within tolerance, i reaches Count, and d becomes the full length plus
         // the distance from the last vertex, so such blocks sort last.

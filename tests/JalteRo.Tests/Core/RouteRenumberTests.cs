@@ -42,6 +42,18 @@ public class RouteRenumberTests
     }
 
     [Fact]
+    public void WithoutTrueOrderABlockAtTheSecondVertexComesAfterOneAtTheFirst()
+    {
+        var atSecond = new PoleBlockInfo("second", new XY(10, 0), PoleKind.New);
+        var atFirst = new PoleBlockInfo("first", new XY(0, 0), PoleKind.New);
+        var planner = new AutoPolePlanner([atSecond, atFirst], [], [], (_, n, _) => $"P{n}", 1, 1, true, true);
+
+        var plan = planner.Plan(new XY(-5, 0), [new RoutePart([new(0, 0), new(10, 0), new(20, 0)], 1)]);
+
+        Assert.Equal([("first", "P1"), ("second", "P2")], plan.Select(l => ((string)l.Block.Id, l.Name)));
+    }
+
+    [Fact]
     public void AFatBelongsToItsNearestPoleEvenWhenAWalkedPoleIsWithinTheRadius()
     {
         var walkedPole = new PoleBlockInfo("a", new XY(0, 0), PoleKind.New);
